@@ -12,6 +12,7 @@ using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
 using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 
 namespace PelsaBex;

@@ -1,0 +1,26 @@
+/*
+ * Stand-in for the game's Vintagestory.API.Config: translated strings looked up by "domain:key"
+ * from the loaded lang files. A key that is not loaded comes back as itself.
+ */
+namespace Vintagestory.API.Config;
+
+public static class Lang
+{
+    static readonly Dictionary<string, string> entries = new();
+
+    /// <summary>Adds one lang file's entries under its domain ("pelsabex", "game").</summary>
+    public static void Load(string domain, IDictionary<string, string> file)
+    {
+        foreach (var kv in file) entries[Full(kv.Key, domain)] = kv.Value;
+    }
+
+    static string Full(string key, string domain = "game") => key.Contains(':') ? key : domain + ":" + key;
+
+    public static bool HasTranslation(string key) => entries.ContainsKey(Full(key));
+
+    public static string Get(string key, params object[] args)
+    {
+        if (!entries.TryGetValue(Full(key), out var text)) return key;
+        return args == null || args.Length == 0 ? text : string.Format(text, args);
+    }
+}

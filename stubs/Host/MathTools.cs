@@ -1,0 +1,57 @@
+/*
+ * Stand-in for the game's Vintagestory.API.MathTools: block positions, vectors and collision
+ * boxes, with the plain arithmetic the mod calls.
+ */
+namespace Vintagestory.API.MathTools;
+
+/// <summary>A whole-block position in one dimension of the world.</summary>
+public class BlockPos : IEquatable<BlockPos>
+{
+    public int X, Y, Z;
+    public int dimension;
+
+    public BlockPos() { }
+    public BlockPos(int x, int y, int z) { X = x; Y = y; Z = z; }
+    public BlockPos(int x, int y, int z, int dim) { X = x; Y = y; Z = z; dimension = dim; }
+
+    public int dim => dimension;
+
+    public BlockPos Copy() => new(X, Y, Z, dimension);
+    public BlockPos AddCopy(int dx, int dy, int dz) => new(X + dx, Y + dy, Z + dz, dimension);
+    public BlockPos UpCopy(int n = 1) => AddCopy(0, n, 0);
+    public BlockPos DownCopy(int n = 1) => AddCopy(0, -n, 0);
+    public BlockPos Up(int n = 1) { Y += n; return this; }
+    public BlockPos Down(int n = 1) { Y -= n; return this; }
+
+    public bool Equals(BlockPos o) => o is not null && o.X == X && o.Y == Y && o.Z == Z && o.dimension == dimension;
+    public override bool Equals(object o) => o is BlockPos p && Equals(p);
+    public override int GetHashCode() => HashCode.Combine(X, Y, Z, dimension);
+    public override string ToString() => $"{X}, {Y}, {Z}" + (dimension != 0 ? $" : {dimension}" : "");
+}
+
+/// <summary>A point or direction in double precision.</summary>
+public class Vec3d
+{
+    public double X, Y, Z;
+
+    public Vec3d() { }
+    public Vec3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+
+    public Vec3d Clone() => new(X, Y, Z);
+    public Vec3d AddCopy(double dx, double dy, double dz) => new(X + dx, Y + dy, Z + dz);
+    public double SquareDistanceTo(Vec3d o) => (X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y) + (Z - o.Z) * (Z - o.Z);
+    public double HorizontalSquareDistanceTo(Vec3d o) => (X - o.X) * (X - o.X) + (Z - o.Z) * (Z - o.Z);
+    public override string ToString() => $"x={X}, y={Y}, z={Z}";
+}
+
+/// <summary>A box inside one block cell, in block units.</summary>
+public class Cuboidf
+{
+    public float X1, Y1, Z1, X2, Y2, Z2;
+
+    public Cuboidf() { }
+    public Cuboidf(float x1, float y1, float z1, float x2, float y2, float z2)
+    {
+        X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2;
+    }
+}

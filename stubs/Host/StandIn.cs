@@ -1,0 +1,180 @@
+/*
+ * The stand-in game itself: an in-memory world (blocks by position, block entities, entities),
+ * a save game and mod config kept as files in a data folder, player groups, and a logger. It is
+ * what the game hands a mod as its API; nothing here renders or simulates physics. Sounds and
+ * other effects are written to Log so a caller can see them.
+ */
+using System.Text;
+using Newtonsoft.Json;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.StandIn;
+
+/// <summary>Keeps every line; echoes them to the console when Echo is set.</summary>
+public class HostLogger : ILogger
+{
+    public readonly List<string> Lines = new();
+    public bool Echo;
+
+    void Add(string level, string format, object[] args)
+    {
+        var line = "[" + level + "] " + (args == null || args.Length == 0 ? format : string.Format(format, args));
+        lock (Lines) Lines.Add(line);
+        if (Echo) Console.WriteLine(line);
+    }
+
+    public void Notification(string format, params object[] args) => Add("Notification", format, args);
+    public void Warning(string format, params object[] args) => Add("Warning", format, args);
+    public void Error(string format, params object[] args) => Add("Error", format, args);
+}
+
+/// <summary>One file per key in the save folder, so the data outlives the process.</summary>
+public class FileSaveGame : ISaveGame
+{
+    readonly string folder;
+
+    public FileSaveGame(string folder) { this.folder = folder; Directory.CreateDirectory(folder); }
+
+    string PathOf(string key) => System.IO.Path.Combine(folder, Uri.EscapeDataString(key) + ".bin");
+
+    public byte[] GetData(string key) => File.Exists(PathOf(key)) ? File.ReadAllBytes(PathOf(key)) : null;
+
+    public void StoreData(string key, byte[] data)
+    {
+        if (data == null) File.Delete(PathOf(key));
+        else File.WriteAllBytes(PathOf(key), data);
+    }
+}
+
+/// <summary>Blocks by position (air where nothing was set), fluids in their own layer, block entities and entities.</summary>
+public class World : IWorldAccessor, IBlockAccessor
+{
+    public ICoreAPI Api { get; }
+    public EnumAppSide Side { get; }
+    public ILogger Logger => Api.Logger;
+    public IBlockAccessor BlockAccessor => this;
+    public List<EntityProperties> EntityTypes { get; } = new();
+    public readonly List<Block> Blocks = new();
+    public readonly List<Entity> Entities = new();
+    /// <summary>Sounds and other effects, one line each.</summary>
+    public readonly List<string> Log = new();
+
+    readonly Dictionary<BlockPos, int> solid = new();
+    readonly Dictionary<BlockPos, int> fluid = new();
+    readonly Dictionary<BlockPos, BlockEntity> blockEntities = new();
+    long nextEntityId = 1;
+
+    public World(ICoreAPI api, EnumAppSide side)
+    {
+        Api = api;
+        Side = side;
+        RegisterBlock(new Block { Code = new AssetLocation("game:air") });
+    }
+
+    /// <summary>Gives the block the next id; fluids go to the fluid layer when placed.</summary>
+    public Block RegisterBlock(Block block)
+    {
+        block.Id = Blocks.Count;
+        Blocks.Add(block);
+        return block;
+    }
+
+    public Block GetBlock(AssetLocation code) => Blocks.FirstOrDefault(b => b.Code.Equals(code));
+
+    public Block GetBlock(BlockPos pos) => Blocks[solid.TryGetValue(pos, out var id) ? id : 0];
+
+    public Block GetBlock(BlockPos pos, int layer)
+        => layer == BlockLayersAccess.Fluid ? Blocks[fluid.TryGetValue(pos, out var id) ? id : 0] : GetBlock(pos);
+
+    public void SetBlock(int blockId, BlockPos pos)
+    {
+        var layer = Blocks[blockId].IsLiquid() ? fluid : solid;
+        if (blockId == 0) { solid.Remove(pos); fluid.Remove(pos); }
+        else layer[pos.Copy()] = blockId;
+    }
+
+    public BlockEntity GetBlockEntity(BlockPos pos) => blockEntities.TryGetValue(pos, out var be) ? be : null;
+
+    public void SetBlockEntity(BlockEntity be) => blockEntities[be.Pos.Copy()] = be;
+
+    /// <summary>The highest non-air solid block of the column, 0 where it holds none.</summary>
+    public int GetTerrainMapheightAt(BlockPos pos)
+    {
+        int top = 0;
+        foreach (var p in solid.Keys)
+            if (p.X == pos.X && p.Z == pos.Z && p.dimension == pos.dimension && p.Y > top) top = p.Y;
+        return top;
+    }
+
+    public void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffsetFromCenter, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
+        => Log.Add($"sound {location} at {pos}");
+
+    public Entity SpawnItemEntity(ItemStack stack, Vec3d position, Vec3d velocity = null)
+    {
+        var e = new EntityItem { Itemstack = stack, World = this, EntityId = nextEntityId++ };
+        e.Pos.X = position.X; e.Pos.Y = position.Y; e.Pos.Z = position.Z;
+        Entities.Add(e);
+        Log.Add($"item {stack.Collectible.Code} x{stack.StackSize} dropped at {position}");
+        return e;
+    }
+}
+
+public class ServerPlayer : IServerPlayer, IServerPlayerData
+{
+    public string PlayerUID { get; init; }
+    public string PlayerName { get; init; }
+    public EntityPlayer Entity { get; set; }
+    public Dictionary<int, PlayerGroupMembership> PlayerGroupMemberships { get; } = new();
+
+    public PlayerGroupMembership GetGroup(int groupId) => PlayerGroupMemberships.TryGetValue(groupId, out var m) ? m : null;
+}
+
+/// <summary>The server's API over a data folder: ModConfig/ for mod configs, Saves/ for the save game.</summary>
+public class ServerApi : ICoreServerAPI, IWorldManagerAPI, IGroupManager, IPlayerDataManager, IModLoader
+{
+    public readonly string DataPath;
+    public readonly HostLogger HostLogger = new();
+    public readonly World HostWorld;
+    public readonly List<ServerPlayer> Players = new();
+    public readonly List<ModSystem> Systems = new() { new ModSystemBlockReinforcement() };
+
+    public ServerApi(string dataPath)
+    {
+        DataPath = dataPath;
+        HostWorld = new World(this, EnumAppSide.Server);
+        SaveGame = new FileSaveGame(System.IO.Path.Combine(dataPath, "Saves"));
+    }
+
+    public EnumAppSide Side => EnumAppSide.Server;
+    public ILogger Logger => HostLogger;
+    public IWorldAccessor World => HostWorld;
+    public IModLoader ModLoader => this;
+    public IWorldManagerAPI WorldManager => this;
+    public IGroupManager Groups => this;
+    public IPlayerDataManager PlayerData => this;
+    public ISaveGame SaveGame { get; }
+    public Dictionary<int, PlayerGroup> PlayerGroupsById { get; } = new();
+
+    public PlayerGroup GetPlayerGroupByName(string name)
+        => PlayerGroupsById.Values.FirstOrDefault(g => string.Equals(g.Name, name, StringComparison.OrdinalIgnoreCase));
+
+    public IServerPlayerData GetPlayerDataByUid(string playerUid) => Players.FirstOrDefault(p => p.PlayerUID == playerUid);
+
+    public T GetModSystem<T>() where T : ModSystem => Systems.OfType<T>().FirstOrDefault();
+
+    string ConfigPath(string filename) => System.IO.Path.Combine(DataPath, "ModConfig", filename);
+
+    /// <summary>Null when the file is absent; a broken file throws, as the game's does.</summary>
+    public T LoadModConfig<T>(string filename)
+        => File.Exists(ConfigPath(filename)) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(ConfigPath(filename))) : default;
+
+    public void StoreModConfig<T>(T config, string filename)
+    {
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(ConfigPath(filename)));
+        File.WriteAllText(ConfigPath(filename), JsonConvert.SerializeObject(config, Formatting.Indented), Encoding.UTF8);
+    }
+}
