@@ -57,6 +57,13 @@ public interface ILogger
 /// <summary>A base for a mod's systems; the host creates them and calls their start methods.</summary>
 public abstract class ModSystem
 {
+    public virtual bool ShouldLoad(EnumAppSide forSide) => true;
+    public virtual double ExecuteOrder() => 0.1;
+    public virtual void Start(ICoreAPI api) { }
+    public virtual void AssetsFinalize(ICoreAPI api) { }
+    public virtual void StartServerSide(Vintagestory.API.Server.ICoreServerAPI api) { }
+    public virtual void StartClientSide(Vintagestory.API.Client.ICoreClientAPI api) { }
+    public virtual void Dispose() { }
 }
 
 public interface IModLoader
@@ -79,6 +86,8 @@ public interface IPlayer
     string PlayerUID { get; }
     string PlayerName { get; }
     EntityPlayer Entity { get; }
+    IPlayerInventoryManager InventoryManager { get; }
+    bool IsInInteractionRangeOf(BlockPos pos, float slack = 0.25f);
 }
 
 public interface IWorldAccessor
@@ -113,7 +122,12 @@ public abstract class CollectibleObject
     public string FirstCodePart() => Code?.Path.Split('-')[0];
 }
 
-public class Item : CollectibleObject { }
+public class Item : CollectibleObject
+{
+    public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling) { }
+    public virtual void GetHeldItemInfo(ItemSlot inSlot, System.Text.StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) { }
+    public virtual Vintagestory.API.Client.WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot) => Array.Empty<Vintagestory.API.Client.WorldInteraction>();
+}
 
 public class Block : CollectibleObject
 {
@@ -124,14 +138,56 @@ public class Block : CollectibleObject
 
     public virtual Cuboidf[] GetCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => CollisionBoxes;
     public bool IsLiquid() => LiquidCode != null;
+
+    /// <summary>Places this block at the selected position when the cell takes it.</summary>
+    public virtual bool TryPlaceBlock(IWorldAccessor world, IPlayer byPlayer, ItemStack itemstack, BlockSelection blockSel, ref string failureCode)
+    {
+        if (world.BlockAccessor.GetBlock(blockSel.Position).Id != 0) { failureCode = "notreplaceable"; return false; }
+        return DoPlaceBlock(world, byPlayer, blockSel, itemstack);
+    }
+
+    public virtual bool DoPlaceBlock(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ItemStack byItemStack)
+    {
+        world.BlockAccessor.SetBlock(Id, blockSel.Position);
+        return true;
+    }
+
+    /// <summary>Drops what GetDrops gives and clears the cell.</summary>
+    public virtual void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)
+    {
+        foreach (var stack in GetDrops(world, pos, byPlayer, dropQuantityMultiplier) ?? Array.Empty<ItemStack>())
+            world.SpawnItemEntity(stack, new Vec3d(pos.X + 0.5, pos.Y + 0.5, pos.Z + 0.5));
+        world.BlockAccessor.SetBlock(0, pos);
+    }
+
+    public virtual void OnBlockRemoved(IWorldAccessor world, BlockPos pos) { }
+    public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1) => new[] { new ItemStack(this) };
+    public virtual ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos) => new(this);
+    public virtual AssetLocation GetRotatedBlockCode(int angle) => Code;
+    public virtual string GetHeldItemName(ItemStack itemStack) => Vintagestory.API.Config.Lang.Get(Code.Domain + ":block-" + Code.Path);
+    public virtual string GetPlacedBlockName(IWorldAccessor world, BlockPos pos) => GetHeldItemName(new ItemStack(this));
+    public virtual string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer)
+    {
+        var sb = new System.Text.StringBuilder();
+        world.BlockAccessor.GetBlockEntity(pos)?.GetBlockInfo(forPlayer, sb);
+        return sb.ToString();
+    }
 }
 
 public class ItemStack
 {
     public CollectibleObject Collectible;
     public int StackSize;
+    public ITreeAttribute Attributes = new TreeAttribute();
 
     public ItemStack(CollectibleObject collectible, int stackSize = 1) { Collectible = collectible; StackSize = stackSize; }
+
+    public int Id => Collectible.Id;
+    public Item Item => Collectible as Item;
+    public Block Block => Collectible as Block;
+
+    public ItemStack Clone() => new(Collectible, StackSize) { Attributes = Attributes.Clone() };
+    public ItemStack GetEmptyClone() => new(Collectible, 0) { Attributes = Attributes.Clone() };
 }
 
 /// <summary>What a block position holds beside its block; behaviours add to it.</summary>
@@ -141,7 +197,16 @@ public class BlockEntity
     public Block Block;
     public List<BlockEntityBehavior> Behaviors = new();
 
+    public ICoreAPI Api;
+
     public T GetBehavior<T>() where T : class => Behaviors.OfType<T>().FirstOrDefault();
+
+    public virtual void Initialize(ICoreAPI api) { Api = api; }
+    public virtual void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldForResolving) { }
+    public virtual void ToTreeAttributes(ITreeAttribute tree) { }
+    public virtual void GetBlockInfo(IPlayer forPlayer, System.Text.StringBuilder dsc) { }
+    public virtual void OnBlockBroken(IPlayer byPlayer = null) { }
+    public virtual void OnBlockRemoved() { }
 }
 
 public abstract class BlockEntityBehavior

@@ -25,3 +25,74 @@ public class JsonObject
     public JsonObject[] AsArray()
         => Token is JArray a ? a.Select(t => new JsonObject(t)).ToArray() : null;
 }
+
+/// <summary>Named values of any kind, nested trees included.</summary>
+public interface ITreeAttribute
+{
+    object this[string key] { get; set; }
+    bool HasAttribute(string key);
+    void RemoveAttribute(string key);
+    string GetString(string key, string defaultValue = null);
+    void SetString(string key, string value);
+    int GetInt(string key, int defaultValue = 0);
+    void SetInt(string key, int value);
+    long GetLong(string key, long defaultValue = 0);
+    void SetLong(string key, long value);
+    double GetDouble(string key, double defaultValue = 0);
+    void SetDouble(string key, double value);
+    float GetFloat(string key, float defaultValue = 0);
+    void SetFloat(string key, float value);
+    bool GetBool(string key, bool defaultValue = false);
+    void SetBool(string key, bool value);
+    ITreeAttribute GetTreeAttribute(string key);
+    ITreeAttribute GetOrAddTreeAttribute(string key);
+    ITreeAttribute Clone();
+}
+
+public class TreeAttribute : ITreeAttribute
+{
+    protected readonly Dictionary<string, object> values = new();
+
+    public object this[string key]
+    {
+        get => values.TryGetValue(key, out var v) ? v : null;
+        set { values[key] = value; Changed(key); }
+    }
+
+    /// <summary>Called after a value changed; watched trees pass it on.</summary>
+    protected virtual void Changed(string key) { }
+
+    public bool HasAttribute(string key) => values.ContainsKey(key);
+    public void RemoveAttribute(string key) { if (values.Remove(key)) Changed(key); }
+
+    T Get<T>(string key, T defaultValue) => values.TryGetValue(key, out var v) && v is T t ? t : defaultValue;
+
+    public string GetString(string key, string defaultValue = null) => Get(key, defaultValue);
+    public void SetString(string key, string value) => this[key] = value;
+    public int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
+    public void SetInt(string key, int value) => this[key] = value;
+    public long GetLong(string key, long defaultValue = 0) => Get(key, defaultValue);
+    public void SetLong(string key, long value) => this[key] = value;
+    public double GetDouble(string key, double defaultValue = 0) => Get(key, defaultValue);
+    public void SetDouble(string key, double value) => this[key] = value;
+    public float GetFloat(string key, float defaultValue = 0) => Get(key, defaultValue);
+    public void SetFloat(string key, float value) => this[key] = value;
+    public bool GetBool(string key, bool defaultValue = false) => Get(key, defaultValue);
+    public void SetBool(string key, bool value) => this[key] = value;
+    public ITreeAttribute GetTreeAttribute(string key) => Get<ITreeAttribute>(key, null);
+
+    public ITreeAttribute GetOrAddTreeAttribute(string key)
+    {
+        var t = GetTreeAttribute(key);
+        if (t == null) this[key] = t = new TreeAttribute();
+        return t;
+    }
+
+    /// <summary>A deep copy: nested trees are cloned too.</summary>
+    public ITreeAttribute Clone()
+    {
+        var c = new TreeAttribute();
+        foreach (var kv in values) c.values[kv.Key] = kv.Value is ITreeAttribute t ? t.Clone() : kv.Value;
+        return c;
+    }
+}

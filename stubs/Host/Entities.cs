@@ -23,26 +23,25 @@ public class Entity
     public bool Alive = true;
     public bool OnGround, Swimming, CollidedHorizontally;
 
+    public EntityProperties Properties;
+
     public ICoreAPI Api => World?.Api;
+
+    public virtual void Initialize(EntityProperties properties, ICoreAPI api, long InChunkIndex3d)
+    {
+        Properties = properties;
+        Code = properties.Code;
+        World = api.World;
+    }
+
+    public virtual void OnEntitySpawn() { }
+    public virtual void OnEntityLoaded() { }
+    public virtual void OnEntityDespawn(EntityDespawnData despawn) { }
+    public virtual void OnGameTick(float dt) { }
+    public virtual void OnInteract(EntityAgent byEntity, ItemSlot slot, Vec3d hitPosition, EnumInteractMode mode) { }
+    public virtual bool ShouldReceiveDamage(DamageSource damageSource, float damage) => Alive;
+    public virtual bool ReceiveDamage(DamageSource damageSource, float damage) => ShouldReceiveDamage(damageSource, damage);
+    public virtual void Die(EnumDespawnReason reason = EnumDespawnReason.Death, DamageSource damageSourceForDeath = null) { Alive = false; }
+    public virtual string GetInfoText() => "";
 }
 
-public class EntityControls
-{
-    public Vec3d WalkVector = new();
-}
-
-public class EntityAgent : Entity
-{
-    public EntityControls Controls = new();
-}
-
-public class EntityPlayer : EntityAgent
-{
-    public string PlayerUID;
-}
-
-/// <summary>A stack lying in the world.</summary>
-public class EntityItem : Entity
-{
-    public ItemStack Itemstack;
-}

@@ -128,7 +128,15 @@ public class ServerPlayer : IServerPlayer, IServerPlayerData
     public string PlayerUID { get; init; }
     public string PlayerName { get; init; }
     public EntityPlayer Entity { get; set; }
+    public IPlayerInventoryManager InventoryManager { get; set; }
     public Dictionary<int, PlayerGroupMembership> PlayerGroupMemberships { get; } = new();
+
+    /// <summary>Within the survival reach of 4.5 blocks, from the entity to the block's centre.</summary>
+    public bool IsInInteractionRangeOf(BlockPos pos, float slack = 0.25f)
+    {
+        double dx = Entity.Pos.X - pos.X - 0.5, dy = Entity.Pos.Y + 1.5 - pos.Y - 0.5, dz = Entity.Pos.Z - pos.Z - 0.5;
+        return Math.Sqrt(dx * dx + dy * dy + dz * dz) <= 4.5 + slack;
+    }
 
     public PlayerGroupMembership GetGroup(int groupId) => PlayerGroupMemberships.TryGetValue(groupId, out var m) ? m : null;
 }

@@ -1,0 +1,34 @@
+/*
+ * Stand-in for the game's agents (Vintagestory.API.Common): entities that walk, with controls,
+ * players' entities and dropped item stacks.
+ */
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.API.Common;
+
+public class EntityControls
+{
+    public Vec3d WalkVector = new();
+}
+
+public class EntityAgent : Entity
+{
+    public EntityControls Controls = new();
+
+    public virtual ItemSlot RightHandItemSlot => null;
+    public virtual ItemSlot LeftHandItemSlot => null;
+}
+
+public class EntityHumanoid : EntityAgent { }
+
+public class EntityPlayer : EntityAgent
+{
+    public string PlayerUID;
+}
+
+/// <summary>A stack lying in the world.</summary>
+public class EntityItem : Entity
+{
+    public ItemStack Itemstack;
+}

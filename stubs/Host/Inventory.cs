@@ -1,0 +1,213 @@
+/*
+ * Stand-in for the game's inventories (Vintagestory.API.Common): slots holding one stack each,
+ * inventories of slots, and the move operation that carries a stack from slot to slot.
+ */
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+
+namespace Vintagestory.API.Common;
+
+public class ItemSlot
+{
+    public ItemStack Itemstack;
+    public InventoryBase Inventory;
+
+    public ItemSlot(InventoryBase inventory) { Inventory = inventory; }
+
+    public bool Empty => Itemstack == null;
+
+    public virtual bool CanHold(ItemSlot sourceSlot) => true;
+    public virtual bool CanTake() => true;
+    public virtual bool CanTakeFrom(ItemSlot sourceSlot, EnumMergePriority priority = EnumMergePriority.AutoMerge) => CanHold(sourceSlot);
+
+    /// <summary>Swaps the two slots' stacks when each may hold the other's.</summary>
+    public virtual bool TryFlipWith(ItemSlot itemSlot)
+    {
+        if (!CanHold(itemSlot) || !itemSlot.CanHold(this) || !CanTake() || !itemSlot.CanTake()) return false;
+        (Itemstack, itemSlot.Itemstack) = (itemSlot.Itemstack, Itemstack);
+        MarkDirty();
+        itemSlot.MarkDirty();
+        return true;
+    }
+
+    public virtual void MarkDirty() => Inventory?.DidModifyItemSlot(this);
+}
+
+/// <summary>A slot outside any inventory.</summary>
+public class DummySlot : ItemSlot
+{
+    public DummySlot() : base(null) { }
+    public DummySlot(ItemStack stack) : base(null) { Itemstack = stack; }
+}
+
+public class ItemSlotCharacter : ItemSlot
+{
+    public EnumCharacterDressType Type;
+
+    public ItemSlotCharacter(EnumCharacterDressType type, InventoryBase inventory) : base(inventory) { Type = type; }
+}
+
+public class WeightedSlot
+{
+    public ItemSlot slot;
+    public float weight;
+}
+
+public class ItemStackMoveOperation
+{
+    public IWorldAccessor World;
+    public EnumMouseButton MouseButton;
+    public EnumModifierKey Modifiers;
+    public EnumMergePriority CurrentPriority;
+    public int RequestedQuantity;
+    public int MovedQuantity;
+    public IPlayer ActingPlayer;
+
+    public ItemStackMoveOperation(IWorldAccessor world, EnumMouseButton mouseButton, EnumModifierKey modifiers, EnumMergePriority currentPriority, int requestedQuantity = 0)
+    {
+        World = world; MouseButton = mouseButton; Modifiers = modifiers; CurrentPriority = currentPriority; RequestedQuantity = requestedQuantity;
+    }
+}
+
+[Flags]
+public enum EnumModifierKey { CTRL = 1, ALT = 2, SHIFT = 4 }
+
+public interface IInventory : IEnumerable<ItemSlot>
+{
+    string InventoryID { get; }
+    bool RemoveOnClose { get; }
+    int Count { get; }
+    ItemSlot this[int slotId] { get; set; }
+    object Open(IPlayer player);
+    object Close(IPlayer player);
+    bool HasOpened(IPlayer player);
+    bool TryMoveItemStack(IPlayer player, string[] invIds, int[] slotIds, ref ItemStackMoveOperation op);
+}
+
+/// <summary>An inventory of slots, with the players who have it open.</summary>
+public abstract class InventoryBase : IInventory
+{
+    public ICoreAPI Api;
+    protected readonly HashSet<string> openedByPlayerGUIds = new();
+    public string className, instanceID;
+
+    protected InventoryBase(string className, string instanceID, ICoreAPI api)
+    {
+        this.className = className; this.instanceID = instanceID; Api = api;
+    }
+
+    public virtual string InventoryID => className + "-" + instanceID;
+    public virtual bool RemoveOnClose => true;
+    public abstract int Count { get; }
+    public abstract ItemSlot this[int slotId] { get; set; }
+    public abstract void FromTreeAttributes(ITreeAttribute tree);
+    public abstract void ToTreeAttributes(ITreeAttribute tree);
+
+    /// <summary>Called whenever a slot's content changed.</summary>
+    public event Action<int> SlotModified;
+
+    public virtual void DidModifyItemSlot(ItemSlot slot) => SlotModified?.Invoke(GetSlotId(slot));
+
+    public int GetSlotId(ItemSlot slot)
+    {
+        for (int i = 0; i < Count; i++) if (this[i] == slot) return i;
+        return -1;
+    }
+
+    protected virtual ItemSlot NewSlot(int i) => new ItemSlot(this);
+
+    public virtual object Open(IPlayer player) { openedByPlayerGUIds.Add(player.PlayerUID); return null; }
+    public virtual object Close(IPlayer player) { openedByPlayerGUIds.Remove(player.PlayerUID); return null; }
+    public virtual bool HasOpened(IPlayer player) => openedByPlayerGUIds.Contains(player.PlayerUID);
+    public virtual bool CanPlayerAccess(IPlayer player, EntityPos position) => true;
+    public virtual bool CanPlayerModify(IPlayer player, EntityPos position) => CanPlayerAccess(player, position) && HasOpened(player);
+
+    /// <summary>The empty slot that may hold the stack, or the first that already holds the same kind.</summary>
+    public virtual WeightedSlot GetBestSuitedSlot(ItemSlot sourceSlot, ItemStackMoveOperation op = null, List<ItemSlot> skipSlots = null)
+    {
+        WeightedSlot best = new();
+        foreach (var slot in this)
+        {
+            if (skipSlots != null && skipSlots.Contains(slot) || !slot.CanTakeFrom(sourceSlot)) continue;
+            float w = slot.Empty ? 1 : slot.Itemstack.Collectible == sourceSlot.Itemstack?.Collectible ? 3 : 0;
+            if (w > best.weight) { best.slot = slot; best.weight = w; }
+        }
+        return best;
+    }
+
+    /// <summary>Left click: moves the held stack into the slot, or takes the slot's stack.</summary>
+    public virtual object ActivateSlot(int slotId, ItemSlot sourceSlot, ref ItemStackMoveOperation op)
+    {
+        var target = this[slotId];
+        if (sourceSlot.Empty) { if (target.CanTake()) { sourceSlot.Itemstack = target.Itemstack; target.Itemstack = null; } }
+        else if (target.Empty) { if (target.CanTakeFrom(sourceSlot)) { target.Itemstack = sourceSlot.Itemstack; sourceSlot.Itemstack = null; } }
+        else target.TryFlipWith(sourceSlot);
+        target.MarkDirty();
+        sourceSlot.MarkDirty();
+        return null;
+    }
+
+    /// <summary>Moves from the first inventory's slot to the second's, within the requested quantity.</summary>
+    public virtual bool TryMoveItemStack(IPlayer player, string[] invIds, int[] slotIds, ref ItemStackMoveOperation op)
+    {
+        var mgr = player.InventoryManager;
+        var from = mgr.GetInventory(invIds[0])?[slotIds[0]];
+        var to = mgr.GetInventory(invIds[1])?[slotIds[1]];
+        if (from == null || to == null || from.Empty || !from.CanTake() || !to.CanTakeFrom(from)) return false;
+        if (!from.Inventory.HasOpened(player) || !to.Inventory.HasOpened(player)) return false;
+        if (!to.Empty && to.Itemstack.Collectible != from.Itemstack.Collectible) return false;
+        int qty = Math.Min(op.RequestedQuantity <= 0 ? from.Itemstack.StackSize : op.RequestedQuantity, from.Itemstack.StackSize);
+        if (to.Empty) to.Itemstack = from.Itemstack.GetEmptyClone();
+        to.Itemstack.StackSize += qty;
+        from.Itemstack.StackSize -= qty;
+        if (from.Itemstack.StackSize <= 0) from.Itemstack = null;
+        op.MovedQuantity = qty;
+        from.MarkDirty();
+        to.MarkDirty();
+        return qty > 0;
+    }
+
+    /// <summary>Swaps the two slots' stacks.</summary>
+    public virtual bool TryFlipItemStack(IPlayer owningPlayer, string[] invIds, int[] slotIds, long[] lastChanged)
+    {
+        var mgr = owningPlayer.InventoryManager;
+        var a = mgr.GetInventory(invIds[0])?[slotIds[0]];
+        var b = mgr.GetInventory(invIds[1])?[slotIds[1]];
+        return a != null && b != null && a.TryFlipWith(b);
+    }
+
+    public IEnumerator<ItemSlot> GetEnumerator()
+    {
+        for (int i = 0; i < Count; i++) yield return this[i];
+    }
+
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+}
+
+/// <summary>A plain inventory of the given number of slots.</summary>
+public class DummyInventory : InventoryBase
+{
+    readonly ItemSlot[] slots;
+
+    public DummyInventory(ICoreAPI api, int quantitySlots = 1) : base("dummy", Guid.NewGuid().ToString("N"), api)
+    {
+        slots = new ItemSlot[quantitySlots];
+        for (int i = 0; i < quantitySlots; i++) slots[i] = NewSlot(i);
+    }
+
+    public override int Count => slots.Length;
+    public override ItemSlot this[int slotId] { get => slots[slotId]; set => slots[slotId] = value; }
+    public override void FromTreeAttributes(ITreeAttribute tree) { }
+    public override void ToTreeAttributes(ITreeAttribute tree) { }
+}
+
+public interface IPlayerInventoryManager
+{
+    ItemSlot ActiveHotbarSlot { get; }
+    Dictionary<string, IInventory> Inventories { get; }
+    IInventory GetInventory(string inventoryId);
+    object OpenInventory(IInventory inventory);
+    object CloseInventory(IInventory inventory);
+    bool HasInventory(IInventory inventory);
+    bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
+}

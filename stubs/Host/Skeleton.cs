@@ -1,0 +1,66 @@
+// temporary skeleton
+namespace Vintagestory.API.Common
+{
+    public enum EnumMergePriority { AutoMerge, DirectMerge, ConfirmedMerge }
+    public enum EnumCharacterDressType { Unknown = -1, Foot, Hand, Shoulder, UpperBody, LowerBody, UpperBodyOver, Neck, Head, Face, Emblem, Waist, ArmorHead, ArmorBody, ArmorLegs }
+    public interface IWorldPlayerData { }
+    public interface IPlayerRole { }
+    public class PlayerSpawnPos { }
+    public class Entitlement { }
+    public enum EnumGameMode { Guest, Survival, Creative, Spectator }
+    public enum EnumClientState { Offline, Connecting, Connected, Queued, Playing }
+    public enum EnumChatType { CommandSuccess, CommandError, OwnMessage, OthersMessage, Notification, JoinLeave, AllGroups }
+    public delegate void OnEntityAction(EnumEntityAction action, bool on, ref EnumHandling handled);
+    public enum EnumEntityAction { None = -1, Forward, Backward, Left, Right, Jump, Sneak, Sprint, Glide, FloorSit, LeftMouseDown, RightMouseDown, Up, Down, CtrlKey, ShiftKey, InWorldLeftMouseDown, InWorldRightMouseDown }
+    public class FuzzyEntityPos { }
+    public enum EnumHandling { PassThrough, Handled, PreventDefault, PreventSubsequent }
+    public enum EnumHandHandling { NotHandled, Handled, PreventDefault, PreventDefaultAnimation, PreventDefaultAction }
+    public enum EnumInteractMode { Attack, Interact }
+    public enum EnumMouseButton { None = -1, Left, Middle, Right, Button4, Button5 }
+    public enum EnumDespawnReason { Death, Combusted, OutOfRange, PickedUp, Unload, Disconnect, Expire, Removed }
+    public class AnimationMetaData { }
+    public enum EnumEntityState { Active, Inactive, Despawned }
+    public enum EnumTool { Knife, Pickaxe, Axe, Sword, Shovel, Hammer, Spear, Bow, Shears, Sickle, Hoe, Saw, Chisel, Scythe, Sling, Wrench, Probe, Meter, Drill, Mace, Polearm, Halberd, Javelin, Crossbow, Firearm }
+    public interface IProjectile { }
+    public class TextCommandResult { }
+}
+namespace Vintagestory.API.Datastructures
+{
+}
+namespace Vintagestory.API.MathTools
+{
+    public class BlockFacing { }
+    public class Matrixf { }
+    public class Vec4f { }
+}
+namespace Vintagestory.API.Server
+{
+    public interface IServerWorldAccessor : Vintagestory.API.Common.IWorldAccessor { }
+    public interface IServerNetworkChannel { }
+    public static class Privilege { public const string useblock = "useblock", buildblocks = "build", chat = "chat", controlserver = "controlserver"; }
+}
+namespace Vintagestory.API.Client
+{
+    public interface IClientNetworkChannel { }
+    public class WorldInteraction { }
+}
+namespace Vintagestory.GameContent
+{
+    public class AiTaskManager { }
+    public class EntityBehaviorControlledPhysics { }
+    public class EntityDressedHumanoid : Vintagestory.API.Common.EntityHumanoid { }
+    public class EntityPartitioning { }
+    public class BlockEntityQuern { }
+    public class PathTraverserBase { }
+    public class PathfinderTask { }
+    public class EntityShapeRenderer { }
+}
+namespace Vintagestory.Essentials
+{
+    public class PathfindingAsync { }
+    public class WaypointsTraverser { }
+}
+namespace Vintagestory.ServerMods
+{
+    public class ServerModsMarker { }
+}
