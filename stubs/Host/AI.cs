@@ -8,13 +8,13 @@ using Vintagestory.API.Datastructures;
 
 namespace Vintagestory.API.Common
 {
-    public interface IAiTask
+    public partial interface IAiTask
     {
         string Id { get; }
     }
 
     /// <summary>One task of a creature's AI, created from its JSON config.</summary>
-    public abstract class AiTaskBase : IAiTask
+    public abstract partial class AiTaskBase : IAiTask
     {
         protected EntityAgent entity;
         protected IWorldAccessor world;
@@ -44,7 +44,7 @@ namespace Vintagestory.API.Common
 namespace Vintagestory.GameContent
 {
     /// <summary>A task that looks for a target entity.</summary>
-    public abstract class AiTaskBaseTargetable : AiTaskBase
+    public abstract partial class AiTaskBaseTargetable : AiTaskBase
     {
         protected Entity targetEntity;
 
@@ -54,26 +54,26 @@ namespace Vintagestory.GameContent
         public virtual bool IsTargetableEntityNoTagsAll(Entity e, float range) => IsTargetableEntity(e, range);
     }
 
-    public class AiTaskMeleeAttack : AiTaskBaseTargetable
+    public partial class AiTaskMeleeAttack : AiTaskBaseTargetable
     {
         public AiTaskMeleeAttack(EntityAgent entity, JsonObject taskConfig, JsonObject aiConfig) : base(entity, taskConfig, aiConfig) { }
         public override bool ShouldExecute() => false;
         protected virtual void attackTarget() { }
     }
 
-    public class AiTaskSeekEntity : AiTaskBaseTargetable
+    public partial class AiTaskSeekEntity : AiTaskBaseTargetable
     {
         public AiTaskSeekEntity(EntityAgent entity, JsonObject taskConfig, JsonObject aiConfig) : base(entity, taskConfig, aiConfig) { }
         public override bool ShouldExecute() => false;
     }
 
-    public class AiTaskFleeEntity : AiTaskBaseTargetable
+    public partial class AiTaskFleeEntity : AiTaskBaseTargetable
     {
         public AiTaskFleeEntity(EntityAgent entity, JsonObject taskConfig, JsonObject aiConfig) : base(entity, taskConfig, aiConfig) { }
         public override bool ShouldExecute() => false;
     }
 
-    public class AiTaskShootAtEntityR : AiTaskBase
+    public partial class AiTaskShootAtEntityR : AiTaskBase
     {
         protected Entity targetEntity;
 

@@ -7,12 +7,12 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common;
 
-public class EntityControls
+public partial class EntityControls
 {
     public Vec3d WalkVector = new();
 }
 
-public class EntityAgent : Entity
+public partial class EntityAgent : Entity
 {
     public EntityControls Controls = new();
 
@@ -20,15 +20,15 @@ public class EntityAgent : Entity
     public virtual ItemSlot LeftHandItemSlot => null;
 }
 
-public class EntityHumanoid : EntityAgent { }
+public partial class EntityHumanoid : EntityAgent { }
 
-public class EntityPlayer : EntityAgent
+public partial class EntityPlayer : EntityAgent
 {
     public string PlayerUID;
 }
 
 /// <summary>A stack lying in the world.</summary>
-public class EntityItem : Entity
+public partial class EntityItem : Entity
 {
     public ItemStack Itemstack;
 }

@@ -8,7 +8,7 @@ using Vintagestory.API.Datastructures;
 
 namespace Vintagestory.API.Common.Entities
 {
-    public abstract class EntityBehavior
+    public abstract partial class EntityBehavior
     {
         public Entity entity;
 
@@ -21,7 +21,7 @@ namespace Vintagestory.API.Common.Entities
 
 namespace Vintagestory.GameContent
 {
-    public abstract class EntityBehaviorContainer : EntityBehavior
+    public abstract partial class EntityBehaviorContainer : EntityBehavior
     {
         protected EntityBehaviorContainer(Entity entity) : base(entity) { }
 
@@ -29,7 +29,7 @@ namespace Vintagestory.GameContent
         public abstract string InventoryClassName { get; }
     }
 
-    public abstract class EntityBehaviorTexturedClothing : EntityBehaviorContainer
+    public abstract partial class EntityBehaviorTexturedClothing : EntityBehaviorContainer
     {
         protected EntityBehaviorTexturedClothing(Entity entity) : base(entity) { }
 

@@ -6,18 +6,18 @@ using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client;
 
-public interface IGuiAPI
+public partial interface IGuiAPI
 {
     List<GuiDialog> OpenedGuis { get; }
 }
 
-public interface ICoreClientAPI : ICoreAPI
+public partial interface ICoreClientAPI : ICoreAPI
 {
     IGuiAPI Gui { get; }
 }
 
 /// <summary>A window on the client. TryOpen() goes through the virtual TryOpen(bool).</summary>
-public abstract class GuiDialog
+public abstract partial class GuiDialog
 {
     protected ICoreClientAPI capi;
     protected bool focused;
@@ -47,6 +47,8 @@ public abstract class GuiDialog
         return true;
     }
 
+    public virtual string DialogCode => GetType().Name;
+    public virtual bool PrefersUngrabbedMouse => false;
     public virtual bool IsOpened() => opened;
     public virtual void OnGuiOpened() { }
     public virtual void OnGuiClosed() { }

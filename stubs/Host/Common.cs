@@ -19,7 +19,7 @@ public static class BlockLayersAccess
 }
 
 /// <summary>A code "domain:path"; the domain defaults to "game". Compared case-insensitively.</summary>
-public class AssetLocation : IEquatable<AssetLocation>
+public partial class AssetLocation : IEquatable<AssetLocation>
 {
     public string Domain;
     public string Path;
@@ -47,7 +47,7 @@ public class AssetLocation : IEquatable<AssetLocation>
     public override string ToString() => Domain + ":" + Path;
 }
 
-public interface ILogger
+public partial interface ILogger
 {
     void Notification(string format, params object[] args);
     void Warning(string format, params object[] args);
@@ -55,7 +55,7 @@ public interface ILogger
 }
 
 /// <summary>A base for a mod's systems; the host creates them and calls their start methods.</summary>
-public abstract class ModSystem
+public abstract partial class ModSystem
 {
     public virtual bool ShouldLoad(EnumAppSide forSide) => true;
     public virtual double ExecuteOrder() => 0.1;
@@ -71,7 +71,7 @@ public interface IModLoader
     T GetModSystem<T>() where T : ModSystem;
 }
 
-public interface ICoreAPI
+public partial interface ICoreAPI
 {
     EnumAppSide Side { get; }
     ILogger Logger { get; }
@@ -81,7 +81,7 @@ public interface ICoreAPI
     void StoreModConfig<T>(T config, string filename);
 }
 
-public interface IPlayer
+public partial interface IPlayer
 {
     string PlayerUID { get; }
     string PlayerName { get; }
@@ -90,7 +90,7 @@ public interface IPlayer
     bool IsInInteractionRangeOf(BlockPos pos, float slack = 0.25f);
 }
 
-public interface IWorldAccessor
+public partial interface IWorldAccessor
 {
     ICoreAPI Api { get; }
     EnumAppSide Side { get; }
@@ -102,7 +102,7 @@ public interface IWorldAccessor
     Entity SpawnItemEntity(ItemStack stack, Vec3d position, Vec3d velocity = null);
 }
 
-public interface IBlockAccessor
+public partial interface IBlockAccessor
 {
     Block GetBlock(BlockPos pos);
     Block GetBlock(BlockPos pos, int layer);
@@ -112,7 +112,7 @@ public interface IBlockAccessor
 }
 
 /// <summary>Shared by blocks and items: a code and its JSON attributes.</summary>
-public abstract class CollectibleObject
+public abstract partial class CollectibleObject
 {
     public int Id;
     public AssetLocation Code;
@@ -122,14 +122,14 @@ public abstract class CollectibleObject
     public string FirstCodePart() => Code?.Path.Split('-')[0];
 }
 
-public class Item : CollectibleObject
+public partial class Item : CollectibleObject
 {
     public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling) { }
     public virtual void GetHeldItemInfo(ItemSlot inSlot, System.Text.StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) { }
     public virtual Vintagestory.API.Client.WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot) => Array.Empty<Vintagestory.API.Client.WorldInteraction>();
 }
 
-public class Block : CollectibleObject
+public partial class Block : CollectibleObject
 {
     /// <summary>Empty or null when nothing in the cell stops a body.</summary>
     public Cuboidf[] CollisionBoxes;
@@ -174,7 +174,7 @@ public class Block : CollectibleObject
     }
 }
 
-public class ItemStack
+public partial class ItemStack
 {
     public CollectibleObject Collectible;
     public int StackSize;
@@ -191,7 +191,7 @@ public class ItemStack
 }
 
 /// <summary>What a block position holds beside its block; behaviours add to it.</summary>
-public class BlockEntity
+public partial class BlockEntity
 {
     public BlockPos Pos;
     public Block Block;
@@ -219,13 +219,37 @@ public abstract class BlockEntityBehavior
 }
 
 /// <summary>Entity types, as loaded from their JSON.</summary>
-public class EntityProperties
+public partial class EntityProperties
 {
     public AssetLocation Code;
+    public string Class;
     public EntitySidedProperties Server;
+    public EntitySidedProperties Client;
+    public JsonObject Attributes;
 }
 
-public class EntitySidedProperties
+public partial class EntitySidedProperties
 {
     public JsonObject[] BehaviorsAsJsonObj;
+    public AnimationMetaData[] Animations = Array.Empty<AnimationMetaData>();
+    public Dictionary<string, AnimationMetaData> AnimationsByMetaCode = new();
+}
+
+/// <summary>How an animation plays: its code, the shape's animation and its speed.</summary>
+public class AnimationMetaData
+{
+    public string Code;
+    public string Animation;
+    public float AnimationSpeed = 1;
+    public float Weight = 1;
+    public string[] ElementWeight;
+    public AnimationTrigger TriggeredBy;
+
+    public AnimationMetaData Clone() => (AnimationMetaData)MemberwiseClone();
+}
+
+public class AnimationTrigger
+{
+    public bool DefaultAnim;
+    public string[] OnControls;
 }

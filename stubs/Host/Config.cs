@@ -18,9 +18,23 @@ public static class Lang
 
     public static bool HasTranslation(string key) => entries.ContainsKey(Full(key));
 
+    /// <summary>Only one language is loaded here, so every language code reads it.</summary>
+    public static string GetL(string langcode, string key, params object[] args) => Get(key, args);
+
     public static string Get(string key, params object[] args)
     {
         if (!entries.TryGetValue(Full(key), out var text)) return key;
         return args == null || args.Length == 0 ? text : string.Format(text, args);
     }
+}
+
+/// <summary>Fixed values of the game world.</summary>
+public static class GlobalConstants
+{
+    public const int ChunkSize = 32;
+    public const int GeneralChatGroup = 0;
+    public const float PhysicsFrameTime = 1 / 30f;
+    public const float GravityPerSecond = 0.37f;
+    public static float OverallSpeedMultiplier = 1;
+    public static string[] IgnoredStackAttributes = { "temperature" };
 }

@@ -6,7 +6,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Vintagestory.API.Datastructures;
 
-public class JsonObject
+public partial class JsonObject
 {
     public JToken Token { get; }
 
@@ -27,7 +27,7 @@ public class JsonObject
 }
 
 /// <summary>Named values of any kind, nested trees included.</summary>
-public interface ITreeAttribute
+public partial interface ITreeAttribute
 {
     object this[string key] { get; set; }
     bool HasAttribute(string key);
@@ -49,7 +49,7 @@ public interface ITreeAttribute
     ITreeAttribute Clone();
 }
 
-public class TreeAttribute : ITreeAttribute
+public partial class TreeAttribute : ITreeAttribute
 {
     protected readonly Dictionary<string, object> values = new();
 
@@ -95,4 +95,21 @@ public class TreeAttribute : ITreeAttribute
         foreach (var kv in values) c.values[kv.Key] = kv.Value is ITreeAttribute t ? t.Clone() : kv.Value;
         return c;
     }
+}
+
+/// <summary>A tree whose changes are marked dirty for sending, and reported to listeners by path.</summary>
+public partial class SyncedTreeAttribute : TreeAttribute
+{
+    readonly List<(string path, Action action)> listeners = new();
+    public readonly HashSet<string> DirtyPaths = new();
+
+    public void RegisterModifiedListener(string path, Action listener) => listeners.Add((path, listener));
+
+    public void MarkPathDirty(string path)
+    {
+        DirtyPaths.Add(path);
+        foreach (var (p, a) in listeners.ToList()) if (p == path) a();
+    }
+
+    protected override void Changed(string key) => MarkPathDirty(key);
 }

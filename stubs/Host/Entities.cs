@@ -4,17 +4,76 @@
  */
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
+using Vintagestory.API.Datastructures;
 
 namespace Vintagestory.API.Common.Entities;
 
-public class EntityPos
+public partial class EntityPos
 {
     public double X, Y, Z;
+    public float Yaw, Pitch;
     public int Dimension;
     public Vec3d Motion = new();
+
+    public Vec3d XYZ => new(X, Y, Z);
+    public BlockPos AsBlockPos => new((int)Math.Floor(X), (int)Math.Floor(Y), (int)Math.Floor(Z), Dimension);
+
+    public EntityPos Copy() => new() { X = X, Y = Y, Z = Z, Yaw = Yaw, Pitch = Pitch, Dimension = Dimension, Motion = Motion.Clone() };
+    public Vec3d AddCopy(double dx, double dy, double dz) => new(X + dx, Y + dy, Z + dz);
+    public void SetPos(double x, double y, double z) { X = x; Y = y; Z = z; }
+    public void SetPos(Vec3d p) => SetPos(p.X, p.Y, p.Z);
+    public void SetPos(BlockPos p) { SetPos(p.X, p.Y, p.Z); Dimension = p.dimension; }
+    public void SetPos(EntityPos p) { SetPos(p.X, p.Y, p.Z); Dimension = p.Dimension; }
+    public void SetFrom(EntityPos p) { SetPos(p); Yaw = p.Yaw; Pitch = p.Pitch; Motion = p.Motion.Clone(); }
+
+    public double SquareDistanceTo(double x, double y, double z) => (X - x) * (X - x) + (Y - y) * (Y - y) + (Z - z) * (Z - z);
+    public double SquareDistanceTo(Vec3d p) => SquareDistanceTo(p.X, p.Y, p.Z);
+    public double SquareDistanceTo(EntityPos p) => SquareDistanceTo(p.X, p.Y, p.Z);
+    public double DistanceTo(Vec3d p) => Math.Sqrt(SquareDistanceTo(p));
+    public double DistanceTo(EntityPos p) => Math.Sqrt(SquareDistanceTo(p));
+    public double HorDistanceTo(Vec3d p) => Math.Sqrt((X - p.X) * (X - p.X) + (Z - p.Z) * (Z - p.Z));
+    public double HorDistanceTo(EntityPos p) => HorDistanceTo(p.XYZ);
 }
 
-public class Entity
+/// <summary>Animations an entity plays; here a set of running codes.</summary>
+public interface IAnimationManager
+{
+    Dictionary<string, AnimationMetaData> ActiveAnimationsByAnimCode { get; }
+    bool StartAnimation(AnimationMetaData animdata);
+    bool StartAnimation(string configCode);
+    void StopAnimation(string code);
+    bool IsAnimationActive(params string[] anims);
+}
+
+public class AnimationManager : IAnimationManager
+{
+    public Entity Entity;
+    public Dictionary<string, AnimationMetaData> ActiveAnimationsByAnimCode { get; } = new();
+
+    public bool StartAnimation(AnimationMetaData animdata)
+    {
+        ActiveAnimationsByAnimCode[animdata.Animation] = animdata;
+        return true;
+    }
+
+    /// <summary>Starts the animation the entity type configures under that code.</summary>
+    public bool StartAnimation(string configCode)
+    {
+        var meta = Entity?.Properties?.Client?.AnimationsByMetaCode?.GetValueOrDefault(configCode);
+        return StartAnimation(meta ?? new AnimationMetaData { Code = configCode, Animation = configCode });
+    }
+
+    public void StopAnimation(string code)
+    {
+        foreach (var k in ActiveAnimationsByAnimCode.Where(kv => kv.Key == code || kv.Value.Code == code).Select(kv => kv.Key).ToList())
+            ActiveAnimationsByAnimCode.Remove(k);
+    }
+
+    public bool IsAnimationActive(params string[] anims)
+        => anims.Any(a => ActiveAnimationsByAnimCode.ContainsKey(a) || ActiveAnimationsByAnimCode.Values.Any(m => m.Code == a));
+}
+
+public partial class Entity
 {
     public long EntityId;
     public AssetLocation Code;
@@ -24,6 +83,23 @@ public class Entity
     public bool OnGround, Swimming, CollidedHorizontally;
 
     public EntityProperties Properties;
+    public EnumEntityState State = EnumEntityState.Active;
+    public SyncedTreeAttribute WatchedAttributes = new();
+    public SyncedTreeAttribute Attributes = new();
+    public List<EntityBehavior> SidedBehaviors = new();
+    public IAnimationManager AnimManager;
+    public Cuboidf CollisionBox = new(-0.3f, 0, -0.3f, 0.3f, 1.85f, 0.3f);
+    public Cuboidf SelectionBox = new(-0.3f, 0, -0.3f, 0.3f, 1.85f, 0.3f);
+    public Vec3d LocalEyePos = new(0, 1.7, 0);
+
+    public Entity() { AnimManager = new AnimationManager { Entity = this }; }
+
+    public T GetBehavior<T>() where T : EntityBehavior => SidedBehaviors.OfType<T>().FirstOrDefault();
+    public EntityBehavior GetBehavior(string name) => SidedBehaviors.FirstOrDefault(b => b.PropertyName() == name);
+
+    /// <summary>The nametag's name if one is set, else the type's translated name.</summary>
+    public virtual string GetName()
+        => WatchedAttributes.GetTreeAttribute("nametag")?.GetString("name") is { Length: > 0 } n ? n : Vintagestory.API.Config.Lang.Get(Code.Domain + ":item-creature-" + Code.Path);
 
     public ICoreAPI Api => World?.Api;
 

@@ -7,20 +7,20 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common;
 
-public class BlockSelection
+public partial class BlockSelection
 {
     public BlockPos Position;
     public BlockFacing Face;
     public Vec3d HitPosition;
 }
 
-public class EntitySelection
+public partial class EntitySelection
 {
     public Entity Entity;
     public Vec3d Position;
 }
 
-public class DamageSource
+public partial class DamageSource
 {
     public EnumDamageSource Source;
     public EnumDamageType Type;

@@ -7,7 +7,7 @@ using Vintagestory.API.Datastructures;
 
 namespace Vintagestory.API.Common;
 
-public class ItemSlot
+public partial class ItemSlot
 {
     public ItemStack Itemstack;
     public InventoryBase Inventory;
@@ -72,7 +72,7 @@ public class ItemStackMoveOperation
 [Flags]
 public enum EnumModifierKey { CTRL = 1, ALT = 2, SHIFT = 4 }
 
-public interface IInventory : IEnumerable<ItemSlot>
+public partial interface IInventory : IEnumerable<ItemSlot>
 {
     string InventoryID { get; }
     bool RemoveOnClose { get; }
@@ -85,7 +85,7 @@ public interface IInventory : IEnumerable<ItemSlot>
 }
 
 /// <summary>An inventory of slots, with the players who have it open.</summary>
-public abstract class InventoryBase : IInventory
+public abstract partial class InventoryBase : IInventory
 {
     public ICoreAPI Api;
     protected readonly HashSet<string> openedByPlayerGUIds = new();
@@ -201,7 +201,7 @@ public class DummyInventory : InventoryBase
     public override void ToTreeAttributes(ITreeAttribute tree) { }
 }
 
-public interface IPlayerInventoryManager
+public partial interface IPlayerInventoryManager
 {
     ItemSlot ActiveHotbarSlot { get; }
     Dictionary<string, IInventory> Inventories { get; }

@@ -5,7 +5,7 @@
 namespace Vintagestory.API.MathTools;
 
 /// <summary>A whole-block position in one dimension of the world.</summary>
-public class BlockPos : IEquatable<BlockPos>
+public partial class BlockPos : IEquatable<BlockPos>
 {
     public int X, Y, Z;
     public int dimension;
@@ -30,7 +30,7 @@ public class BlockPos : IEquatable<BlockPos>
 }
 
 /// <summary>A point or direction in double precision.</summary>
-public class Vec3d
+public partial class Vec3d
 {
     public double X, Y, Z;
 
@@ -45,7 +45,7 @@ public class Vec3d
 }
 
 /// <summary>A box inside one block cell, in block units.</summary>
-public class Cuboidf
+public partial class Cuboidf
 {
     public float X1, Y1, Z1, X2, Y2, Z2;
 
@@ -54,4 +54,27 @@ public class Cuboidf
     {
         X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2;
     }
+}
+
+public static class GameMath
+{
+    public const float PI = (float)Math.PI;
+    public const float TWOPI = (float)(Math.PI * 2);
+    public const float DEG2RAD = (float)Math.PI / 180;
+    public const float RAD2DEG = 180 / (float)Math.PI;
+    public const float DEG = DEG2RAD;
+
+    /// <summary>The remainder that is never negative.</summary>
+    public static int Mod(int k, int n) => ((k % n) + n) % n;
+    public static float Mod(float k, float n) => ((k % n) + n) % n;
+    public static double Mod(double k, double n) => ((k % n) + n) % n;
+    public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
+    public static double Clamp(double v, double min, double max) => v < min ? min : v > max ? max : v;
+    public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
+
+    /// <summary>The signed shortest turn from one angle to another, in radians.</summary>
+    public static float AngleRadDistance(float start, float end) => Mod(end - start + PI, TWOPI) - PI;
+
+    /// <summary>Rounds up with the probability of the fraction.</summary>
+    public static int RoundRandom(Random rand, float value) => (int)value + (rand.NextDouble() < value - (int)value ? 1 : 0);
 }

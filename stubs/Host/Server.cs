@@ -6,14 +6,14 @@ using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Server;
 
-public interface ICoreServerAPI : ICoreAPI
+public partial interface ICoreServerAPI : ICoreAPI
 {
     IWorldManagerAPI WorldManager { get; }
     IGroupManager Groups { get; }
     IPlayerDataManager PlayerData { get; }
 }
 
-public interface IWorldManagerAPI
+public partial interface IWorldManagerAPI
 {
     ISaveGame SaveGame { get; }
 }
@@ -25,7 +25,7 @@ public interface ISaveGame
     void StoreData(string key, byte[] data);
 }
 
-public interface IServerPlayer : IPlayer
+public partial interface IServerPlayer : IPlayer
 {
     PlayerGroupMembership GetGroup(int groupId);
 }
@@ -49,13 +49,13 @@ public interface IGroupManager
     PlayerGroup GetPlayerGroupByName(string name);
 }
 
-public interface IServerPlayerData
+public partial interface IServerPlayerData
 {
     string PlayerUID { get; }
     Dictionary<int, PlayerGroupMembership> PlayerGroupMemberships { get; }
 }
 
-public interface IPlayerDataManager
+public partial interface IPlayerDataManager
 {
     IServerPlayerData GetPlayerDataByUid(string playerUid);
 }

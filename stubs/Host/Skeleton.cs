@@ -18,7 +18,6 @@ namespace Vintagestory.API.Common
     public enum EnumInteractMode { Attack, Interact }
     public enum EnumMouseButton { None = -1, Left, Middle, Right, Button4, Button5 }
     public enum EnumDespawnReason { Death, Combusted, OutOfRange, PickedUp, Unload, Disconnect, Expire, Removed }
-    public class AnimationMetaData { }
     public enum EnumEntityState { Active, Inactive, Despawned }
     public enum EnumTool { Knife, Pickaxe, Axe, Sword, Shovel, Hammer, Spear, Bow, Shears, Sickle, Hoe, Saw, Chisel, Scythe, Sling, Wrench, Probe, Meter, Drill, Mace, Polearm, Halberd, Javelin, Crossbow, Firearm }
     public interface IProjectile { }

@@ -51,7 +51,7 @@ public class FileSaveGame : ISaveGame
 }
 
 /// <summary>Blocks by position (air where nothing was set), fluids in their own layer, block entities and entities.</summary>
-public class World : IWorldAccessor, IBlockAccessor
+public partial class World : IWorldAccessor, IBlockAccessor
 {
     public ICoreAPI Api { get; }
     public EnumAppSide Side { get; }
@@ -123,7 +123,7 @@ public class World : IWorldAccessor, IBlockAccessor
     }
 }
 
-public class ServerPlayer : IServerPlayer, IServerPlayerData
+public partial class ServerPlayer : IServerPlayer, IServerPlayerData
 {
     public string PlayerUID { get; init; }
     public string PlayerName { get; init; }
@@ -142,7 +142,7 @@ public class ServerPlayer : IServerPlayer, IServerPlayerData
 }
 
 /// <summary>The server's API over a data folder: ModConfig/ for mod configs, Saves/ for the save game.</summary>
-public class ServerApi : ICoreServerAPI, IWorldManagerAPI, IGroupManager, IPlayerDataManager, IModLoader
+public partial class ServerApi : ICoreServerAPI, IWorldManagerAPI, IGroupManager, IPlayerDataManager, IModLoader
 {
     public readonly string DataPath;
     public readonly HostLogger HostLogger = new();
