@@ -3,9 +3,9 @@
  * 18×18 stone-floored pad, and sets up three lines of input chest, work station and output chest.
  * A miller, a woodcutter and a weaver are hired in turn. The miller runs live through its duty
  * task and is then driven step by step through the Work helpers (LoadStation, Process, Next,
- * Deliver, CanWork, CatchUp), and every outcome goes through Check. The saved cycle lengths are
- * written back by Restore, either on the early abort or after UnloadStand finishes, and only then
- * is done called.
+ * Deliver, CanWork, CatchUp), and every outcome goes through Check. A WorkBench hires, counts
+ * dropped items and finishes: it writes the saved cycle lengths back, either on the early abort
+ * or after UnloadStand finishes, and only then is done called.
  */
 using System;
 using System.Collections.Generic;
@@ -27,11 +27,12 @@ namespace PelsaBex
             var w = api.World;
             var ba = w.BlockAccessor;
             var cfg = SubjectsConfig.Current;
-            // Copies the cycle lengths before they are overwritten, so that Restore can put back
+            // Copies the cycle lengths before they are overwritten, so that the bench can put back
             // exactly the values that were there before the bench started.
             var oldCycles = new Dictionary<string, float>(cfg.CycleSeconds);
             // короткий цикл работы на время стенда
             foreach (var r in Roles.All) cfg.CycleSeconds[r] = 1f;
+            var bench = new WorkBench { cfg = cfg, oldCycles = oldCycles, w = w, ba = ba, done = done };
             try
             {
                 var stone = w.GetBlock(new AssetLocation("game:rock-granite"));
@@ -57,8 +58,7 @@ namespace PelsaBex
                 if (new object[] { stone, chest, quern, grain, spelt, log, firewood, stick, twine, axe, saw, loom }.Any(x => x == null))
                 {
                     Check(false, "работа: нет блоков/предметов для стенда");
-                    Restore();
-                    done();
+                    bench.Finish();
                     return;
                 }
                 // perGrain is the size of the ground stack for one grain, so 6 grains should give
@@ -86,10 +86,10 @@ namespace PelsaBex
                 ba.SetBlock(chest.Id, outMill);
                 var inMillInv = Work.InvAt(w, inMill);
                 var outMillInv = Work.InvAt(w, outMill);
-                var miller1 = Hire(b0.AddCopy(3, 0, 12), "miller");
-                // The duty task is looked up only when hiring succeeded, because Duty would
+                var miller1 = bench.HireAt(b0.AddCopy(3, 0, 12), "miller");
+                // The duty task is looked up only when hiring succeeded, because FindDuty would
                 // otherwise be given a null entity.
-                var m1duty = miller1 == null ? null : Duty(miller1);
+                var m1duty = miller1 == null ? null : FindDuty(miller1);
                 Check(miller1 != null && m1duty != null && inMillInv != null && outMillInv != null, "работа: мельник нанят на стенде, сундуки на месте");
                 if (miller1 != null && m1duty != null && inMillInv != null && outMillInv != null)
                 {
@@ -104,75 +104,65 @@ namespace PelsaBex
                     miller1.Pos.Motion.Set(0, 0, 0);
 
                     // Часть А — «вживую», строго по действиям мельника.
-                    Put(inMillInv, 0, new ItemStack(grain, 6));
+                    PutInSlot(inMillInv, 0, new ItemStack(grain, 6));
                     m1duty.StartExecute();
-                    bool lidSeen = false, grindSeen = false;
-                    var statuses = new HashSet<string>();
-                    var trace = new StringBuilder();
+                    var ms = new MillerState { outInv = outMillInv, flour = flour, perGrain = perGrain, miller = miller1, md = m1duty, qp = miller, r0 = b0, grain = grain };
+                    var seen = new MillerTrace { statuses = new HashSet<string>(), trace = new StringBuilder(), state = ms };
                     Work.StationInv(miller1);
                     // The success condition needs all six grains' flour in the output chest plus
                     // empty hands and no pending "made" stack. The callback runs on every step t,
                     // records lid, grinding and status sightings, and logs a position line every
                     // 60 steps.
-                    bool solved = Wait(miller1, m1duty, 1500,
-                        () => CountIn(outMillInv, flour.Collectible) >= 6 * perGrain && Work.Carry(miller1).Empty && Work.Made(miller1) == null,
-                        t =>
-                        {
-                            if (m1duty.LidOpenAt != null) lidSeen = true;
-                            if (StationFx.GrindingAt(miller)) grindSeen = true;
-                            if (miller1.Status != null) statuses.Add(miller1.Status);
-                            if (t % 60 == 0) trace.Append(
-                                $"[{t}] {miller1.Pos.X - b0.X:0.0},{miller1.Pos.Z - b0.Z:0.0} {miller1.Status} несёт {Work.Carrying(miller1)} сделано {Work.Made(miller1)?.StackSize ?? 0} | ");
-                        });
-                    api.Logger.Notification("[pelsabex] стенд «мельник вживую»: " + trace);
+                    bool solved = RunDuty(miller1, m1duty, 1500, ms.AllGround, seen.Observe);
+                    api.Logger.Notification("[pelsabex] стенд «мельник вживую»: " + seen.trace);
                     // Grain left anywhere counts against the result: in the input chest, in the
                     // station's slots, in the worker's hands, or dropped on the ground near him.
                     int restIn = CountIn(inMillInv, grain) + CountIn(Work.StationInv(miller1), grain)
-                               + Carried(miller1, grain)
-                               + ground(miller1.Pos.XYZ, grain, false);
+                               + CarriedCount(miller1, grain)
+                               + bench.Drop(miller1.Pos.XYZ, grain, false);
                     // Flour is counted wherever it may sit, so a batch still being carried is not
                     // mistaken for a loss; the check needs exactly 6 × perGrain.
                     int restOut = CountIn(outMillInv, flour.Collectible) + MadeCount(miller1, flour.Collectible)
-                               + Carried(miller1, flour.Collectible) + CountIn(Work.StationInv(miller1), flour.Collectible);
+                               + CarriedCount(miller1, flour.Collectible) + CountIn(Work.StationInv(miller1), flour.Collectible);
                     Check(solved && restIn == 0 && restOut == 6 * perGrain,
                           $"работа вживую: мельник сходил за зерном, смолол у жёрнова, отнёс — зерна 6 → муки {restOut} (осталось зерна {restIn})");
-                    Check(statuses.Contains("st-fetching") && statuses.Contains("st-working") && statuses.Contains("st-delivering"),
-                          "работа вживую: шаги — за сырьём, у станка, отнести (" + string.Join(",", statuses) + ")");
+                    Check(seen.statuses.Contains("st-fetching") && seen.statuses.Contains("st-working") && seen.statuses.Contains("st-delivering"),
+                          "работа вживую: шаги — за сырьём, у станка, отнести (" + string.Join(",", seen.statuses) + ")");
                     // The lid must have been seen open at least once during the run and be closed
                     // once the task is done.
-                    Check(lidSeen && m1duty.LidOpenAt == null, "работа вживую: крышку сундука открывал и закрыл");
-                    Check(grindSeen, "работа вживую: жёрнов крутился, пока мелет");
+                    Check(seen.lidSeen && m1duty.LidOpenAt == null, "работа вживую: крышку сундука открывал и закрыл");
+                    Check(seen.grindSeen, "работа вживую: жёрнов крутился, пока мелет");
                     m1duty.FinishExecute(true);
                     // After FinishExecute the quern must no longer report grinding, so ending the
                     // duty also stops the station effect.
                     Check(!StationFx.GrindingAt(miller), "работа: «служба» прервана — жёрнов остановлен");
 
                     // Часть Б — дело прервано у открытого сундука: крышка должна закрыться.
-                    ClearInv(outMillInv);
-                    Put(inMillInv, 0, new ItemStack(grain, 3));
+                    ClearInventory(outMillInv);
+                    PutInSlot(inMillInv, 0, new ItemStack(grain, 3));
                     m1duty.StartExecute();
                     // Waits until the lid is open and then cuts the task off at once, to catch a
                     // lid left open by an interrupted task.
-                    bool adv = Wait(miller1, m1duty, 600, () => m1duty.LidOpenAt != null);
+                    bool adv = RunDuty(miller1, m1duty, 600, ms.LidOpen);
                     m1duty.FinishExecute(true);
                     Check(adv && m1duty.LidOpenAt == null, "крышка: «служба» прервана посреди дела у сундука — крышка закрыта");
                     m1duty.StartExecute();
-                    bool used = Wait(miller1, m1duty, 600, () => m1duty.LidOpenAt != null);
+                    bool used = RunDuty(miller1, m1duty, 600, ms.LidOpenAgain);
                     // Emptying the input chest while the lid is open forces the worker to change
                     // step; the lid then has 60 steps to close.
-                    ClearInv(inMillInv);                                  // сырья под рукой нет — шаг сменился
-                    bool cls = Wait(miller1, m1duty, 60, () => m1duty.LidOpenAt == null);
+                    ClearInventory(inMillInv);                                  // сырья под рукой нет — шаг сменился
+                    bool cls = RunDuty(miller1, m1duty, 60, ms.LidShut);
                     Check(used && cls, "крышка: сырьё забрали посреди дела у сундука (шаг сменился) — крышка закрыта");
-                    Put(inMillInv, 0, new ItemStack(grain, 3));
-                    bool reo = Wait(miller1, m1duty, 600, () => m1duty.LidOpenAt != null);
+                    PutInSlot(inMillInv, 0, new ItemStack(grain, 3));
+                    bool reo = RunDuty(miller1, m1duty, 600, ms.LidOpenThird);
                     // Switching Mode to "stand" while the lid is open is the order-change case.
                     // Mode goes back to "work" afterwards so the despawn case can open the lid
                     // again.
                     miller1.Mode = "stand";
-                    cls = Wait(miller1, m1duty, 300, () => m1duty.LidOpenAt == null);
+                    cls = RunDuty(miller1, m1duty, 300, ms.LidShutAgain);
                     Check(reo && cls, "крышка: приказ сменили посреди дела у сундука — крышка закрыта");
                     miller1.Mode = "work";
-                    bool opd = Wait(miller1, m1duty, 600, () => m1duty.LidOpenAt != null);
+                    bool opd = RunDuty(miller1, m1duty, 600, ms.LidOpenLast);
                     // Simulates an unload despawn in the middle of the chest interaction;
                     // LidOpenAt must be cleared by the despawn handler alone.
                     m1duty.OnEntityDespawn(new EntityDespawnData { Reason = EnumDespawnReason.Unload });
@@ -180,8 +170,8 @@ namespace PelsaBex
                     m1duty.FinishExecute(true);
 
                     // Часть В — занятый вход жёрнова, полный сундук готового, поломки станка и сундуков.
-                    Empty(miller1);
-                    ClearInv(inMillInv); ClearInv(outMillInv); ClearInv(Work.StationInv(miller1));
+                    DropWork(miller1);
+                    ClearInventory(inMillInv); ClearInventory(outMillInv); ClearInventory(Work.StationInv(miller1));
                     var qi = Work.StationInv(miller1);     // входной слот жёрнова
                     var qb = ba.GetBlockEntity(miller) as BlockEntityQuern;
 
@@ -195,7 +185,7 @@ namespace PelsaBex
                         qb.InputSlot.MarkDirty();
                         Work.Carry(miller1).Itemstack = new ItemStack(grain, 5);
                         Work.LoadStation(miller1);
-                        Check(Work.Carrying(miller1) == 5 && qi.Count(x => x?.Itemstack?.Collectible == grain) == 0,
+                        Check(Work.Carrying(miller1) == 5 && qi.Count(ms.IsGrain) == 0,
                               "жёрнов: вход занят рожью — полба осталась в руках, в выход жёрнова не легла");
                         qb.InputSlot.Itemstack = null; qb.InputSlot.MarkDirty();
                         Work.LoadStation(miller1);
@@ -203,8 +193,8 @@ namespace PelsaBex
                         // in and leaves the carry slot empty.
                         Check(Work.Carry(miller1).Empty && qb.InputSlot.Itemstack?.StackSize == 5, "жёрнов: вход свободен — полба во входе");
                     }
-                    ClearInv(qi);
-                    Empty(miller1);
+                    ClearInventory(qi);
+                    DropWork(miller1);
 
                     // сундук готового полон — мука остаётся при мельнике
                     foreach (var slot in outMillInv)
@@ -219,14 +209,14 @@ namespace PelsaBex
                     // With the output chest full, Deliver returns "st-full" and the flour must
                     // stay with the worker, in the carry slot or the "made" attribute.
                     Check(Work.Next(miller1) == Work.Step.Deliver && Work.Deliver(miller1) == "st-full", "сундук готового полон — «некуда класть»");
-                    int kept = Carried(miller1, flour.Collectible) + MadeCount(miller1, flour.Collectible);
+                    int kept = CarriedCount(miller1, flour.Collectible) + MadeCount(miller1, flour.Collectible);
                     Check(kept == 3 * perGrain, $"сундук готового полон — мука при нём ({kept}), не пропала");
-                    Put(outMillInv, 0, null);
+                    PutInSlot(outMillInv, 0, null);
                     // A null return from Deliver means success. After one slot is freed, the whole
                     // batch must be in the chest and nothing left on the worker.
                     Check(Work.Deliver(miller1) == null && CountIn(outMillInv, flour.Collectible) == 3 * perGrain && Work.Made(miller1) == null && Work.Carry(miller1).Empty,
                           "место в сундуке появилось — мука отнесена целиком");
-                    ClearInv(outMillInv);
+                    ClearInventory(outMillInv);
 
                     // жёрнов сломали посреди работы — зерно выпало, смолотое отнесено
                     Work.Carry(miller1).Itemstack = new ItemStack(grain, 5);
@@ -234,11 +224,11 @@ namespace PelsaBex
                     Work.Process(miller1);
                     Work.Process(miller1);
                     ba.BreakBlock(miller, null);
-                    int qLost = ground(miller.ToVec3d(), grain, true);
+                    int qLost = bench.Drop(miller.ToVec3d(), grain, true);
                     // The quern position is set to air and the dropped quern is gathered so later
                     // ground counts are not confused; the quern is placed again after the checks.
                     ba.SetBlock(0, miller);
-                    ground(miller.ToVec3d(), quern, true);
+                    bench.Drop(miller.ToVec3d(), quern, true);
                     var step = Work.Next(miller1);
                     string delivered = Work.Deliver(miller1);
                     Check(qLost == 3 && step == Work.Step.Deliver && delivered == null && CountIn(outMillInv, flour.Collectible) == 2 * perGrain,
@@ -247,14 +237,14 @@ namespace PelsaBex
                     ba.SetBlock(quern.Id, miller);
 
                     // сундук сырья сломали — зерно выпало; сундук готового сломали — мука при нём.
-                    ClearInv(outMillInv);
-                    Put(inMillInv, 0, new ItemStack(grain, 10));
+                    ClearInventory(outMillInv);
+                    PutInSlot(inMillInv, 0, new ItemStack(grain, 10));
                     // A broken input chest spills its 10 grains, and CanWork must then report
                     // "st-noinput". The inventory is looked up again after the chest is replaced,
                     // because the old reference belongs to the broken block.
                     ba.BreakBlock(inMill, null);
-                    int bin = ground(inMill.ToVec3d(), grain, true);
-                    ground(inMill.ToVec3d(), chest, true);
+                    int bin = bench.Drop(inMill.ToVec3d(), grain, true);
+                    bench.Drop(inMill.ToVec3d(), chest, true);
                     Check(bin == 10 && Work.CanWork(miller1) == "st-noinput", $"сундук сырья сломали: зерно выпало ({bin}), «нет сундука сырья»");
                     ba.SetBlock(chest.Id, inMill);
                     inMillInv = Work.InvAt(w, inMill);
@@ -267,15 +257,15 @@ namespace PelsaBex
                     // deliver. Deliver returns "st-nooutput" and the 2 × perGrain flour stays with
                     // the worker until the chest is placed again.
                     ba.BreakBlock(outMill, null);            // носить некуда
-                    ground(outMill.ToVec3d(), chest, true);
-                    Check(Work.Deliver(miller1) == "st-nooutput" && Carried(miller1, flour.Collectible) + MadeCount(miller1, flour.Collectible) == 2 * perGrain,
+                    bench.Drop(outMill.ToVec3d(), chest, true);
+                    Check(Work.Deliver(miller1) == "st-nooutput" && CarriedCount(miller1, flour.Collectible) + MadeCount(miller1, flour.Collectible) == 2 * perGrain,
                           "сундук готового сломали — мука при нём, «нет сундука для готового»");
                     ba.SetBlock(chest.Id, outMill);
                     outMillInv = Work.InvAt(w, outMill);
                     Check(Work.Deliver(miller1) == null && CountIn(outMillInv, flour.Collectible) == 2 * perGrain, "сундук поставили снова — мука отнесена");
 
                     // Часть Г — досчёт: зерно из рук и со входа жёрнова смалывается без тиков.
-                    ClearInv(outMillInv); Empty(miller1); ClearInv(inMillInv); ClearInv(Work.StationInv(miller1));
+                    ClearInventory(outMillInv); DropWork(miller1); ClearInventory(inMillInv); ClearInventory(Work.StationInv(miller1));
                     // Catch-up input is 4 grains in hand and 2 in the quern's input slot.
                     Work.Carry(miller1).Itemstack = new ItemStack(grain, 4);
                     qb = ba.GetBlockEntity(miller) as BlockEntityQuern;
@@ -290,12 +280,12 @@ namespace PelsaBex
                     Check(caught == 6 && CountIn(outMillInv, flour.Collectible) == 6 * perGrain
                                       && Work.Carry(miller1).Empty && qb.InputSlot.Empty,
                           $"досчёт: зерно из рук (4) и с жёрнова (2) смолото ({caught} порций, муки {CountIn(outMillInv, flour.Collectible)})");
-                    ClearInv(outMillInv);
+                    ClearInventory(outMillInv);
 
                     // сундук сырья в незагруженной земле — досчёт откладывается, пока земля не загрузится.
                     var farInv = basePos.AddCopy(1280, 0, 0);
                     Check(w.BlockAccessor.GetChunkAtBlockPos(farInv) == null, "досчёт: дальняя земля не загружена");
-                    Put(inMillInv, 0, new ItemStack(grain, 5));
+                    PutInSlot(inMillInv, 0, new ItemStack(grain, 5));
                     miller1.SetPos("in", farInv);
                     var cal2 = w.Calendar;
                     double h0 = cal2.TotalHours - 10 * cal2.SpeedOfTime * cal2.CalendarSpeedMul / 3600.0;
@@ -310,18 +300,18 @@ namespace PelsaBex
                           "досчёт: земля загрузилась — досчитано (5)");
 
                     // работник уснул и проснулся — пропущенное время досчитывается при пробуждении
-                    ClearInv(outMillInv); ClearInv(inMillInv); Empty(miller1); ClearInv(Work.StationInv(miller1));
+                    ClearInventory(outMillInv); ClearInventory(inMillInv); DropWork(miller1); ClearInventory(Work.StationInv(miller1));
                     // Thirty grains is more than the few portions of live work plus the roughly 8
                     // portions of the simulated gap can use, so input never runs out during the
                     // test.
-                    Put(inMillInv, 0, new ItemStack(grain, 30));
+                    PutInSlot(inMillInv, 0, new ItemStack(grain, 30));
                     miller1.Mode = "work";
                     miller1.LastWorkHours = w.Calendar.TotalHours;
                     m1duty.StartExecute();
                     // caught2 snapshots all flour once live work has caught up, so only portions
                     // made after the sleep are counted.
-                    bool tc = Wait(miller1, m1duty, 900, () => m1duty.CaughtUp && miller1.Status == "st-working");
-                    int caught2 = CountIn(outMillInv, flour.Collectible) + MadeCount(miller1, flour.Collectible) + Carried(miller1, flour.Collectible);
+                    bool tc = RunDuty(miller1, m1duty, 900, ms.CaughtUpWorking);
+                    int caught2 = CountIn(outMillInv, flour.Collectible) + MadeCount(miller1, flour.Collectible) + CarriedCount(miller1, flour.Collectible);
                     // 8 секунд реального времени в игровых часах
                     var cal3 = w.Calendar;
                     // Eight real seconds in game hours, using the same conversion as above; with
@@ -335,14 +325,14 @@ namespace PelsaBex
                     cal3.Add(day);
                     miller1.State = EnumEntityState.Active;
                     m1duty.OnStateChanged(EnumEntityState.Inactive);
-                    bool timed = Wait(miller1, m1duty, 60, () => m1duty.CaughtUp);
-                    int caught3 = CountIn(outMillInv, flour.Collectible) + MadeCount(miller1, flour.Collectible) + Carried(miller1, flour.Collectible);
+                    bool timed = RunDuty(miller1, m1duty, 60, ms.CaughtUp);
+                    int caught3 = CountIn(outMillInv, flour.Collectible) + MadeCount(miller1, flour.Collectible) + CarriedCount(miller1, flour.Collectible);
                     // Max(1, perGrain) avoids dividing by zero. The accepted range of 7 to 10
                     // allows for a cycle boundary on either side of the 8 seconds.
                     int caughtN = (caught3 - caught2) / System.Math.Max(1, perGrain);
                     Check(tc && timed && caughtN >= 7 && caughtN <= 10,
                           $"досчёт: проснулся (игрок подошёл) — досчитано {caughtN} порций за 8 с без тиков");
-                    int gr1 = CountIn(inMillInv, grain) + CountIn(Work.StationInv(miller1), grain) + Carried(miller1, grain);
+                    int gr1 = CountIn(inMillInv, grain) + CountIn(Work.StationInv(miller1), grain) + CarriedCount(miller1, grain);
                     // Grain still unground plus flour converted back into portions must add up to
                     // the 30 grains that were put in.
                     Check(gr1 + caught3 / System.Math.Max(1, perGrain) == 30, $"досчёт: баланс — зерна {gr1} + муки {caught3} = 30 порций");
@@ -358,7 +348,7 @@ namespace PelsaBex
                 ba.SetBlock(chest.Id, twO);
                 var twIn = Work.InvAt(w, twI);
                 var twOut = Work.InvAt(w, twO);
-                var wc = Hire(b0.AddCopy(9, 0, 12), "woodcutter");
+                var wc = bench.HireAt(b0.AddCopy(9, 0, 12), "woodcutter");
                 Check(wc != null && twIn != null && twOut != null, "работа: дровосек нанят на стенде");
                 if (wc != null && twIn != null && twOut != null)
                 {
@@ -366,7 +356,7 @@ namespace PelsaBex
                     wc.SetPos("in", twI);
                     wc.SetPos("out", twO);
                     wc.Mode = "work";
-                    Put(twIn, 0, new ItemStack(log, 3));
+                    PutInSlot(twIn, 0, new ItemStack(log, 3));
                     var hand = wc.RightHandItemSlot;        // топор на нём — дрова в сундук
                     hand.Itemstack = new ItemStack(axe, 1);
                     hand.MarkDirty();
@@ -375,7 +365,7 @@ namespace PelsaBex
                     Check(axeHit == 3 && sawHit == 4, $"износ — по числам Immersive Woodworking: топор {axeHit} за бревно, пила {sawHit}");
                     int dur1 = axe.GetRemainingDurability(hand.Itemstack);
                     // One Fetch takes all 3 logs from the input chest in a single trip.
-                    Check(Work.Next(wc) == Work.Step.Fetch && Work.Fetch(wc) == null && Carried(wc, log) == 3, "дровосек взял 3 бревна");
+                    Check(Work.Next(wc) == Work.Step.Fetch && Work.Fetch(wc) == null && CarriedCount(wc, log) == 3, "дровосек взял 3 бревна");
                     Check(Work.Process(wc) == null && MadeCount(wc, firewood) > 0, $"дровосек расколол бревно ({MadeCount(wc, firewood)} дров)");
                     int cut1 = MadeCount(wc, firewood);
                     // Splitting one log must cost the axe exactly axeHit durability.
@@ -389,7 +379,7 @@ namespace PelsaBex
                     // picks Deliver: the split firewood goes to the chest and the 2 unsplit logs
                     // stay with the worker.
                     Check(Work.CanWork(wc) == "st-noaxe", "отняли топор — «нет топора»");
-                    Check(Work.Next(wc) == Work.Step.Deliver && Work.Deliver(wc) == null && CountIn(twOut, firewood) == cut1 && Carried(wc, log) == 2,
+                    Check(Work.Next(wc) == Work.Step.Deliver && Work.Deliver(wc) == null && CountIn(twOut, firewood) == cut1 && CarriedCount(wc, log) == 2,
                           $"отняли топор — дрова отнёс ({CountIn(twOut, firewood)}), 2 бревна при нём");
                     hand.Itemstack = taken;
                     hand.MarkDirty();
@@ -406,11 +396,11 @@ namespace PelsaBex
 
                     // гибель с запасом — бревна, дрова и топор падают на землю
                     var cpos = wc.Pos.XYZ;
-                    ground(cpos, log, true); ground(cpos, firewood, true); ground(cpos, axe, true);
-                    int wclog = Carried(wc, log), wcfw = MadeCount(wc, firewood);
+                    bench.Drop(cpos, log, true); bench.Drop(cpos, firewood, true); bench.Drop(cpos, axe, true);
+                    int wclog = CarriedCount(wc, log), wcfw = MadeCount(wc, firewood);
                     wc.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Internal, Type = EnumDamageType.BluntAttack });
-                    int gLog = ground(cpos, log, true), gFw = ground(cpos, firewood, true),
-                        gAxe = ground(cpos, axe, true);
+                    int gLog = bench.Drop(cpos, log, true), gFw = bench.Drop(cpos, firewood, true),
+                        gAxe = bench.Drop(cpos, axe, true);
                     // Everything the worker held must land on the ground: the logs he carried, the
                     // firewood he made, and the single axe.
                     Check(gLog == wclog && gFw == wcfw && gAxe == 1,
@@ -424,7 +414,7 @@ namespace PelsaBex
                 ba.SetBlock(chest.Id, loomIn);
                 ba.SetBlock(loom.Id, loomOut);
                 ba.SetBlock(chest.Id, twOut2);
-                var ln2 = Hire(b0.AddCopy(13, 0, 12), "weaver");
+                var ln2 = bench.HireAt(b0.AddCopy(13, 0, 12), "weaver");
                 var twIn2  = Work.InvAt(w, loomIn);
                 var twOut3 = Work.InvAt(w, twOut2);
                 if (ln2 != null && twIn2 != null && twOut3 != null)
@@ -435,8 +425,8 @@ namespace PelsaBex
                     // Twine is split into two stacks of 3, so one cycle has to draw TwinePerLinen
                     // across both slots. The output must then hold one linen and the input 6 −
                     // TwinePerLinen twine.
-                    Put(twIn2, 0, new ItemStack(twine, 3));
-                    Put(twIn2, 1, new ItemStack(twine, 3));
+                    PutInSlot(twIn2, 0, new ItemStack(twine, 3));
+                    PutInSlot(twIn2, 1, new ItemStack(twine, 3));
                     Check(Work.Cycle(ln2) == null && CountIn(twOut3, w.GetBlock(new AssetLocation("game:linen-normal-down"))) == 1 && CountIn(twIn2, twine) == 6 - SubjectsConfig.Current.TwinePerLinen,
                           $"досчёт ткача: нити из двух кучек (3+3) — лён соткан, нитей осталось {CountIn(twIn2, twine)}");
                     ln2.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Internal, Type = EnumDamageType.BluntAttack });
@@ -453,37 +443,9 @@ namespace PelsaBex
                 Check(false, "стенд работы: исключение " + e.GetType().Name);
             }
 
-            // Returns the first AiTaskDuty in the entity's task manager, or null when the entity
-            // has no task AI behaviour or no such task.
-            AiTaskDuty Duty(EntitySubject s)
-            {
-                var ai = s.GetBehavior<EntityBehaviorTaskAI>();
-                var tm = ai?.TaskManager;
-                return tm?.AllTasks?.OfType<AiTaskDuty>().FirstOrDefault();
-            }
-            // кладёт вещь в слот и помечает слот изменённым
-            void Put(IInventory inv, int slot, ItemStack st)
-            {
-                inv[slot].Itemstack = st;
-                inv[slot].MarkDirty();
-            }
-            // Clears the carry slot, then removes the "made" attribute again and again until Made
-            // reports nothing left.
-            void Empty(EntitySubject s)
-            {
-                var c = Work.Carry(s);
-                if (c != null) { c.Itemstack = null; c.MarkDirty(); }
-                while (Work.Made(s) != null) s.Data.RemoveAttribute("made");
-            }
-            // Writes the saved cycle lengths back over the shortened ones. Roles added to the
-            // dictionary during the bench are left as they are.
-            void Restore()
-            {
-                foreach (var kv in oldCycles) cfg.CycleSeconds[kv.Key] = kv.Value;
-            }
             // Reached after a normal run and after a caught exception. Cycle lengths are restored
-            // and done is called only from the UnloadStand callback.
-            UnloadStand(() => { Restore(); done(); });
+            // and done is called only when UnloadStand ends, through the bench's Finish.
+            UnloadStand(bench.Finish);
         }
     }
 }

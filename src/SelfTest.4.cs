@@ -47,6 +47,14 @@ public static partial class SelfTest
         foreach (EntityBehavior b in bs) if (b is IPhysicsTickable p) p.AfterPhysicsTick(dt);
     }
 
+    // Такт аудита: разбиение сущностей раз в шесть тактов (0.2 с), затем мозги всех, затем их физика.
+    static void Tick(int i, Entity[] es, ref cn a)
+    {
+        if (i % 6 == 0) a.partTick?.Invoke(a.partSys, new object[] { 0.2f });
+        foreach (Entity e in es) TickSubject(e, 1 / 30f);
+        foreach (Entity e in es) TickPhysics(e, 1 / 30f);
+    }
+
     // === Арены боя: чистые среды без посторонних блоков и животных ===
 
     // Прогон арены: исключение пишется в лог и засчитывается как провал.

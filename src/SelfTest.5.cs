@@ -1,10 +1,10 @@
 /*
  * Runs scripted combat arenas inside the command handler and collects a Bout of statistics from
- * each. Arena ticks the brains and then the motion of subjects, mobs and their arrows at 30 ticks
+ * each. Fight ticks the brains and then the motion of subjects, mobs and their arrows at 30 ticks
  * a second. Each tick it records damage per fighter, split into melee and ranged by whether an
  * opponent stood close, plus arrow flight, hits and misses, distance from post and active AI
  * tasks, and it logs a summary at the end. Each arena method clears a 32×32 area, spawns fighters,
- * runs Arena and asserts on the Bout with Check. It must then call Clear so bodies, beds, items
+ * runs Fight and asserts on the Bout with Check. It must then call Clear so bodies, beds, items
  * and arrows do not leak into the next arena.
  */
 using System;
@@ -21,7 +21,7 @@ namespace PelsaBex;
 
 public static partial class SelfTest
 {
-    private sealed partial class TestRun
+    private sealed partial class ArenaBench
     {
         /// <summary>
         /// Арена: подданные и враг на одной ровной площадке, без игроков. Тики сущностей
@@ -29,7 +29,7 @@ public static partial class SelfTest
         /// stop — досрочный конец; script — сценарий по тикам; frozen — кого держать на месте;
         /// wallX — координата стены для стрел.
         /// </summary>
-        internal Bout Arena(string label, IEnumerable<EntitySubject> subs, IEnumerable<Entity> mobs, int maxTicks,
+        internal Bout Fight(string label, IEnumerable<EntitySubject> subs, IEnumerable<Entity> mobs, int maxTicks,
                    Func<int, bool> stop = null, Action<int> script = null, IEnumerable<Entity> frozen = null,
                    double wallX = double.NaN)
         {
@@ -87,22 +87,22 @@ public static partial class SelfTest
                             // Only subject brain time is measured: SubjMs over SubjTicks gives the
                             // average, SubjMaxMs the worst tick.
                             var tick = Stopwatch.StartNew();
-                            TickBrain(e, 1f / 30);
+                            TickSubject(e, 1f / 30);
                             double ms = tick.Elapsed.TotalMilliseconds;
                             b.SubjMs += ms; b.SubjTicks++; b.SubjMaxMs = Math.Max(b.SubjMaxMs, ms);
                         }
-                        else TickBrain(e, 1f / 30);
+                        else TickSubject(e, 1f / 30);
                 foreach (var a in arrows.Values)
                     if (a.Alive && !a.ShouldDespawn)
-                        TickBrain(a, 1f / 30);
+                        TickSubject(a, 1f / 30);
                 // Сначала мозги всех, потом передвижение — иначе ИИ мобов видит: цель ушла,
                 // а «смотрю дальше» уже случилось («мимо» у дальних лучников).
                 foreach (var e in all)
                     if (e.Alive && !held.Contains(e.EntityId))
-                        TickMotion(e, 1f / 30);
+                        TickPhysics(e, 1f / 30);
                 foreach (var a in arrows.Values)
                     if (a.Alive && !a.ShouldDespawn)
-                        TickMotion(a, 1f / 30);
+                        TickPhysics(a, 1f / 30);
                 {
                     // След стрелы: как близко к цели она прошла, на какой высоте и с какой скоростью.
                     var tgt = b.F.FirstOrDefault(x => !(x.E is EntitySubject))?.E;
@@ -167,7 +167,7 @@ public static partial class SelfTest
                         // A loss counts as ranged when no living fighter of the other side
                         // (subject against non-subject) stands within 3.2 blocks. Example: a wolf
                         // 10 blocks from the archer losing 4 hp adds 4 to RangedTaken.
-                        if (!b.F.Any(o => o != f && o.E.Alive && o.E is EntitySubject != (e is EntitySubject) && o.E.Pos.DistanceTo(e.Pos.XYZ) < 3.2))
+                        if (!b.F.Any(new Reach { f = f, e = e }.IsFoeInReach))
                         { f.RangedTaken += dh; f.RangedHits++; }
                     }
                     f.LastHp = hp;
@@ -272,21 +272,21 @@ public static partial class SelfTest
         }
 
         // Выбор арен для отладки: только те, чьё имя содержит Only.
-        internal void One(string label, Action a) { if (Only == null || label.Contains(Only)) RunChecked(label, a); }
+        internal void One(string label, Action a) { if (Only == null || label.Contains(Only)) RunArena(label, a); }
 
         // --- арены -----------------------------------------------------------------------
         internal void SwordVsWolf()
         {
             // Spawn offsets end in .5 to stand on block centres; the fighters start 8 blocks apart
             // on one line.
-            var at = ClearArea(32, 32);
-            var warrior = Subject("warrior", at, new Vec3d(10.5, 0, 16.5), sword);
+            var at = Site(32, 32);
+            var warrior = Hire("warrior", at, new Vec3d(10.5, 0, 16.5), sword);
             var wolf = Mob(wolfT, at, new Vec3d(18.5, 0, 16.5));
             Check(Hostility.IsEnemy(wolf), "арена: волк — враг подданных");
             // Read before the fight; if the sword is gone afterwards durAfter is 0 and the wear
             // check is skipped.
             int durBefore = sword.GetRemainingDurability(warrior.RightHandItemSlot.Itemstack);
-            var b = Arena("меч против волка", new[] { warrior }, new[] { wolf }, 45 * 30);
+            var b = Fight("меч против волка", new[] { warrior }, new[] { wolf }, 45 * 30);
             var after = warrior.RightHandItemSlot.Itemstack;
             int durAfter = after == null ? 0 : sword.GetRemainingDurability(after);
             if (after != null) Check(durAfter < durBefore,
@@ -306,10 +306,10 @@ public static partial class SelfTest
         // Без оружия — бьёт кулаком.
         internal void NoArmsVsWolf()
         {
-            var at = ClearArea(32, 32);
-            var warrior = Subject("warrior", at, new Vec3d(10.5, 0, 16.5), null);
+            var at = Site(32, 32);
+            var warrior = Hire("warrior", at, new Vec3d(10.5, 0, 16.5), null);
             var wolf = Mob(wolfT, at, new Vec3d(18.5, 0, 16.5));
-            var b = Arena("без оружия против волка", new[] { warrior }, new[] { wolf }, 45 * 30);
+            var b = Fight("без оружия против волка", new[] { warrior }, new[] { wolf }, 45 * 30);
             // Passes on any damage to the wolf, whoever dealt it.
             Check(b[wolf].Taken > 0, $"арена: без оружия — кулаком ранит ({b[wolf].Taken:0.#})");
             Clear(warrior, wolf);
@@ -318,10 +318,10 @@ public static partial class SelfTest
         // Копьё против дрифтера.
         internal void SpearVsDrifter()
         {
-            var at = ClearArea(32, 32);
-            var warrior = Subject("warrior", at, new Vec3d(10.5, 0, 16.5), spear);
+            var at = Site(32, 32);
+            var warrior = Hire("warrior", at, new Vec3d(10.5, 0, 16.5), spear);
             var drifter = Mob(drifterT, at, new Vec3d(18.5, 0, 16.5));
-            var b = Arena("копьё против дрифтера", new[] { warrior }, new[] { drifter }, 45 * 30);
+            var b = Fight("копьё против дрифтера", new[] { warrior }, new[] { drifter }, 45 * 30);
             Check(b[drifter].Taken > 0, $"арена: копейщик ранит дрифтера ({b[drifter].Taken:0.#})");
             Clear(warrior, drifter);
         }
@@ -329,11 +329,11 @@ public static partial class SelfTest
         // Медведь: если напал — ратник должен ответить.
         internal void BearVsSword()
         {
-            var at = ClearArea(32, 32);
-            var warrior = Subject("warrior", at, new Vec3d(10.5, 0, 16.5), sword);
+            var at = Site(32, 32);
+            var warrior = Hire("warrior", at, new Vec3d(10.5, 0, 16.5), sword);
             var bear = Mob(bearT, at, new Vec3d(16.5, 0, 16.5));
             api.Logger.Notification("[pelsabex] арена: медведь {0} — враг: {1}", bear.Code, Hostility.IsEnemy(bear));
-            var b = Arena("меч против медведя", new[] { warrior }, new[] { bear }, 40 * 30);
+            var b = Fight("меч против медведя", new[] { warrior }, new[] { bear }, 40 * 30);
             // Nothing is asserted when the bear never hurt the warrior.
             if (b[warrior].Taken > 0) Check(b[bear].Taken > 0, $"арена: медведь напал — ратник отвечает ({b[bear].Taken:0.#})");
             Clear(warrior, bear);
@@ -342,11 +342,11 @@ public static partial class SelfTest
         // Лучник против волка: стрелы тратятся, попадают, лучник не сходит с места.
         internal void BowVsWolf()
         {
-            var at = ClearArea(32, 32);
+            var at = Site(32, 32);
             // Twenty arrows, with the wolf 22 blocks away.
-            var archer = Subject("archer", at, new Vec3d(4.5, 0, 16.5), bow, 20);
+            var archer = Hire("archer", at, new Vec3d(4.5, 0, 16.5), bow, 20);
             var wolf = Mob(wolfT, at, new Vec3d(26.5, 0, 16.5));
-            var b = Arena("лучник против волка", new[] { archer }, new[] { wolf }, 45 * 30);
+            var b = Fight("лучник против волка", new[] { archer }, new[] { wolf }, 45 * 30);
             // Slot 17 holds the arrows; fired must equal arrows used up, which means one arrow per
             // shot.
             int left = archer.Inv[17].StackSize;
@@ -362,10 +362,10 @@ public static partial class SelfTest
         // Без стрел лучник бьёт вблизи.
         internal void BowNoArrowsVsWolf()
         {
-            var at = ClearArea(32, 32);
-            var archer = Subject("archer", at, new Vec3d(4.5, 0, 16.5), bow, 2);   // две стрелы
+            var at = Site(32, 32);
+            var archer = Hire("archer", at, new Vec3d(4.5, 0, 16.5), bow, 2);   // две стрелы
             var wolf = Mob(wolfT, at, new Vec3d(14.5, 0, 16.5), 200f);
-            var b = Arena("стрелы кончились", new[] { archer }, new[] { wolf }, 30 * 30);
+            var b = Fight("стрелы кончились", new[] { archer }, new[] { wolf }, 30 * 30);
             Check(archer.Inv[17].Empty && b.ArrowsFired == 2, $"арена: две стрелы — два выстрела ({b.ArrowsFired})");
             // Whatever damage is not counted as ranged counts as melee, so this is the damage
             // dealt up close.
@@ -377,9 +377,9 @@ public static partial class SelfTest
         // Группа (ратник и лучник) против двух волков и дрифтера.
         internal void PackVsWolf()
         {
-            var at = ClearArea(32, 32);
-            var warrior = Subject("warrior", at, new Vec3d(8.5, 0, 16.5), sword);
-            var archer = Subject("archer", at, new Vec3d(5.5, 0, 17.5), bow, 20);
+            var at = Site(32, 32);
+            var warrior = Hire("warrior", at, new Vec3d(8.5, 0, 16.5), sword);
+            var archer = Hire("archer", at, new Vec3d(5.5, 0, 17.5), bow, 20);
             // Join returns null on success; only then is the group change applied, and the Check
             // that follows records the outcome.
             var join = Registry.Join(Registry.Get(warrior.Uid), Registry.Get(archer.Uid), out var m);
@@ -389,7 +389,7 @@ public static partial class SelfTest
             var d1 = Mob(drifterT, at, new Vec3d(16.5, 0, 16.5));
             var w2 = Mob(wolfT, at, new Vec3d(20.5, 0, 21.5));
             // Arrow distance and miss statistics follow only w1, the first mob passed in.
-            var b = Arena("группа против двух волков и дрифтера", new[] { warrior, archer }, new[] { w1, d1, w2 }, 70 * 30);
+            var b = Fight("группа против двух волков и дрифтера", new[] { warrior, archer }, new[] { w1, d1, w2 }, 70 * 30);
             int dead = new[] { w1, d1, w2 }.Count(x => !x.Alive);
             // dead only feeds the message; the check passes on any damage to the three mobs.
             Check(b[w1].Taken + b[d1].Taken + b[w2].Taken > 0, $"арена: группа бьёт дрифтеров (убито {dead} из 3)");

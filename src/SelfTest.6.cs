@@ -1,7 +1,7 @@
 /*
  * Scripted self-test scenarios stage small fights and a work run in the live world, and log each
  * outcome through Check as a pass or a fail. Every arena scenario follows the same order on an
- * ArenaBench: pick a Site, raise Walls, Hire subjects and spawn Foes, run a Fight for a fixed
+ * ArenaBench: pick a Site, raise Walls, Hire subjects and spawn Mobs, run a Fight for a fixed
  * number of ticks, read the per-fighter and per-bout tallies it returns, then Clear the entities.
  * The small scenario classes carry one parameter each, a distance or a pursue mode, so one Run
  * body can cover several cases. WorkBench, MillerState and MillerTrace hold shared state and
@@ -33,7 +33,7 @@ public static partial class SelfTest
             var at = Site(32, 32);
             Wall(at, 15, 0, 15, 17, 4, 17);
             var warrior = Hire("warrior", at, new Vec3d(9.5, 0, 16.5), sword, 0);
-            var foe = Foe(drifterT, at, new Vec3d(16.5, 5, 16.5), 200f);
+            var foe = Mob(drifterT, at, new Vec3d(16.5, 5, 16.5), 200f);
             // Routes is read as a static running total and Requests from this warrior's own seek
             // task, defaulting to 0 when there is no such task. Both are snapshots, so only the
             // difference after the bout counts.
@@ -67,7 +67,7 @@ public static partial class SelfTest
             var at = Site(32, 32);
             Wall(at, 16, 0, 10, 16, 3, 22);
             var archer = Hire("archer", at, new Vec3d(10.5, 0, 16.5), bow, 20);
-            var foe = Foe(drifterT, at, new Vec3d(22.5, 0, 16.5), 200f);
+            var foe = Mob(drifterT, at, new Vec3d(22.5, 0, 16.5), 200f);
             // Here the last argument is the wall's centre X, at.X + 16.5, where other bouts pass
             // NaN; ArrowsInWall is read from the result afterwards.
             var bout = Fight("лучник, враг за стеной", new[] { archer }, new[] { foe }, 750, null, null, new[] { foe }, at.X + 16.5);
@@ -84,7 +84,7 @@ public static partial class SelfTest
             // The chase mode is set before the bout and Assist points the archer at the foe, so
             // the bout starts with a target already on the far side of the wall.
             archer.Pursue = "chase";
-            var foe = Foe(drifterT, at, new Vec3d(20.5, 0, 16.5), 200f);
+            var foe = Mob(drifterT, at, new Vec3d(20.5, 0, 16.5), 200f);
             archer.Assist(foe);
             var bout = Fight("лучник «догонять», враг за стеной", new[] { archer }, new[] { foe }, 600, null, null, new[] { foe }, double.NaN);
             Check(bout.ArrowsFired > 0, "арена: лучник «догонять» выходит из-за стены и стреляет (стрел " + bout.ArrowsFired + ", сдвиг " + bout[archer].MaxFromPost.ToString("0.0") + ")");
@@ -96,7 +96,7 @@ public static partial class SelfTest
         {
             var at = Site(44, 32);
             var warrior = Hire("warrior", at, new Vec3d(2.5, 0, 16.5), sword, 0);
-            var runner = Foe(drifterT, at, new Vec3d(7.5, 0, 16.5), 500f);
+            var runner = Mob(drifterT, at, new Vec3d(7.5, 0, 16.5), 500f);
             double leash = SubjectsConfig.Current.LeashRange;
             var bout = Fight("поводок", new[] { warrior }, new[] { runner }, 1050, null, t =>
             {
@@ -130,7 +130,7 @@ public static partial class SelfTest
             // The bed position is copied out before the fight, because the record is expected to
             // be gone afterwards and the check below needs the spot where the bed stood.
             var bedPos = rec.BedPos;
-            var wolf = Foe(wolfT, at, new Vec3d(14.5, 0, 16.5), -1f);
+            var wolf = Mob(wolfT, at, new Vec3d(14.5, 0, 16.5), -1f);
             // The stop predicate ends the bout as soon as the warrior dies, so the position used
             // for the sword search below is where it fell.
             Fight("смерть в бою", new[] { warrior, mate }, new[] { wolf }, 900, t => !warrior.Alive, null, null, double.NaN);
@@ -174,7 +174,7 @@ public static partial class SelfTest
         {
             var at = arena.Site(32, 32);
             var archer = arena.Hire("archer", at, new Vec3d(4.5, 0, 16.5), arena.bow, 30);
-            var foe = arena.Foe(arena.drifterT, at, new Vec3d(4.5 + dist, 0, 16.5), 500f);
+            var foe = arena.Mob(arena.drifterT, at, new Vec3d(4.5 + dist, 0, 16.5), 500f);
             var bout = arena.Fight("меткость, " + dist + " бл.", new[] { archer }, new[] { foe }, 600, null, null, new[] { foe }, double.NaN);
             // At least 5 arrows are required, and hits must reach half of them using integer
             // division. With 7 arrows fired, 3 hits pass.
@@ -201,7 +201,7 @@ public static partial class SelfTest
             arena.Wall(at, 13, 0, 26, 13, 0, 28);
             var warrior = arena.Hire("warrior", at, new Vec3d(10.5, 3, 12.5), arena.sword, 0);
             warrior.Pursue = mode;
-            var foe = arena.Foe(arena.drifterT, at, new Vec3d(17.5, 0, 12.5), 200f);
+            var foe = arena.Mob(arena.drifterT, at, new Vec3d(17.5, 0, 12.5), 200f);
             var bout = arena.Fight("ратник на стене (" + mode + "), враг внизу", new[] { warrior }, new[] { foe }, 750, null, null, new[] { foe }, double.NaN);
             // Drop is how far below the wall top the warrior ever went. Reaching the ground at
             // at.Y gives -3.
@@ -232,7 +232,7 @@ public static partial class SelfTest
             arena.Wall(at, 8, 0, 4, 11, 2, 28);
             var warrior = arena.Hire("warrior", at, new Vec3d(10.5, 3, 12.5), arena.sword, 0);
             warrior.Pursue = mode;
-            var foe = arena.Foe(arena.drifterT, at, new Vec3d(20.5, 0, 12.5), 200f);
+            var foe = arena.Mob(arena.drifterT, at, new Vec3d(20.5, 0, 12.5), 200f);
             warrior.Assist(foe);
             var bout = arena.Fight("зов своих (" + mode + ")", new[] { warrior }, new[] { foe }, 180, null, null, new[] { foe }, double.NaN);
             // All three conditions must hold: the warrior stays within 1 block of the wall top and

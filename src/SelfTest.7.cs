@@ -1,25 +1,44 @@
 /*
- * Checks that a subject entity comes back after its chunk reloads and then catches up on grinding
- * grain into flour. afd polls every 500 ms, up to 40 retries, for the entity id to reappear. If it
- * never does, it passes a diagnostic text to aeu. If it does, it checks that the uid, the "work"
- * mode and the work-hour mark survived. It then drives the AiTaskDuty by hand in 1/30 s steps
- * until CaughtUp, compares the flour and grain counts against bounds, and ends by killing the
- * subject and calling done.
+ * The unload bench: UnloadStand loads a far chunk column and hands it to an UnloadBench, which
+ * places a miller there; LoadPoll waits for that land to unload, and MainThreadStep runs each step
+ * on the main thread. Once the land is back, AfterLoad checks that the subject entity came back
+ * and then caught up on grinding grain into flour. AfterLoad polls every 500 ms, up to 40
+ * retries, for the entity id to reappear. If it never does, it passes a diagnostic text to Fail.
+ * If it does, it checks that the uid, the "work" mode and the work-hour mark survived. It then
+ * drives the AiTaskDuty by hand in 1/30 s steps until CaughtUp, compares the flour and grain
+ * counts against bounds, and ends by killing the subject and calling done.
  */
 using System;
 using System.Linq;
 using System.Threading;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Server;
 using Vintagestory.GameContent;
 
 namespace PelsaBex;
 
 public static partial class SelfTest
 {
-    private sealed partial class dm
+    /// <summary>
+    /// Стенд выгрузки: мельник на дальней земле (той же, что «дальняя земля» стенда работы).
+    /// done зовётся, когда стенд кончился, удачно или нет.
+    /// </summary>
+    static void UnloadStand(Action done)
     {
-        internal void afd(int tries)
+        int cs = GlobalConstants.ChunkSize;
+        var far = basePos.AddCopy(1280, 0, 0);
+        // Forty grains outlast the live work before the unload plus the portions wound on while
+        // the land is away.
+        var bench = new UnloadBench { done = done, w = api.World, cs = cs, cx = far.X / cs, cz = far.Z / cs, grains = 40 };
+        // Not kept loaded, so the land can unload later; OnLoaded may come off the main thread.
+        api.WorldManager.LoadChunkColumnPriority(bench.cx, bench.cz, new ChunkLoadOptions { OnLoaded = bench.PlaceSoon });
+    }
+
+    private sealed partial class UnloadBench
+    {
+        internal void AfterLoad(int tries)
         {
             var subject = w.GetEntityById(eid) as EntitySubject;
             // tries % 6 == 5 fires on tries 5, 11, 17 and so on, and only while the chunk at ip is
@@ -30,7 +49,7 @@ public static partial class SelfTest
             {
                 // Each retry adds 500 ms, so the last retry (40) runs about 20 s after the first
                 // call.
-                api.Event.RegisterCallback(_ => aev(() => afd(tries + 1)), 500);
+                api.Event.RegisterCallback(_ => OnMainThread(() => AfterLoad(tries + 1)), 500);
                 return;
             }
             if (subject == null)
@@ -44,7 +63,7 @@ public static partial class SelfTest
                 int entitiesInChunk = chunk?.Entities?.Count(x => x != null) ?? -1;
                 string sameUidId = sameUid?.EntityId.ToString() ?? "—";
                 var inv = Work.InvAt(w, ip);
-                aeu("выгрузка: после загрузки мельника нет в мире (id " + eid
+                Fail("выгрузка: после загрузки мельника нет в мире (id " + eid
                     + ", земля " + (chunk != null ? "есть" : "нет")
                     + ", сущностей в чанке " + entitiesInChunk
                     + ", тот же uid под id " + sameUidId
@@ -65,7 +84,7 @@ public static partial class SelfTest
             var workSpot = duty?.WorkSpot(qp);
             if (duty == null || workSpot == null)
             {
-                aeu("выгрузка: нет «службы»");
+                Fail("выгрузка: нет «службы»");
                 return;
             }
             // Placing the subject on the work spot with zero motion lets catch-up begin without
@@ -96,14 +115,49 @@ public static partial class SelfTest
             // speed 60 with 10 s cycles gives 3600/60/10 = 6.
             int wound = (int)Math.Floor(added * 3600f / (calendar.SpeedOfTime * calendar.CalendarSpeedMul) / Work.CycleSeconds("miller"));
             int portions = flour / perPortion;
-            // The grain left plus the portions must equal G, so each portion used exactly one
+            // The grain left plus the portions must equal grains, so each portion used exactly one
             // grain.
-            Check(duty.CaughtUp && portions >= wound && portions <= expected + 2 && grainLeft + portions == G,
+            Check(duty.CaughtUp && portions >= wound && portions <= expected + 2 && grainLeft + portions == grains,
                 "выгрузка: при загрузке досчитано " + portions + " порций (мотали " + wound + ", всего ждали ~" + expected
-                + "), зерна осталось " + grainLeft + " из " + G + " (досчёт " + (duty.CaughtUp ? "сделан" : "не сделан") + ", " + subject.Status + ")");
+                + "), зерна осталось " + grainLeft + " из " + grains + " (досчёт " + (duty.CaughtUp ? "сделан" : "не сделан") + ", " + subject.Status + ")");
             duty.FinishExecute(true);
             subject.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Suicide, Type = EnumDamageType.BluntAttack });
             done();
+        }
+    }
+
+    /// <summary>One step of the unload bench on the main thread; an exception fails the bench.</summary>
+    private sealed class MainThreadStep
+    {
+        public UnloadBench bench;
+        public Action step;
+
+        internal void Run()
+        {
+            try { step(); }
+            catch (Exception e)
+            {
+                // Fail also calls done, so the runs waiting on the bench go on.
+                api.Logger.Error("[pelsabex] стенд выгрузки: ошибка {0}", e);
+                bench.Fail("выгрузка: исключение " + e.GetType().Name);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Waits for the bench land to unload, every 500 ms and for at most 60 s; from the sixth wait
+    /// on it asks for the unload itself every 3 s. CheckUnloaded then records either outcome.
+    /// </summary>
+    private sealed class LoadPoll
+    {
+        public UnloadBench bench;
+        public int waited;
+
+        internal void Next()
+        {
+            if (bench.w.BlockAccessor.GetChunkAtBlockPos(bench.ip) == null || waited >= 120) { bench.CheckUnloaded(); return; }
+            if (waited++ % 6 == 5) api.WorldManager.UnloadChunkColumn(bench.cx, bench.cz);
+            api.Event.RegisterCallback(_ => bench.OnMainThread(Next), 500);
         }
     }
 }

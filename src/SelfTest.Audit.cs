@@ -1,31 +1,19 @@
 /*
- * Supports an in-game audit that builds stone test pads, hires test characters by placing beds and
- * then drives patrol and combat trials tick by tick, pacing each tick with real sleeps. The small
- * `cj`, `cp`, `cr`, `ct`, `cu`, `cv` and `cw` classes hold captured values and expose predicates
- * and selectors for filtering AI tasks, blocks, items, slots and positions. `ck` and `da` build
- * terrain and obtain a hired `EntitySubject`: the bed's block entity hires it, and the entity is
- * found through `Registry` by the bed's `Uid`. `cy` runs the patrol and fight loops on the `ck`
- * warrior and writes its measurements into the caller's `cn` fields. `da` shares the `bedN`
- * counter and the `hired` list across every hire.
+ * Runs the in-game audit (Audit) that builds stone test pads, hires test characters by placing
+ * beds and then drives patrol and combat trials tick by tick, pacing each tick with real sleeps.
+ * The small `cj`, `cp`, `cr`, `ct`, `cu`, `cv` and `cw` classes hold captured values and expose
+ * predicates and selectors for filtering AI tasks, blocks, items, slots and positions. `ck` and
+ * `ArenaBench` build terrain and obtain a hired `EntitySubject`: the bed's block entity hires it,
+ * and the entity is found through `Registry` by the bed's `Uid`. `cy` runs the patrol and fight
+ * loops on the `ck` warrior and writes its measurements into the caller's `cn` fields; `cm` holds
+ * the pad, its stone and the warrior's duty. `ArenaBench` shares the `bedN` counter and the
+ * `hired` list across every hire. The audit ends with timings (Bench) of the pairs `cq` holds.
  */
-using System;
-using System.Collections.Generic;
-using System.Reflection;
-using System.Text;
-using Vintagestory.API.Client;
-using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
-using Vintagestory.API.MathTools;
-using Vintagestory.API.Server;
-using Vintagestory.API.Util;
-using Vintagestory.GameContent;
-
-namespace PelsaBex;
-
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using Vintagestory.API.Client;
@@ -37,8 +25,169 @@ using Vintagestory.API.Server;
 using Vintagestory.API.Util;
 using Vintagestory.GameContent;
 
+namespace PelsaBex;
+
 public static partial class SelfTest
 {
+    /// <summary>
+    /// The audit: a warrior and a miller hired by beds on a stone pad at `basePos`+(20,0,0); their
+    /// clothing and slots; stations and animations to the log; patrols on flat ground, past a wall
+    /// without and with a doorway and over a raised walk with steps; timings; a fight with a wolf
+    /// on a second pad. The hires are removed at the end, whatever happened.
+    /// </summary>
+    static void Audit()
+    {
+        var w = api.World;
+        var k = new ck { w = w, ba = w.BlockAccessor };
+        var c = new cm { stone2 = w.GetBlock(new AssetLocation("game:rock-granite")) };
+        // NaN marks a measurement as not taken yet; the partition pass is the one the arena uses.
+        var d = new cn
+        {
+            wolfT = w.EntityTypes.FirstOrDefault(t => t.Code.Domain == "game" && t.Code.Path.StartsWith("wolf-") && t.Code.Path.Contains("adult")),
+            watchTop = double.NaN, leftTopAtZ = double.NaN, airFrom = double.NaN, airPeak = double.NaN,
+            partSys = api.ModLoader.GetModSystem<EntityPartitioning>(),
+            partTick = typeof(EntityPartitioning).GetMethod("OnServerTick", BindingFlags.NonPublic | BindingFlags.Instance)
+        };
+        try
+        {
+            c.q = k.abo(20, 0, ref c);
+            k.warrior = k.abq(c.q.AddCopy(0, 0, 15), "warrior");
+            k.miller = k.abq(c.q.AddCopy(2, 0, 15), "miller");
+            var ai = k.warrior?.GetBehavior<EntityBehaviorTaskAI>();
+            c.duty2 = k.warrior == null ? null : FindDuty(k.warrior);
+            Check(k.miller != null && c.duty2 != null, "аудит: ратник и мельник наняты койками");
+            if (k.miller == null || c.duty2 == null) return;
+
+            // Issued clothing sits in the clothing slots; an own piece for the same place replaces
+            // it, and the issued piece is not handed out.
+            var cloth = Enumerable.Range(0, InventorySubject.Clothes);
+            int issued = cloth.Count(k.abm);
+            Check(issued > 0 && cloth.Any(new cl { e = k.miller }.abr), "аудит: ратнику и мельнику выдана одежда (" + issued + ")");
+            var swap = new ct { ci = cloth.FirstOrDefault(k.abm, -1), ace = k };
+            swap.issuedCode = swap.ci < 0 ? null : k.warrior.Inv[swap.ci].Itemstack.Collectible.Code;
+            Item own = swap.ci < 0 ? null : w.Items.FirstOrDefault(swap.acf);
+            if (own != null)
+            {
+                var held = new DummySlot(new ItemStack(own));
+                bool flipped = k.warrior.Inv[swap.ci].TryFlipWith(held);
+                Check(flipped && held.Empty && k.warrior.Inv[swap.ci].Itemstack?.Collectible == own
+                        && cloth.Count(new co { a3 = k.warrior }.abs) == issued - 1,
+                    "аудит: своя вещь поверх выданной — выданная заменена и не отдана (" + own.Code + ")");
+            }
+            var armour = new cu { slot = (ItemSlotCharacter)k.warrior.Inv[InventorySubject.Body] };
+            Item brigandine = w.Items.FirstOrDefault(armour.acg);
+            if (brigandine != null) Check(k.warrior.Inv.SlotFor(new ItemStack(brigandine)) == armour.slot, "аудит: бригантина идёт в ячейку доспеха тела");
+            var g = new cp { grain = w.GetItem(new AssetLocation("game:grain-spelt")) };
+            var mi = k.miller.Inv;
+            if (g.grain != null) Check(g.abu(mi[InventorySubject.RightHand]) && !new[] { mi[0], mi[InventorySubject.Ammo], mi[InventorySubject.Carry] }.Any(g.abv),
+                "аудит: зерно берётся в руку, но не в одежду, колчан и ношу");
+
+            // Stations per crafting role, and the animations the tasks start that the subject lacks.
+            api.Logger.Notification("[pelsabex] аудит: станки — {0}", string.Join(", ", Roles.All.Where(Roles.IsCrafter)
+                .Select(r => r + " " + (w.Blocks.FirstOrDefault(new cr { role = r }.acd)?.Code?.ToString() ?? "нет"))));
+            var anims = new cv { ab2 = k.warrior.Properties.Client.AnimationsByMetaCode };
+            api.Logger.Notification("[pelsabex] аудит: у подданного нет анимаций — {0}", string.Join(", ",
+                new[] { "walk", "run", "interactstatic", "bowaim", "bowhit", "wave", "idle2", "idle3", "coldidle" }.Where(anims.ach)));
+
+            // Patrol on flat ground.
+            var y = new cy { ack = k, tm = ai.TaskManager, pt = ai.PathTraverser, phys = k.warrior.GetBehavior<EntityBehaviorControlledPhysics>() };
+            bool flat = y.acn(c.q.AddCopy(1, 0, 1), c.q.AddCopy(14, 0, 1), 600, out string tr, out double drop, ref c, ref d);
+            Trial("обход по ровному — дошёл, не падал", flat && drop < 0.6, tr);
+
+            // A wall 3 high across the pad: without a doorway the route goes round its ends, with
+            // one it goes through; the traverser then walks the route on its own.
+            var wall = new cw { o = c.q.AddCopy(0, 0, 3) };
+            for (int z = 0; z <= 10; z++) for (int h = 0; h < 3; h++) k.ba.SetBlock(c.stone2.Id, wall.o.AddCopy(6, h, z));
+            Vec3d p0 = c.q.ToVec3d().Add(2.5, 0, 8.5), p1 = c.q.ToVec3d().Add(11.5, 0, 8.5);
+            List<Vec3d> round = Plan(p0, p1);
+            Check(round != null && round.Any(wall.aci) && !round.Any(wall.acj), "аудит: стена без проёма — путь в обход");
+            k.abn(6, 0, 8, ref c);
+            List<Vec3d> through = Plan(p0, p1);
+            Check(through != null && through.Any(wall.acj) && !through.Any(wall.aci), "аудит: в стене проём — путь сквозь него");
+            y.reached = y.stuck = false;
+            bool went = through != null && PathPlanner.Follow(y.pt, through, 0.018f, 0.45f, y.acl, y.acm);
+            for (int i = 0; went && i < 600 && !y.reached && !y.stuck; i++)
+            {
+                y.pt.OnGameTick(1f / 30); y.phys?.OnPhysicsTick(1f / 30); y.phys?.AfterPhysicsTick(1f / 30);
+                Thread.Sleep(33);
+            }
+            Check(y.reached, "аудит: по пути сквозь проём — дошёл" + (y.stuck ? " (застрял)" : ""));
+
+            // A walk 3 high with two steps down to the south: going up, the jumps carry no more
+            // than a block; going down, it leaves the top only at the steps and never falls more
+            // than a block.
+            for (int z = 3; z <= 11; z++) for (int x = 11; x <= 13; x++) for (int h = 0; h < (z <= 9 ? 3 : 12 - z); h++)
+                k.ba.SetBlock(c.stone2.Id, c.q.AddCopy(x, h, z));
+            BlockPos top = c.q.AddCopy(12, 3, 4), foot = c.q.AddCopy(12, 0, 14);
+            d.trackOver = true;
+            bool up = y.acn(foot, top, 600, out tr, out drop, ref c, ref d);
+            d.trackOver = false;
+            Trial("на помост по ступеням — дошёл, лишняя высота прыжков " + d.overshoot.ToString("0.0"), up && d.overshoot < 1, tr);
+            d.watchTop = top.Y; d.watchZ0 = c.q.Z;
+            bool down = y.acn(top, foot, 600, out tr, out drop, ref c, ref d);
+            Trial("с помоста — сошёл у ступеней (" + d.leftTopAtZ.ToString("0.0") + "), падал не больше блока (" + drop.ToString("0.0") + ")",
+                down && d.leftTopAtZ >= 9.5 && drop < 1.6, tr);
+
+            // Pairs that must agree, then their timings. Points still holds the last patrol pair.
+            var q2 = new cq { paths = w.Blocks.Where(b => b?.Code != null).Select(b => b.Code.Path).ToList(),
+                codes = w.EntityTypes.Select(t => t.Code).ToList(), pw = k.warrior };
+            Check(q2.abw() == q2.abx(), "аудит: IsLogPath и IsLogPathSplit согласны (брёвен " + q2.abx() + ")");
+            Check(q2.aby() == q2.abz(), "аудит: враждебность из кэша — как вычисленная (враждебных типов " + q2.abz() + ")");
+            Check(Equals(q2.aca(), q2.acb()), "аудит: Points[1] и PointAt(1) — одна точка");
+            Bench("IsLogPathSplit по всем блокам", 20, q2.abw);
+            Bench("IsLogPath по всем блокам", 20, q2.abx);
+            Bench("ComputeEnemyType по всем типам", 20, q2.aby);
+            Bench("CachedEnemyType по всем типам", 20, q2.abz);
+            Bench("Points[1]", 1000, q2.aca);
+            Bench("PointAt(1)", 1000, q2.acb);
+            Bench("Work.Next мельника", 1000, k.abj);
+            Bench("Role мельника", 1000, k.abk);
+            Bench("StationPos мельника", 1000, k.abl);
+
+            // A fight on the second pad: the warrior at its post hits a wolf with each weapon.
+            d.b0 = k.abo(40, 0, ref c);
+            Item sword = w.GetItem(new AssetLocation("game:blade-falx-iron"))
+                ?? w.Items.FirstOrDefault(x => x?.Code != null && x.Tool == EnumTool.Sword);
+            Item spear = w.Items.FirstOrDefault(x => x?.Code != null && x.Tool == EnumTool.Spear);
+            foreach (Item weapon in new[] { sword, spear })
+                if (weapon != null && d.wolfT != null)
+                    Check(y.aco(weapon, weapon.Code.Path, ref d) > 0, "аудит: бой — ратник бьёт волка (" + weapon.Code.Path + ")");
+        }
+        catch (Exception e)
+        {
+            api.Logger.Error("[pelsabex] аудит: ошибка {0}", e);
+            Check(false, "аудит: исключение " + e.GetType().Name);
+        }
+        finally
+        {
+            foreach (EntitySubject s in new[] { k.warrior, k.miller })
+                if (s != null && s.Alive) s.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Internal, Type = EnumDamageType.BluntAttack });
+            Registry.TakeNotices("selftest-audit");
+        }
+
+        // A patrol check; on failure the walk trace goes to the log.
+        void Trial(string what, bool passed, string trace)
+        {
+            Check(passed, "аудит: " + what);
+            if (!passed) api.Logger.Notification("[pelsabex] аудит: {0} — ход {1}", what, trace);
+        }
+        // A route by the mod's own planner from start to end, awaited for about 7 s.
+        List<Vec3d> Plan(Vec3d start, Vec3d end)
+        {
+            k.warrior.Pos.SetPos(start);
+            k.warrior.Pos.Motion.Set(0, 0, 0);
+            var pl = new PathPlanner(k.warrior);
+            List<Vec3d> route = null;
+            bool asked = false;
+            for (int i = 0; i < 200 && !(asked && pl.Poll(out route)); i++)
+            {
+                asked = asked || pl.Request(end, false, 0);
+                Thread.Sleep(33);
+            }
+            return route;
+        }
+    }
+
     sealed partial class cj
     {
         /// <summary>
@@ -99,6 +248,32 @@ public static partial class SelfTest
         internal int abi(ItemSlot x) => x.StackSize;
     }
 
+    /// <summary>
+    /// The audit pad, passed by reference: its corner `q`, the `stone2` it is built of and the
+    /// warrior's duty task `duty2`.
+    /// </summary>
+    struct cm
+    {
+        public BlockPos q;
+        public Block stone2;
+        public AiTaskDuty duty2;
+    }
+    /// <summary>
+    /// The audit's measurements, passed by reference; NaN means not taken yet. `watchTop` is the
+    /// top being watched and `leftTopAtZ` where the warrior left it, from `watchZ0`; `airFrom` and
+    /// `airPeak` follow a jump, and `overshoot` keeps the largest extra height while `trackOver`
+    /// is on. `b0` is the fight pad and `wolfT` its wolf; `partTick` on `partSys` is the entity
+    /// partition pass that Tick runs.
+    /// </summary>
+    struct cn
+    {
+        public EntityProperties wolfT;
+        public double watchTop, leftTopAtZ, watchZ0, airFrom, airPeak, overshoot;
+        public bool trackOver;
+        public BlockPos b0;
+        public MethodInfo partTick;
+        public EntityPartitioning partSys;
+    }
     sealed class ck
     {
         public EntitySubject miller, warrior;
@@ -358,7 +533,7 @@ public static partial class SelfTest
             return hits;
         }
     }
-    sealed partial class da
+    sealed partial class ArenaBench
     {
         public BlockPos at; public IBlockAccessor ba; public Block stone; public IServerWorldAccessor w;
         public int bedN; public Item arrow; public List<EntitySubject> hired; public MethodInfo partTick;
@@ -368,14 +543,13 @@ public static partial class SelfTest
         public EntityProperties drifterT;
         public EntityProperties bearT;
         public Item bow;
-        public Action report, emit;
 
         /// <summary>
         /// Lays a stone floor one block down over X -8 to `sx` and Z -1 to `sz`, and clears ten
         /// layers above it. The margin at X -8 covers the bed column at -6. With `sx`=12 and
         /// `sz`=10 the floor is 21 by 12.
         /// </summary>
-        internal BlockPos acr(int sx, int sz)
+        internal BlockPos Site(int sx, int sz)
         {
             BlockPos o = at.Copy();
             for (int x = -8; x <= sx; x++) for (int z = -1; z <= sz; z++)
@@ -390,14 +564,14 @@ public static partial class SelfTest
         /// Fills the inclusive box relative to `o` with stone. A bound given higher than its
         /// partner leaves that axis empty.
         /// </summary>
-        internal void acs(BlockPos o, int x0, int y0, int z0, int x1, int y1, int z1)
+        internal void Wall(BlockPos o, int x0, int y0, int z0, int x1, int y1, int z1)
               { for (int x = x0; x <= x1; x++) for (int y = y0; y <= y1; y++) for (int z = z0; z <= z1; z++) ba.SetBlock(stone.Id, o.AddCopy(x, y, z)); }
         /// <summary>
         /// The bed goes to `at`+(-6,0,2+3·(`bedN` mod 10)), so the eleventh hire reuses the first
         /// spot. `bedN` advances even when the hire fails. Fight state is reset (`LastFightMs` far
         /// in the past, no `EngagePos`), and any arrows go into slot 17.
         /// </summary>
-        internal EntitySubject acu(string role, BlockPos o, Vec3d stand, Item hand, int arrows = 0)
+        internal EntitySubject Hire(string role, BlockPos o, Vec3d stand, Item hand, int arrows = 0)
         {
             Block b = w.GetBlock(new AssetLocation("pelsabex", "bed-" + role + "-north"));
             BlockPos p = at.AddCopy(-6, 0, 2 + (bedN++ % 10) * 3); ba.SetBlock(b.Id, p);
@@ -421,7 +595,7 @@ public static partial class SelfTest
         /// The yaw is random. A positive `hp` sets the base maximum and current health, while the
         /// default -1 keeps the species' own values.
         /// </summary>
-        internal Entity acv(EntityProperties t, BlockPos o, Vec3d stand, float hp = -1)
+        internal Entity Mob(EntityProperties t, BlockPos o, Vec3d stand, float hp = -1)
         {
             Entity e = w.ClassRegistry.CreateEntity(t);
             e.Pos.SetPos(o.ToVec3d().Add(stand));
@@ -440,7 +614,7 @@ public static partial class SelfTest
         /// listed. Other entities use the first dash-separated part of their code and the id modulo
         /// 1000, so "wolf-male" with id 12345 becomes "wolf#345".
         /// </summary>
-        internal string acw(Entity e) => e is EntitySubject s
+        internal string Name(Entity e) => e is EntitySubject s
             ? s.Role + "#" + (hired.IndexOf(s) + 1) : e.Code.Path.Split('-')[0] + "#" + e.EntityId % 1000;
     }
 }

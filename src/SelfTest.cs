@@ -99,10 +99,26 @@ namespace PelsaBex
                 int groundY = api.World.BlockAccessor.GetTerrainMapheightAt(sp) + 1;
                 basePos = new BlockPos(sp.X - 6, groundY, sp.Z - 6);
                 CombatArena(basePos.AddCopy(20, 0, 20));
-                api.Logger.Notification(
-                    "[pelsabex] самопроверка: готово — да {0}, нет {1}{2}",
-                    ok, fails.Count,
-                    fails.Count > 0 ? ": " + string.Join("; ", fails) : "");
+                Finish();
+            }
+            catch (Exception e) { api.Logger.Error("[pelsabex] самопроверка: ошибка {0}", e); }
+        }
+
+        /// <summary>
+        /// Общая самопроверка: сеть, а кроме режима "net" — ещё аудит с замерами и стенд работы.
+        /// Стенд кончается позже, через выгрузку земли, и итог подводит он сам.
+        /// </summary>
+        static void Run(BlockPos sp)
+        {
+            try
+            {
+                // The same base as RunCombat: spawn minus 6, one block above the terrain.
+                int groundY = api.World.BlockAccessor.GetTerrainMapheightAt(sp) + 1;
+                basePos = new BlockPos(sp.X - 6, groundY, sp.Z - 6);
+                SelfTestNet.Run(api, basePos, Check);
+                if (netOnly) { Finish(); return; }
+                Audit();
+                WorkStand(Finish);
             }
             catch (Exception e) { api.Logger.Error("[pelsabex] самопроверка: ошибка {0}", e); }
         }

@@ -803,3 +803,17 @@ namespace PelsaBex
         }
     }
 }
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>
+    /// Lets the player type FakePlayer.cs emits skip access checks against the named assembly. The
+    /// runtime honours it by name, and the BCL declares no public one. It stands here because
+    /// FakePlayer.cs has a file-scoped namespace and so cannot hold a second one.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+    internal sealed class IgnoresAccessChecksToAttribute : Attribute
+    {
+        public IgnoresAccessChecksToAttribute(string assemblyName) { }
+    }
+}
