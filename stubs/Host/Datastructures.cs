@@ -26,8 +26,11 @@ public partial class JsonObject
         => Token is JArray a ? a.Select(t => new JsonObject(t)).ToArray() : null;
 }
 
+/// <summary>A value kept in an attribute tree.</summary>
+public interface IAttribute { }
+
 /// <summary>Named values of any kind, nested trees included.</summary>
-public partial interface ITreeAttribute
+public partial interface ITreeAttribute : IAttribute
 {
     object this[string key] { get; set; }
     bool HasAttribute(string key);

@@ -22,6 +22,9 @@ public partial class BlockPos : IEquatable<BlockPos>
     public BlockPos DownCopy(int n = 1) => AddCopy(0, -n, 0);
     public BlockPos Up(int n = 1) { Y += n; return this; }
     public BlockPos Down(int n = 1) { Y -= n; return this; }
+    public BlockPos NorthCopy(int n = 1) => AddCopy(0, 0, -n);
+    public Vec3d ToVec3d() => new(X, Y, Z);
+    public double DistanceSqTo(double x, double y, double z) => (X - x) * (X - x) + (Y - y) * (Y - y) + (Z - z) * (Z - z);
 
     public bool Equals(BlockPos o) => o is not null && o.X == X && o.Y == Y && o.Z == Z && o.dimension == dimension;
     public override bool Equals(object o) => o is BlockPos p && Equals(p);
@@ -38,6 +41,24 @@ public partial class Vec3d
     public Vec3d(double x, double y, double z) { X = x; Y = y; Z = z; }
 
     public Vec3d Clone() => new(X, Y, Z);
+    public Vec3d Set(double x, double y, double z) { X = x; Y = y; Z = z; return this; }
+    public Vec3d Set(Vec3d o) => Set(o.X, o.Y, o.Z);
+    public Vec3d Add(double dx, double dy, double dz) { X += dx; Y += dy; Z += dz; return this; }
+    public Vec3d Add(Vec3d o) => Add(o.X, o.Y, o.Z);
+    public double Length() => Math.Sqrt(X * X + Y * Y + Z * Z);
+    public double DistanceTo(Vec3d o) => Math.Sqrt(SquareDistanceTo(o));
+
+    /// <summary>Scales to length 1; a zero vector stays zero.</summary>
+    public Vec3d Normalize()
+    {
+        double l = Length();
+        if (l > 0) { X /= l; Y /= l; Z /= l; }
+        return this;
+    }
+
+    public static Vec3d operator -(Vec3d a, Vec3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
+    public static Vec3d operator +(Vec3d a, Vec3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
+    public static Vec3d operator *(Vec3d a, double f) => new(a.X * f, a.Y * f, a.Z * f);
     public Vec3d AddCopy(double dx, double dy, double dz) => new(X + dx, Y + dy, Z + dz);
     public double SquareDistanceTo(Vec3d o) => (X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y) + (Z - o.Z) * (Z - o.Z);
     public double HorizontalSquareDistanceTo(Vec3d o) => (X - o.X) * (X - o.X) + (Z - o.Z) * (Z - o.Z);
@@ -54,6 +75,32 @@ public partial class Cuboidf
     {
         X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2;
     }
+
+    public Cuboidf Clone() => new(X1, Y1, Z1, X2, Y2, Z2);
+    public Cuboidd ToDouble() => new(X1, Y1, Z1, X2, Y2, Z2);
+}
+
+public class Cuboidd
+{
+    public double X1, Y1, Z1, X2, Y2, Z2;
+
+    public Cuboidd(double x1, double y1, double z1, double x2, double y2, double z2)
+    {
+        X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2;
+    }
+}
+
+/// <summary>A box of whole blocks, corners included.</summary>
+public class Cuboidi
+{
+    public int X1, Y1, Z1, X2, Y2, Z2;
+
+    public Cuboidi(int x1, int y1, int z1, int x2, int y2, int z2)
+    {
+        X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2;
+    }
+
+    public bool Contains(BlockPos p) => p.X >= X1 && p.X <= X2 && p.Y >= Y1 && p.Y <= Y2 && p.Z >= Z1 && p.Z <= Z2;
 }
 
 public static class GameMath

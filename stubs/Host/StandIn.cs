@@ -59,7 +59,7 @@ public partial class World : IWorldAccessor, IBlockAccessor
     public IBlockAccessor BlockAccessor => this;
     public List<EntityProperties> EntityTypes { get; } = new();
     public readonly List<Block> Blocks = new();
-    public readonly List<Entity> Entities = new();
+    public Dictionary<long, Entity> LoadedEntities { get; } = new();
     /// <summary>Sounds and other effects, one line each.</summary>
     public readonly List<string> Log = new();
 
@@ -117,7 +117,7 @@ public partial class World : IWorldAccessor, IBlockAccessor
     {
         var e = new EntityItem { Itemstack = stack, World = this, EntityId = nextEntityId++ };
         e.Pos.X = position.X; e.Pos.Y = position.Y; e.Pos.Z = position.Z;
-        Entities.Add(e);
+        LoadedEntities[e.EntityId] = e;
         Log.Add($"item {stack.Collectible.Code} x{stack.StackSize} dropped at {position}");
         return e;
     }

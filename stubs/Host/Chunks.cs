@@ -1,0 +1,140 @@
+/*
+ * Stand-in for the game's chunk columns: every column counts as loaded until it is unloaded, and
+ * loading one again runs the caller's OnLoaded. A chunk lists the loaded entities standing in it.
+ * Force-loaded columns (KeepLoaded) refuse to unload until released.
+ */
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.MathTools;
+using Vintagestory.StandIn;
+using Vintagestory.API.Common;
+using Vintagestory.API.Server;
+
+namespace Vintagestory.API.Common
+{
+    public partial interface IWorldChunk
+    {
+        Entity[] Entities { get; }
+    }
+
+    public partial interface IWorldAccessor
+    {
+        Dictionary<long, Entity> LoadedEntities { get; }
+    }
+
+    public partial interface IBlockAccessor
+    {
+        /// <summary>Null while the chunk's column is unloaded.</summary>
+        IWorldChunk GetChunkAtBlockPos(BlockPos pos);
+    }
+}
+
+namespace Vintagestory.API.Server
+{
+    public class ChunkLoadOptions
+    {
+        public bool KeepLoaded;
+        public Action OnLoaded;
+    }
+
+    public partial interface IWorldManagerAPI
+    {
+        void LoadChunkColumnPriority(int chunkX, int chunkZ, ChunkLoadOptions options = null);
+        void LoadChunkColumn(int chunkX, int chunkZ, bool keepLoaded = false);
+        void UnloadChunkColumn(int chunkX, int chunkZ);
+        long MapChunkIndex2D(int chunkX, int chunkZ);
+        IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
+        IWorldChunk GetChunk(BlockPos pos);
+    }
+}
+
+namespace Vintagestory.StandIn
+{
+    /// <summary>A 32-block cube of a loaded column.</summary>
+    public class WorldChunk : IWorldChunk
+    {
+        readonly World world;
+        readonly int cx, cy, cz;
+
+        public WorldChunk(World world, int cx, int cy, int cz) { this.world = world; this.cx = cx; this.cy = cy; this.cz = cz; }
+
+        public Entity[] Entities => world.LoadedEntities.Values.Where(e =>
+            (int)Math.Floor(e.Pos.X / GlobalConstants.ChunkSize) == cx && (int)Math.Floor(e.Pos.Y / GlobalConstants.ChunkSize) == cy
+            && (int)Math.Floor(e.Pos.Z / GlobalConstants.ChunkSize) == cz).ToArray();
+    }
+
+    public partial class World
+    {
+        public readonly HashSet<long> UnloadedColumns = new();
+        public readonly HashSet<long> ForceLoaded = new();
+
+        public static long Index2D(int cx, int cz) => ((long)cx << 32) ^ (uint)cz;
+
+        public bool IsLoaded(int cx, int cz) => !UnloadedColumns.Contains(Index2D(cx, cz));
+
+        public IWorldChunk ChunkAt(int cx, int cy, int cz) => IsLoaded(cx, cz) ? new WorldChunk(this, cx, cy, cz) : null;
+
+        public IWorldChunk GetChunkAtBlockPos(BlockPos pos)
+            => ChunkAt(Floor(pos.X), Floor(pos.Y), Floor(pos.Z));
+
+        static int Floor(int v) => (int)Math.Floor(v / (double)GlobalConstants.ChunkSize);
+
+        /// <summary>Entities of unloaded columns, kept until their column loads again.</summary>
+        readonly Dictionary<long, List<Entity>> stored = new();
+
+        /// <summary>Each entity standing in the column leaves the world as unloaded and is kept for its reload.</summary>
+        public void UnloadEntitiesOf(int cx, int cz)
+        {
+            var gone = LoadedEntities.Values.Where(e => Floor((int)Math.Floor(e.Pos.X)) == cx && Floor((int)Math.Floor(e.Pos.Z)) == cz).ToList();
+            foreach (var e in gone)
+            {
+                e.State = EnumEntityState.Despawned;
+                e.OnEntityDespawn(new EntityDespawnData { Reason = EnumDespawnReason.Unload });
+                LoadedEntities.Remove(e.EntityId);
+            }
+            if (gone.Count > 0) stored[Index2D(cx, cz)] = gone;
+        }
+
+        /// <summary>The column's kept entities come back, as loaded from the save.</summary>
+        public void LoadEntitiesOf(int cx, int cz)
+        {
+            if (!stored.Remove(Index2D(cx, cz), out var back)) return;
+            foreach (var e in back)
+            {
+                e.State = EnumEntityState.Active;
+                LoadedEntities[e.EntityId] = e;
+                e.OnEntityLoaded();
+            }
+        }
+
+        /// <summary>Lets a kept-loaded column unload again (the game's own name for it).</summary>
+        public void RemoveChunkColumnFromForceLoadedList(long index2d) => ForceLoaded.Remove(index2d);
+    }
+
+    public partial class ServerApi
+    {
+        public void LoadChunkColumnPriority(int chunkX, int chunkZ, ChunkLoadOptions options = null)
+        {
+            long i = Vintagestory.StandIn.World.Index2D(chunkX, chunkZ);
+            if (HostWorld.UnloadedColumns.Remove(i)) HostWorld.LoadEntitiesOf(chunkX, chunkZ);
+            if (options?.KeepLoaded == true) HostWorld.ForceLoaded.Add(i);
+            options?.OnLoaded?.Invoke();
+        }
+
+        public void LoadChunkColumn(int chunkX, int chunkZ, bool keepLoaded = false)
+            => LoadChunkColumnPriority(chunkX, chunkZ, new ChunkLoadOptions { KeepLoaded = keepLoaded });
+
+        /// <summary>Unloads the column unless it is kept loaded; its entities leave the world as unloaded.</summary>
+        public void UnloadChunkColumn(int chunkX, int chunkZ)
+        {
+            long i = Vintagestory.StandIn.World.Index2D(chunkX, chunkZ);
+            if (HostWorld.ForceLoaded.Contains(i)) return;
+            HostWorld.UnloadedColumns.Add(i);
+            HostWorld.UnloadEntitiesOf(chunkX, chunkZ);
+        }
+
+        public long MapChunkIndex2D(int chunkX, int chunkZ) => Vintagestory.StandIn.World.Index2D(chunkX, chunkZ);
+        public IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ) => HostWorld.ChunkAt(chunkX, chunkY, chunkZ);
+        public IWorldChunk GetChunk(BlockPos pos) => HostWorld.GetChunkAtBlockPos(pos);
+    }
+}
