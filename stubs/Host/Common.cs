@@ -108,6 +108,7 @@ public partial interface IBlockAccessor
     Block GetBlock(BlockPos pos, int layer);
     BlockEntity GetBlockEntity(BlockPos pos);
     void SetBlock(int blockId, BlockPos pos);
+    void SetBlock(int blockId, BlockPos pos, int layer);
     int GetTerrainMapheightAt(BlockPos pos);
 }
 

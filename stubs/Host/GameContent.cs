@@ -48,12 +48,39 @@ public class BlockReinforcement
     public string PlayerUID;
     public int GroupUid;
     public bool Locked;
+    public string LockedByItemCode;
 }
 
-/// <summary>Reinforcement per block position.</summary>
+/// <summary>Reinforcement per block, kept per chunk by the block's index inside its chunk.</summary>
 public class ModSystemBlockReinforcement : ModSystem
 {
-    public readonly Dictionary<BlockPos, BlockReinforcement> ByPos = new();
+    const int Size = 32;
+    readonly Dictionary<(int, int, int, int), Dictionary<int, BlockReinforcement>> byChunk = new();
 
-    public BlockReinforcement GetReinforcment(BlockPos pos) => ByPos.TryGetValue(pos, out var r) ? r : null;
+    static (int, int, int, int) ChunkOf(BlockPos pos)
+        => ((int)Math.Floor(pos.X / (double)Size), (int)Math.Floor(pos.Y / (double)Size), (int)Math.Floor(pos.Z / (double)Size), pos.dimension);
+
+    protected int toLocalIndex(BlockPos pos)
+    {
+        int x = pos.X - (int)Math.Floor(pos.X / (double)Size) * Size, y = pos.Y - (int)Math.Floor(pos.Y / (double)Size) * Size, z = pos.Z - (int)Math.Floor(pos.Z / (double)Size) * Size;
+        return (y * Size + z) * Size + x;
+    }
+
+    protected Dictionary<int, BlockReinforcement> getOrCreateReinforcmentsAt(BlockPos pos)
+    {
+        if (!byChunk.TryGetValue(ChunkOf(pos), out var d)) byChunk[ChunkOf(pos)] = d = new();
+        return d;
+    }
+
+    protected void SaveReinforcments(Dictionary<int, BlockReinforcement> reinforcements, BlockPos pos) => byChunk[ChunkOf(pos)] = reinforcements;
+
+    public BlockReinforcement GetReinforcment(BlockPos pos)
+        => byChunk.TryGetValue(ChunkOf(pos), out var d) && d.TryGetValue(toLocalIndex(pos), out var r) ? r : null;
+
+    public void SetReinforcment(BlockPos pos, BlockReinforcement r) => getOrCreateReinforcmentsAt(pos)[toLocalIndex(pos)] = r;
+
+    public void ClearReinforcement(BlockPos pos)
+    {
+        if (byChunk.TryGetValue(ChunkOf(pos), out var d)) d.Remove(toLocalIndex(pos));
+    }
 }

@@ -90,6 +90,12 @@ public partial class World : IWorldAccessor, IBlockAccessor
     public Block GetBlock(BlockPos pos, int layer)
         => layer == BlockLayersAccess.Fluid ? Blocks[fluid.TryGetValue(pos, out var id) ? id : 0] : GetBlock(pos);
 
+    public void SetBlock(int blockId, BlockPos pos, int layer)
+    {
+        if (layer == BlockLayersAccess.Fluid && blockId == 0) fluid.Remove(pos);
+        else SetBlock(blockId, pos);
+    }
+
     public void SetBlock(int blockId, BlockPos pos)
     {
         var layer = Blocks[blockId].IsLiquid() ? fluid : solid;
