@@ -80,7 +80,7 @@ public class PathPlanner
     /// <summary> True while a search is in progress — so a reader of the state can hold off rather than ask again. </summary>
     public bool Busy => task != null;
 
-    internal static bool TakeBudget(IWorldAccessor w, bool deep)
+    internal static bool TakeBudget(IWorldAccessor w, bool deep = false)
     {
         // For example, after 10 requests in second 42 the 11th is deferred until
         // ElapsedMilliseconds reaches 43000. Deep requests also count toward the general limit.
@@ -91,9 +91,9 @@ public class PathPlanner
         return true;
     }
 
-    public bool Request(Vec3d target, bool deep, int tolerance)
+    public bool Request(Vec3d target, bool saidHint, int pad = 1)
     {
-        return Request(target, deep, tolerance, false, StepFall);
+        return Request(target, saidHint, pad, false, StepFall);
     }
 
     private bool Request(Vec3d target, bool deep, int tolerance, bool tall, int fall)

@@ -32,7 +32,7 @@ public partial class DamageSource
     public Entity GetCauseEntity() => CauseEntity ?? SourceEntity;
 }
 
-public enum EnumDamageSource { Block, Player, Fall, Drown, Revive, Void, Explosion, Machine, Unknown, Internal, Entity, Weather }
+public enum EnumDamageSource { Block, Player, Fall, Drown, Revive, Void, Suicide, Explosion, Machine, Unknown, Internal, Entity, Weather }
 
 public enum EnumDamageType { Gravity, Fire, BluntAttack, SlashingAttack, PiercingAttack, Suffocation, Heal, Poison, Hunger, Crushing, Frost, Electricity, Heat, Injury }
 

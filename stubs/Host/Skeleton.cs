@@ -3,7 +3,6 @@ namespace Vintagestory.API.Common
 {
     public enum EnumMergePriority { AutoMerge, DirectMerge, ConfirmedMerge }
     public enum EnumCharacterDressType { Unknown = -1, Foot, Hand, Shoulder, UpperBody, LowerBody, UpperBodyOver, Neck, Head, Face, Emblem, Waist, ArmorHead, ArmorBody, ArmorLegs }
-    public interface IWorldPlayerData { }
     public interface IPlayerRole { }
     public class PlayerSpawnPos { }
     public class Entitlement { }
@@ -20,7 +19,6 @@ namespace Vintagestory.API.Common
     public enum EnumDespawnReason { Death, Combusted, OutOfRange, PickedUp, Unload, Disconnect, Expire, Removed }
     public enum EnumEntityState { Active, Inactive, Despawned }
     public enum EnumTool { Knife, Pickaxe, Axe, Sword, Shovel, Hammer, Spear, Bow, Shears, Sickle, Hoe, Saw, Chisel, Scythe, Sling, Wrench, Probe, Meter, Drill, Mace, Polearm, Halberd, Javelin, Crossbow, Firearm }
-    public interface IProjectile { }
     public class TextCommandResult { }
 }
 namespace Vintagestory.API.Datastructures
@@ -35,7 +33,6 @@ namespace Vintagestory.API.MathTools
 namespace Vintagestory.API.Server
 {
     public interface IServerWorldAccessor : Vintagestory.API.Common.IWorldAccessor { }
-    public interface IServerNetworkChannel { }
     public static class Privilege { public const string useblock = "useblock", buildblocks = "build", chat = "chat", controlserver = "controlserver"; }
 }
 namespace Vintagestory.API.Client
@@ -45,19 +42,12 @@ namespace Vintagestory.API.Client
 }
 namespace Vintagestory.GameContent
 {
-    public class AiTaskManager { }
-    public class EntityBehaviorControlledPhysics { }
     public class EntityDressedHumanoid : Vintagestory.API.Common.EntityHumanoid { }
-    public class EntityPartitioning { }
     public class BlockEntityQuern { }
-    public class PathTraverserBase { }
-    public class PathfinderTask { }
     public class EntityShapeRenderer { }
 }
 namespace Vintagestory.Essentials
 {
-    public class PathfindingAsync { }
-    public class WaypointsTraverser { }
 }
 namespace Vintagestory.ServerMods
 {

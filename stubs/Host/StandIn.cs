@@ -15,7 +15,7 @@ using Vintagestory.GameContent;
 namespace Vintagestory.StandIn;
 
 /// <summary>Keeps every line; echoes them to the console when Echo is set.</summary>
-public class HostLogger : ILogger
+public partial class HostLogger : ILogger
 {
     public readonly List<string> Lines = new();
     public bool Echo;

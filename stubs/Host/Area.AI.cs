@@ -1,0 +1,505 @@
+/*
+ * Members the AI tasks and path planning need on shared stand-in types: the world's clock, dice,
+ * calendar, entity queries, ray trace, climate and entity spawning; vector arithmetic; weapon and
+ * armour reading on collectibles; damage angles; players' modes and connection; server tick
+ * listeners and network sends; and the behaviour hooks through which the task AI is ticked and
+ * notified.
+ */
+using Newtonsoft.Json.Linq;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.StandIn;
+
+namespace Vintagestory.API.Common
+{
+    public delegate bool ActionConsumable<T>(T t);
+    public delegate bool ActionBoolReturn<T>(T t);
+    /// <summary>True when the block at pos counts for a ray trace.</summary>
+    public delegate bool BlockFilter(BlockPos pos, Block block);
+    /// <summary>True when the entity counts for a ray trace.</summary>
+    public delegate bool EntityFilter(Entity e);
+
+    public partial interface IWorldAccessor
+    {
+        /// <summary>Milliseconds of game time since the world started; the tick loop advances it.</summary>
+        long ElapsedMilliseconds { get; }
+        Random Rand { get; }
+        IGameCalendar Calendar { get; }
+        IClassRegistryAPI ClassRegistry { get; }
+        Entity GetNearestEntity(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
+        Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
+        Entity GetEntityById(long entityId);
+        IPlayer PlayerByUid(string playerUid);
+        EntityProperties GetEntityType(AssetLocation entityCode);
+        void SpawnPriorityEntity(Entity entity);
+        void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null);
+        void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+    }
+
+    public partial interface IBlockAccessor
+    {
+        ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues);
+    }
+
+    public enum EnumGetClimateMode { WorldGenValues, NowValues, ForSuppliedDateValues, ForSuppliedDate_TemperatureOnly }
+
+    public class ClimateCondition
+    {
+        public float Temperature;
+    }
+
+    public partial interface IGameCalendar
+    {
+        /// <summary>Game hours since the world began.</summary>
+        double TotalHours { get; }
+    }
+
+    public partial interface IClassRegistryAPI
+    {
+        Entity CreateEntity(EntityProperties entityType);
+    }
+
+    public partial interface ILogger
+    {
+        void Debug(string format, params object[] args);
+    }
+
+    public partial interface IModLoader
+    {
+        /// <summary>With inheritance, a system of a subclass of T also counts.</summary>
+        T GetModSystem<T>(bool withInheritance) where T : ModSystem;
+    }
+
+    public partial interface IWorldPlayerData
+    {
+        EnumGameMode CurrentGameMode { get; }
+    }
+
+    public partial interface IPlayer
+    {
+        IWorldPlayerData WorldData { get; }
+    }
+
+    public partial class EntityControls
+    {
+        public bool Jump;
+    }
+
+    public partial class EntityPlayer
+    {
+        /// <summary>The player this entity belongs to.</summary>
+        public IPlayer Player => World?.PlayerByUid(PlayerUID);
+    }
+
+    /// <summary>A shape reference; an item's alternates are its draw stages.</summary>
+    public class CompositeShape
+    {
+        public AssetLocation Base;
+        public CompositeShape[] Alternates;
+    }
+
+    /// <summary>Armour: whether a slot's piece is armour and how it protects.</summary>
+    public interface IWearableStatsSupplier
+    {
+        bool IsArmorType(ItemSlot slot);
+        ProtectionModifiers GetProtectionModifiers(ItemSlot slot);
+    }
+
+    public class ProtectionModifiers
+    {
+        public float RelativeProtection, FlatDamageReduction;
+        public int ProtectionTier;
+        public float[] PerTierRelativeProtectionLoss = { 0, 0 }, PerTierFlatDamageReductionLoss = { 0, 0 };
+        public bool HighDamageTierResistant;
+    }
+
+    public partial class CollectibleObject
+    {
+        public float AttackPower = 0.5f;
+        public float AttackRange = 1.5f;
+        public int ToolTier;
+        public EnumTool? Tool;
+        /// <summary>Uses before it breaks; 0 for things that do not wear.</summary>
+        public int Durability;
+        public string HeldTpHitAnimation = "breaktool";
+        /// <summary>The code's variant groups, e.g. material → flint.</summary>
+        public Dictionary<string, string> Variant = new();
+
+        public virtual float GetAttackPower(ItemStack withItemStack) => AttackPower;
+        public virtual float GetAttackRange(ItemStack withItemStack) => AttackRange;
+        public virtual int GetToolTier(ItemSlot slot) => ToolTier;
+        public virtual string GetHeldTpHitAnimation(ItemSlot slot, Entity forEntity) => HeldTpHitAnimation;
+        /// <summary>The damage this item deals to that target; no type bonuses here.</summary>
+        public virtual float GetDamageToEntity(float baseDamage, Entity target, ItemStack stack, ref bool affected) => baseDamage;
+        public T GetCollectibleInterface<T>() where T : class => this as T;
+        public virtual int GetRemainingDurability(ItemStack itemstack) => itemstack.Attributes.GetInt("durability", Durability);
+
+        /// <summary>A weapon that wears loses one use per hit.</summary>
+        public virtual void OnAttackingWith(IWorldAccessor world, Entity byEntity, Entity attackedEntity, ItemSlot itemslot)
+        {
+            if (Durability > 0) DamageItem(world, byEntity, itemslot);
+        }
+
+        /// <summary>Takes uses off the stack; at zero it is gone.</summary>
+        public virtual void DamageItem(IWorldAccessor world, Entity byEntity, ItemSlot itemslot, int amount = 1, bool destroyOnZero = true)
+        {
+            var stack = itemslot.Itemstack;
+            if (stack == null || Durability <= 0) return;
+            int left = GetRemainingDurability(stack) - amount;
+            stack.Attributes.SetInt("durability", Math.Max(0, left));
+            if (left <= 0 && destroyOnZero) itemslot.Itemstack = null;
+            itemslot.MarkDirty();
+        }
+    }
+
+    public partial class Item
+    {
+        public CompositeShape Shape;
+    }
+
+    public partial class ItemStack
+    {
+        public JsonObject ItemAttributes => Collectible?.Attributes;
+    }
+
+    public partial class ItemSlot
+    {
+        /// <summary>Removes up to quantity from the slot and returns it as a stack.</summary>
+        public virtual ItemStack TakeOut(int quantity)
+        {
+            if (Itemstack == null) return null;
+            if (quantity >= Itemstack.StackSize)
+            {
+                var all = Itemstack;
+                Itemstack = null;
+                return all;
+            }
+            var part = Itemstack.Clone();
+            part.StackSize = quantity;
+            Itemstack.StackSize -= quantity;
+            return part;
+        }
+    }
+
+    public partial class AssetLocation
+    {
+        public AssetLocation WithPathPrefixOnce(string prefix)
+        {
+            if (!Path.StartsWith(prefix)) Path = prefix + Path;
+            return this;
+        }
+
+        public AssetLocation WithPathAppendixOnce(string appendix)
+        {
+            if (!Path.EndsWith(appendix)) Path += appendix;
+            return this;
+        }
+    }
+
+    public partial class AnimationMetaData
+    {
+        /// <summary>Fills what a config left out: the animation defaults to the code.</summary>
+        public AnimationMetaData Init()
+        {
+            Animation ??= Code;
+            return this;
+        }
+    }
+
+    public partial class DamageSource
+    {
+        public Vec3d SourcePos;
+        public float KnockbackStrength = 1;
+
+        /// <summary>Yaw and pitch from the attacked position toward the source; false when the source has no position.</summary>
+        public bool GetAttackAngle(Vec3d attackedPos, ref double attackYaw, ref double attackPitch)
+        {
+            var from = SourceEntity?.Pos.XYZ ?? SourcePos;
+            if (from == null) return false;
+            double dx = from.X - attackedPos.X, dy = from.Y - attackedPos.Y, dz = from.Z - attackedPos.Z;
+            attackYaw = Math.Atan2(dx, dz);
+            attackPitch = Math.Atan2(dy, Math.Sqrt(dx * dx + dz * dz));
+            return true;
+        }
+    }
+}
+
+namespace Vintagestory.API.Common.Entities
+{
+    public partial class EntityPos
+    {
+        public void SetPosWithDimension(Vec3d pos) => SetPos(pos);
+
+        /// <summary>A copy moved offset blocks backward from where it faces.</summary>
+        public EntityPos BehindCopy(double offset)
+        {
+            var c = Copy();
+            c.X -= Math.Sin(Yaw) * offset;
+            c.Z -= Math.Cos(Yaw) * offset;
+            return c;
+        }
+    }
+
+    public partial class Entity
+    {
+        /// <summary>Passes a notice (e.g. "seekEntity") to every behaviour.</summary>
+        public virtual void Notify(string key, object data)
+        {
+            foreach (var b in SidedBehaviors.ToList()) b.Notify(key, data);
+        }
+    }
+
+    public abstract partial class EntityBehavior
+    {
+        public virtual void OnGameTick(float deltaTime) { }
+        public virtual void Notify(string key, object data) { }
+    }
+}
+
+namespace Vintagestory.API.MathTools
+{
+    public partial class Vec3d
+    {
+        public Vec3d Set(double x, double y, double z) { X = x; Y = y; Z = z; return this; }
+        /// <summary>Adds in place and returns this vector.</summary>
+        public Vec3d Add(double dx, double dy, double dz) { X += dx; Y += dy; Z += dz; return this; }
+        public double Length() => Math.Sqrt(LengthSq());
+        public double LengthSq() => X * X + Y * Y + Z * Z;
+        public double Dot(Vec3d o) => X * o.X + Y * o.Y + Z * o.Z;
+        public double DistanceTo(Vec3d o) => Math.Sqrt(SquareDistanceTo(o));
+
+        /// <summary>Scales in place to length 1 (a zero vector stays zero) and returns this vector.</summary>
+        public Vec3d Normalize()
+        {
+            double l = Length();
+            if (l > 0) { X /= l; Y /= l; Z /= l; }
+            return this;
+        }
+
+        public static Vec3d operator +(Vec3d a, Vec3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
+        public static Vec3d operator -(Vec3d a, Vec3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
+        public static Vec3d operator *(Vec3d a, double f) => new(a.X * f, a.Y * f, a.Z * f);
+    }
+
+    public partial class BlockPos
+    {
+        public Vec3d ToVec3d() => new(X, Y, Z);
+    }
+
+    public partial class Cuboidf
+    {
+        public float XSize => X2 - X1;
+        public Cuboidf Clone() => new(X1, Y1, Z1, X2, Y2, Z2);
+    }
+
+    /// <summary>A vector as a value, for ballistic sums.</summary>
+    public struct FastVec3d
+    {
+        public double X, Y, Z;
+        public FastVec3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+    }
+}
+
+namespace Vintagestory.API.Datastructures
+{
+    public partial class JsonObject
+    {
+        public bool AsBool(bool defaultValue = false) => Token is JValue v && v.Type == JTokenType.Boolean ? (bool)v : defaultValue;
+        public double AsDouble(double defaultValue = 0)
+            => Token is JValue v && (v.Type == JTokenType.Float || v.Type == JTokenType.Integer) ? (double)v : defaultValue;
+        public int AsInt(int defaultValue = 0)
+            => Token is JValue v && (v.Type == JTokenType.Float || v.Type == JTokenType.Integer) ? (int)v : defaultValue;
+    }
+}
+
+namespace Vintagestory.API.Server
+{
+    public partial interface ICoreServerAPI
+    {
+        IServerEventAPI Event { get; }
+    }
+
+    public partial interface IServerEventAPI
+    {
+        long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
+    }
+
+    public partial interface IServerPlayer
+    {
+        Vintagestory.API.Common.EnumClientState ConnectionState { get; }
+    }
+
+    public partial interface IServerNetworkChannel
+    {
+        void SendPacket<T>(T message, params IServerPlayer[] players);
+    }
+}
+
+namespace Vintagestory.StandIn
+{
+    public partial class World
+    {
+        public long ElapsedMilliseconds { get; set; }
+        public Random Rand { get; } = new();
+        public IGameCalendar Calendar => calendar ??= new GameCalendar(this);
+        GameCalendar calendar;
+        public IClassRegistryAPI ClassRegistry { get; } = new EntityClassRegistry();
+        /// <summary>The temperature everywhere, in °C.</summary>
+        public float Temperature = 15;
+
+        /// <summary>The world's entities and the players' entities.</summary>
+        IEnumerable<Entity> AllEntities()
+        {
+            var players = (Api as ServerApi)?.Players.Select(p => (Entity)p.Entity).Where(e => e != null && !Entities.Contains(e)) ?? Enumerable.Empty<Entity>();
+            return Entities.Concat(players).ToList();
+        }
+
+        IEnumerable<Entity> Around(Vec3d p, float hor, float ver, ActionConsumable<Entity> matches)
+            => AllEntities().Where(e => e.Pos.HorDistanceTo(p) <= hor && Math.Abs(e.Pos.Y - p.Y) <= ver && (matches == null || matches(e)));
+
+        public Entity GetNearestEntity(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null)
+            => Around(position, horRange, vertRange, matches).OrderBy(e => e.Pos.SquareDistanceTo(position)).FirstOrDefault();
+
+        public Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null)
+            => Around(position, horRange, vertRange, matches).ToArray();
+
+        public Entity GetEntityById(long entityId) => AllEntities().FirstOrDefault(e => e.EntityId == entityId);
+
+        public IPlayer PlayerByUid(string playerUid) => (Api as ServerApi)?.Players.FirstOrDefault(p => p.PlayerUID == playerUid);
+
+        public EntityProperties GetEntityType(AssetLocation entityCode) => EntityTypes.FirstOrDefault(t => t.Code.Equals(entityCode));
+
+        /// <summary>Gives the entity an id, initialises it from its type and adds it to the world.</summary>
+        public void SpawnPriorityEntity(Entity entity)
+        {
+            entity.EntityId = nextEntityId++;
+            entity.World = this;
+            if (entity.Properties != null) entity.Initialize(entity.Properties, Api, 0);
+            Entities.Add(entity);
+            entity.OnEntitySpawn();
+        }
+
+        /// <summary>
+        /// Walks the line in 1/20 block steps; the first block the filter accepts (by default one
+        /// with collision boxes) or entity box the filter accepts (by default any) is the hit.
+        /// </summary>
+        public void RayTraceForSelection(Vec3d fromPos, Vec3d toPos, ref BlockSelection blockSelection, ref EntitySelection entitySelection, BlockFilter bfilter = null, EntityFilter efilter = null)
+        {
+            var d = toPos - fromPos;
+            int steps = Math.Max(1, (int)(d.Length() * 20));
+            var ents = AllEntities().Where(e => efilter == null || efilter(e)).ToList();
+            BlockPos last = null;
+            for (int i = 0; i <= steps; i++)
+            {
+                var p = fromPos + d * ((double)i / steps);
+                var cell = new BlockPos((int)Math.Floor(p.X), (int)Math.Floor(p.Y), (int)Math.Floor(p.Z));
+                if (!cell.Equals(last))
+                {
+                    last = cell;
+                    var b = GetBlock(cell);
+                    if (bfilter != null ? bfilter(cell, b) : b.GetCollisionBoxes(this, cell) is { Length: > 0 })
+                    {
+                        blockSelection = new BlockSelection { Position = cell, HitPosition = p };
+                        return;
+                    }
+                }
+                var hit = ents.FirstOrDefault(e => p.X >= e.Pos.X + e.SelectionBox.X1 && p.X <= e.Pos.X + e.SelectionBox.X2
+                    && p.Y >= e.Pos.Y + e.SelectionBox.Y1 && p.Y <= e.Pos.Y + e.SelectionBox.Y2
+                    && p.Z >= e.Pos.Z + e.SelectionBox.Z1 && p.Z <= e.Pos.Z + e.SelectionBox.Z2);
+                if (hit != null)
+                {
+                    entitySelection = new EntitySelection { Entity = hit, Position = p };
+                    return;
+                }
+            }
+        }
+
+        public void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
+            => Log.Add($"sound {location} at entity {atEntity.EntityId}");
+
+        public ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues) => new() { Temperature = Temperature };
+    }
+
+    /// <summary>Game time from the world clock: one game hour per two real minutes, from StartHours.</summary>
+    public partial class GameCalendar : IGameCalendar
+    {
+        readonly World world;
+        public double StartHours;
+        public const double MsPerHour = 120_000;
+
+        public GameCalendar(World world) { this.world = world; }
+
+        public double TotalHours => StartHours + world.ElapsedMilliseconds / MsPerHour;
+    }
+
+    /// <summary>Entity classes by the class name an entity type names.</summary>
+    public partial class EntityClassRegistry : IClassRegistryAPI
+    {
+        public readonly Dictionary<string, Type> EntityClasses = new() { ["EntityProjectile"] = typeof(Vintagestory.GameContent.EntityProjectile) };
+
+        /// <summary>A new entity of the type's class, not yet in a world; null for an unknown class.</summary>
+        public Entity CreateEntity(EntityProperties entityType)
+        {
+            if (entityType.Class == null || !EntityClasses.TryGetValue(entityType.Class, out var t)) return null;
+            var e = (Entity)Activator.CreateInstance(t);
+            e.Properties = entityType;
+            e.Code = entityType.Code;
+            return e;
+        }
+    }
+
+    public partial class HostLogger
+    {
+        public void Debug(string format, params object[] args) => Add("Debug", format, args);
+    }
+
+    public class WorldPlayerData : IWorldPlayerData
+    {
+        public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
+    }
+
+    public partial class ServerPlayer
+    {
+        public IWorldPlayerData WorldData { get; set; } = new WorldPlayerData();
+        public EnumClientState ConnectionState { get; set; } = EnumClientState.Playing;
+    }
+
+    /// <summary>Tick listeners; the host's tick loop calls Tick with the world clock.</summary>
+    public partial class ServerEvents : IServerEventAPI
+    {
+        readonly List<(long id, Action<float> action, int interval, long next)> listeners = new();
+        long lastNow;
+        long nextId = 1;
+
+        public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)
+        {
+            listeners.Add((nextId, onGameTick, millisecondInterval, lastNow + millisecondInterval + initialDelayOffsetMs));
+            return nextId++;
+        }
+
+        /// <summary>Runs every listener whose time has come, passing the seconds since its last run.</summary>
+        public void Tick(long nowMs)
+        {
+            lastNow = nowMs;
+            for (int i = 0; i < listeners.Count; i++)
+            {
+                var l = listeners[i];
+                if (nowMs < l.next) continue;
+                listeners[i] = (l.id, l.action, l.interval, nowMs + l.interval);
+                l.action((nowMs - l.next + l.interval) / 1000f);
+            }
+        }
+    }
+
+    public partial class ServerApi
+    {
+        public readonly ServerEvents HostEvents = new();
+        public IServerEventAPI Event => HostEvents;
+
+        public T GetModSystem<T>(bool withInheritance) where T : ModSystem
+            => (T)Systems.FirstOrDefault(s => withInheritance ? s is T : s.GetType() == typeof(T));
+    }
+}

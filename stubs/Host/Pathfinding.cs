@@ -1,0 +1,236 @@
+/*
+ * Stand-in for the game's path finding (Vintagestory.Essentials): a search task over the cells a
+ * body can stand in, the system that runs such tasks, and the traverser that walks an entity
+ * along the found waypoints. No physics: the traverser moves the entity's position itself.
+ */
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.MathTools;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Common
+{
+    public enum EnumAICreatureType { Default, LandCreature, Humanoid, HeightOnly, Climber, Swimmer }
+}
+
+namespace Vintagestory.GameContent
+{
+    /// <summary>One search from a start cell to a target cell; the system fills waypoints and sets Finished.</summary>
+    public class PathfinderTask
+    {
+        public BlockPos startBlockPos, targetBlockPos;
+        /// <summary>How far from the start the search may roam horizontally; negative for no limit.</summary>
+        public float maxRange;
+        public int maxFallHeight;
+        public float stepHeight;
+        public Cuboidf collisionBox;
+        public int searchDepth;
+        public int mhdistanceTolerance;
+        public EnumAICreatureType CreatureType;
+
+        /// <summary>Cell centres from after the start to the goal, or null when no path was found.</summary>
+        public List<Vec3d> waypoints;
+        public volatile bool Finished;
+
+        public PathfinderTask(BlockPos startBlockPos, BlockPos targetBlockPos, float maxRange, int maxFallHeight, float stepHeight,
+            Cuboidf collisionBox, int searchDepth, int mhdistanceTolerance = 0, EnumAICreatureType creatureType = EnumAICreatureType.Default)
+        {
+            this.startBlockPos = startBlockPos; this.targetBlockPos = targetBlockPos; this.maxRange = maxRange;
+            this.maxFallHeight = maxFallHeight; this.stepHeight = stepHeight; this.collisionBox = collisionBox;
+            this.searchDepth = searchDepth; this.mhdistanceTolerance = mhdistanceTolerance; CreatureType = creatureType;
+        }
+    }
+}
+
+namespace Vintagestory.Essentials
+{
+    /// <summary>
+    /// Runs enqueued path searches. Here each search runs at once when it is enqueued, so a task
+    /// is Finished when EnqueuePathfinderTask returns; callers poll it as they would the game's.
+    /// </summary>
+    public class PathfindingAsync : ModSystem
+    {
+        ICoreAPI api;
+
+        public override bool ShouldLoad(EnumAppSide forSide) => forSide == EnumAppSide.Server;
+        public override void Start(ICoreAPI api) { this.api = api; }
+
+        public void EnqueuePathfinderTask(PathfinderTask task)
+        {
+            task.waypoints = FindPath(api.World.BlockAccessor, task);
+            task.Finished = true;
+        }
+
+        /// <summary>A cell stops a body when its block has collision boxes; doors let a humanoid through.</summary>
+        static bool Free(IBlockAccessor ba, BlockPos p, bool humanoid)
+        {
+            var b = ba.GetBlock(p);
+            if (b.GetCollisionBoxes(ba, p) is not { Length: > 0 }) return true;
+            return humanoid && (b is BlockBaseDoor || ba.GetBlockEntity(p)?.GetBehavior<BEBehaviorDoor>() != null);
+        }
+
+        static bool Solid(IBlockAccessor ba, BlockPos p) => ba.GetBlock(p).GetCollisionBoxes(ba, p) is { Length: > 0 };
+
+        /// <summary>Solid floor below and room for the body's height.</summary>
+        static bool Standable(IBlockAccessor ba, BlockPos p, int height, bool humanoid)
+        {
+            if (!Solid(ba, p.DownCopy()) && !ba.GetBlock(p, BlockLayersAccess.Fluid).IsLiquid()) return false;
+            for (int i = 0; i < height; i++) if (!Free(ba, p.UpCopy(i), humanoid)) return false;
+            return true;
+        }
+
+        static int Dist(BlockPos a, BlockPos b) => Math.Abs(a.X - b.X) + Math.Abs(a.Y - b.Y) + Math.Abs(a.Z - b.Z);
+
+        /// <summary>A* over standable cells: 4 directions, up one step, down as far as maxFallHeight.</summary>
+        public static List<Vec3d> FindPath(IBlockAccessor ba, PathfinderTask t)
+        {
+            int height = Math.Max(1, (int)Math.Ceiling(t.collisionBox.Y2 - t.collisionBox.Y1 - 0.01));
+            bool humanoid = t.CreatureType == EnumAICreatureType.Humanoid;
+            int up = Math.Max(1, (int)t.stepHeight), fall = Math.Max(1, t.maxFallHeight);
+            var start = t.startBlockPos.Copy();
+            var came = new Dictionary<BlockPos, BlockPos> { [start] = null };
+            var cost = new Dictionary<BlockPos, int> { [start] = 0 };
+            var open = new PriorityQueue<BlockPos, int>();
+            open.Enqueue(start, Dist(start, t.targetBlockPos));
+            int expanded = 0;
+            while (open.TryDequeue(out var cur, out _) && expanded++ < t.searchDepth)
+            {
+                if (Dist(cur, t.targetBlockPos) <= t.mhdistanceTolerance) return Trace(came, cur);
+                foreach (var (dx, dz) in new[] { (1, 0), (-1, 0), (0, 1), (0, -1) })
+                {
+                    for (int dy = up; dy >= -fall; dy--)
+                    {
+                        var n = cur.AddCopy(dx, dy, dz);
+                        if (t.maxRange >= 0 && Math.Abs(n.X - start.X) + Math.Abs(n.Z - start.Z) > t.maxRange) break;
+                        // Rising needs head room above the current cell; a drop ends at the first cell that is not free.
+                        if (dy > 0) { if (!Free(ba, cur.UpCopy(height), humanoid) || !Standable(ba, n, height, humanoid)) continue; }
+                        else if (!Free(ba, n, humanoid)) break;
+                        else if (!Standable(ba, n, height, humanoid)) continue;
+                        int c = cost[cur] + 1 + Math.Abs(dy);
+                        if (!cost.TryGetValue(n, out int old) || c < old)
+                        {
+                            cost[n] = c; came[n] = cur;
+                            open.Enqueue(n, c + Dist(n, t.targetBlockPos));
+                        }
+                        if (dy <= 0) break;
+                    }
+                }
+            }
+            return null;
+        }
+
+        static List<Vec3d> Trace(Dictionary<BlockPos, BlockPos> came, BlockPos end)
+        {
+            var path = new List<Vec3d>();
+            for (var p = end; p != null && came[p] != null; p = came[p]) path.Add(new Vec3d(p.X + 0.5, p.Y, p.Z + 0.5));
+            if (path.Count == 0) path.Add(new Vec3d(end.X + 0.5, end.Y, end.Z + 0.5));
+            path.Reverse();
+            return path;
+        }
+    }
+
+    /// <summary>Walks an entity toward a target; the task AI ticks it.</summary>
+    public abstract class PathTraverserBase
+    {
+        protected EntityAgent entity;
+        public Vec3d CurrentTarget = new();
+        public bool Active;
+
+        protected PathTraverserBase(EntityAgent entity) { this.entity = entity; }
+
+        public abstract bool WalkTowards(Vec3d target, float movingSpeed, float targetDistance, Action OnGoalReached, Action OnStuck);
+        public abstract void FollowRoute(List<Vec3d> route, float movingSpeed, float targetDistance, Action OnGoalReached, Action OnStuck);
+        public abstract void OnGameTick(float dt);
+        public virtual void Stop() { Active = false; }
+    }
+
+    /// <summary>
+    /// Moves the entity's position toward each waypoint in turn at its speed (blocks per 1/60 s).
+    /// A step into a wall is refused, a one-block ledge is climbed; two seconds without progress
+    /// count as stuck.
+    /// </summary>
+    public class WaypointsTraverser : PathTraverserBase
+    {
+        private List<Vec3d> waypoints = new();
+        private Vec3d desiredTarget;
+        int index;
+        float movingSpeed, targetDistance;
+        Action onGoal, onStuck;
+        double bestDist;
+        float stuckSec;
+
+        public WaypointsTraverser(EntityAgent entity) : base(entity) { }
+
+        public override bool WalkTowards(Vec3d target, float movingSpeed, float targetDistance, Action OnGoalReached, Action OnStuck)
+        {
+            desiredTarget = target.Clone();
+            FollowRoute(new List<Vec3d> { target.Clone() }, movingSpeed, targetDistance, OnGoalReached, OnStuck);
+            return true;
+        }
+
+        public override void FollowRoute(List<Vec3d> route, float movingSpeed, float targetDistance, Action OnGoalReached, Action OnStuck)
+        {
+            waypoints = route;
+            desiredTarget ??= route[^1];
+            index = 0;
+            this.movingSpeed = movingSpeed; this.targetDistance = targetDistance;
+            onGoal = OnGoalReached; onStuck = OnStuck;
+            CurrentTarget.Set(route[0].X, route[0].Y, route[0].Z);
+            bestDist = double.MaxValue; stuckSec = 0;
+            Active = true;
+        }
+
+        public override void Stop()
+        {
+            Active = false;
+            desiredTarget = null;
+            entity.Controls.WalkVector.Set(0, 0, 0);
+        }
+
+        public override void OnGameTick(float dt)
+        {
+            if (!Active) return;
+            var pos = entity.Pos;
+            double dx = CurrentTarget.X - pos.X, dy = CurrentTarget.Y - pos.Y, dz = CurrentTarget.Z - pos.Z;
+            double dist = Math.Sqrt(dx * dx + dy * dy + dz * dz);
+            double step = movingSpeed * dt * 60 * GlobalConstants.OverallSpeedMultiplier;
+            bool last = index >= waypoints.Count - 1;
+            if (last ? dist <= Math.Max(targetDistance, 0.05) : dist <= Math.Max(step, 0.15))
+            {
+                if (last) { var g = onGoal; Stop(); g?.Invoke(); return; }
+                index++;
+                CurrentTarget.Set(waypoints[index].X, waypoints[index].Y, waypoints[index].Z);
+                bestDist = double.MaxValue; stuckSec = 0;
+                return;
+            }
+            double f = Math.Min(1, step / dist);
+            Move(pos.X + dx * f, pos.Y + dy * f, pos.Z + dz * f);
+            pos.Yaw = (float)Math.Atan2(dx, dz);
+            entity.Controls.WalkVector.Set(dx * f, 0, dz * f);
+
+            if (dist < bestDist - 0.01) { bestDist = dist; stuckSec = 0; }
+            else if ((stuckSec += dt) > 2)
+            {
+                var s = onStuck; Stop(); s?.Invoke();
+            }
+        }
+
+        /// <summary>Takes the new position unless the body would stand in a solid block; a ledge of one block is stepped onto.</summary>
+        void Move(double x, double y, double z)
+        {
+            var ba = entity.World.BlockAccessor;
+            var feet = new BlockPos((int)Math.Floor(x), (int)Math.Floor(y + 0.01), (int)Math.Floor(z), entity.Pos.Dimension);
+            bool Blocked(BlockPos p) => ba.GetBlock(p).GetCollisionBoxes(ba, p) is { Length: > 0 }
+                && ba.GetBlockEntity(p)?.GetBehavior<BEBehaviorDoor>() is not { Opened: true };
+            entity.CollidedHorizontally = false;
+            if (Blocked(feet.UpCopy()) || (Blocked(feet) && Blocked(feet.UpCopy(2))))
+            {
+                entity.CollidedHorizontally = true;
+                return;
+            }
+            if (Blocked(feet)) y = feet.Y + 1;
+            entity.Pos.SetPos(x, y, z);
+        }
+    }
+}

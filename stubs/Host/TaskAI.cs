@@ -1,0 +1,151 @@
+/*
+ * Stand-in for the game's creature AI host (Vintagestory.GameContent): the registry of AI task
+ * classes by code, the manager that picks and runs tasks per slot every tick, the entity behaviour
+ * that builds the tasks from the entity's JSON and owns the path traverser, the physics behaviour's
+ * step height, and the entity partitioning system.
+ */
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+using Vintagestory.Essentials;
+
+namespace Vintagestory.GameContent;
+
+/// <summary>AI task classes by the code the entity JSON names them with.</summary>
+public static class AiTaskRegistry
+{
+    public static readonly Dictionary<string, Type> TaskTypes = new();
+
+    public static void Register<T>(string code) where T : IAiTask => TaskTypes[code] = typeof(T);
+}
+
+/// <summary>Runs an entity's tasks: per slot one active task, a higher priority one taking over.</summary>
+public class AiTaskManager
+{
+    readonly Entity entity;
+    public readonly List<IAiTask> AllTasks = new();
+    public readonly IAiTask[] ActiveTasksBySlot = new IAiTask[8];
+
+    /// <summary>Any handler returning false keeps a task from starting.</summary>
+    public event ActionBoolReturn<IAiTask> OnShouldExecuteTask;
+
+    public AiTaskManager(Entity entity) { this.entity = entity; }
+
+    public void AddTask(IAiTask task)
+    {
+        AllTasks.Add(task);
+        AllTasks.Sort((a, b) => b.Priority.CompareTo(a.Priority));
+    }
+
+    bool Allowed(IAiTask task)
+        => OnShouldExecuteTask == null || OnShouldExecuteTask.GetInvocationList().All(h => ((ActionBoolReturn<IAiTask>)h)(task));
+
+    /// <summary>Ends whatever runs in the slot, then starts the task there.</summary>
+    public void ExecuteTask(IAiTask task, int slot)
+    {
+        ActiveTasksBySlot[slot]?.FinishExecute(true);
+        ActiveTasksBySlot[slot] = task;
+        task.StartExecute();
+    }
+
+    public void StopTask(Type taskType)
+    {
+        for (int i = 0; i < ActiveTasksBySlot.Length; i++)
+        {
+            if (ActiveTasksBySlot[i] is { } t && taskType.IsInstanceOfType(t))
+            {
+                ActiveTasksBySlot[i] = null;
+                t.FinishExecute(true);
+            }
+        }
+    }
+
+    /// <summary>A task that takes the notice starts in its slot unless a higher priority one runs there.</summary>
+    public void Notify(string key, object data)
+    {
+        foreach (var task in AllTasks)
+        {
+            if (!task.Notify(key, data)) continue;
+            var cur = ActiveTasksBySlot[task.Slot];
+            if (cur == task || (cur != null && cur.Priority > task.Priority)) continue;
+            ExecuteTask(task, task.Slot);
+        }
+    }
+
+    public void OnGameTick(float dt)
+    {
+        if (!entity.Alive) return;
+        foreach (var task in AllTasks.ToList())
+        {
+            var cur = ActiveTasksBySlot[task.Slot];
+            if (cur == task || (cur != null && cur.Priority >= task.Priority)) continue;
+            if (Allowed(task) && task.ShouldExecute()) ExecuteTask(task, task.Slot);
+        }
+        for (int i = 0; i < ActiveTasksBySlot.Length; i++)
+        {
+            var task = ActiveTasksBySlot[i];
+            if (task == null) continue;
+            if (!task.CanContinueExecute() || !task.ContinueExecute(dt))
+            {
+                if (ActiveTasksBySlot[i] == task) ActiveTasksBySlot[i] = null;
+                task.FinishExecute(false);
+            }
+        }
+    }
+}
+
+/// <summary>Builds the tasks listed under "aitasks" and ticks them with the entity's path traverser.</summary>
+public class EntityBehaviorTaskAI : EntityBehavior
+{
+    public AiTaskManager TaskManager;
+    public WaypointsTraverser PathTraverser;
+
+    public EntityBehaviorTaskAI(Entity entity) : base(entity)
+    {
+        TaskManager = new AiTaskManager(entity);
+        PathTraverser = new WaypointsTraverser(entity as EntityAgent);
+    }
+
+    public override void Initialize(EntityProperties properties, JsonObject attributes)
+    {
+        foreach (var cfg in attributes["aitasks"].AsArray() ?? Array.Empty<JsonObject>())
+        {
+            if (!cfg["enabled"].AsBool(true)) continue;
+            string code = cfg["code"].AsString();
+            if (code == null || !AiTaskRegistry.TaskTypes.TryGetValue(code, out var type))
+            {
+                entity.World?.Logger.Warning("Unknown AI task {0} on entity {1}", code, properties.Code);
+                continue;
+            }
+            TaskManager.AddTask((IAiTask)Activator.CreateInstance(type, (EntityAgent)entity, cfg, attributes));
+        }
+    }
+
+    public override void OnGameTick(float deltaTime)
+    {
+        PathTraverser.OnGameTick(deltaTime);
+        TaskManager.OnGameTick(deltaTime);
+    }
+
+    public override void Notify(string key, object data) => TaskManager.Notify(key, data);
+
+    public override string PropertyName() => "taskai";
+}
+
+/// <summary>The walking body's physics; here only the step height the path search reads.</summary>
+public class EntityBehaviorControlledPhysics : EntityBehavior
+{
+    public float StepHeight = 0.6f;
+
+    public EntityBehaviorControlledPhysics(Entity entity) : base(entity) { }
+
+    public override void Initialize(EntityProperties properties, JsonObject attributes)
+    {
+        StepHeight = attributes["stepHeight"].AsFloat(0.6f);
+    }
+
+    public override string PropertyName() => "controlledphysics";
+}
+
+/// <summary>The game's spatial index of entities; the stand-in's world scans its lists instead.</summary>
+public class EntityPartitioning : ModSystem { }
