@@ -1,9 +1,9 @@
 /*
  * Stand-in for the UI library's Gui.Widgets.Inventory: the controller behind a window's item
- * slots. The game's inventory types are not in the host stand-in yet, so watching an inventory
- * (WatchInventory) is still to come; until then the controller watches nothing.
+ * slots. It keeps the inventory it watches until it is disposed.
  */
 using Vintagestory.API.Client;
+using Vintagestory.API.Common;
 
 namespace Gui.Widgets.Inventory;
 
@@ -13,6 +13,11 @@ public sealed class SlotController : IDisposable
     /// <summary>Nothing in this stand-in moves items, so the client API is not kept.</summary>
     public SlotController(ICoreClientAPI capi) { }
 
-    /// <summary>Stops watching. Nothing is watched yet, so there is nothing to let go.</summary>
-    public void Dispose() { }
+    /// <summary>The inventory whose slots the window shows; null when none is watched.</summary>
+    public IInventory Watched { get; private set; }
+
+    public void WatchInventory(IInventory inv) { Watched = inv; }
+
+    /// <summary>Stops watching.</summary>
+    public void Dispose() { Watched = null; }
 }

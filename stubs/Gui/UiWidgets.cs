@@ -12,7 +12,9 @@ using Gui.Rendering.Text;
 using Gui.Widgets;
 using Gui.Widgets.Framework;
 using Gui.Widgets.Layout;
+using Gui.Widgets.Inventory;
 using OpenTK.Mathematics;
+using Vintagestory.API.Common;
 
 namespace LHCore.Ui;
 
@@ -51,6 +53,9 @@ public static class W
 
     /// <summary>A sunk panel around a child. The fourth argument is always null in the callers; it is ignored.</summary>
     public static Widget Well(Widget child, float pad, float? width = null, object arg4 = null) => new Well(child);
+
+    /// <summary>An item slot of a watched inventory. The third argument is always null in the callers; it is ignored.</summary>
+    public static Widget Slot(ItemSlot slot, SlotController ctl, object arg3, float size) => new SlotBox(slot, ctl);
 }
 
 /// <summary>Text styles.</summary>
@@ -217,6 +222,18 @@ public class Plank : Widget
     public Plank(string title) { Title = title; }
 
     public override IReadOnlyList<string> Lines() => ["-- " + Title + " --"];
+}
+
+/// <summary>An item slot; as text [ ] when empty, else [code xN].</summary>
+public class SlotBox : Widget
+{
+    public ItemSlot Slot { get; }
+    public SlotController Controller { get; }
+
+    public SlotBox(ItemSlot slot, SlotController controller) { Slot = slot; Controller = controller; }
+
+    public override IReadOnlyList<string> Lines()
+        => [Slot?.Itemstack is { } st ? "[" + st.Collectible.Code + " x" + st.StackSize + "]" : "[ ]"];
 }
 
 /// <summary>A child with the tooltip shown on hover.</summary>

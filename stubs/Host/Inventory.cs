@@ -40,7 +40,7 @@ public class DummySlot : ItemSlot
     public DummySlot(ItemStack stack) : base(null) { Itemstack = stack; }
 }
 
-public class ItemSlotCharacter : ItemSlot
+public partial class ItemSlotCharacter : ItemSlot
 {
     public EnumCharacterDressType Type;
 
@@ -88,7 +88,7 @@ public partial interface IInventory : IEnumerable<ItemSlot>
 public abstract partial class InventoryBase : IInventory
 {
     public ICoreAPI Api;
-    protected readonly HashSet<string> openedByPlayerGUIds = new();
+    public readonly HashSet<string> openedByPlayerGUIds = new();
     public string className, instanceID;
 
     protected InventoryBase(string className, string instanceID, ICoreAPI api)

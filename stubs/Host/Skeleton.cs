@@ -28,9 +28,6 @@ namespace Vintagestory.API.Datastructures
 }
 namespace Vintagestory.API.MathTools
 {
-    public class BlockFacing { }
-    public class Matrixf { }
-    public class Vec4f { }
 }
 namespace Vintagestory.API.Server
 {
@@ -41,18 +38,14 @@ namespace Vintagestory.API.Server
 namespace Vintagestory.API.Client
 {
     public interface IClientNetworkChannel { }
-    public class WorldInteraction { }
 }
 namespace Vintagestory.GameContent
 {
-    public class AiTaskManager { }
     public class EntityBehaviorControlledPhysics { }
-    public class EntityDressedHumanoid : Vintagestory.API.Common.EntityHumanoid { }
     public class EntityPartitioning { }
     public class BlockEntityQuern { }
     public class PathTraverserBase { }
     public class PathfinderTask { }
-    public class EntityShapeRenderer { }
 }
 namespace Vintagestory.Essentials
 {

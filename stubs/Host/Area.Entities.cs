@@ -1,0 +1,361 @@
+/*
+ * Members the subject and recruiter entities, their inventory, the baton, the book and the
+ * client windows need on the game's shared types: world look-ups (entities by id and around a
+ * point, players, items, clock, calendar, spawn), entity notifications, controls, positions,
+ * stacks and slots (take, put, compare, resolve), inventories saved to and loaded from trees.
+ */
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Client;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.API.Common
+{
+    public delegate bool ActionConsumable<T>(T t);
+
+    public partial interface ICoreAPI
+    {
+        IEventAPI Event { get; }
+    }
+
+    public partial interface IWorldAccessor
+    {
+        /// <summary>World time in milliseconds since the world started.</summary>
+        long ElapsedMilliseconds { get; }
+        Random Rand { get; }
+        IGameCalendar Calendar { get; }
+        EntityPos DefaultSpawnPosition { get; }
+        Entity GetEntityById(long entityId);
+        /// <summary>Entities within horRange horizontally and vertRange vertically that the filter accepts.</summary>
+        Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
+        IPlayer PlayerByUid(string playerUid);
+        Item GetItem(AssetLocation itemCode);
+        void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        void HighlightBlocks(IPlayer player, int slotId, List<BlockPos> blocks, List<int> colors, EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary, float scale = 1);
+    }
+
+    public partial interface IPlayer
+    {
+        BlockSelection CurrentBlockSelection { get; }
+    }
+
+    public partial interface IPlayerInventoryManager
+    {
+        /// <summary>The player's own inventory of that class ("character", "hotbar", ...).</summary>
+        IInventory GetOwnInventory(string inventoryClassName);
+    }
+
+    public partial class EntityControls
+    {
+        public bool ShiftKey, CtrlKey, Sneak;
+    }
+
+    public partial class EntityPlayer
+    {
+        /// <summary>The player this entity belongs to, looked up in its world.</summary>
+        public IPlayer Player => World?.PlayerByUid(PlayerUID);
+    }
+
+    public abstract partial class CollectibleObject
+    {
+        /// <summary>Set when the collectible is loaded into a game.</summary>
+        protected ICoreAPI api;
+        public CollectibleBehavior[] CollectibleBehaviors = Array.Empty<CollectibleBehavior>();
+
+        public virtual void OnLoaded(ICoreAPI api) { this.api = api; }
+
+        public T GetBehavior<T>() where T : CollectibleBehavior => CollectibleBehaviors.OfType<T>().FirstOrDefault();
+
+        /// <summary>The idle animation its attributes name for a held item; null when none.</summary>
+        public virtual string GetHeldTpIdleAnimation(ItemSlot activeHotbarSlot, Entity forEntity, EnumHand hand)
+            => Attributes?[hand == EnumHand.Left ? "heldTpIdleAnimationLeft" : "heldTpIdleAnimation"].AsString()
+               ?? (hand == EnumHand.Left ? null : Attributes?["heldTpIdleAnimation"].AsString());
+    }
+
+    public partial class ItemStack
+    {
+        /// <summary>Attributes not saved nor synced.</summary>
+        public ITreeAttribute TempAttributes = new TreeAttribute();
+
+        public EnumItemClass Class => Collectible is Block ? EnumItemClass.Block : EnumItemClass.Item;
+        public JsonObject ItemAttributes => Collectible?.Attributes;
+
+        public string GetName() => Block?.GetHeldItemName(this) ?? Lang.Get(Collectible.Code.Domain + ":item-" + Collectible.Code.Path);
+
+        /// <summary>Finds the block or item of this code in the world; false when it has none.</summary>
+        public bool ResolveBlockOrItem(IWorldAccessor resolver)
+        {
+            var code = Collectible?.Code;
+            if (code == null) return false;
+            CollectibleObject found = Class == EnumItemClass.Block ? resolver.GetBlock(code) : resolver.GetItem(code);
+            if (found == null) return false;
+            Collectible = found;
+            return true;
+        }
+
+        /// <summary>Same block or item and the same attributes, the ignored ones aside; the size does not count.</summary>
+        public bool Equals(IWorldAccessor worldForResolve, ItemStack sourceStack, params string[] ignoreAttributeSubTrees)
+            => sourceStack != null && Collectible?.Code != null && Collectible.Code.Equals(sourceStack.Collectible?.Code)
+               && TreeAttribute.SameValues(Attributes, sourceStack.Attributes, ignoreAttributeSubTrees);
+    }
+
+    public partial class ItemSlot
+    {
+        /// <summary>The icon shown in an empty slot.</summary>
+        public string BackgroundIcon;
+
+        public int StackSize => Itemstack?.StackSize ?? 0;
+
+        /// <summary>Takes up to quantity items out of the slot; the slot empties when none stay.</summary>
+        public virtual ItemStack TakeOut(int quantity)
+        {
+            if (Itemstack == null) return null;
+            if (quantity >= Itemstack.StackSize) return TakeOutWhole();
+            var split = Itemstack.GetEmptyClone();
+            split.StackSize = quantity;
+            Itemstack.StackSize -= quantity;
+            return split;
+        }
+
+        public virtual ItemStack TakeOutWhole()
+        {
+            var stack = Itemstack;
+            Itemstack = null;
+            return stack;
+        }
+
+        /// <summary>Moves up to quantity items into the sink slot when it may take them; the number moved.</summary>
+        public virtual int TryPutInto(IWorldAccessor world, ItemSlot sinkSlot, int quantity = 1)
+        {
+            if (Empty || sinkSlot == null || !CanTake() || !sinkSlot.CanTakeFrom(this)) return 0;
+            if (!sinkSlot.Empty && !sinkSlot.Itemstack.Equals(world, Itemstack, GlobalConstants.IgnoredStackAttributes)) return 0;
+            int moved = Math.Min(quantity, Itemstack.StackSize);
+            if (sinkSlot.Empty) sinkSlot.Itemstack = Itemstack.GetEmptyClone();
+            sinkSlot.Itemstack.StackSize += moved;
+            Itemstack.StackSize -= moved;
+            if (Itemstack.StackSize <= 0) Itemstack = null;
+            return moved;
+        }
+
+        /// <summary>Tells the inventory that the slot's content changed.</summary>
+        public virtual void OnItemSlotModified(ItemStack sinkStack) => Inventory?.DidModifyItemSlot(this);
+    }
+
+    public partial class ItemSlotCharacter
+    {
+        /// <summary>Whether the stack's "clothescategory" attribute names that dress type.</summary>
+        public static bool IsDressType(ItemStack itemstack, EnumCharacterDressType dressType)
+            => Enum.TryParse(itemstack?.ItemAttributes?["clothescategory"].AsString(), true, out EnumCharacterDressType t) && t == dressType;
+    }
+
+    public abstract partial class InventoryBase
+    {
+        /// <summary>The id is "className-instanceID".</summary>
+        protected InventoryBase(string inventoryID, ICoreAPI api)
+        {
+            int i = inventoryID.IndexOf('-');
+            className = i < 0 ? inventoryID : inventoryID[..i];
+            instanceID = i < 0 ? "" : inventoryID[(i + 1)..];
+            Api = api;
+        }
+
+        /// <summary>Fills the slots from "qslots" and the "slots" tree (key = slot index); slots beyond the saved count are grown.</summary>
+        public ItemSlot[] SlotsFromTreeAttributes(ITreeAttribute tree, ItemSlot[] slots = null, List<ItemSlot> modifiedSlots = null)
+        {
+            if (tree == null) return slots;
+            int count = tree.GetInt("qslots");
+            if (slots == null || slots.Length < count)
+            {
+                var grown = new ItemSlot[count];
+                for (int i = 0; i < count; i++) grown[i] = slots != null && i < slots.Length ? slots[i] : NewSlot(i);
+                slots = grown;
+            }
+            var stored = tree.GetTreeAttribute("slots");
+            for (int i = 0; i < slots.Length; i++)
+            {
+                var stack = stored?.GetItemstack(i.ToString());
+                if (stack != null && Api?.World != null && !stack.ResolveBlockOrItem(Api.World)) stack = null;
+                if (modifiedSlots != null && slots[i].Itemstack != stack) modifiedSlots.Add(slots[i]);
+                slots[i].Itemstack = stack;
+            }
+            return slots;
+        }
+
+        /// <summary>Writes the slot count as "qslots" and each stack under "slots" by its index.</summary>
+        public void SlotsToTreeAttributes(ItemSlot[] slots, ITreeAttribute tree)
+        {
+            tree.SetInt("qslots", slots.Length);
+            var stored = new TreeAttribute();
+            for (int i = 0; i < slots.Length; i++)
+                if (slots[i].Itemstack != null) stored.SetItemstack(i.ToString(), slots[i].Itemstack.Clone());
+            tree["slots"] = stored;
+        }
+    }
+}
+
+namespace Vintagestory.API.Common.Entities
+{
+    public partial class Entity
+    {
+        /// <summary>Passes a message to each behaviour (the AI hands it to its tasks).</summary>
+        public virtual void Notify(string key, object data)
+        {
+            foreach (var b in SidedBehaviors) b.Notify(key, data);
+        }
+    }
+
+    public abstract partial class EntityBehavior
+    {
+        public virtual void Notify(string key, object data) { }
+        public virtual void OnGameTick(float deltaTime) { }
+        /// <summary>Lets a behaviour change or cancel incoming damage.</summary>
+        public virtual void OnEntityReceiveDamage(DamageSource damageSource, ref float damage) { }
+    }
+}
+
+namespace Vintagestory.API.MathTools
+{
+    public partial class BlockPos
+    {
+        public Vec3d ToVec3d() => new(X, Y, Z);
+        public BlockPos AddCopy(BlockFacing facing) => AddCopy(facing.Normali.X, facing.Normali.Y, facing.Normali.Z);
+
+        /// <summary>The position as players see it: X and Z relative to the world spawn.</summary>
+        public Vec3i ToLocalPosition(Vintagestory.API.Common.ICoreAPI api)
+        {
+            var spawn = api.World.DefaultSpawnPosition;
+            return new Vec3i(X - (int)(spawn?.X ?? 0), Y, Z - (int)(spawn?.Z ?? 0));
+        }
+    }
+
+    public partial class Vec3d
+    {
+        public Vec3d Add(double x, double y, double z) { X += x; Y += y; Z += z; return this; }
+        public double Length() => Math.Sqrt(X * X + Y * Y + Z * Z);
+    }
+}
+
+namespace Vintagestory.API.Datastructures
+{
+    public partial interface ITreeAttribute
+    {
+        ItemStack GetItemstack(string key, ItemStack defaultValue = null);
+        void SetItemstack(string key, ItemStack itemstack);
+    }
+
+    public partial class TreeAttribute
+    {
+        public ItemStack GetItemstack(string key, ItemStack defaultValue = null) => this[key] as ItemStack ?? defaultValue;
+        public void SetItemstack(string key, ItemStack itemstack) => this[key] = itemstack;
+
+        /// <summary>Both trees hold the same keys and values, the ignored keys aside; nested trees compare deeply.</summary>
+        internal static bool SameValues(ITreeAttribute a, ITreeAttribute b, string[] ignore)
+        {
+            if (a is not TreeAttribute ta || b is not TreeAttribute tb) return a == b;
+            var keys = ta.values.Keys.Union(tb.values.Keys).Where(k => ignore == null || !ignore.Contains(k));
+            foreach (var k in keys)
+            {
+                object x = ta[k], y = tb[k];
+                if (x is ITreeAttribute tx && y is ITreeAttribute ty) { if (!SameValues(tx, ty, ignore)) return false; }
+                else if (!Equals(x, y)) return false;
+            }
+            return true;
+        }
+    }
+}
+
+namespace Vintagestory.GameContent
+{
+    public abstract partial class EntityBehaviorContainer
+    {
+        protected ICoreAPI Api;
+
+        /// <summary>Reads the inventory from the entity's watched tree named for the inventory class.</summary>
+        public void loadInv()
+        {
+            var tree = entity.WatchedAttributes.GetTreeAttribute(InventoryClassName);
+            if (tree != null) Inventory?.FromTreeAttributes(tree);
+        }
+
+        /// <summary>Writes the inventory into the entity's watched tree named for the inventory class.</summary>
+        public void storeInv()
+        {
+            if (Inventory == null) return;
+            var tree = new TreeAttribute();
+            Inventory.ToTreeAttributes(tree);
+            entity.WatchedAttributes[InventoryClassName] = tree;
+        }
+    }
+}
+
+namespace Vintagestory.StandIn
+{
+    public partial class World : IClientWorldAccessor
+    {
+        public readonly List<Item> Items = new();
+
+        /// <summary>Advanced by the host's tick loop.</summary>
+        public long ElapsedMilliseconds { get; set; }
+        public Random Rand { get; } = new();
+        public GameCalendar HostCalendar { get; } = new();
+        public IGameCalendar Calendar => HostCalendar;
+        public EntityPos DefaultSpawnPosition { get; set; }
+        /// <summary>The local player, on a client world.</summary>
+        public IPlayer Player { get; set; }
+
+        public Entity GetEntityById(long entityId) => Entities.FirstOrDefault(e => e.EntityId == entityId);
+
+        public Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null)
+            => Entities.Where(e => e.Pos.HorDistanceTo(position) <= horRange && Math.Abs(e.Pos.Y - position.Y) <= vertRange
+                                   && (matches == null || matches(e))).ToArray();
+
+        /// <summary>On the server its joined players; on a client only the local player is known.</summary>
+        public IPlayer PlayerByUid(string playerUid)
+            => Api is ServerApi sapi ? sapi.Players.FirstOrDefault(p => p.PlayerUID == playerUid)
+             : Player?.PlayerUID == playerUid ? Player : null;
+
+        public Item GetItem(AssetLocation itemCode) => Items.FirstOrDefault(i => i.Code.Equals(itemCode));
+
+        public void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
+            => Log.Add($"sound {location} at entity {atEntity.EntityId}");
+
+        public void HighlightBlocks(IPlayer player, int slotId, List<BlockPos> blocks, List<int> colors, EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary, float scale = 1)
+            => Log.Add($"highlight {slotId} for {player?.PlayerName}: " + string.Join(" ", blocks.Select((b, i) => $"({b})#{colors[i]:X8}")));
+    }
+
+    public partial class ServerPlayer
+    {
+        public BlockSelection CurrentBlockSelection { get; set; }
+    }
+
+    public partial class ServerApi
+    {
+        public readonly EventApi HostEvents = new();
+        public IEventAPI Event => HostEvents;
+    }
+}
+
+namespace Vintagestory.API.Datastructures
+{
+    public partial class JsonObject
+    {
+        public static JsonObject FromJson(string json) => new(Newtonsoft.Json.Linq.JToken.Parse(json));
+    }
+}
+
+namespace Vintagestory.API.Common
+{
+    public partial class EntityAgent
+    {
+        /// <summary>Lets each behaviour (health, armour) change the damage in turn; true when some is left.</summary>
+        public override bool ReceiveDamage(DamageSource damageSource, float damage)
+        {
+            if (!ShouldReceiveDamage(damageSource, damage)) return false;
+            foreach (var b in SidedBehaviors.ToList()) b.OnEntityReceiveDamage(damageSource, ref damage);
+            return damage > 0;
+        }
+    }
+}

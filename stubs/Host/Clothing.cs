@@ -1,0 +1,51 @@
+/*
+ * Stand-in for the game's dressed humanoids (Vintagestory.GameContent): the humanoid entity that
+ * wears clothes, the skin-part behaviour whose selected parts live in the watched "skinConfig"
+ * tree, and the off-hand slot (Vintagestory.API.Common).
+ */
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+
+namespace Vintagestory.API.Common
+{
+    /// <summary>The left-hand slot.</summary>
+    public partial class ItemSlotOffhand : ItemSlot
+    {
+        public ItemSlotOffhand(InventoryBase inventory) : base(inventory) { }
+    }
+}
+
+namespace Vintagestory.GameContent
+{
+    public partial class EntityDressedHumanoid : EntityHumanoid { }
+
+    /// <summary>A part of the look that can be switched, such as hair or beard.</summary>
+    public class SkinnablePart
+    {
+        public string Code;
+    }
+
+    /// <summary>Skin parts listed in the JSON ("skinnableParts"); the chosen variant per part is watched.</summary>
+    public partial class EntityBehaviorExtraSkinnable : EntityBehavior
+    {
+        public Dictionary<string, SkinnablePart> AvailableSkinPartsByCode = new();
+
+        public EntityBehaviorExtraSkinnable(Entity entity) : base(entity) { }
+
+        public override void Initialize(EntityProperties properties, JsonObject attributes)
+        {
+            foreach (var part in attributes["skinnableParts"].AsArray() ?? Array.Empty<JsonObject>())
+                if (part["code"].AsString() is { } code) AvailableSkinPartsByCode[code] = new SkinnablePart { Code = code };
+        }
+
+        public override string PropertyName() => "skinnableplayer";
+
+        /// <summary>Chooses the part's variant in skinConfig/appliedParts.</summary>
+        public void selectSkinPart(string partCode, string variantCode, bool retesselateShape = true, bool playVoice = true)
+        {
+            entity.WatchedAttributes.GetOrAddTreeAttribute("skinConfig").GetOrAddTreeAttribute("appliedParts").SetString(partCode, variantCode);
+            entity.WatchedAttributes.MarkPathDirty("skinConfig");
+        }
+    }
+}
