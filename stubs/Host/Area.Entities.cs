@@ -71,8 +71,7 @@ namespace Vintagestory.API.Common
 
         /// <summary>The idle animation its attributes name for a held item; null when none.</summary>
         public virtual string GetHeldTpIdleAnimation(ItemSlot activeHotbarSlot, Entity forEntity, EnumHand hand)
-            => Attributes?[hand == EnumHand.Left ? "heldTpIdleAnimationLeft" : "heldTpIdleAnimation"].AsString()
-               ?? (hand == EnumHand.Left ? null : Attributes?["heldTpIdleAnimation"].AsString());
+            => Attributes?[hand == EnumHand.Left ? "heldLeftTpIdleAnimation" : "heldTpIdleAnimation"].AsString();
     }
 
     public partial class ItemStack
