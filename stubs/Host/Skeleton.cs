@@ -26,9 +26,6 @@ namespace Vintagestory.API.Datastructures
 }
 namespace Vintagestory.API.MathTools
 {
-    public class BlockFacing { }
-    public class Matrixf { }
-    public class Vec4f { }
 }
 namespace Vintagestory.API.Server
 {
@@ -38,13 +35,10 @@ namespace Vintagestory.API.Server
 namespace Vintagestory.API.Client
 {
     public interface IClientNetworkChannel { }
-    public class WorldInteraction { }
 }
 namespace Vintagestory.GameContent
 {
-    public class EntityDressedHumanoid : Vintagestory.API.Common.EntityHumanoid { }
     public class BlockEntityQuern { }
-    public class EntityShapeRenderer { }
 }
 namespace Vintagestory.Essentials
 {
