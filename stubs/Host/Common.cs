@@ -66,7 +66,7 @@ public abstract partial class ModSystem
     public virtual void Dispose() { }
 }
 
-public interface IModLoader
+public partial interface IModLoader
 {
     T GetModSystem<T>() where T : ModSystem;
 }
@@ -236,7 +236,7 @@ public partial class EntitySidedProperties
 }
 
 /// <summary>How an animation plays: its code, the shape's animation and its speed.</summary>
-public class AnimationMetaData
+public partial class AnimationMetaData
 {
     public string Code;
     public string Animation;

@@ -1,6 +1,6 @@
 /*
- * Stand-in for the game's Vintagestory.API.Server: the server API, its save game, players and
- * player groups.
+ * Stand-in for the game's Vintagestory.API.Server: the server API, its save game, chunk loading,
+ * players and player groups.
  */
 using Vintagestory.API.Common;
 
@@ -11,11 +11,21 @@ public partial interface ICoreServerAPI : ICoreAPI
     IWorldManagerAPI WorldManager { get; }
     IGroupManager Groups { get; }
     IPlayerDataManager PlayerData { get; }
+    new IServerNetworkAPI Network { get; }
+    new IServerEventAPI Event { get; }
+    IChatCommandApi ChatCommands { get; }
 }
 
 public partial interface IWorldManagerAPI
 {
     ISaveGame SaveGame { get; }
+    /// <summary>Loads the chunk column first among others and calls the options' OnLoaded when it is.</summary>
+    void LoadChunkColumnPriority(int chunkX, int chunkZ, ChunkLoadOptions options = null);
+}
+
+public partial class ChunkLoadOptions
+{
+    public Action OnLoaded;
 }
 
 /// <summary>Key/value data kept with the world.</summary>
@@ -28,6 +38,10 @@ public interface ISaveGame
 public partial interface IServerPlayer : IPlayer
 {
     PlayerGroupMembership GetGroup(int groupId);
+    string LanguageCode { get; }
+    EnumClientState ConnectionState { get; }
+    bool HasPrivilege(string privilegeCode);
+    void SendMessage(int groupId, string message, EnumChatType chatType, string data = null);
 }
 
 public class PlayerGroup
@@ -52,10 +66,13 @@ public interface IGroupManager
 public partial interface IServerPlayerData
 {
     string PlayerUID { get; }
+    string LastKnownPlayername { get; }
     Dictionary<int, PlayerGroupMembership> PlayerGroupMemberships { get; }
 }
 
 public partial interface IPlayerDataManager
 {
     IServerPlayerData GetPlayerDataByUid(string playerUid);
+    /// <summary>The player last seen under that name, ignoring case.</summary>
+    IServerPlayerData GetPlayerDataByLastKnownName(string playerName);
 }

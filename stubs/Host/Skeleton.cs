@@ -3,7 +3,6 @@ namespace Vintagestory.API.Common
 {
     public enum EnumMergePriority { AutoMerge, DirectMerge, ConfirmedMerge }
     public enum EnumCharacterDressType { Unknown = -1, Foot, Hand, Shoulder, UpperBody, LowerBody, UpperBodyOver, Neck, Head, Face, Emblem, Waist, ArmorHead, ArmorBody, ArmorLegs }
-    public interface IWorldPlayerData { }
     public interface IPlayerRole { }
     public class PlayerSpawnPos { }
     public class Entitlement { }
@@ -21,26 +20,22 @@ namespace Vintagestory.API.Common
     public enum EnumEntityState { Active, Inactive, Despawned }
     public enum EnumTool { Knife, Pickaxe, Axe, Sword, Shovel, Hammer, Spear, Bow, Shears, Sickle, Hoe, Saw, Chisel, Scythe, Sling, Wrench, Probe, Meter, Drill, Mace, Polearm, Halberd, Javelin, Crossbow, Firearm }
     public interface IProjectile { }
-    public class TextCommandResult { }
 }
 namespace Vintagestory.API.Datastructures
 {
 }
 namespace Vintagestory.API.MathTools
 {
-    public class BlockFacing { }
     public class Matrixf { }
     public class Vec4f { }
 }
 namespace Vintagestory.API.Server
 {
     public interface IServerWorldAccessor : Vintagestory.API.Common.IWorldAccessor { }
-    public interface IServerNetworkChannel { }
     public static class Privilege { public const string useblock = "useblock", buildblocks = "build", chat = "chat", controlserver = "controlserver"; }
 }
 namespace Vintagestory.API.Client
 {
-    public interface IClientNetworkChannel { }
     public class WorldInteraction { }
 }
 namespace Vintagestory.GameContent
@@ -49,7 +44,6 @@ namespace Vintagestory.GameContent
     public class EntityBehaviorControlledPhysics { }
     public class EntityDressedHumanoid : Vintagestory.API.Common.EntityHumanoid { }
     public class EntityPartitioning { }
-    public class BlockEntityQuern { }
     public class PathTraverserBase { }
     public class PathfinderTask { }
     public class EntityShapeRenderer { }

@@ -1,0 +1,70 @@
+/*
+ * Stand-in for the game's container block entities (Vintagestory.GameContent): a block entity
+ * holding an inventory, the openable kind with lid sounds (chests), the quern with its input and
+ * output slots, and the packet that opens or closes a container's lid on clients.
+ */
+using ProtoBuf;
+using Vintagestory.API.Common;
+using Vintagestory.API.Datastructures;
+
+namespace Vintagestory.GameContent;
+
+public partial interface IBlockEntityContainer
+{
+    IInventory Inventory { get; }
+}
+
+/// <summary>A block entity with an inventory of a fixed number of slots.</summary>
+public abstract class BlockEntityContainer : BlockEntity, IBlockEntityContainer
+{
+    InventoryBase inventory;
+
+    protected virtual int SlotCount => 1;
+
+    /// <summary>Made on first use, so it exists before and after Initialize.</summary>
+    public virtual InventoryBase Inventory => inventory ??= new DummyInventory(Api, SlotCount);
+
+    IInventory IBlockEntityContainer.Inventory => Inventory;
+
+    public override void ToTreeAttributes(ITreeAttribute tree)
+    {
+        base.ToTreeAttributes(tree);
+        Inventory.ToTreeAttributes(tree.GetOrAddTreeAttribute("inventory"));
+    }
+}
+
+/// <summary>A container a player opens, such as a chest; its lid makes these sounds.</summary>
+public abstract class BlockEntityOpenableContainer : BlockEntityContainer
+{
+    public AssetLocation OpenSound = new("game:sounds/block/chestopen");
+    public AssetLocation CloseSound = new("game:sounds/block/chestclose");
+}
+
+/// <summary>A chest: sixteen slots.</summary>
+public class BlockEntityGenericTypedContainer : BlockEntityOpenableContainer
+{
+    protected override int SlotCount => 16;
+}
+
+/// <summary>A quern: slot 0 takes the grain, slot 1 holds the flour.</summary>
+public partial class BlockEntityQuern : BlockEntityOpenableContainer
+{
+    protected override int SlotCount => 2;
+
+    public ItemSlot InputSlot => Inventory[0];
+    public ItemSlot OutputSlot => Inventory[1];
+
+    /// <summary>Its own method, as the game's quern has, so a patch on it reaches querns only.</summary>
+    public override void ToTreeAttributes(ITreeAttribute tree) => base.ToTreeAttributes(tree);
+}
+
+/// <summary>Opens or closes a container's lid, as seen by the entity that did it.</summary>
+[ProtoContract]
+public class OpenContainerLidPacket
+{
+    [ProtoMember(1)] public long EntityId;
+    [ProtoMember(2)] public bool Opened;
+
+    public OpenContainerLidPacket() { }
+    public OpenContainerLidPacket(long entityId, bool opened) { EntityId = entityId; Opened = opened; }
+}
