@@ -195,6 +195,13 @@ namespace Vintagestory.API.Common
     public partial class ItemStack
     {
         public EnumItemClass Class => Collectible is Block ? EnumItemClass.Block : EnumItemClass.Item;
+        /// <summary>The collectible type's JSON attributes.</summary>
+        public JsonObject ItemAttributes => Collectible?.Attributes;
+        /// <summary>Attributes for the running session only; a clone starts without them.</summary>
+        public ITreeAttribute TempAttributes = new TreeAttribute();
+
+        /// <summary>The translated name: a block's held name, else the item's lang entry.</summary>
+        public string GetName() => Block?.GetHeldItemName(this) ?? Lang.Get(Collectible.Code.Domain + ":item-" + Collectible.Code.Path);
 
         /// <summary>Looks the collectible up again by its code; false when the world no longer has it.</summary>
         public bool ResolveBlockOrItem(IWorldAccessor world)
@@ -327,6 +334,9 @@ namespace Vintagestory.API.MathTools
     public partial class Vec3f
     {
         public float X, Y, Z;
+
+        public Vec3f() { }
+        public Vec3f(float x, float y, float z) { X = x; Y = y; Z = z; }
     }
 
     public partial class Vec3d

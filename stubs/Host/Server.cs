@@ -25,6 +25,8 @@ public partial interface IWorldManagerAPI
 
 public partial class ChunkLoadOptions
 {
+    /// <summary>Keep the column loaded; every column here stays loaded anyway.</summary>
+    public bool KeepLoaded;
     public Action OnLoaded;
 }
 
