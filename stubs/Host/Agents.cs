@@ -25,6 +25,9 @@ public partial class EntityHumanoid : EntityAgent { }
 public partial class EntityPlayer : EntityAgent
 {
     public string PlayerUID;
+
+    /// <summary>The player this entity belongs to.</summary>
+    public IPlayer Player => World?.PlayerByUid(PlayerUID);
 }
 
 /// <summary>A stack lying in the world.</summary>

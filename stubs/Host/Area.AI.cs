@@ -27,8 +27,6 @@ namespace Vintagestory.API.Common
         /// <summary>Milliseconds of game time since the world started; the tick loop advances it.</summary>
         long ElapsedMilliseconds { get; }
         Random Rand { get; }
-        IGameCalendar Calendar { get; }
-        IClassRegistryAPI ClassRegistry { get; }
         Entity GetNearestEntity(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
         Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
         Entity GetEntityById(long entityId);
@@ -51,17 +49,6 @@ namespace Vintagestory.API.Common
         public float Temperature;
     }
 
-    public partial interface IGameCalendar
-    {
-        /// <summary>Game hours since the world began.</summary>
-        double TotalHours { get; }
-    }
-
-    public partial interface IClassRegistryAPI
-    {
-        Entity CreateEntity(EntityProperties entityType);
-    }
-
     public partial interface ILogger
     {
         void Debug(string format, params object[] args);
@@ -71,27 +58,6 @@ namespace Vintagestory.API.Common
     {
         /// <summary>With inheritance, a system of a subclass of T also counts.</summary>
         T GetModSystem<T>(bool withInheritance) where T : ModSystem;
-    }
-
-    public partial interface IWorldPlayerData
-    {
-        EnumGameMode CurrentGameMode { get; }
-    }
-
-    public partial interface IPlayer
-    {
-        IWorldPlayerData WorldData { get; }
-    }
-
-    public partial class EntityControls
-    {
-        public bool Jump;
-    }
-
-    public partial class EntityPlayer
-    {
-        /// <summary>The player this entity belongs to.</summary>
-        public IPlayer Player => World?.PlayerByUid(PlayerUID);
     }
 
     /// <summary>A shape reference; an item's alternates are its draw stages.</summary>
@@ -121,12 +87,7 @@ namespace Vintagestory.API.Common
         public float AttackPower = 0.5f;
         public float AttackRange = 1.5f;
         public int ToolTier;
-        public EnumTool? Tool;
-        /// <summary>Uses before it breaks; 0 for things that do not wear.</summary>
-        public int Durability;
         public string HeldTpHitAnimation = "breaktool";
-        /// <summary>The code's variant groups, e.g. material → flint.</summary>
-        public Dictionary<string, string> Variant = new();
 
         public virtual float GetAttackPower(ItemStack withItemStack) => AttackPower;
         public virtual float GetAttackRange(ItemStack withItemStack) => AttackRange;
@@ -162,26 +123,10 @@ namespace Vintagestory.API.Common
 
     public partial class ItemStack
     {
-        public JsonObject ItemAttributes => Collectible?.Attributes;
     }
 
     public partial class ItemSlot
     {
-        /// <summary>Removes up to quantity from the slot and returns it as a stack.</summary>
-        public virtual ItemStack TakeOut(int quantity)
-        {
-            if (Itemstack == null) return null;
-            if (quantity >= Itemstack.StackSize)
-            {
-                var all = Itemstack;
-                Itemstack = null;
-                return all;
-            }
-            var part = Itemstack.Clone();
-            part.StackSize = quantity;
-            Itemstack.StackSize -= quantity;
-            return part;
-        }
     }
 
     public partial class AssetLocation
@@ -195,16 +140,6 @@ namespace Vintagestory.API.Common
         public AssetLocation WithPathAppendixOnce(string appendix)
         {
             if (!Path.EndsWith(appendix)) Path += appendix;
-            return this;
-        }
-    }
-
-    public partial class AnimationMetaData
-    {
-        /// <summary>Fills what a config left out: the animation defaults to the code.</summary>
-        public AnimationMetaData Init()
-        {
-            Animation ??= Code;
             return this;
         }
     }
@@ -252,11 +187,6 @@ namespace Vintagestory.API.Common.Entities
         }
     }
 
-    public abstract partial class EntityBehavior
-    {
-        public virtual void OnGameTick(float deltaTime) { }
-        public virtual void Notify(string key, object data) { }
-    }
 }
 
 namespace Vintagestory.API.MathTools
@@ -292,38 +222,12 @@ namespace Vintagestory.API.Datastructures
     }
 }
 
-namespace Vintagestory.API.Server
-{
-    public partial interface ICoreServerAPI
-    {
-        IServerEventAPI Event { get; }
-    }
-
-    public partial interface IServerEventAPI
-    {
-        long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
-    }
-
-    public partial interface IServerPlayer
-    {
-        Vintagestory.API.Common.EnumClientState ConnectionState { get; }
-    }
-
-    public partial interface IServerNetworkChannel
-    {
-        void SendPacket<T>(T message, params IServerPlayer[] players);
-    }
-}
-
 namespace Vintagestory.StandIn
 {
     public partial class World
     {
         public long ElapsedMilliseconds { get; set; }
         public Random Rand { get; } = new();
-        public IGameCalendar Calendar => calendar ??= new GameCalendar(this);
-        GameCalendar calendar;
-        public IClassRegistryAPI ClassRegistry { get; } = new EntityClassRegistry();
         /// <summary>The temperature everywhere, in °C.</summary>
         public float Temperature = 15;
 
@@ -400,81 +304,17 @@ namespace Vintagestory.StandIn
         public ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues) => new() { Temperature = Temperature };
     }
 
-    /// <summary>Game time from the world clock: one game hour per two real minutes, from StartHours.</summary>
-    public partial class GameCalendar : IGameCalendar
-    {
-        readonly World world;
-        public double StartHours;
-        public const double MsPerHour = 120_000;
-
-        public GameCalendar(World world) { this.world = world; }
-
-        public double TotalHours => StartHours + world.ElapsedMilliseconds / MsPerHour;
-    }
-
-    /// <summary>Entity classes by the class name an entity type names.</summary>
-    public partial class EntityClassRegistry : IClassRegistryAPI
-    {
-        public readonly Dictionary<string, Type> EntityClasses = new() { ["EntityProjectile"] = typeof(Vintagestory.GameContent.EntityProjectile) };
-
-        /// <summary>A new entity of the type's class, not yet in a world; null for an unknown class.</summary>
-        public Entity CreateEntity(EntityProperties entityType)
-        {
-            if (entityType.Class == null || !EntityClasses.TryGetValue(entityType.Class, out var t)) return null;
-            var e = (Entity)Activator.CreateInstance(t);
-            e.Properties = entityType;
-            e.Code = entityType.Code;
-            return e;
-        }
-    }
-
     public partial class HostLogger
     {
         public void Debug(string format, params object[] args) => Add("Debug", format, args);
     }
 
-    public class WorldPlayerData : IWorldPlayerData
-    {
-        public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
-    }
-
     public partial class ServerPlayer
     {
-        public IWorldPlayerData WorldData { get; set; } = new WorldPlayerData();
-        public EnumClientState ConnectionState { get; set; } = EnumClientState.Playing;
-    }
-
-    /// <summary>Tick listeners; the host's tick loop calls Tick with the world clock.</summary>
-    public partial class ServerEvents : IServerEventAPI
-    {
-        readonly List<(long id, Action<float> action, int interval, long next)> listeners = new();
-        long lastNow;
-        long nextId = 1;
-
-        public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)
-        {
-            listeners.Add((nextId, onGameTick, millisecondInterval, lastNow + millisecondInterval + initialDelayOffsetMs));
-            return nextId++;
-        }
-
-        /// <summary>Runs every listener whose time has come, passing the seconds since its last run.</summary>
-        public void Tick(long nowMs)
-        {
-            lastNow = nowMs;
-            for (int i = 0; i < listeners.Count; i++)
-            {
-                var l = listeners[i];
-                if (nowMs < l.next) continue;
-                listeners[i] = (l.id, l.action, l.interval, nowMs + l.interval);
-                l.action((nowMs - l.next + l.interval) / 1000f);
-            }
-        }
     }
 
     public partial class ServerApi
     {
-        public readonly ServerEvents HostEvents = new();
-        public IServerEventAPI Event => HostEvents;
 
         public T GetModSystem<T>(bool withInheritance) where T : ModSystem
             => (T)Systems.FirstOrDefault(s => withInheritance ? s is T : s.GetType() == typeof(T));

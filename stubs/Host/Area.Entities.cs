@@ -14,26 +14,13 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.API.Common
 {
-    public delegate bool ActionConsumable<T>(T t);
 
     public partial interface ICoreAPI
     {
-        IEventAPI Event { get; }
     }
 
     public partial interface IWorldAccessor
     {
-        /// <summary>World time in milliseconds since the world started.</summary>
-        long ElapsedMilliseconds { get; }
-        Random Rand { get; }
-        IGameCalendar Calendar { get; }
-        EntityPos DefaultSpawnPosition { get; }
-        Entity GetEntityById(long entityId);
-        /// <summary>Entities within horRange horizontally and vertRange vertically that the filter accepts.</summary>
-        Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
-        IPlayer PlayerByUid(string playerUid);
-        Item GetItem(AssetLocation itemCode);
-        void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         void HighlightBlocks(IPlayer player, int slotId, List<BlockPos> blocks, List<int> colors, EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary, float scale = 1);
     }
 
@@ -50,13 +37,11 @@ namespace Vintagestory.API.Common
 
     public partial class EntityControls
     {
-        public bool ShiftKey, CtrlKey, Sneak;
+        public bool ShiftKey, CtrlKey, Sneak, Jump;
     }
 
     public partial class EntityPlayer
     {
-        /// <summary>The player this entity belongs to, looked up in its world.</summary>
-        public IPlayer Player => World?.PlayerByUid(PlayerUID);
     }
 
     public abstract partial class CollectibleObject
@@ -76,29 +61,7 @@ namespace Vintagestory.API.Common
 
     public partial class ItemStack
     {
-        /// <summary>Attributes not saved nor synced.</summary>
-        public ITreeAttribute TempAttributes = new TreeAttribute();
 
-        public EnumItemClass Class => Collectible is Block ? EnumItemClass.Block : EnumItemClass.Item;
-        public JsonObject ItemAttributes => Collectible?.Attributes;
-
-        public string GetName() => Block?.GetHeldItemName(this) ?? Lang.Get(Collectible.Code.Domain + ":item-" + Collectible.Code.Path);
-
-        /// <summary>Finds the block or item of this code in the world; false when it has none.</summary>
-        public bool ResolveBlockOrItem(IWorldAccessor resolver)
-        {
-            var code = Collectible?.Code;
-            if (code == null) return false;
-            CollectibleObject found = Class == EnumItemClass.Block ? resolver.GetBlock(code) : resolver.GetItem(code);
-            if (found == null) return false;
-            Collectible = found;
-            return true;
-        }
-
-        /// <summary>Same block or item and the same attributes, the ignored ones aside; the size does not count.</summary>
-        public bool Equals(IWorldAccessor worldForResolve, ItemStack sourceStack, params string[] ignoreAttributeSubTrees)
-            => sourceStack != null && Collectible?.Code != null && Collectible.Code.Equals(sourceStack.Collectible?.Code)
-               && TreeAttribute.SameValues(Attributes, sourceStack.Attributes, ignoreAttributeSubTrees);
     }
 
     public partial class ItemSlot
@@ -106,37 +69,11 @@ namespace Vintagestory.API.Common
         /// <summary>The icon shown in an empty slot.</summary>
         public string BackgroundIcon;
 
-        public int StackSize => Itemstack?.StackSize ?? 0;
-
-        /// <summary>Takes up to quantity items out of the slot; the slot empties when none stay.</summary>
-        public virtual ItemStack TakeOut(int quantity)
-        {
-            if (Itemstack == null) return null;
-            if (quantity >= Itemstack.StackSize) return TakeOutWhole();
-            var split = Itemstack.GetEmptyClone();
-            split.StackSize = quantity;
-            Itemstack.StackSize -= quantity;
-            return split;
-        }
-
         public virtual ItemStack TakeOutWhole()
         {
             var stack = Itemstack;
             Itemstack = null;
             return stack;
-        }
-
-        /// <summary>Moves up to quantity items into the sink slot when it may take them; the number moved.</summary>
-        public virtual int TryPutInto(IWorldAccessor world, ItemSlot sinkSlot, int quantity = 1)
-        {
-            if (Empty || sinkSlot == null || !CanTake() || !sinkSlot.CanTakeFrom(this)) return 0;
-            if (!sinkSlot.Empty && !sinkSlot.Itemstack.Equals(world, Itemstack, GlobalConstants.IgnoredStackAttributes)) return 0;
-            int moved = Math.Min(quantity, Itemstack.StackSize);
-            if (sinkSlot.Empty) sinkSlot.Itemstack = Itemstack.GetEmptyClone();
-            sinkSlot.Itemstack.StackSize += moved;
-            Itemstack.StackSize -= moved;
-            if (Itemstack.StackSize <= 0) Itemstack = null;
-            return moved;
         }
 
         /// <summary>Tells the inventory that the slot's content changed.</summary>
@@ -199,11 +136,6 @@ namespace Vintagestory.API.Common.Entities
 {
     public partial class Entity
     {
-        /// <summary>Passes a message to each behaviour (the AI hands it to its tasks).</summary>
-        public virtual void Notify(string key, object data)
-        {
-            foreach (var b in SidedBehaviors) b.Notify(key, data);
-        }
     }
 
     public abstract partial class EntityBehavior
@@ -219,8 +151,6 @@ namespace Vintagestory.API.MathTools
 {
     public partial class BlockPos
     {
-        public Vec3d ToVec3d() => new(X, Y, Z);
-        public BlockPos AddCopy(BlockFacing facing) => AddCopy(facing.Normali.X, facing.Normali.Y, facing.Normali.Z);
 
         /// <summary>The position as players see it: X and Z relative to the world spawn.</summary>
         public Vec3i ToLocalPosition(Vintagestory.API.Common.ICoreAPI api)
@@ -232,8 +162,6 @@ namespace Vintagestory.API.MathTools
 
     public partial class Vec3d
     {
-        public Vec3d Add(double x, double y, double z) { X += x; Y += y; Z += z; return this; }
-        public double Length() => Math.Sqrt(X * X + Y * Y + Z * Z);
     }
 }
 
@@ -241,14 +169,10 @@ namespace Vintagestory.API.Datastructures
 {
     public partial interface ITreeAttribute
     {
-        ItemStack GetItemstack(string key, ItemStack defaultValue = null);
-        void SetItemstack(string key, ItemStack itemstack);
     }
 
     public partial class TreeAttribute
     {
-        public ItemStack GetItemstack(string key, ItemStack defaultValue = null) => this[key] as ItemStack ?? defaultValue;
-        public void SetItemstack(string key, ItemStack itemstack) => this[key] = itemstack;
 
         /// <summary>Both trees hold the same keys and values, the ignored keys aside; nested trees compare deeply.</summary>
         internal static bool SameValues(ITreeAttribute a, ITreeAttribute b, string[] ignore)
@@ -294,32 +218,9 @@ namespace Vintagestory.StandIn
 {
     public partial class World : IClientWorldAccessor
     {
-        public readonly List<Item> Items = new();
 
-        /// <summary>Advanced by the host's tick loop.</summary>
-        public long ElapsedMilliseconds { get; set; }
-        public Random Rand { get; } = new();
-        public GameCalendar HostCalendar { get; } = new();
-        public IGameCalendar Calendar => HostCalendar;
-        public EntityPos DefaultSpawnPosition { get; set; }
         /// <summary>The local player, on a client world.</summary>
         public IPlayer Player { get; set; }
-
-        public Entity GetEntityById(long entityId) => Entities.FirstOrDefault(e => e.EntityId == entityId);
-
-        public Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null)
-            => Entities.Where(e => e.Pos.HorDistanceTo(position) <= horRange && Math.Abs(e.Pos.Y - position.Y) <= vertRange
-                                   && (matches == null || matches(e))).ToArray();
-
-        /// <summary>On the server its joined players; on a client only the local player is known.</summary>
-        public IPlayer PlayerByUid(string playerUid)
-            => Api is ServerApi sapi ? sapi.Players.FirstOrDefault(p => p.PlayerUID == playerUid)
-             : Player?.PlayerUID == playerUid ? Player : null;
-
-        public Item GetItem(AssetLocation itemCode) => Items.FirstOrDefault(i => i.Code.Equals(itemCode));
-
-        public void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
-            => Log.Add($"sound {location} at entity {atEntity.EntityId}");
 
         public void HighlightBlocks(IPlayer player, int slotId, List<BlockPos> blocks, List<int> colors, EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary, float scale = 1)
             => Log.Add($"highlight {slotId} for {player?.PlayerName}: " + string.Join(" ", blocks.Select((b, i) => $"({b})#{colors[i]:X8}")));
@@ -332,8 +233,6 @@ namespace Vintagestory.StandIn
 
     public partial class ServerApi
     {
-        public readonly EventApi HostEvents = new();
-        public IEventAPI Event => HostEvents;
     }
 }
 

@@ -16,7 +16,10 @@ public partial class ClientApi : ICoreClientAPI, IGuiAPI, IInputAPI, IModLoader
     public readonly string DataPath;
     public readonly HostLogger HostLogger = new();
     public readonly World HostWorld;
-    public readonly EventApi HostEvents = new();
+    public readonly HostTimers HostEvents;
+    /// <summary>Set by the host once the player has joined: carries packets to and from the server.</summary>
+    public ClientNetwork HostNetwork;
+    public readonly Dictionary<string, Type> EntityRendererClasses = new();
     public readonly List<ModSystem> Systems = new();
     /// <summary>Every line shown in the chat window.</summary>
     public readonly List<string> Chat = new();
@@ -26,6 +29,7 @@ public partial class ClientApi : ICoreClientAPI, IGuiAPI, IInputAPI, IModLoader
     {
         DataPath = dataPath;
         HostWorld = new World(this, EnumAppSide.Client);
+        HostEvents = new HostTimers(HostWorld);
     }
 
     public EnumAppSide Side => EnumAppSide.Client;
@@ -39,7 +43,20 @@ public partial class ClientApi : ICoreClientAPI, IGuiAPI, IInputAPI, IModLoader
     public IRenderAPI Render { get; } = new NoRender();
     public List<GuiDialog> OpenedGuis { get; } = new();
 
+    public IClientNetworkAPI Network => HostNetwork;
+    INetworkAPI ICoreAPI.Network => HostNetwork;
+
     public T GetModSystem<T>() where T : ModSystem => Systems.OfType<T>().FirstOrDefault();
+    public T GetModSystem<T>(bool withInheritance) where T : ModSystem
+        => (T)Systems.FirstOrDefault(s => withInheritance ? s is T : s.GetType() == typeof(T));
+    public ModSystem GetModSystem(string fullName) => Systems.FirstOrDefault(s => s.GetType().FullName == fullName);
+
+    public void RegisterBlockClass(string blockClassName, Type blockType) => HostWorld.HostClassRegistry.BlockClasses[blockClassName] = blockType;
+    public void RegisterBlockEntityClass(string className, Type blockentityType) => HostWorld.HostClassRegistry.BlockEntityClasses[className] = blockentityType;
+    public void RegisterItemClass(string itemClassName, Type itemType) => HostWorld.HostClassRegistry.ItemClasses[itemClassName] = itemType;
+    public void RegisterEntity(string className, Type entity) => HostWorld.HostClassRegistry.EntityClasses[className] = entity;
+    public void RegisterEntityBehaviorClass(string className, Type entityBehavior) => HostWorld.HostClassRegistry.EntityBehaviorClasses[className] = entityBehavior;
+    public void RegisterEntityRendererClass(string className, Type rendererType) => EntityRendererClasses[className] = rendererType;
 
     string ConfigPath(string filename) => System.IO.Path.Combine(DataPath, "ModConfig", filename);
 

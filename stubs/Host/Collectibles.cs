@@ -7,11 +7,7 @@ namespace Vintagestory.API.Common
 {
     using Vintagestory.API.Datastructures;
 
-    public enum EnumItemClass { Block, Item }
-
     public enum EnumHand { Left, Right }
-
-    public delegate bool ActionBoolReturn<T>(T t);
 
     /// <summary>A behaviour attached to a block or item by its JSON.</summary>
     public abstract partial class CollectibleBehavior

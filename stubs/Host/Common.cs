@@ -87,7 +87,14 @@ public partial interface IPlayer
     string PlayerName { get; }
     EntityPlayer Entity { get; }
     IPlayerInventoryManager InventoryManager { get; }
+    IWorldPlayerData WorldData { get; }
     bool IsInInteractionRangeOf(BlockPos pos, float slack = 0.25f);
+}
+
+/// <summary>The player's game mode in this world.</summary>
+public interface IWorldPlayerData
+{
+    EnumGameMode CurrentGameMode { get; }
 }
 
 public partial interface IWorldAccessor

@@ -90,19 +90,6 @@ public class Cuboidd
     }
 }
 
-/// <summary>A box of whole blocks, corners included.</summary>
-public class Cuboidi
-{
-    public int X1, Y1, Z1, X2, Y2, Z2;
-
-    public Cuboidi(int x1, int y1, int z1, int x2, int y2, int z2)
-    {
-        X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2;
-    }
-
-    public bool Contains(BlockPos p) => p.X >= X1 && p.X <= X2 && p.Y >= Y1 && p.Y <= Y2 && p.Z >= Z1 && p.Z <= Z2;
-}
-
 public static class GameMath
 {
     public const float PI = (float)Math.PI;

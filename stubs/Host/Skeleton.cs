@@ -19,7 +19,6 @@ namespace Vintagestory.API.Common
     public enum EnumDespawnReason { Death, Combusted, OutOfRange, PickedUp, Unload, Disconnect, Expire, Removed }
     public enum EnumEntityState { Active, Inactive, Despawned }
     public enum EnumTool { Knife, Pickaxe, Axe, Sword, Shovel, Hammer, Spear, Bow, Shears, Sickle, Hoe, Saw, Chisel, Scythe, Sling, Wrench, Probe, Meter, Drill, Mace, Polearm, Halberd, Javelin, Crossbow, Firearm }
-    public class TextCommandResult { }
 }
 namespace Vintagestory.API.Datastructures
 {
@@ -34,11 +33,9 @@ namespace Vintagestory.API.Server
 }
 namespace Vintagestory.API.Client
 {
-    public interface IClientNetworkChannel { }
 }
 namespace Vintagestory.GameContent
 {
-    public class BlockEntityQuern { }
 }
 namespace Vintagestory.Essentials
 {

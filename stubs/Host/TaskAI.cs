@@ -11,14 +11,6 @@ using Vintagestory.Essentials;
 
 namespace Vintagestory.GameContent;
 
-/// <summary>AI task classes by the code the entity JSON names them with.</summary>
-public static class AiTaskRegistry
-{
-    public static readonly Dictionary<string, Type> TaskTypes = new();
-
-    public static void Register<T>(string code) where T : IAiTask => TaskTypes[code] = typeof(T);
-}
-
 /// <summary>Runs an entity's tasks: per slot one active task, a higher priority one taking over.</summary>
 public class AiTaskManager
 {
