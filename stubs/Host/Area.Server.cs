@@ -41,6 +41,8 @@ namespace Vintagestory.API.Common
     {
         IGameCalendar Calendar { get; }
         IClaimAPI Claims { get; }
+        List<Block> Blocks { get; }
+        List<Item> Items { get; }
         IClassRegistryAPI ClassRegistry { get; }
         EntityPos DefaultSpawnPosition { get; }
         Item GetItem(AssetLocation itemCode);
@@ -323,7 +325,7 @@ namespace Vintagestory.StandIn
         public HostClassRegistry HostClassRegistry { get; } = new();
         public IClassRegistryAPI ClassRegistry => HostClassRegistry;
         public EntityPos DefaultSpawnPosition { get; set; } = new();
-        public readonly List<Item> Items = new();
+        public List<Item> Items { get; } = new();
 
         public Item GetItem(AssetLocation itemCode) => Items.FirstOrDefault(i => i.Code.Equals(itemCode));
 

@@ -66,6 +66,14 @@ public abstract partial class ModSystem
     public virtual void Dispose() { }
 }
 
+/// <summary>A behaviour that moves its entity once per physics frame.</summary>
+public interface IPhysicsTickable
+{
+    bool Ticking { get; set; }
+    void OnPhysicsTick(float dt);
+    void AfterPhysicsTick(float dt);
+}
+
 public partial interface IModLoader
 {
     T GetModSystem<T>() where T : ModSystem;
@@ -125,6 +133,9 @@ public abstract partial class CollectibleObject
     public int Id;
     public AssetLocation Code;
     public JsonObject Attributes;
+
+    /// <summary>The same domain with another path.</summary>
+    public AssetLocation CodeWithPath(string path) => new(Code.Domain, path);
 
     /// <summary>The code's path up to its first dash.</summary>
     public string FirstCodePart() => Code?.Path.Split('-')[0];
@@ -239,6 +250,7 @@ public partial class EntityProperties
 public partial class EntitySidedProperties
 {
     public JsonObject[] BehaviorsAsJsonObj;
+    public List<EntityBehavior> Behaviors = new();
     public AnimationMetaData[] Animations = Array.Empty<AnimationMetaData>();
     public Dictionary<string, AnimationMetaData> AnimationsByMetaCode = new();
 }

@@ -80,7 +80,7 @@ public partial class Entity
     public IWorldAccessor World;
     public EntityPos Pos = new();
     public bool Alive = true;
-    public bool OnGround, Swimming, CollidedHorizontally;
+    public bool OnGround, Swimming, CollidedHorizontally, CollidedVertically;
 
     public EntityProperties Properties;
     public EnumEntityState State = EnumEntityState.Active;
@@ -93,6 +93,13 @@ public partial class Entity
     public Vec3d LocalEyePos = new(0, 1.7, 0);
 
     public Entity() { AnimManager = new AnimationManager { Entity = this }; }
+
+    /// <summary>This entity's side of its type: the behaviours it runs.</summary>
+    public EntitySidedProperties SidedProperties => sided ??= new EntitySidedProperties { Behaviors = SidedBehaviors };
+    EntitySidedProperties sided;
+
+    /// <summary>A dead entity is taken out of the world.</summary>
+    public virtual bool ShouldDespawn => !Alive;
 
     public T GetBehavior<T>() where T : EntityBehavior => SidedBehaviors.OfType<T>().FirstOrDefault();
     public EntityBehavior GetBehavior(string name) => SidedBehaviors.FirstOrDefault(b => b.PropertyName() == name);

@@ -33,10 +33,25 @@ public partial class EntityBehaviorHealth : EntityBehavior
         set { Tree.SetFloat("maxhealth", value); entity.WatchedAttributes.MarkPathDirty("health"); }
     }
 
+    /// <summary>The maximum before bonuses; UpdateMaxHealth makes it the maximum.</summary>
+    public float BaseMaxHealth
+    {
+        get => Tree.GetFloat("basemaxhealth");
+        set => Tree.SetFloat("basemaxhealth", value);
+    }
+
+    /// <summary>No bonuses exist here, so the maximum is the base, and health is kept within it.</summary>
+    public void UpdateMaxHealth()
+    {
+        MaxHealth = BaseMaxHealth;
+        if (Health > MaxHealth) Health = MaxHealth;
+    }
+
     /// <summary>"maxhealth" from the JSON (20 when absent); a new entity starts at full health.</summary>
     public override void Initialize(EntityProperties properties, JsonObject attributes)
     {
-        MaxHealth = attributes["maxhealth"].AsFloat(20);
+        BaseMaxHealth = attributes["maxhealth"].AsFloat(20);
+        MaxHealth = BaseMaxHealth;
         if (!Tree.HasAttribute("currenthealth")) Health = attributes["currenthealth"].AsFloat(MaxHealth);
     }
 

@@ -45,6 +45,7 @@ public partial class Vec3d
     public Vec3d Set(Vec3d o) => Set(o.X, o.Y, o.Z);
     public Vec3d Add(double dx, double dy, double dz) { X += dx; Y += dy; Z += dz; return this; }
     public Vec3d Add(Vec3d o) => Add(o.X, o.Y, o.Z);
+    public Vec3d Mul(double f) { X *= f; Y *= f; Z *= f; return this; }
     public double Length() => Math.Sqrt(X * X + Y * Y + Z * Z);
     public double DistanceTo(Vec3d o) => Math.Sqrt(SquareDistanceTo(o));
 
@@ -87,6 +88,20 @@ public class Cuboidd
     public Cuboidd(double x1, double y1, double z1, double x2, double y2, double z2)
     {
         X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2;
+    }
+
+    /// <summary>Moves the box in place.</summary>
+    public Cuboidd Translate(double dx, double dy, double dz)
+    {
+        X1 += dx; Y1 += dy; Z1 += dz; X2 += dx; Y2 += dy; Z2 += dz;
+        return this;
+    }
+
+    /// <summary>The distance from the point to the nearest point of the box; 0 inside it.</summary>
+    public double ShortestDistanceFrom(Vec3d p)
+    {
+        double dx = Math.Max(0, Math.Max(X1 - p.X, p.X - X2)), dy = Math.Max(0, Math.Max(Y1 - p.Y, p.Y - Y2)), dz = Math.Max(0, Math.Max(Z1 - p.Z, p.Z - Z2));
+        return Math.Sqrt(dx * dx + dy * dy + dz * dz);
     }
 }
 

@@ -32,6 +32,8 @@ namespace Vintagestory.GameContent
         /// <summary>Cell centres from after the start to the goal, or null when no path was found.</summary>
         public List<Vec3d> waypoints;
         public volatile bool Finished;
+        /// <summary>How many cells the search looked at.</summary>
+        public int NodesChecked;
 
         public PathfinderTask(BlockPos startBlockPos, BlockPos targetBlockPos, float maxRange, int maxFallHeight, float stepHeight,
             Cuboidf collisionBox, int searchDepth, int mhdistanceTolerance = 0, EnumAICreatureType creatureType = EnumAICreatureType.Default)
@@ -45,6 +47,30 @@ namespace Vintagestory.GameContent
 
 namespace Vintagestory.Essentials
 {
+    /// <summary>The count the last search of a PathfindSystem looked at.</summary>
+    public class AStar
+    {
+        public int NodesChecked;
+    }
+
+    /// <summary>Path search on the calling thread, as waypoints.</summary>
+    public class PathfindSystem : ModSystem
+    {
+        ICoreAPI api;
+        public readonly AStar astar = new();
+
+        public override void Start(ICoreAPI api) { this.api = api; }
+
+        public List<Vec3d> FindPathAsWaypoints(BlockPos start, BlockPos end, float maxRange, int maxFallHeight, float stepHeight, Cuboidf entityCollBox,
+            int searchDepth = 9999, int mhdistanceTolerance = 0, EnumAICreatureType creatureType = EnumAICreatureType.Default)
+        {
+            var task = new PathfinderTask(start, end, maxRange, maxFallHeight, stepHeight, entityCollBox, searchDepth, mhdistanceTolerance, creatureType);
+            var path = PathfindingAsync.FindPath(api.World.BlockAccessor, task);
+            astar.NodesChecked = task.NodesChecked;
+            return path;
+        }
+    }
+
     /// <summary>
     /// Runs enqueued path searches. Here each search runs at once when it is enqueued, so a task
     /// is Finished when EnqueuePathfinderTask returns; callers poll it as they would the game's.
@@ -96,6 +122,7 @@ namespace Vintagestory.Essentials
             int expanded = 0;
             while (open.TryDequeue(out var cur, out _) && expanded++ < t.searchDepth)
             {
+                t.NodesChecked = expanded;
                 if (Dist(cur, t.targetBlockPos) <= t.mhdistanceTolerance) return Trace(came, cur);
                 foreach (var (dx, dz) in new[] { (1, 0), (-1, 0), (0, 1), (0, -1) })
                 {

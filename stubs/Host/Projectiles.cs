@@ -27,7 +27,13 @@ namespace Vintagestory.API.Common
 namespace Vintagestory.GameContent
 {
     /// <summary>An arrow or other shot: motion is blocks per physics frame (1/30 s).</summary>
-    public class EntityProjectile : Entity, IProjectile
+    /// <summary>What every projectile shares: whether it struck an entity.</summary>
+    public class EntityProjectileBase : Entity
+    {
+        public bool EntityHit;
+    }
+
+    public class EntityProjectile : EntityProjectileBase, IProjectile
     {
         public Entity FiredBy { get; set; }
         public float Damage { get; set; }
@@ -52,6 +58,7 @@ namespace Vintagestory.GameContent
             World.RayTraceForSelection(from, to, ref bs, ref es, null, e => e != this && e != FiredBy && e.Alive && e is not EntityProjectile && e is not EntityItem);
             if (es != null)
             {
+                EntityHit = true;
                 es.Entity.ReceiveDamage(new DamageSource
                 {
                     Source = EnumDamageSource.Entity, SourceEntity = this, CauseEntity = FiredBy, SourcePos = from,

@@ -6,8 +6,20 @@ using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Server;
 
+/// <summary>The server's own world: the same calls as any world, on the server side.</summary>
+public interface IServerWorldAccessor : IWorldAccessor { }
+
+/// <summary>The running server itself.</summary>
+public interface IServerAPI
+{
+    /// <summary>Saves the world and stops the server.</summary>
+    void ShutDown();
+}
+
 public partial interface ICoreServerAPI : ICoreAPI
 {
+    new IServerWorldAccessor World { get; }
+    IServerAPI Server { get; }
     IWorldManagerAPI WorldManager { get; }
     IGroupManager Groups { get; }
     IPlayerDataManager PlayerData { get; }

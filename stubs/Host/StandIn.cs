@@ -51,14 +51,14 @@ public class FileSaveGame : ISaveGame
 }
 
 /// <summary>Blocks by position (air where nothing was set), fluids in their own layer, block entities and entities.</summary>
-public partial class World : IWorldAccessor, IBlockAccessor
+public partial class World : IServerWorldAccessor, IBlockAccessor
 {
     public ICoreAPI Api { get; }
     public EnumAppSide Side { get; }
     public ILogger Logger => Api.Logger;
     public IBlockAccessor BlockAccessor => this;
     public List<EntityProperties> EntityTypes { get; } = new();
-    public readonly List<Block> Blocks = new();
+    public List<Block> Blocks { get; } = new();
     public Dictionary<long, Entity> LoadedEntities { get; } = new();
     /// <summary>Sounds and other effects, one line each.</summary>
     public readonly List<string> Log = new();
@@ -148,25 +148,40 @@ public partial class ServerPlayer : IServerPlayer, IServerPlayerData
 }
 
 /// <summary>The server's API over a data folder: ModConfig/ for mod configs, Saves/ for the save game.</summary>
-public partial class ServerApi : ICoreServerAPI, IWorldManagerAPI, IGroupManager, IPlayerDataManager, IModLoader
+public partial class ServerApi : ICoreServerAPI, IServerAPI, IWorldManagerAPI, IGroupManager, IPlayerDataManager, IModLoader
 {
     public readonly string DataPath;
     public readonly HostLogger HostLogger = new();
     public readonly World HostWorld;
     public readonly List<ServerPlayer> Players = new();
-    public readonly List<ModSystem> Systems = new() { new ModSystemBlockReinforcement() };
+    /// <summary>The game's own systems, started with the server.</summary>
+    public readonly List<ModSystem> Systems = new()
+    {
+        new ModSystemBlockReinforcement(), new Vintagestory.Essentials.PathfindingAsync(), new Vintagestory.Essentials.PathfindSystem(), new EntityPartitioning()
+    };
 
     public ServerApi(string dataPath)
     {
         DataPath = dataPath;
         HostWorld = new World(this, EnumAppSide.Server);
         SaveGame = new FileSaveGame(System.IO.Path.Combine(dataPath, "Saves"));
+        foreach (var s in Systems) s.Start(this);
     }
 
     public EnumAppSide Side => EnumAppSide.Server;
     public ILogger Logger => HostLogger;
-    public IWorldAccessor World => HostWorld;
+    public IServerWorldAccessor World => HostWorld;
+    IWorldAccessor ICoreAPI.World => HostWorld;
     public IModLoader ModLoader => this;
+    public IServerAPI Server => this;
+    /// <summary>Set once ShutDown ran; the host stops its loop.</summary>
+    public bool Stopped { get; private set; }
+
+    public void ShutDown()
+    {
+        RaiseGameWorldSave();
+        Stopped = true;
+    }
     public IWorldManagerAPI WorldManager => this;
     public IGroupManager Groups => this;
     public IPlayerDataManager PlayerData => this;

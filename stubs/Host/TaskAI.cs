@@ -8,6 +8,8 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
 using Vintagestory.Essentials;
+using Vintagestory.API.Config;
+using Vintagestory.API.MathTools;
 
 namespace Vintagestory.GameContent;
 
@@ -38,6 +40,17 @@ public class AiTaskManager
         ActiveTasksBySlot[slot]?.FinishExecute(true);
         ActiveTasksBySlot[slot] = task;
         task.StartExecute();
+    }
+
+    /// <summary>Cancels every running task.</summary>
+    public void StopTasks()
+    {
+        for (int i = 0; i < ActiveTasksBySlot.Length; i++)
+        {
+            var t = ActiveTasksBySlot[i];
+            ActiveTasksBySlot[i] = null;
+            t?.FinishExecute(true);
+        }
     }
 
     public void StopTask(Type taskType)
@@ -125,9 +138,50 @@ public class EntityBehaviorTaskAI : EntityBehavior
 }
 
 /// <summary>The walking body's physics; here only the step height the path search reads.</summary>
-public class EntityBehaviorControlledPhysics : EntityBehavior
+/// <summary>
+/// Gravity, and nothing else: an entity with no floor under its feet falls and lands on the top of
+/// the boxes below. Walking is the traverser's work.
+/// </summary>
+public class EntityBehaviorControlledPhysics : EntityBehavior, IPhysicsTickable
 {
     public float StepHeight = 0.6f;
+    public bool Ticking { get; set; } = true;
+
+    /// <summary>The top of what stands under the feet, searched down to one block below them.</summary>
+    double FloorUnder(EntityPos pos)
+    {
+        var ba = entity.World.BlockAccessor;
+        int x = (int)Math.Floor(pos.X), z = (int)Math.Floor(pos.Z), y = (int)Math.Floor(pos.Y);
+        for (int cy = y; cy >= y - 1; cy--)
+        {
+            var p = new BlockPos(x, cy, z, pos.Dimension);
+            var boxes = ba.GetBlock(p).GetCollisionBoxes(ba, p);
+            if (boxes is not { Length: > 0 }) continue;
+            double top = cy + boxes.Where(b => cy + b.Y2 <= pos.Y + 0.6).Select(b => (double)b.Y2).DefaultIfEmpty(double.NaN).Max();
+            if (!double.IsNaN(top)) return top;
+        }
+        return double.NegativeInfinity;
+    }
+
+    public void OnPhysicsTick(float dt)
+    {
+        var pos = entity.Pos;
+        double floor = FloorUnder(pos);
+        if (pos.Y - floor <= 0.001) { pos.Y = Math.Max(pos.Y, floor); pos.Motion.Y = Math.Max(0, pos.Motion.Y); }
+        else
+        {
+            pos.Motion.Y -= GlobalConstants.GravityPerSecond * dt;
+            pos.Y = Math.Max(floor, pos.Y + pos.Motion.Y * (dt / GlobalConstants.PhysicsFrameTime));
+        }
+    }
+
+    /// <summary>Settles the contact flags from where the tick left the entity.</summary>
+    public void AfterPhysicsTick(float dt)
+    {
+        entity.OnGround = entity.Pos.Y - FloorUnder(entity.Pos) <= 0.001;
+        entity.CollidedVertically = entity.OnGround;
+        if (entity.OnGround) entity.Pos.Motion.Y = 0;
+    }
 
     public EntityBehaviorControlledPhysics(Entity entity) : base(entity) { }
 

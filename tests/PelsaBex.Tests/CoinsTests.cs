@@ -21,7 +21,7 @@ public class CoinsTests
         Coins.Give(p, 500);
         Coins.Drop(api.World, new Vec3d(1, 2, 3), 500);
 
-        Assert.Empty(api.HostWorld.Entities);
+        Assert.Empty(api.HostWorld.LoadedEntities);
         Assert.Equal("pelsabex:coins-plain", Coins.Format(500));
     }
 }

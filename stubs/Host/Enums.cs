@@ -1,4 +1,7 @@
-// temporary skeleton
+/*
+ * Stand-in for the game's small shared types: the enums the mod reads, and the player types that
+ * only appear in signatures (spawn positions, roles, entitlements).
+ */
 namespace Vintagestory.API.Common
 {
     public enum EnumMergePriority { AutoMerge, DirectMerge, ConfirmedMerge }
@@ -20,27 +23,12 @@ namespace Vintagestory.API.Common
     public enum EnumEntityState { Active, Inactive, Despawned }
     public enum EnumTool { Knife, Pickaxe, Axe, Sword, Shovel, Hammer, Spear, Bow, Shears, Sickle, Hoe, Saw, Chisel, Scythe, Sling, Wrench, Probe, Meter, Drill, Mace, Polearm, Halberd, Javelin, Crossbow, Firearm }
 }
-namespace Vintagestory.API.Datastructures
-{
-}
-namespace Vintagestory.API.MathTools
-{
-}
 namespace Vintagestory.API.Server
 {
-    public interface IServerWorldAccessor : Vintagestory.API.Common.IWorldAccessor { }
     public static class Privilege { public const string useblock = "useblock", buildblocks = "build", chat = "chat", controlserver = "controlserver"; }
-}
-namespace Vintagestory.API.Client
-{
-}
-namespace Vintagestory.GameContent
-{
-}
-namespace Vintagestory.Essentials
-{
 }
 namespace Vintagestory.ServerMods
 {
-    public class ServerModsMarker { }
+    /// <summary>The game's server mods; the mod imports the namespace and uses nothing of it.</summary>
+    internal class ServerMods { }
 }
