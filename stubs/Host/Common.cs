@@ -179,7 +179,14 @@ public partial class Block : CollectibleObject
         world.BlockAccessor.SetBlock(0, pos);
     }
 
-    public virtual void OnBlockRemoved(IWorldAccessor world, BlockPos pos) { }
+    /// <summary>The block left its cell: its block entity hears of it and goes.</summary>
+    public virtual void OnBlockRemoved(IWorldAccessor world, BlockPos pos)
+    {
+        var be = world.BlockAccessor.GetBlockEntity(pos);
+        if (be == null) return;
+        be.OnBlockRemoved();
+        ((Vintagestory.StandIn.World)world).RemoveBlockEntity(pos);
+    }
     public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1) => new[] { new ItemStack(this) };
     public virtual ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos) => new(this);
     public virtual AssetLocation GetRotatedBlockCode(int angle) => Code;
@@ -242,6 +249,10 @@ public partial class EntityProperties
 {
     public AssetLocation Code;
     public string Class;
+    public Dictionary<string, string> Variant = new();
+    /// <summary>Width (X) and height (Y) of the body.</summary>
+    public Vec3d HitboxSize;
+    public double EyeHeight = 1.7;
     public EntitySidedProperties Server;
     public EntitySidedProperties Client;
     public JsonObject Attributes;

@@ -31,6 +31,12 @@ public abstract class BlockEntityContainer : BlockEntity, IBlockEntityContainer
         base.ToTreeAttributes(tree);
         Inventory.ToTreeAttributes(tree.GetOrAddTreeAttribute("inventory"));
     }
+
+    public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldForResolving)
+    {
+        base.FromTreeAttributes(tree, worldForResolving);
+        if (tree.GetTreeAttribute("inventory") is { } inv) Inventory.FromTreeAttributes(inv);
+    }
 }
 
 /// <summary>A container a player opens, such as a chest; its lid makes these sounds.</summary>

@@ -110,17 +110,37 @@ public partial class Entity
 
     public ICoreAPI Api => World?.Api;
 
+    /// <summary>Takes the type's body size and eye height, and creates and initialises the side's behaviours in order.</summary>
     public virtual void Initialize(EntityProperties properties, ICoreAPI api, long InChunkIndex3d)
     {
         Properties = properties;
         Code = properties.Code;
         World = api.World;
+        if (properties.HitboxSize != null)
+        {
+            float w = (float)properties.HitboxSize.X / 2, h = (float)properties.HitboxSize.Y;
+            CollisionBox = new Cuboidf(-w, 0, -w, w, h, w);
+            SelectionBox = new Cuboidf(-w, 0, -w, w, h, w);
+        }
+        LocalEyePos = new Vec3d(0, properties.EyeHeight, 0);
+        var side = api.Side == EnumAppSide.Server ? properties.Server : properties.Client;
+        var classes = (World as Vintagestory.StandIn.World)?.HostClassRegistry.EntityBehaviorClasses;
+        var made = new List<(EntityBehavior, JsonObject)>();
+        foreach (var json in side?.BehaviorsAsJsonObj ?? Array.Empty<JsonObject>())
+            if (classes != null && classes.TryGetValue(json["code"].AsString() ?? "", out var type))
+                made.Add(((EntityBehavior)Activator.CreateInstance(type, this), json));
+        SidedBehaviors.AddRange(made.Select(m => m.Item1));
+        foreach (var (b, json) in made) b.Initialize(properties, json);
     }
 
     public virtual void OnEntitySpawn() { }
     public virtual void OnEntityLoaded() { }
     public virtual void OnEntityDespawn(EntityDespawnData despawn) { }
-    public virtual void OnGameTick(float dt) { }
+    /// <summary>Ticks each behaviour.</summary>
+    public virtual void OnGameTick(float dt)
+    {
+        foreach (var b in SidedBehaviors.ToList()) b.OnGameTick(dt);
+    }
     public virtual void OnInteract(EntityAgent byEntity, ItemSlot slot, Vec3d hitPosition, EnumInteractMode mode) { }
     public virtual bool ShouldReceiveDamage(DamageSource damageSource, float damage) => Alive;
     public virtual bool ReceiveDamage(DamageSource damageSource, float damage) => ShouldReceiveDamage(damageSource, damage);

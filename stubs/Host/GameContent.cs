@@ -32,13 +32,12 @@ public class BEBehaviorDoor : BlockEntityBehavior
 /// <summary>A door block of the older kind: opened and closed are two block variants.</summary>
 public class BlockBaseDoor : Block
 {
-    public bool IsOpened() => Code.Path.EndsWith("-opened");
+    public bool IsOpened() => Variant["state"] == "opened";
 
     /// <summary>Swaps the block for its other variant.</summary>
     protected void Open(IWorldAccessor world, IPlayer byPlayer, BlockPos pos)
     {
-        var other = Code.Path[..^7] + (IsOpened() ? "-closed" : "-opened");
-        world.BlockAccessor.SetBlock(world.GetBlock(new AssetLocation(Code.Domain, other)).Id, pos);
+        world.BlockAccessor.SetBlock(world.GetBlock(CodeWithVariant("state", IsOpened() ? "closed" : "opened")).Id, pos);
     }
 }
 

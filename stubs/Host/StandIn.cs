@@ -63,9 +63,11 @@ public partial class World : IServerWorldAccessor, IBlockAccessor
     /// <summary>Sounds and other effects, one line each.</summary>
     public readonly List<string> Log = new();
 
-    readonly Dictionary<BlockPos, int> solid = new();
-    readonly Dictionary<BlockPos, int> fluid = new();
-    readonly Dictionary<BlockPos, BlockEntity> blockEntities = new();
+    Dictionary<BlockPos, int> solid = new();
+    Dictionary<BlockPos, int> fluid = new();
+    Dictionary<BlockPos, BlockEntity> blockEntities = new();
+    /// <summary>While set, placing and removing blocks skips their block entities' lifecycle (a save being read).</summary>
+    public bool Loading;
     long nextEntityId = 1;
 
     public World(ICoreAPI api, EnumAppSide side)
@@ -96,11 +98,40 @@ public partial class World : IServerWorldAccessor, IBlockAccessor
         else SetBlock(blockId, pos);
     }
 
+    /// <summary>
+    /// Puts the block in its layer. A solid block that replaces another first lets the old one
+    /// (and its block entity) hear of its removal, and a new block that names an entity class
+    /// gets its block entity.
+    /// </summary>
     public void SetBlock(int blockId, BlockPos pos)
     {
-        var layer = Blocks[blockId].IsLiquid() ? fluid : solid;
-        if (blockId == 0) { solid.Remove(pos); fluid.Remove(pos); }
-        else layer[pos.Copy()] = blockId;
+        var block = Blocks[blockId];
+        var old = GetBlock(pos);
+        if (block.IsLiquid()) { fluid[pos.Copy()] = blockId; return; }
+        if (blockId == 0) fluid.Remove(pos);
+        if (old.Id == blockId) return;
+        if (blockId == 0) solid.Remove(pos); else solid[pos.Copy()] = blockId;
+        if (Loading) return;
+        if (old.Id != 0) old.OnBlockRemoved(this, pos);
+        if (block.EntityClass != null) SpawnBlockEntity(block.EntityClass, pos);
+    }
+
+    public void RemoveBlockEntity(BlockPos pos) => blockEntities.Remove(pos);
+
+    /// <summary>A client world sees the server's blocks and block entities, as the game syncs them.</summary>
+    public void ShareWith(World server)
+    {
+        solid = server.solid;
+        fluid = server.fluid;
+        blockEntities = server.blockEntities;
+    }
+
+    /// <summary>Takes the entity out of the world for the reason given.</summary>
+    public void Despawn(Entity e, EntityDespawnData data)
+    {
+        if (!LoadedEntities.Remove(e.EntityId)) return;
+        e.State = EnumEntityState.Despawned;
+        e.OnEntityDespawn(data);
     }
 
     public BlockEntity GetBlockEntity(BlockPos pos) => blockEntities.TryGetValue(pos, out var be) ? be : null;

@@ -65,12 +65,14 @@ public static class WorldStore
         if (!File.Exists(file)) return;
         var root = JObject.Parse(File.ReadAllText(file));
 
+        world.Loading = true;
         foreach (JObject c in root["blocks"])
         {
             var block = world.GetBlock(new AssetLocation((string)c["code"]));
             if (block == null) world.Logger.Warning("Saved block {0} not loaded: no such block", (string)c["code"]);
             else world.SetBlock(block.Id, PosFromJson(c["pos"]));
         }
+        world.Loading = false;
 
         foreach (JObject j in root["blockEntities"])
         {

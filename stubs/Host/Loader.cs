@@ -1,0 +1,341 @@
+/*
+ * The stand-in game's start (namespace Vintagestory.StandIn): it does what the game does for a
+ * mod. It registers the game's own classes, creates the mod's ModSystems from the mod's assembly
+ * and calls Start, loads the block, item and entity types and the lang files from asset folders
+ * (variant groups expanded, "...ByType" fields resolved), calls AssetsFinalize and
+ * StartServerSide, raises the save game's load, joins a player with a client side of its own
+ * (Start, AssetsFinalize, StartClientSide over a network to the server), and ticks the world.
+ * The world's blocks and entities are kept in world.json in the data folder.
+ */
+using System.Reflection;
+using Newtonsoft.Json.Linq;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
+using Vintagestory.API.Util;
+using Vintagestory.Essentials;
+using Vintagestory.GameContent;
+
+namespace Vintagestory.StandIn;
+
+public class GameHost
+{
+    public readonly string DataPath;
+    public readonly ServerApi Server;
+    public ClientApi Client;
+    public ServerPlayer Player;
+    readonly Assembly mod;
+    readonly string[] assetRoots;
+    readonly List<ModSystem> serverSystems = new(), clientSystems = new();
+
+    string WorldFile => Path.Combine(DataPath, "world.json");
+
+    /// <summary>A server over the data folder, with the mod from its assembly and the asset folders (each holding domain folders).</summary>
+    public GameHost(string dataPath, Assembly mod, params string[] assetRoots)
+    {
+        DataPath = dataPath;
+        this.mod = mod;
+        this.assetRoots = assetRoots;
+        Server = new ServerApi(dataPath);
+    }
+
+    /// <summary>The server side: systems started, assets loaded, the world and the save game read.</summary>
+    public void Start()
+    {
+        StartSide(Server, serverSystems, () => { foreach (var s in serverSystems) s.StartServerSide(Server); });
+        Server.HostWorld.DefaultSpawnPosition = new EntityPos { X = 0.5, Y = 1, Z = 0.5 };
+        if (File.Exists(WorldFile)) WorldStore.Load(Server.HostWorld, WorldFile);
+        else LayFloor(Server.HostWorld);
+        Server.RaiseSaveGameLoaded();
+        Server.RaiseRunPhase(EnumServerRunPhase.GameReady);
+        Server.RaiseRunPhase(EnumServerRunPhase.WorldReady);
+    }
+
+    void StartSide(ICoreAPI api, List<ModSystem> systems, Action startSide)
+    {
+        var world = (World)api.World;
+        RegisterGameClasses(api);
+        foreach (var t in mod.GetTypes().Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract))
+            systems.Add((ModSystem)Activator.CreateInstance(t));
+        systems.RemoveAll(s => !s.ShouldLoad(api.Side));
+        systems.Sort((a, b) => a.ExecuteOrder().CompareTo(b.ExecuteOrder()));
+        foreach (var s in systems) s.Start(api);
+        foreach (var root in assetRoots) AssetLoader.Load(world, root);
+        foreach (var s in systems) s.AssetsFinalize(api);
+        startSide();
+    }
+
+    /// <summary>A new world's ground: a granite floor around the spawn, its top at y 0.</summary>
+    static void LayFloor(World world)
+    {
+        var rock = world.GetBlock(new AssetLocation("game:rock-granite"));
+        if (rock == null) return;
+        for (int x = -24; x < 24; x++)
+            for (int z = -24; z < 24; z++)
+                world.SetBlock(rock.Id, new BlockPos(x, 0, z));
+    }
+
+    /// <summary>The game's own classes that the asset JSON names.</summary>
+    static void RegisterGameClasses(ICoreAPI api)
+    {
+        api.RegisterBlockClass("Block", typeof(Block));
+        api.RegisterBlockClass("BlockDoor", typeof(BlockBaseDoor));
+        api.RegisterBlockClass("BlockGenericTypedContainer", typeof(Block));
+        api.RegisterBlockClass("BlockQuern", typeof(Block));
+        api.RegisterBlockEntityClass("GenericTypedContainer", typeof(BlockEntityGenericTypedContainer));
+        api.RegisterBlockEntityClass("Quern", typeof(BlockEntityQuern));
+        api.RegisterItemClass("Item", typeof(Item));
+        api.RegisterItemClass("ItemBow", typeof(ItemBow));
+        api.RegisterEntity("EntityAgent", typeof(EntityAgent));
+        api.RegisterEntity("EntityPlayer", typeof(EntityPlayer));
+        api.RegisterEntity("EntityItem", typeof(EntityItem));
+        api.RegisterEntity("EntityProjectile", typeof(EntityProjectile));
+        api.RegisterEntityBehaviorClass("health", typeof(EntityBehaviorHealth));
+        api.RegisterEntityBehaviorClass("taskai", typeof(EntityBehaviorTaskAI));
+        api.RegisterEntityBehaviorClass("controlledphysics", typeof(EntityBehaviorControlledPhysics));
+        api.RegisterEntityBehaviorClass("extraskinnable", typeof(EntityBehaviorExtraSkinnable));
+        AiTaskRegistry.Register<AiTaskMeleeAttack>("meleeattack");
+        AiTaskRegistry.Register<AiTaskSeekEntity>("seekentity");
+        AiTaskRegistry.Register<AiTaskFleeEntity>("fleeentity");
+        AiTaskRegistry.Register<AiTaskWander>("wander");
+        AiTaskRegistry.Register<AiTaskLookAtEntity>("lookatentity");
+    }
+
+    /// <summary>A player joins: its entity at the spawn, its client side started, then the server hears it plays.</summary>
+    public ServerPlayer Join(string uid, string name)
+    {
+        var world = Server.HostWorld;
+        Player = Server.Players.FirstOrDefault(p => p.PlayerUID == uid);
+        if (Player == null) Server.Players.Add(Player = new ServerPlayer { PlayerUID = uid, PlayerName = name });
+        // The world's own player, as in a single-player game, may use every command.
+        Player.GrantedPrivileges.Add(Privilege.controlserver);
+        var type = world.GetEntityType(new AssetLocation("game:player"));
+        var entity = (EntityPlayer)world.ClassRegistry.CreateEntity(type);
+        entity.PlayerUID = uid;
+        entity.WatchedAttributes.SetString("playerUID", uid);
+        var spawn = world.DefaultSpawnPosition ?? new EntityPos();
+        entity.Pos.SetPos(spawn.X, spawn.Y, spawn.Z);
+        Player.Entity = entity;
+        Player.InventoryManager = new PlayerInventoryManager(Player, Server);
+        world.SpawnEntity(entity);
+
+        Client = new ClientApi(DataPath) { HostNetwork = new ClientNetwork(Server.HostNetwork, Player) };
+        Client.HostWorld.ShareWith(world);
+        Client.HostWorld.Player = Player;
+        StartSide(Client, clientSystems, () => { foreach (var s in clientSystems) s.StartClientSide(Client); });
+        Server.RaisePlayerNowPlaying(Player);
+        SyncClient();
+        return Player;
+    }
+
+    /// <summary>
+    /// The client's copies of the server's entities, as the game sends them: each server entity
+    /// gets a client entity of its class, sharing its position and watched attributes; copies
+    /// of entities the server no longer has leave.
+    /// </summary>
+    public void SyncClient()
+    {
+        if (Client == null) return;
+        var cw = Client.HostWorld;
+        foreach (var id in cw.LoadedEntities.Keys.Where(id => !Server.HostWorld.LoadedEntities.ContainsKey(id)).ToList())
+            cw.Despawn(cw.LoadedEntities[id], new EntityDespawnData { Reason = EnumDespawnReason.OutOfRange });
+        foreach (var e in Server.HostWorld.LoadedEntities.Values.ToList())
+        {
+            if (cw.LoadedEntities.TryGetValue(e.EntityId, out var copy)) { copy.Alive = e.Alive; continue; }
+            var type = cw.GetEntityType(e.Code);
+            if (type == null || e is EntityPlayer) continue;
+            copy = cw.ClassRegistry.CreateEntity(type);
+            copy.EntityId = e.EntityId;
+            copy.World = cw;
+            copy.Pos = e.Pos;
+            copy.WatchedAttributes = e.WatchedAttributes;
+            copy.Alive = e.Alive;
+            copy.Initialize(type, Client, 0);
+            cw.LoadedEntities[copy.EntityId] = copy;
+            copy.OnEntityLoaded();
+        }
+    }
+
+    /// <summary>Time passes: server timers, then every entity (behaviours, then physics), then the client's timers.</summary>
+    public void Tick(int ms)
+    {
+        const int step = 33;
+        for (int done = 0; done < ms; done += step)
+        {
+            int dtMs = Math.Min(step, ms - done);
+            float dt = dtMs / 1000f;
+            Server.Tick(dtMs);
+            var world = Server.HostWorld;
+            foreach (var e in world.LoadedEntities.Values.ToList())
+            {
+                if (!world.LoadedEntities.ContainsKey(e.EntityId)) continue;
+                if (e.ShouldDespawn)
+                {
+                    world.Despawn(e, new EntityDespawnData { Reason = EnumDespawnReason.Death });
+                    continue;
+                }
+                e.OnGameTick(dt);
+                foreach (var p in e.SidedBehaviors.OfType<IPhysicsTickable>().ToList()) p.OnPhysicsTick(dt);
+                foreach (var p in e.SidedBehaviors.OfType<IPhysicsTickable>().ToList()) p.AfterPhysicsTick(dt);
+            }
+            SyncClient();
+            Client?.HostEvents.Tick(dtMs);
+        }
+    }
+
+    /// <summary>The game's save: the mod's data through GameWorldSave, then the blocks and entities.</summary>
+    public void Save()
+    {
+        Server.RaiseGameWorldSave();
+        WorldStore.Save(Server.HostWorld, WorldFile);
+    }
+
+    /// <summary>The player leaves and every system is disposed; the world is not saved.</summary>
+    public void Stop()
+    {
+        if (Player != null) Server.RaisePlayerDisconnect(Player);
+        Client?.OpenedGuis.ToList().ForEach(g => g.TryClose());
+        foreach (var s in clientSystems.Concat(serverSystems)) s.Dispose();
+    }
+}
+
+/// <summary>Reads asset folders: lang/en.json, blocktypes, itemtypes and entities of each domain.</summary>
+public static class AssetLoader
+{
+    public static void Load(World world, string root)
+    {
+        if (!Directory.Exists(root)) return;
+        foreach (var dir in Directory.GetDirectories(root).OrderBy(d => d))
+        {
+            string domain = Path.GetFileName(dir);
+            var lang = Path.Combine(dir, "lang", "en.json");
+            if (File.Exists(lang)) Lang.Load(domain, JObject.Parse(File.ReadAllText(lang)).ToObject<Dictionary<string, string>>());
+            foreach (var (folder, make) in new (string, Action<World, string, JObject, AssetLocation, Dictionary<string, string>>)[]
+                     { ("blocktypes", MakeBlock), ("itemtypes", MakeItem), ("entities", MakeEntity) })
+            {
+                var path = Path.Combine(dir, folder);
+                if (!Directory.Exists(path)) continue;
+                foreach (var file in Directory.GetFiles(path, "*.json", SearchOption.AllDirectories).OrderBy(f => f))
+                    foreach (var (json, code, variant) in Expand(JObject.Parse(File.ReadAllText(file)), domain))
+                        make(world, domain, json, code, variant);
+            }
+        }
+    }
+
+    /// <summary>One type per combination of the variant groups' states, its "...ByType" fields resolved.</summary>
+    static IEnumerable<(JObject, AssetLocation, Dictionary<string, string>)> Expand(JObject type, string domain)
+    {
+        var combos = new List<List<(string group, string state)>> { new() };
+        foreach (var g in (Field(type, "variantgroups") as JArray ?? new JArray()).OfType<JObject>())
+            combos = combos.SelectMany(c => ((JArray)Field(g, "states")).Select(s => c.Append(((string)Field(g, "code"), (string)s)).ToList())).ToList();
+        foreach (var c in combos)
+        {
+            var path = string.Join("-", new[] { (string)Field(type, "code") }.Concat(c.Select(v => v.state)));
+            var json = (JObject)Resolve(type.DeepClone(), path);
+            yield return (json, new AssetLocation(domain, path), c.ToDictionary(v => v.group, v => v.state));
+        }
+    }
+
+    /// <summary>Replaces each "xByType" by its first entry whose pattern matches the code.</summary>
+    static JToken Resolve(JToken token, string path)
+    {
+        if (token is JArray a) { for (int i = 0; i < a.Count; i++) a[i] = Resolve(a[i], path); return a; }
+        if (token is not JObject o) return token;
+        foreach (var p in o.Properties().ToList())
+        {
+            if (p.Name.EndsWith("ByType", StringComparison.OrdinalIgnoreCase) && p.Value is JObject byType)
+            {
+                var hit = byType.Properties().FirstOrDefault(k => WildcardUtil.Match(k.Name, path));
+                o.Remove(p.Name);
+                if (hit != null) o[p.Name[..^6]] = Resolve(hit.Value, path);
+            }
+            else p.Value = Resolve(p.Value, path);
+        }
+        return o;
+    }
+
+    static JToken Field(JObject o, string name) => o.GetValue(name, StringComparison.OrdinalIgnoreCase);
+
+    static T Create<T>(Dictionary<string, Type> classes, JObject json, string fallback) where T : class
+        => (T)Activator.CreateInstance(classes.TryGetValue((string)Field(json, "class") ?? fallback, out var t) ? t : classes[fallback]);
+
+    static void Fill(CollectibleObject c, JObject json, AssetLocation code, Dictionary<string, string> variant)
+    {
+        c.Code = code;
+        foreach (var kv in variant) c.Variant[kv.Key] = kv.Value;
+        c.Attributes = new JsonObject(Field(json, "attributes"));
+        c.MaxStackSize = (int?)Field(json, "maxstacksize") ?? (c is Block ? 64 : 64);
+        c.Durability = (int?)Field(json, "durability") ?? 0;
+        c.AttackPower = (float?)Field(json, "attackpower") ?? c.AttackPower;
+        c.AttackRange = (float?)Field(json, "attackrange") ?? c.AttackRange;
+        c.ToolTier = (int?)Field(json, "tooltier") ?? 0;
+        if (Field(json, "tool") is JValue tool && Enum.TryParse<EnumTool>((string)tool, true, out var t)) c.Tool = t;
+        if (Field(json, "grindingProps") is JObject g && Field(g, "groundStack") is JObject gs)
+            c.GrindingProps = new GrindingProperties
+            {
+                GroundStack = new JsonItemStack
+                {
+                    Type = string.Equals((string)Field(gs, "type"), "block", StringComparison.OrdinalIgnoreCase) ? EnumItemClass.Block : EnumItemClass.Item,
+                    Code = AssetLocation.Create((string)Field(gs, "code"), code.Domain),
+                    StackSize = (int?)Field(gs, "stacksize") ?? 1
+                }
+            };
+    }
+
+    static Cuboidf Box(JToken t) => t is JObject b
+        ? new Cuboidf((float)Field(b, "x1"), (float)Field(b, "y1"), (float)Field(b, "z1"), (float)Field(b, "x2"), (float)Field(b, "y2"), (float)Field(b, "z2"))
+        : null;
+
+    static void MakeBlock(World world, string domain, JObject json, AssetLocation code, Dictionary<string, string> variant)
+    {
+        var block = Create<Block>(world.HostClassRegistry.BlockClasses, json, "Block");
+        Fill(block, json, code, variant);
+        block.EntityClass = (string)Field(json, "entityClass");
+        block.LiquidCode = (string)Field(json, "liquidCode");
+        block.CollisionBoxes = Field(json, "collisionboxes") is JArray boxes ? boxes.Select(Box).ToArray()
+            : Field(json, "collisionbox") is JToken one ? (one.Type == JTokenType.Null ? null : new[] { Box(one) })
+            : new[] { new Cuboidf(0, 0, 0, 1, 1, 1) };
+        world.RegisterBlock(block);
+        block.OnLoaded(world.Api);
+    }
+
+    static void MakeItem(World world, string domain, JObject json, AssetLocation code, Dictionary<string, string> variant)
+    {
+        var item = Create<Item>(world.HostClassRegistry.ItemClasses, json, "Item");
+        Fill(item, json, code, variant);
+        item.Id = world.Items.Count + 1;
+        world.Items.Add(item);
+        item.OnLoaded(world.Api);
+    }
+
+    static void MakeEntity(World world, string domain, JObject json, AssetLocation code, Dictionary<string, string> variant)
+    {
+        EntitySidedProperties Side(string name)
+        {
+            var side = Field(json, name) as JObject;
+            var anims = (Field(side ?? new JObject(), "animations") as JArray ?? new JArray()).Select(a => a.ToObject<AnimationMetaData>().Init()).ToArray();
+            return new EntitySidedProperties
+            {
+                BehaviorsAsJsonObj = (Field(side ?? new JObject(), "behaviors") as JArray ?? new JArray()).Select(b => new JsonObject(b)).ToArray(),
+                Animations = anims,
+                AnimationsByMetaCode = anims.GroupBy(a => a.Code).ToDictionary(g => g.Key, g => g.First()),
+                AnimationsByCrc32 = anims.GroupBy(a => a.CodeCrc32).ToDictionary(g => g.Key, g => g.First()),
+            };
+        }
+        var hitbox = Field(json, "hitboxSize") as JObject;
+        world.EntityTypes.Add(new EntityProperties
+        {
+            Code = code,
+            Class = (string)Field(json, "class"),
+            Attributes = new JsonObject(Field(json, "attributes")),
+            Server = Side("server"),
+            Client = Side("client"),
+            HitboxSize = hitbox == null ? null : new Vec3d((double?)Field(hitbox, "x") ?? 0.6, (double?)Field(hitbox, "y") ?? 1.85, 0),
+            EyeHeight = (double?)Field(json, "eyeHeight") ?? 1.7,
+            Variant = variant,
+        });
+    }
+}
