@@ -48,9 +48,6 @@ BlockPos Pos(string[] a, int i) => new(int.Parse(a[i]), int.Parse(a[i + 1]), int
 string Where(Entity e) => $"{e.Pos.X:0.#} {e.Pos.Y:0.#} {e.Pos.Z:0.#}";
 LhDialog Window() => host.Client.OpenedGuis.OfType<LhDialog>().LastOrDefault();
 
-CollectibleObject Collectible(IWorldAccessor world, string code)
-    => (CollectibleObject)world.GetItem(new AssetLocation(code)) ?? world.GetBlock(new AssetLocation(code));
-
 void Run(string line)
 {
     var a = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -62,47 +59,23 @@ void Run(string line)
             host.Server.Execute(line, player);
             break;
         case "place":
-        {
-            // A block put down from the hand, as a player places it, facing a way (north by default).
-            var block = world.GetBlock(new AssetLocation(a[1])) ?? throw new Exception("no block " + a[1]);
-            var pos = Pos(a, 2);
-            var face = BlockFacing.FromCode(a.Length > 5 ? a[5] : "north");
-            var from = pos.AddCopy(face.Opposite).AddCopy(face.Opposite);
-            player.Entity.Pos.SetPos(from.X + 0.5, from.Y, from.Z + 0.5);
-            string fail = null;
-            bool ok = block.TryPlaceBlock(world, player, new ItemStack(block), new BlockSelection { Position = pos, Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 0, 0.5) }, ref fail);
-            Console.WriteLine(ok ? $"placed {block.Code} at {pos}" : $"not placed: {fail}");
+            Console.WriteLine(host.Place(a[1], Pos(a, 2), a.Length > 5 ? a[5] : null, out var fail) ? $"placed {a[1]} at {Pos(a, 2)}" : $"not placed: {fail}");
             break;
-        }
         case "break":
         {
-            var pos = Pos(a, 1);
-            float mult = 1;
-            var handling = host.Server.RaiseBreakBlock(player, new BlockSelection { Position = pos }, ref mult);
-            if (handling == EnumHandling.PreventDefault) { Console.WriteLine("the break was prevented"); break; }
-            var was = world.GetBlock(pos).Code;
-            world.BreakBlock(pos, player, mult);
-            Console.WriteLine($"broke {was} at {pos}");
+            var was = world.GetBlock(Pos(a, 1)).Code;
+            Console.WriteLine(host.Break(Pos(a, 1)) ? $"broke {was} at {Pos(a, 1)}" : "the break was prevented");
             break;
         }
         case "spawn":
         {
-            var type = world.GetEntityType(new AssetLocation(a[1])) ?? throw new Exception("no entity type " + a[1]);
-            var e = world.ClassRegistry.CreateEntity(type);
-            var pos = Pos(a, 2);
-            e.Pos.SetPos(pos.X + 0.5, pos.Y, pos.Z + 0.5);
-            world.SpawnEntity(e);
+            var e = host.Spawn(a[1], Pos(a, 2));
             Console.WriteLine($"spawned {e.Code} as entity {e.EntityId}");
             break;
         }
         case "give":
-        {
-            var stack = new ItemStack(Collectible(world, a[1]) ?? throw new Exception("no item or block " + a[1]), a.Length > 2 ? int.Parse(a[2]) : 1);
-            int n = stack.StackSize;
-            player.InventoryManager.TryGiveItemstack(stack);
-            Console.WriteLine($"gave {n - stack.StackSize} {a[1]}");
+            Console.WriteLine($"gave {host.Give(a[1], a.Length > 2 ? int.Parse(a[2]) : 1)} {a[1]}");
             break;
-        }
         case "hold":
             ((PlayerInventoryManager)player.InventoryManager).ActiveSlot = int.Parse(a[1]);
             Console.WriteLine("holding " + (player.InventoryManager.ActiveHotbarSlot.Itemstack?.Collectible.Code.ToString() ?? "nothing"));
@@ -111,28 +84,11 @@ void Run(string line)
             player.Entity.Controls.Sneak = player.Entity.Controls.ShiftKey = a.Length < 2 || a[1] != "off";
             break;
         case "interact":
-        {
-            // The client's copy hears the click first, then the server's entity, as in the game.
-            long id = long.Parse(a[1]);
-            var slot = player.InventoryManager.ActiveHotbarSlot;
-            var target = world.GetEntityById(id) ?? throw new Exception("no entity " + id);
-            player.Entity.Pos.SetPos(target.Pos.X + 1.5, target.Pos.Y, target.Pos.Z);
-            host.Client.World.GetEntityById(id)?.OnInteract(player.Entity, slot, target.Pos.XYZ, EnumInteractMode.Interact);
-            target.OnInteract(player.Entity, slot, target.Pos.XYZ, EnumInteractMode.Interact);
+            host.Interact(long.Parse(a[1]));
             break;
-        }
         case "use":
-        {
-            // The held item on a block: the client's item, then the server's.
-            var slot = player.InventoryManager.ActiveHotbarSlot;
-            if (slot.Empty) throw new Exception("nothing in hand");
-            var sel = new BlockSelection { Position = Pos(a, 1), Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 1, 0.5) };
-            var handling = EnumHandHandling.NotHandled;
-            (Collectible(host.Client.HostWorld, slot.Itemstack.Collectible.Code.ToString()) as Item)?.OnHeldInteractStart(slot, player.Entity, sel, null, true, ref handling);
-            handling = EnumHandHandling.NotHandled;
-            (slot.Itemstack?.Collectible as Item)?.OnHeldInteractStart(slot, player.Entity, sel, null, true, ref handling);
+            host.Use(Pos(a, 1));
             break;
-        }
         case "key":
             Console.WriteLine(host.Client.PressKey(Enum.Parse<GlKeys>(a[1], true)) ? "handled" : "nothing bound");
             break;
@@ -151,12 +107,7 @@ void Run(string line)
             break;
         case "tick":
         {
-            int ms = (int)(double.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture) * 1000);
-            for (int done = 0; done < ms; done += 100)
-            {
-                host.Tick(Math.Min(100, ms - done));
-                foreach (var d in host.Client.OpenedGuis.OfType<LhDialog>().ToList()) d.Tick(Math.Min(100, ms - done));
-            }
+            host.Tick((int)(double.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture) * 1000));
             Console.WriteLine($"time is now {world.Calendar.TotalHours:0.00} h");
             break;
         }

@@ -2,8 +2,8 @@
  * Stand-in for the UI library's LHCore.Ui dialog layer: LhDialog, the window the mod's dialogs
  * derive from, and Live/Poke, the part of a window that rebuilds itself. An open LhDialog holds its
  * widget tree in memory (a title bar over Body()); a host program reads it as text (TextLines),
- * clicks a button by its label (Click), types into a text field (TypeText) and drives the Live
- * timers (Tick). Nothing is drawn.
+ * clicks a button by its label (Click) and types into a text field (TypeText). While open, the
+ * client's ticks drive the Live timers (Tick). Nothing is drawn.
  */
 using Gui;
 using Gui.Widgets.Framework;
@@ -20,6 +20,7 @@ namespace LHCore.Ui;
 public abstract class LhDialog : GuiBase
 {
     Widget body;
+    long ticker;
 
     protected LhDialog(ICoreClientAPI capi) : base(capi) { }
 
@@ -44,11 +45,13 @@ public abstract class LhDialog : GuiBase
     {
         base.OnGuiOpened();
         body = Body();
+        ticker = capi.Event.RegisterGameTickListener(dt => Tick((int)Math.Round(dt * 1000)), 100);
     }
 
     public override void OnGuiClosed()
     {
         base.OnGuiClosed();
+        capi.Event.UnregisterGameTickListener(ticker);
         Live.DetachAll(body);
         body = null;
     }

@@ -186,6 +186,73 @@ public class GameHost
         }
     }
 
+    /// <summary>The player puts a block down from the hand at pos, standing two blocks back from it and looking toward facing.</summary>
+    public bool Place(string blockCode, BlockPos pos, string facing, out string failureCode)
+    {
+        var world = Server.HostWorld;
+        var block = world.GetBlock(new AssetLocation(blockCode)) ?? throw new ArgumentException("no block " + blockCode);
+        var face = BlockFacing.FromCode(facing ?? "north");
+        var from = pos.AddCopy(face.Opposite).AddCopy(face.Opposite);
+        Player.Entity.Pos.SetPos(from.X + 0.5, from.Y, from.Z + 0.5);
+        failureCode = null;
+        return block.TryPlaceBlock(world, Player, new ItemStack(block), new BlockSelection { Position = pos, Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 0, 0.5) }, ref failureCode);
+    }
+
+    /// <summary>The player breaks the block, unless a BreakBlock listener prevents it; false when prevented.</summary>
+    public bool Break(BlockPos pos)
+    {
+        float mult = 1;
+        if (Server.RaiseBreakBlock(Player, new BlockSelection { Position = pos }, ref mult) == EnumHandling.PreventDefault) return false;
+        Server.HostWorld.BreakBlock(pos, Player, mult);
+        return true;
+    }
+
+    /// <summary>An entity of the type put into the world, standing on the cell's floor centre.</summary>
+    public Entity Spawn(string entityCode, BlockPos pos)
+    {
+        var world = Server.HostWorld;
+        var e = world.ClassRegistry.CreateEntity(world.GetEntityType(new AssetLocation(entityCode)) ?? throw new ArgumentException("no entity type " + entityCode));
+        e.Pos.SetPos(pos.X + 0.5, pos.Y, pos.Z + 0.5);
+        world.SpawnEntity(e);
+        SyncClient();
+        return e;
+    }
+
+    /// <summary>The item or block of that code, from the given side's world.</summary>
+    public static CollectibleObject Collectible(IWorldAccessor world, string code)
+        => (CollectibleObject)world.GetItem(new AssetLocation(code)) ?? world.GetBlock(new AssetLocation(code));
+
+    /// <summary>n of the item or block into the player's hotbar; how many went in.</summary>
+    public int Give(string code, int n = 1)
+    {
+        var stack = new ItemStack(Collectible(Server.HostWorld, code) ?? throw new ArgumentException("no item or block " + code), n);
+        Player.InventoryManager.TryGiveItemstack(stack);
+        return n - stack.StackSize;
+    }
+
+    /// <summary>The player, standing beside the entity, right-clicks it: its client copy hears it first, then the server's entity.</summary>
+    public void Interact(long entityId)
+    {
+        var target = Server.HostWorld.GetEntityById(entityId) ?? throw new ArgumentException("no entity " + entityId);
+        var slot = Player.InventoryManager.ActiveHotbarSlot;
+        Player.Entity.Pos.SetPos(target.Pos.X + 1.5, target.Pos.Y, target.Pos.Z);
+        SyncClient();
+        Client.World.GetEntityById(entityId)?.OnInteract(Player.Entity, slot, target.Pos.XYZ, EnumInteractMode.Interact);
+        target.OnInteract(Player.Entity, slot, target.Pos.XYZ, EnumInteractMode.Interact);
+    }
+
+    /// <summary>The held item used on the block's top face: the client's item first, then the server's.</summary>
+    public void Use(BlockPos pos)
+    {
+        var slot = Player.InventoryManager.ActiveHotbarSlot;
+        if (slot.Empty) throw new InvalidOperationException("nothing in hand");
+        var sel = new BlockSelection { Position = pos, Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 1, 0.5) };
+        var handling = EnumHandHandling.NotHandled;
+        (Collectible(Client.HostWorld, slot.Itemstack.Collectible.Code.ToString()) as Item)?.OnHeldInteractStart(slot, Player.Entity, sel, null, true, ref handling);
+        handling = EnumHandHandling.NotHandled;
+        (slot.Itemstack?.Collectible as Item)?.OnHeldInteractStart(slot, Player.Entity, sel, null, true, ref handling);
+    }
+
     /// <summary>The game's save: the mod's data through GameWorldSave, then the blocks and entities.</summary>
     public void Save()
     {
@@ -193,9 +260,13 @@ public class GameHost
         WorldStore.Save(Server.HostWorld, WorldFile);
     }
 
-    /// <summary>The player leaves and every system is disposed; the world is not saved.</summary>
+    bool stopped;
+
+    /// <summary>The player leaves and every system is disposed, once; the world is not saved.</summary>
     public void Stop()
     {
+        if (stopped) return;
+        stopped = true;
         if (Player != null) Server.RaisePlayerDisconnect(Player);
         Client?.OpenedGuis.ToList().ForEach(g => g.TryClose());
         foreach (var s in clientSystems.Concat(serverSystems)) s.Dispose();
