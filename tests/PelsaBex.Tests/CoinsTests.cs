@@ -2,6 +2,7 @@
  * Coins without the coin mod loaded: payments succeed free, payouts and drops do nothing, and
  * amounts are formatted through the plain lang key.
  */
+using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
 using Vintagestory.StandIn;
 using Xunit;
@@ -22,6 +23,6 @@ public class CoinsTests
         Coins.Drop(api.World, new Vec3d(1, 2, 3), 500);
 
         Assert.Empty(api.HostWorld.LoadedEntities);
-        Assert.Equal("pelsabex:coins-plain", Coins.Format(500));
+        Assert.Equal(Lang.Get("pelsabex:coins-plain", 500L), Coins.Format(500));
     }
 }
