@@ -23,7 +23,7 @@ while ((line = Console.ReadLine()) != null)
     line = line.Trim();
     if (line.Length == 0 || line.StartsWith('#')) continue;
     Console.WriteLine("> " + line);
-    int chat = host.Player.Messages.Count, clientChat = host.Client.Chat.Count, notices = LHNotice.Shown.Count, log = host.Server.HostWorld.Log.Count;
+    int chat = host.Player.Messages.Count, clientChat = host.Client.Chat.Count, notices = LHNotice.Shown.Count, log = host.Server.HostWorld.Log.Count, clientLog = host.Client.HostWorld.Log.Count;
     try { Run(line); }
     catch (Exception e) { Console.WriteLine("error: " + e.Message); }
     host.SyncClient();
@@ -31,6 +31,7 @@ while ((line = Console.ReadLine()) != null)
     foreach (var m in host.Client.Chat.Skip(clientChat)) Console.WriteLine("client chat: " + m);
     foreach (var n in LHNotice.Shown.Skip(notices)) Console.WriteLine("notice: " + n);
     foreach (var l in host.Server.HostWorld.Log.Skip(log).Take(20)) Console.WriteLine("world: " + l);
+    foreach (var l in host.Client.HostWorld.Log.Skip(clientLog).Take(20)) Console.WriteLine("client world: " + l);
     if (host.Server.Stopped) { Console.WriteLine("the server shut down; restarting"); host.Stop(); host = Begin(); }
 }
 host.Stop();
