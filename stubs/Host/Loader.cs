@@ -47,9 +47,10 @@ public class GameHost
     {
         StartSide(Server, serverSystems, () => { foreach (var s in serverSystems) s.StartServerSide(Server); });
         Server.HostWorld.DefaultSpawnPosition = new EntityPos { X = 0.5, Y = 1, Z = 0.5 };
+        // The save game is read before the world's blocks and entities load, as in the game.
+        Server.RaiseSaveGameLoaded();
         if (File.Exists(WorldFile)) WorldStore.Load(Server.HostWorld, WorldFile);
         else LayFloor(Server.HostWorld);
-        Server.RaiseSaveGameLoaded();
         Server.RaiseRunPhase(EnumServerRunPhase.GameReady);
         Server.RaiseRunPhase(EnumServerRunPhase.WorldReady);
     }

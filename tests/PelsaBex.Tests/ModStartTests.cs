@@ -20,6 +20,15 @@ public class ModStartTests
 {
     static string SaveFile(string dataPath, string key) => Path.Combine(dataPath, "Saves", Uri.EscapeDataString(key) + ".bin");
 
+    /// <summary>A start on a data folder, as a new process would make it (the mod's statics as the last session left them).</summary>
+    static GameHost StartOn(string dataPath)
+    {
+        var host = new GameHost(dataPath, typeof(SubjectsSystem).Assembly, Path.Combine(AppContext.BaseDirectory, "assets"));
+        host.Start();
+        host.Join("player-1", "Player");
+        return host;
+    }
+
     static int[] GrindIds(BlockEntityQuern quern)
     {
         var tree = new TreeAttribute();
@@ -81,24 +90,40 @@ public class ModStartTests
     }
 
     [Fact]
+    public void TheStoresAreBackBeforeTheWorldLoadsSoTheSubjectStays()
+    {
+        using var game = Game.Start();
+        var subject = game.Hire(Roles.Warrior, new BlockPos(3, 1, 3));
+        game.Chat("/subjects friend add Bob");
+        game.Host.Save();
+        game.Host.Stop();
+        Registry.LoadFrom(null);
+
+        var again = StartOn(game.Host.DataPath);
+        again.Tick(1000);
+        Assert.NotNull(again.Server.HostWorld.GetEntityById(subject.EntityId));
+        Assert.Equal("bed-warrior-south", again.Server.HostWorld.GetBlock(new BlockPos(3, 1, 2)).Code.Path);
+        Assert.Contains("Bob", People.FriendsOf("player-1"));
+        again.Stop();
+    }
+
+    [Fact]
     public void ABrokenRegistryIsBackedUpNotSavedAndTheAdminIsTold()
     {
         string path;
         using (var game = Game.Start())
         {
             game.Hire(Roles.Warrior, new BlockPos(3, 1, 3));
-            game.Chat("/subjects friend add Bob");
             game.Host.Save();
             path = game.Host.DataPath;
         }
         File.WriteAllText(SaveFile(path, "pelsabex-registry"), "{not json");
 
-        var again = new GameHost(path, typeof(SubjectsSystem).Assembly, Path.Combine(AppContext.BaseDirectory, "assets"));
-        again.Start();
-        again.Join("player-1", "Player");
+        var again = StartOn(path);
         Assert.True(Registry.Broken);
         Assert.Contains(again.Player.Messages, l => l.Contains("pelsabex-registry-broken"));
-        Assert.Contains("Bob", People.FriendsOf("player-1"));
+        again.Tick(1000);
+        Assert.Single(again.Server.HostWorld.LoadedEntities.Values.OfType<EntitySubject>());
         again.Save();
         again.Stop();
         Assert.Equal("{not json", File.ReadAllText(SaveFile(path, "pelsabex-registry")));
