@@ -24,8 +24,11 @@ while ((line = Console.ReadLine()) != null)
     if (line.Length == 0 || line.StartsWith('#')) continue;
     Console.WriteLine("> " + line);
     int chat = host.Player.Messages.Count, clientChat = host.Client.Chat.Count, notices = LHNotice.Shown.Count, log = host.Server.HostWorld.Log.Count;
+    var was = host;
     try { Run(line); }
     catch (Exception e) { Console.WriteLine("error: " + e.Message); }
+    // After a restart the new player's join lines were printed by Begin.
+    if (host != was) (chat, clientChat, log) = (host.Player.Messages.Count, host.Client.Chat.Count, host.Server.HostWorld.Log.Count);
     host.SyncClient();
     foreach (var m in host.Player.Messages.Skip(chat)) Console.WriteLine("chat: " + m);
     foreach (var m in host.Client.Chat.Skip(clientChat)) Console.WriteLine("client chat: " + m);
@@ -40,6 +43,7 @@ GameHost Begin()
     var h = new GameHost(dataPath, typeof(SubjectsSystem).Assembly, assets);
     h.Start();
     h.Join("player-1", "Player");
+    foreach (var m in h.Player.Messages) Console.WriteLine("chat: " + m);
     return h;
 }
 

@@ -34,4 +34,7 @@ public partial class EntityPlayer : EntityAgent
 public partial class EntityItem : Entity
 {
     public ItemStack Itemstack;
+
+    /// <summary>Of the game's "item" entity type, as every dropped stack is.</summary>
+    public EntityItem() { Code = new AssetLocation("game:item"); }
 }

@@ -183,11 +183,26 @@ public class ModStartTests
     {
         using var game = Game.Start();
         Assert.Equal(typeof(SubjectRenderer), game.Host.Client.EntityRendererClasses["PelsaBex.SubjectRenderer"]);
-        game.Hire(Roles.Archer, new BlockPos(3, 1, 3));
+        var archer = game.Hire(Roles.Archer, new BlockPos(3, 1, 3));
         Assert.True(game.Host.Client.PressKey(GlKeys.N));
         game.Host.Tick(100);
         var list = game.Host.Client.OpenedGuis.OfType<GuiSubjects>().Single();
         Assert.Contains(list.TextLines(), l => l.Contains("Archer", StringComparison.OrdinalIgnoreCase));
+
+        // A baton bound to the archer, held: the highlighter's tick marks its bed for the player.
+        game.Host.Give("pelsabex:baton");
+        game.Host.Interact(archer.EntityId);
+        game.Host.Tick(500);
+        Assert.Contains(game.Host.Client.HostWorld.Log, l => l.StartsWith("highlight 7351") && l.Contains("3, 1, 2"));
+
+        // A bind from the woodcutter's window takes the next right click in the world.
+        var woodcutter = game.Hire(Roles.Woodcutter, new BlockPos(8, 1, 8));
+        game.Player.InventoryManager.ActiveHotbarSlot.TakeOutWhole();
+        game.Host.Interact(woodcutter.EntityId);
+        Assert.True(game.Host.Client.OpenedGuis.OfType<GuiSubject>().Single().Click("Set"));
+        game.Player.CurrentBlockSelection = new BlockSelection { Position = new BlockPos(9, 0, 9), Face = BlockFacing.UP };
+        Assert.Equal(EnumHandling.PreventDefault, game.Host.Client.FireInWorldAction(EnumEntityAction.InWorldRightMouseDown, true));
+        Assert.Contains(game.Player.Messages, l => l.StartsWith("That is not a workstation"));
     }
 
     [Fact]
