@@ -46,7 +46,7 @@ public class ModStartTests
         Assert.Equal(typeof(AiTaskSubjectKite), AiTaskRegistry.TaskTypes["pelsabex-kite"]);
         Assert.Same(game.Host.Client, SubjectsSystem.Api);
 
-        // The last of the 11 types has the same index on both sides: the client's request comes back as a list.
+        // The last of the 11 types has the same index on both sides: the client's request is answered.
         SubjectsSystem.ClientChannel.SendPacket(new DoorGroupReq { Add = true, Name = "nobody" });
         Assert.NotEmpty(game.Player.Messages);
     }
