@@ -88,4 +88,68 @@ public class WindowTests
         Assert.True(Window(game).Click("Work"));
         Assert.Equal("work", s.Mode);
     }
+
+    [Fact]
+    public void TheListOnNGroupsTwoSubjectsAndLetsTheFollowerLeave()
+    {
+        using var game = Game.Start();
+        var a = game.Hire(Roles.Warrior, new BlockPos(3, 1, 3));
+        var b = game.Hire(Roles.Archer, new BlockPos(6, 1, 3));
+        Assert.True(game.Host.Client.PressKey(GlKeys.N));
+        Assert.IsType<GuiSubjects>(Window(game));
+
+        Assert.True(Window(game).Click("Group"));
+        Assert.True(Window(game).Click("Join"));
+        Assert.Equal(a.Uid, Registry.Get(b.Uid).Group);
+        Assert.True(Window(game).Click("Done"));
+        Assert.Contains("-- Squad of " + a.GetName() + " --", Text(game));
+
+        Assert.True(Window(game).Click("Leave", 1));
+        Assert.Null(Registry.Get(b.Uid).Group);
+        Assert.True(game.Host.Client.PressKey(GlKeys.N));
+        Assert.Null(Window(game));
+    }
+
+    [Fact]
+    public void TheBatonOnABlockSetsTogglesAndClearsPoints()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, new BlockPos(3, 1, 3));
+        Hold(game, "pelsabex:baton");
+        game.Host.Use(new BlockPos(5, 0, 5));
+        Assert.Contains(LHNotice.Shown, n => n.Text.Contains("not bound"));
+
+        game.Host.Interact(s.EntityId);
+        game.Host.Use(new BlockPos(5, 0, 5));
+        game.Host.Use(new BlockPos(8, 0, 8));
+        Assert.Equal([new BlockPos(5, 1, 5), new BlockPos(8, 1, 8)], s.Points);
+        game.Player.Entity.Controls.CtrlKey = true;
+        game.Host.Use(new BlockPos(8, 0, 8));
+        Assert.True(s.IsPassPoint(1));
+        game.Player.Entity.Controls.CtrlKey = false;
+        game.Player.Entity.Controls.Sneak = true;
+        game.Host.Use(new BlockPos(8, 0, 8));
+        Assert.Empty(s.Points);
+    }
+
+    [Fact]
+    public void TheHeldBatonHighlightsThePointsAndTheRouteAndClearsWhenPutAway()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, new BlockPos(3, 1, 3));
+        Hold(game, "pelsabex:baton");
+        game.Host.Interact(s.EntityId);
+        game.Host.Use(new BlockPos(5, 0, 5));
+        game.Host.Use(new BlockPos(5, 0, 9));
+        game.Host.Tick(1500);
+
+        var log = game.Host.Client.HostWorld.Log;
+        string shown = log.Last(l => l.StartsWith("highlight 7351"));
+        Assert.Contains("(5, 1, 5)", shown);
+        Assert.Contains("(5, 1, 7)#50FFBE5A", shown); // a cell of the server's planned leg
+
+        ((PlayerInventoryManager)game.Player.InventoryManager).ActiveSlot = 5;
+        game.Host.Tick(500);
+        Assert.Equal("highlight 7351 for Player: ", log.Last(l => l.StartsWith("highlight 7351")));
+    }
 }
