@@ -174,6 +174,7 @@ public class GameHost
                 if (!world.LoadedEntities.ContainsKey(e.EntityId)) continue;
                 if (e.ShouldDespawn)
                 {
+                    SyncClient(); // the client sees the death before the body goes
                     world.Despawn(e, new EntityDespawnData { Reason = EnumDespawnReason.Death });
                     continue;
                 }

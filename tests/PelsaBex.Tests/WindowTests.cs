@@ -152,4 +152,27 @@ public class WindowTests
         game.Host.Tick(500);
         Assert.Equal("highlight 7351 for Player: ", log.Last(l => l.StartsWith("highlight 7351")));
     }
+
+    [Fact]
+    public void TheGearTabShowsTheSubjectsInventoryAndClosesOnDistanceOrDeath()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, new BlockPos(3, 1, 3));
+        game.Host.Interact(s.EntityId);
+        Assert.True(s.Inv.HasOpened(game.Player));
+        Assert.True(Window(game).Click("Gear"));
+        string gear = Text(game);
+        Assert.True(Window(game).Click("Orders")); // the last tab is kept for the next window
+        Assert.Contains("[game:clothes-", gear);
+
+        game.Player.Entity.Pos.SetPos(s.Pos.X + 9, 1, s.Pos.Z);
+        game.Host.Tick(300);
+        Assert.Null(Window(game));
+        Assert.False(s.Inv.HasOpened(game.Player));
+
+        game.Host.Interact(s.EntityId);
+        s.Die();
+        game.Host.Tick(300);
+        Assert.Null(Window(game));
+    }
 }
