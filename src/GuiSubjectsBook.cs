@@ -336,13 +336,13 @@ namespace PelsaBex
 
             //  GEAR: everything he carries.  Shown even when empty or unknown.
             Widget gearw;
-            // A null gear list means the gear is not known, while an empty list means he carries
-            // nothing.
-            if (r.Gear == null)
+            // An unloaded subject's gear is not known; a loaded one with no list carries nothing
+            // (the packet brings an empty list as null).
+            if (!r.Loaded)
             {
                 gearw = Para(L("bk-gear-unknown"), w, T.Caption(13f));
             }
-            else if (r.Gear.Count == 0)
+            else if (r.Gear == null || r.Gear.Count == 0)
             {
                 gearw = Para(L("bk-gear-none"), w, T.Caption(13f));
             }

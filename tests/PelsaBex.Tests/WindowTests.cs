@@ -175,4 +175,22 @@ public class WindowTests
         game.Host.Tick(300);
         Assert.Null(Window(game));
     }
+
+    [Fact]
+    public void TheBookInHandOpensTheListWithAPagePerSubject()
+    {
+        using var game = Game.Start();
+        game.Hire(Roles.Warrior, new BlockPos(3, 1, 3));
+        var b = game.Hire(Roles.Woodcutter, new BlockPos(6, 1, 3));
+        Hold(game, "pelsabex:subjectsbook");
+        game.Host.Use(new BlockPos(0, 0, 0));
+        Assert.IsType<GuiSubjectsBook>(Window(game));
+        Assert.Contains("Carries nothing.", Text(game));
+
+        Assert.True(Window(game).Click(b.GetName() + " · Woodcutter"));
+        Assert.Contains("[*" + b.GetName() + " · Woodcutter*]", Text(game));
+        Assert.DoesNotContain("-- Fighting --", Text(game));
+        Assert.True(Window(game).Click("All subjects"));
+        Assert.IsType<GuiSubjects>(Window(game));
+    }
 }
