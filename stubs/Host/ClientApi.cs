@@ -20,6 +20,8 @@ public partial class ClientApi : ICoreClientAPI, IGuiAPI, IInputAPI, IModLoader
     /// <summary>Set by the host once the player has joined: carries packets to and from the server.</summary>
     public ClientNetwork HostNetwork;
     public readonly Dictionary<string, Type> EntityRendererClasses = new();
+    /// <summary>The renderer made for each loaded entity whose type names a registered renderer class, by entity id.</summary>
+    public readonly Dictionary<long, object> EntityRenderers = new();
     public readonly List<ModSystem> Systems = new();
     /// <summary>Every line shown in the chat window.</summary>
     public readonly List<string> Chat = new();

@@ -261,6 +261,8 @@ public partial class EntityProperties
 public partial class EntitySidedProperties
 {
     public JsonObject[] BehaviorsAsJsonObj;
+    /// <summary>Client side: the class code of the renderer the client makes for each entity.</summary>
+    public string RendererName;
     public List<EntityBehavior> Behaviors = new();
     public AnimationMetaData[] Animations = Array.Empty<AnimationMetaData>();
     public Dictionary<string, AnimationMetaData> AnimationsByMetaCode = new();

@@ -141,7 +141,10 @@ public class GameHost
         if (Client == null) return;
         var cw = Client.HostWorld;
         foreach (var id in cw.LoadedEntities.Keys.Where(id => !Server.HostWorld.LoadedEntities.ContainsKey(id)).ToList())
+        {
             cw.Despawn(cw.LoadedEntities[id], new EntityDespawnData { Reason = EnumDespawnReason.OutOfRange });
+            Client.EntityRenderers.Remove(id);
+        }
         foreach (var e in Server.HostWorld.LoadedEntities.Values.ToList())
         {
             if (cw.LoadedEntities.TryGetValue(e.EntityId, out var copy)) { copy.Alive = e.Alive; continue; }
@@ -156,6 +159,8 @@ public class GameHost
             copy.Initialize(type, Client, 0);
             cw.LoadedEntities[copy.EntityId] = copy;
             copy.OnEntityLoaded();
+            if (type.Client?.RendererName is string rn && Client.EntityRendererClasses.TryGetValue(rn, out var rt))
+                Client.EntityRenderers[copy.EntityId] = Activator.CreateInstance(rt, copy, Client);
         }
     }
 
@@ -271,6 +276,7 @@ public class GameHost
         if (Player != null) Server.RaisePlayerDisconnect(Player);
         Client?.OpenedGuis.ToList().ForEach(g => g.TryClose());
         foreach (var s in clientSystems.Concat(serverSystems)) s.Dispose();
+        Lang.Unload();
     }
 }
 
@@ -393,6 +399,7 @@ public static class AssetLoader
             {
                 BehaviorsAsJsonObj = (Field(side ?? new JObject(), "behaviors") as JArray ?? new JArray()).Select(b => new JsonObject(b)).ToArray(),
                 Animations = anims,
+                RendererName = (string)Field(side ?? new JObject(), "renderer"),
                 AnimationsByMetaCode = anims.GroupBy(a => a.Code).ToDictionary(g => g.Key, g => g.First()),
                 AnimationsByCrc32 = anims.GroupBy(a => a.CodeCrc32).ToDictionary(g => g.Key, g => g.First()),
             };

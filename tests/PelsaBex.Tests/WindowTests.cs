@@ -193,4 +193,15 @@ public class WindowTests
         Assert.True(Window(game).Click("All subjects"));
         Assert.IsType<GuiSubjects>(Window(game));
     }
+
+    [Fact]
+    public void TheClientDrawsASubjectWithTheModsRendererAndItsHeldItems()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Archer, new BlockPos(3, 1, 3));
+        game.Host.SyncClient();
+        Assert.Equal(typeof(SubjectRenderer), game.Host.Client.EntityRendererClasses[SubjectRenderer.Code]);
+        var renderer = Assert.IsType<SubjectRenderer>(game.Host.Client.EntityRenderers[s.EntityId]);
+        Assert.True(renderer.DoRenderHeldItem);
+    }
 }
