@@ -247,12 +247,15 @@ public class GameHost
         target.OnInteract(Player.Entity, slot, target.Pos.XYZ, EnumInteractMode.Interact);
     }
 
-    /// <summary>The held item used on the block's top face: the client's item first, then the server's.</summary>
+    /// <summary>A right-click on the block's top face: the client's in-world listeners, then the held item, the client's first, then the server's.</summary>
     public void Use(BlockPos pos)
     {
         var slot = Player.InventoryManager.ActiveHotbarSlot;
-        if (slot.Empty) throw new InvalidOperationException("nothing in hand");
         var sel = new BlockSelection { Position = pos, Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 1, 0.5) };
+        // The right mouse press goes to the client's in-world listeners first; one may take it.
+        Player.CurrentBlockSelection = sel;
+        if (Client.FireInWorldAction(EnumEntityAction.InWorldRightMouseDown, true) == EnumHandling.PreventDefault) return;
+        if (slot.Empty) throw new InvalidOperationException("nothing in hand");
         var handling = EnumHandHandling.NotHandled;
         (Collectible(Client.HostWorld, slot.Itemstack.Collectible.Code.ToString()) as Item)?.OnHeldInteractStart(slot, Player.Entity, sel, null, true, ref handling);
         handling = EnumHandHandling.NotHandled;

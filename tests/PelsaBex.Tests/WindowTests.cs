@@ -51,18 +51,18 @@ public class WindowTests
         var s = game.Hire(Roles.Warrior, new BlockPos(3, 1, 3));
         game.Host.Interact(s.EntityId);
 
-        Assert.True(Window(game).Click("Stand here"));
-        Assert.True(Window(game).Click("Hold"));
+        // The server answers with the new lists (FriendsMsg, DoorGroupsMsg): the window shows them at once.
         Assert.True(Window(game).TypeText("Bob", submit: true));
         Assert.True(Window(game).TypeText("Guards", submit: true, index: 1));
-        game.Host.Tick(600);
+        Assert.Contains("| Bob  [Remove]", Text(game));
+        Assert.Contains("| Guards  [Remove]", Text(game));
 
+        Assert.True(Window(game).Click("Stand here"));
+        Assert.True(Window(game).Click("Hold"));
+        game.Host.Tick(600);
         Assert.Equal("stand", s.Mode);
         Assert.Equal("hold", s.Pursue);
-        string text = Text(game);
-        Assert.Contains("[*Hold*]", text);
-        Assert.Contains("| Bob  [Remove]", text);
-        Assert.Contains("| Guards  [Remove]", text);
+        Assert.Contains("[*Hold*]", Text(game));
     }
 
     [Fact]
@@ -101,8 +101,8 @@ public class WindowTests
         Assert.True(Window(game).Click("Group"));
         Assert.True(Window(game).Click("Join"));
         Assert.Equal(a.Uid, Registry.Get(b.Uid).Group);
+        Assert.Contains("-- Squad of " + a.GetName() + " --", Text(game)); // the ListMsg that followed
         Assert.True(Window(game).Click("Done"));
-        Assert.Contains("-- Squad of " + a.GetName() + " --", Text(game));
 
         Assert.True(Window(game).Click("Leave", 1));
         Assert.Null(Registry.Get(b.Uid).Group);
