@@ -90,6 +90,28 @@ public class WindowTests
     }
 
     [Fact]
+    public void AWorkplaceClickIsRefusedOnAWrongBlockAndIgnoredOnceTheBindingExpired()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Miller, new BlockPos(3, 1, 3));
+        game.Host.Interact(s.EntityId);
+        Assert.True(Window(game).Click("Set"));
+        Assert.Contains("Right-click the workstation.", game.Host.Client.Chat);
+        game.Player.CurrentBlockSelection = new BlockSelection { Position = new BlockPos(5, 0, 5), Face = BlockFacing.UP };
+        game.Host.Client.FireInWorldAction(EnumEntityAction.InWorldRightMouseDown, true);
+        Assert.Contains(game.Player.Messages, m => m.Contains("not a workstation for a Miller"));
+        Assert.Null(s.StationPos);
+
+        Assert.True(game.Host.Place("game:quern-granite", new BlockPos(5, 1, 5), "north", out _));
+        game.Host.Interact(s.EntityId);
+        Assert.True(Window(game).Click("Set"));
+        game.Host.Tick(31000);
+        game.Player.CurrentBlockSelection = new BlockSelection { Position = new BlockPos(5, 1, 5), Face = BlockFacing.UP };
+        Assert.Equal(EnumHandling.PassThrough, game.Host.Client.FireInWorldAction(EnumEntityAction.InWorldRightMouseDown, true));
+        Assert.Null(s.StationPos);
+    }
+
+    [Fact]
     public void TheListOnNGroupsTwoSubjectsAndLetsTheFollowerLeave()
     {
         using var game = Game.Start();
