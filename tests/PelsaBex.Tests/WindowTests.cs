@@ -37,6 +37,7 @@ public class WindowTests
 
         Assert.IsType<GuiRecruiter>(Window(game));
         Assert.Contains("Archer", Text(game));
+        Assert.Contains("450 coins", Text(game));
         Assert.True(Window(game).Click("Hire", 1));
         var hotbar = ((PlayerInventoryManager)game.Player.InventoryManager).Hotbar;
         Assert.Contains(hotbar, s => s.Itemstack?.Collectible.Code.ToString() == "pelsabex:bed-archer-north");
