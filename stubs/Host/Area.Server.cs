@@ -95,6 +95,15 @@ namespace Vintagestory.API.Common
         public AssetLocation Code;
         public int StackSize = 1;
         public ItemStack ResolvedItemstack;
+
+        /// <summary>Finds the named item or block and makes the stack; false when there is none.</summary>
+        public bool Resolve(IWorldAccessor resolver, string sourceForErrorLogging, bool printWarningOnError = true)
+        {
+            CollectibleObject c = Type == EnumItemClass.Block ? resolver.GetBlock(Code) : resolver.GetItem(Code);
+            if (c == null) { if (printWarningOnError) resolver.Logger.Warning("{0}: no {1} {2}", sourceForErrorLogging, Type, Code); return false; }
+            ResolvedItemstack = new ItemStack(c, StackSize);
+            return true;
+        }
     }
 
     public abstract partial class CollectibleObject

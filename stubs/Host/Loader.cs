@@ -64,6 +64,8 @@ public class GameHost
         systems.Sort((a, b) => a.ExecuteOrder().CompareTo(b.ExecuteOrder()));
         foreach (var s in systems) s.Start(api);
         foreach (var root in assetRoots) AssetLoader.Load(world, root);
+        foreach (var c in world.Items.Cast<CollectibleObject>().Concat(world.Blocks))
+            c.GrindingProps?.GroundStack?.Resolve(world, "grindingProps of " + c.Code);
         foreach (var s in systems) s.AssetsFinalize(api);
         startSide();
     }
