@@ -34,10 +34,14 @@ public class BlockBaseDoor : Block
 {
     public bool IsOpened() => Variant["state"] == "opened";
 
-    /// <summary>Swaps the block for its other variant.</summary>
+    /// <summary>Swaps the block for its other variant, and the door's other half (up or down) with it.</summary>
     protected void Open(IWorldAccessor world, IPlayer byPlayer, BlockPos pos)
     {
         world.BlockAccessor.SetBlock(world.GetBlock(CodeWithVariant("state", IsOpened() ? "closed" : "opened")).Id, pos);
+        if (Variant["part"] is not { } part) return;
+        var other = part == "down" ? pos.UpCopy() : pos.DownCopy();
+        if (world.BlockAccessor.GetBlock(other) is BlockBaseDoor half && half.Variant["part"] != part && half.IsOpened() == IsOpened())
+            world.BlockAccessor.SetBlock(world.GetBlock(half.CodeWithVariant("state", IsOpened() ? "closed" : "opened")).Id, other);
     }
 }
 

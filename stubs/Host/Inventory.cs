@@ -197,8 +197,8 @@ public class DummyInventory : InventoryBase
 
     public override int Count => slots.Length;
     public override ItemSlot this[int slotId] { get => slots[slotId]; set => slots[slotId] = value; }
-    public override void FromTreeAttributes(ITreeAttribute tree) { }
-    public override void ToTreeAttributes(ITreeAttribute tree) { }
+    public override void FromTreeAttributes(ITreeAttribute tree) => SlotsFromTreeAttributes(tree, slots);
+    public override void ToTreeAttributes(ITreeAttribute tree) => SlotsToTreeAttributes(slots, tree);
 }
 
 public partial interface IPlayerInventoryManager

@@ -249,7 +249,8 @@ namespace Vintagestory.Essentials
             var ba = entity.World.BlockAccessor;
             var feet = new BlockPos((int)Math.Floor(x), (int)Math.Floor(y + 0.01), (int)Math.Floor(z), entity.Pos.Dimension);
             bool Blocked(BlockPos p) => ba.GetBlock(p).GetCollisionBoxes(ba, p) is { Length: > 0 }
-                && ba.GetBlockEntity(p)?.GetBehavior<BEBehaviorDoor>() is not { Opened: true };
+                && ba.GetBlockEntity(p)?.GetBehavior<BEBehaviorDoor>() is not { Opened: true }
+                && !(ba.GetBlock(p) is BlockBaseDoor door && door.IsOpened());
             entity.CollidedHorizontally = false;
             if (Blocked(feet.UpCopy()) || (Blocked(feet) && Blocked(feet.UpCopy(2))))
             {

@@ -5,6 +5,7 @@
  */
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
 using Vintagestory.StandIn;
@@ -27,6 +28,31 @@ public class DutyAndFightTests
     static string Status(EntitySubject s) => Registry.Get(s.Uid).Status;
 
     static float Health(Entity e) => e.GetBehavior<EntityBehaviorHealth>().Health;
+
+    /// <summary>A wolf that stays where it is: its own tasks taken away.</summary>
+    static Entity StillWolf(Game game, BlockPos at)
+    {
+        var wolf = game.Host.Spawn("game:wolf-adult-male", at);
+        wolf.GetBehavior<EntityBehaviorTaskAI>().TaskManager.AllTasks.Clear();
+        return wolf;
+    }
+
+    static readonly BlockPos InPos = new(6, 1, 6), Quern = new(8, 1, 6), OutPos = new(10, 1, 6);
+
+    /// <summary>Input chest with grain, quern and output chest placed and bound; the miller sent to work.</summary>
+    static void Mill(Game game, EntitySubject s, int grain)
+    {
+        Assert.True(game.Host.Place("game:chest-north", InPos, "north", out _));
+        Assert.True(game.Host.Place("game:quern-granite", Quern, "north", out _));
+        Assert.True(game.Host.Place("game:chest-north", OutPos, "north", out _));
+        Work.InvAt(game.World, InPos)[0].Itemstack = new ItemStack(GameHost.Collectible(game.World, "game:grain-spelt"), grain);
+        Order(s, "bind-station", Quern);
+        Order(s, "bind-in", InPos);
+        Order(s, "bind-out", OutPos);
+        Order(s, "work");
+    }
+
+    static ItemStack Output(Game game) => Work.InvAt(game.World, OutPos).Select(sl => sl.Itemstack).SingleOrDefault(st => st != null);
 
     [Fact]
     public void StandWalksToThePostAndHomeBackToTheBed()
@@ -74,25 +100,50 @@ public class DutyAndFightTests
     {
         using var game = Game.Start();
         var s = game.Hire(Roles.Miller, new BlockPos(3, 1, 3));
-        BlockPos inPos = new(6, 1, 6), quern = new(8, 1, 6), outPos = new(10, 1, 6);
-        Assert.True(game.Host.Place("game:chest-north", inPos, "north", out _));
-        Assert.True(game.Host.Place("game:quern-granite", quern, "north", out _));
-        Assert.True(game.Host.Place("game:chest-north", outPos, "north", out _));
-        Work.InvAt(game.World, inPos)[0].Itemstack = new ItemStack(GameHost.Collectible(game.World, "game:grain-spelt"), 2);
-        Order(s, "bind-station", quern);
-        Order(s, "bind-in", inPos);
-        Order(s, "bind-out", outPos);
-        Order(s, "work");
+        Mill(game, s, 2);
         game.Host.Tick(40000);
 
-        var flour = Work.InvAt(game.World, outPos).Select(sl => sl.Itemstack).Single(st => st != null);
+        var flour = Output(game);
         Assert.Equal("game:flour-spelt", flour.Collectible.Code.ToString());
         Assert.Equal(2, flour.StackSize);
         Assert.Contains(game.World.Log, l => l.StartsWith("sound game:sounds/block/chestopen at 6, 1, 6"));
 
-        Assert.True(game.Host.Break(inPos));
+        Assert.True(game.Host.Break(InPos));
         game.Host.Tick(6000);
         Assert.Equal("st-noinput", Status(s));
+    }
+
+    [Fact]
+    public void TheQuernShowsGrindingWhileTheMillerWorks()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Miller, new BlockPos(3, 1, 3));
+        Mill(game, s, 4);
+        game.Host.Tick(12000);
+        Assert.Equal("st-working", Status(s));
+        var tree = new TreeAttribute();
+        game.World.BlockAccessor.GetBlockEntity(Quern).ToTreeAttributes(tree);
+        Assert.NotEmpty((tree["clientIdsGrinding"] as IntArrayAttribute)?.value ?? new int[0]);
+    }
+
+    [Fact]
+    public void MissedCyclesAreCaughtUpOnlyForPaidTime()
+    {
+        using var game = Game.Start();
+        game.World.HostCalendar.Add(10);
+        var s = game.Hire(Roles.Miller, new BlockPos(3, 1, 3));
+        Mill(game, s, 20);
+        double left = s.LastWorkHours;
+
+        using var again = game.Restart();
+        // An hour away, paid for its first quarter: 900 game s at 30x are 30 real s, three 10 s cycles.
+        again.World.HostCalendar.Add(1);
+        var rec = Registry.Get(s.Uid);
+        rec.PaidUntil = left + 0.25;
+        rec.Balance = 0;
+        again.Host.Tick(100);
+        Assert.Equal(3, Output(again).StackSize);
+        Assert.Equal("st-unpaid", rec.Status);
     }
 
     [Fact]
@@ -116,12 +167,91 @@ public class DutyAndFightTests
         Hand(game, s, "game:bow-recurve");
         Hand(game, s, "game:arrow-flint", 3);
         game.Player.Entity.Pos.SetPos(-15.5, 1, -15.5);
-        // A wolf that stays where it is: its own tasks taken away.
-        var wolf = game.Host.Spawn("game:wolf-adult-male", new BlockPos(3, 1, 11));
-        wolf.GetBehavior<EntityBehaviorTaskAI>().TaskManager.AllTasks.Clear();
+        var wolf = StillWolf(game, new BlockPos(3, 1, 11));
         game.Host.Tick(12000);
         Assert.Equal(3, game.World.Log.Count(l => l.StartsWith("sound game:sounds/bow-release")));
         Assert.True(s.Inv[17].Empty);
         Assert.Equal(25 - 3 * 5.5f, Health(wolf), 3);
+    }
+
+    [Fact]
+    public void ArcherKeepsHerDistanceFromAWolfCloseBy()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Archer, new BlockPos(3, 1, 3));
+        Hand(game, s, "game:bow-recurve");
+        Hand(game, s, "game:arrow-flint", 10);
+        game.Player.Entity.Pos.SetPos(-15.5, 1, -15.5);
+        game.Host.Tick(500);
+        var wolf = StillWolf(game, new BlockPos(3, 1, 4));
+        game.Host.Tick(3000);
+        Assert.True(s.Pos.HorDistanceTo(wolf.Pos) >= 4, s.Pos.XYZ.ToString());
+    }
+
+    [Fact]
+    public void ACrafterFleesAWolf()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Miller, new BlockPos(3, 1, 3));
+        game.Player.Entity.Pos.SetPos(-15.5, 1, -15.5);
+        game.Host.Tick(500);
+        var wolf = StillWolf(game, new BlockPos(5, 1, 1));
+        game.Host.Tick(3000);
+        Assert.True(s.Pos.HorDistanceTo(wolf.Pos) > 5, s.Pos.XYZ.ToString());
+    }
+
+    [Fact]
+    public void AWarriorChasesAnEnemyOnlyWithinTheLeash()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, new BlockPos(3, 1, 3));
+        game.Player.Entity.Pos.SetPos(-15.5, 1, -15.5);
+        var wolf = StillWolf(game, new BlockPos(3, 1, 14));
+        SubjectsConfig.Current.LeashRange = 8;
+        game.Host.Tick(4000);
+        Assert.True(s.Pos.HorDistanceTo(wolf.Pos) > 10, s.Pos.XYZ.ToString());
+
+        SubjectsConfig.Current.LeashRange = 24;
+        game.Host.Tick(8000);
+        Assert.True(s.Pos.HorDistanceTo(wolf.Pos) < 3, s.Pos.XYZ.ToString());
+    }
+
+    [Fact]
+    public void FollowersTakeTheirSlotsBehindTheLeader()
+    {
+        using var game = Game.Start();
+        var leader = game.Hire(Roles.Warrior, new BlockPos(3, 1, 3));
+        var follower = game.Hire(Roles.Warrior, new BlockPos(-3, 1, 3));
+        SubjectsSystem.ClientChannel.SendPacket(new RemoteMsg { Action = "join", Uid = follower.Uid, Leader = leader.Uid });
+        game.Player.Entity.Pos.SetPos(8.5, 1, 10.5);
+        Order(leader, "stand");
+        game.Host.Tick(20000);
+        Assert.Equal("st-group", Status(follower));
+        Assert.True(follower.Pos.HorDistanceTo(leader.Pos) < 4, follower.Pos.XYZ.ToString());
+    }
+
+    [Fact]
+    public void TheWalkOpensADoorOnTheWayAndShutsItBehind()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, new BlockPos(3, 1, 3));
+        int rock = game.World.GetBlock(new AssetLocation("game:rock-granite")).Id;
+        for (int x = -20; x <= 20; x++)
+            for (int y = 1; y <= 3; y++)
+                if (x != 3 || y == 3) game.World.SetBlock(rock, new BlockPos(x, y, 6));
+        var door = new BlockPos(3, 1, 6);
+        game.World.SetBlock(game.World.GetBlock(new AssetLocation("game:door-plank-north-down-closed-left")).Id, door);
+        game.World.SetBlock(game.World.GetBlock(new AssetLocation("game:door-plank-north-up-closed-left")).Id, door.UpCopy());
+        game.Player.Entity.Pos.SetPos(3.5, 1, 12.5);
+        Order(s, "stand");
+        bool opened = false;
+        for (int i = 0; i < 40; i++)
+        {
+            game.Host.Tick(500);
+            opened |= Doors.IsOpen(game.World, door);
+        }
+        Assert.True(opened);
+        Assert.Equal("st-stand", Status(s));
+        Assert.False(Doors.IsOpen(game.World, door));
     }
 }
