@@ -96,6 +96,28 @@ public class DutyAndFightTests
     }
 
     [Fact]
+    public void APatrolTurnsBackAfterFourFailuresToReachAPoint()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, new BlockPos(3, 1, 3));
+        game.Player.Entity.Pos.SetPos(6.5, 1, 6.5);
+        Order(s, "pointat", new BlockPos(3, 1, 8));
+        Order(s, "pointat", new BlockPos(10, 1, 8));
+        Order(s, "pointat", new BlockPos(9, 1, 3));
+        // The second point walled in, room around it included: no path leads near it.
+        int rock = game.World.GetBlock(new AssetLocation("game:rock-granite")).Id;
+        for (int x = 6; x <= 14; x++)
+            for (int z = 4; z <= 12; z++)
+                for (int y = 1; y <= 3; y++)
+                    if (x is 6 or 14 || z is 4 or 12) game.World.SetBlock(rock, new BlockPos(x, y, z));
+        Order(s, "patrol");
+        for (int t = 0; t < 3600 && s.PatrolDir == 1; t++) game.Host.Tick(33);
+        // Turned back from the walled-in second point toward the first.
+        Assert.Equal(-1, s.PatrolDir);
+        Assert.Equal(0, s.PatrolIndex);
+    }
+
+    [Fact]
     public void MillerGrindsGrainFromTheInputChestIntoTheOutputChest()
     {
         using var game = Game.Start();
