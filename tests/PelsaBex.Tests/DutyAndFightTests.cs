@@ -1,7 +1,9 @@
 /*
  * The subject's AI tasks as the host runs them every tick, started through the loader and
- * ordered by packets from the client: duty (home, post, patrol, station work), melee with the
- * held weapon and the archer's bow, walking by the path planner over the stand-in's A*.
+ * ordered by packets from the client: duty (home, post, patrol and its turn-back, squad slots,
+ * a miller's station work with the quern shown grinding, paid-only catch-up), the fight tasks
+ * (melee with the held weapon, bow, kite, flee, chase within the leash), and walks planned over
+ * the stand-in's A* that open doors on the way.
  */
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
