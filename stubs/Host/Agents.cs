@@ -37,4 +37,7 @@ public partial class EntityItem : Entity
 
     /// <summary>Of the game's "item" entity type, as every dropped stack is.</summary>
     public EntityItem() { Code = new AssetLocation("game:item"); }
+
+    /// <summary>The name of the stack it carries.</summary>
+    public override string GetName() => Itemstack?.GetName();
 }
