@@ -54,9 +54,11 @@ namespace Vintagestory.API.Common
 
         public T GetBehavior<T>() where T : CollectibleBehavior => CollectibleBehaviors.OfType<T>().FirstOrDefault();
 
-        /// <summary>The idle animation its attributes name for a held item; null when none.</summary>
+        public string HeldTpIdleAnimation, HeldLeftTpIdleAnimation;
+
+        /// <summary>The idle animation its JSON names for a held item in that hand; null when none.</summary>
         public virtual string GetHeldTpIdleAnimation(ItemSlot activeHotbarSlot, Entity forEntity, EnumHand hand)
-            => Attributes?[hand == EnumHand.Left ? "heldLeftTpIdleAnimation" : "heldTpIdleAnimation"].AsString();
+            => hand == EnumHand.Left ? HeldLeftTpIdleAnimation : HeldTpIdleAnimation;
     }
 
     public partial class ItemStack

@@ -26,7 +26,7 @@ namespace Vintagestory.GameContent
         public string Code;
     }
 
-    /// <summary>Skin parts listed in the JSON ("skinnableParts"); the chosen variant per part is watched.</summary>
+    /// <summary>Skin parts listed in the entity type's attributes ("skinnableParts"); the chosen variant per part is watched.</summary>
     public partial class EntityBehaviorExtraSkinnable : EntityBehavior
     {
         public Dictionary<string, SkinnablePart> AvailableSkinPartsByCode = new();
@@ -35,7 +35,8 @@ namespace Vintagestory.GameContent
 
         public override void Initialize(EntityProperties properties, JsonObject attributes)
         {
-            foreach (var part in attributes["skinnableParts"].AsArray() ?? Array.Empty<JsonObject>())
+            // The parts are listed in the entity type's attributes, as in the game.
+            foreach (var part in properties.Attributes?["skinnableParts"].AsArray() ?? Array.Empty<JsonObject>())
                 if (part["code"].AsString() is { } code) AvailableSkinPartsByCode[code] = new SkinnablePart { Code = code };
         }
 

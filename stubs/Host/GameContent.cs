@@ -34,10 +34,14 @@ public class BlockBaseDoor : Block
 {
     public bool IsOpened() => Variant["state"] == "opened";
 
-    /// <summary>Swaps the block for its other variant.</summary>
+    /// <summary>Swaps the block and its other half (up or down) for their other state.</summary>
     protected void Open(IWorldAccessor world, IPlayer byPlayer, BlockPos pos)
     {
-        world.BlockAccessor.SetBlock(world.GetBlock(CodeWithVariant("state", IsOpened() ? "closed" : "opened")).Id, pos);
+        string state = IsOpened() ? "closed" : "opened";
+        world.BlockAccessor.SetBlock(world.GetBlock(CodeWithVariant("state", state)).Id, pos);
+        var other = Variant["part"] == "up" ? pos.DownCopy() : pos.UpCopy();
+        if (world.BlockAccessor.GetBlock(other) is BlockBaseDoor half && half.FirstCodePart() == FirstCodePart())
+            world.BlockAccessor.SetBlock(world.GetBlock(half.CodeWithVariant("state", state)).Id, other);
     }
 }
 

@@ -47,9 +47,10 @@ public class GameHost
     {
         StartSide(Server, serverSystems, () => { foreach (var s in serverSystems) s.StartServerSide(Server); });
         Server.HostWorld.DefaultSpawnPosition = new EntityPos { X = 0.5, Y = 1, Z = 0.5 };
+        // As in the game, the save game's data is loaded before any chunk brings its blocks and entities.
+        Server.RaiseSaveGameLoaded();
         if (File.Exists(WorldFile)) WorldStore.Load(Server.HostWorld, WorldFile);
         else LayFloor(Server.HostWorld);
-        Server.RaiseSaveGameLoaded();
         Server.RaiseRunPhase(EnumServerRunPhase.GameReady);
         Server.RaiseRunPhase(EnumServerRunPhase.WorldReady);
     }
@@ -343,6 +344,16 @@ public static class AssetLoader
         c.AttackPower = (float?)Field(json, "attackpower") ?? c.AttackPower;
         c.AttackRange = (float?)Field(json, "attackrange") ?? c.AttackRange;
         c.ToolTier = (int?)Field(json, "tooltier") ?? 0;
+        c.HeldTpIdleAnimation = (string)Field(json, "heldTpIdleAnimation");
+        c.HeldLeftTpIdleAnimation = (string)Field(json, "heldLeftTpIdleAnimation");
+        // The game's collectible behaviours the stand-in has, by their JSON name.
+        if (Field(json, "behaviors") is JArray behaviors)
+            c.CollectibleBehaviors = behaviors.OfType<JObject>().Where(b => (string)Field(b, "name") == "HealingItem").Select(b =>
+            {
+                var h = new CollectibleBehaviorHealingItem(c);
+                h.Initialize(new JsonObject(Field(b, "properties")));
+                return (CollectibleBehavior)h;
+            }).ToArray();
         if (Field(json, "tool") is JValue tool && Enum.TryParse<EnumTool>((string)tool, true, out var t)) c.Tool = t;
         if (Field(json, "grindingProps") is JObject g && Field(g, "groundStack") is JObject gs)
             c.GrindingProps = new GrindingProperties

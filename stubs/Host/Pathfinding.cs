@@ -243,12 +243,13 @@ namespace Vintagestory.Essentials
             }
         }
 
-        /// <summary>Takes the new position unless the body would stand in a solid block; a ledge of one block is stepped onto.</summary>
+        /// <summary>Takes the new position unless the body's centre would stand in a block's box; a ledge of one block is stepped onto.</summary>
         void Move(double x, double y, double z)
         {
             var ba = entity.World.BlockAccessor;
             var feet = new BlockPos((int)Math.Floor(x), (int)Math.Floor(y + 0.01), (int)Math.Floor(z), entity.Pos.Dimension);
-            bool Blocked(BlockPos p) => ba.GetBlock(p).GetCollisionBoxes(ba, p) is { Length: > 0 }
+            bool Blocked(BlockPos p) => ba.GetBlock(p).GetCollisionBoxes(ba, p) is { Length: > 0 } boxes
+                && boxes.Any(b => x - p.X >= b.X1 && x - p.X <= b.X2 && z - p.Z >= b.Z1 && z - p.Z <= b.Z2)
                 && ba.GetBlockEntity(p)?.GetBehavior<BEBehaviorDoor>() is not { Opened: true };
             entity.CollidedHorizontally = false;
             if (Blocked(feet.UpCopy()) || (Blocked(feet) && Blocked(feet.UpCopy(2))))

@@ -1,0 +1,315 @@
+/*
+ * A subject's life from the start: the hire bed (hire, dismiss, removal, load check, display),
+ * interacting with the recruiter and a subject, dressing, reconciling with the registry, death,
+ * the inventory's rules, self-heal, held animations, armour, friendly fire, doors and the
+ * break-in alarm.
+ */
+using System.Text;
+using LHCore.Ui;
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+using Vintagestory.StandIn;
+using Vintagestory.GameContent;
+using Xunit;
+
+namespace PelsaBex.Tests;
+
+public class SubjectLifeTests
+{
+    static readonly BlockPos Feet = new(3, 1, 3), Head = new(3, 1, 2);
+
+    static string Code(Game game, BlockPos pos) => game.World.GetBlock(pos).Code?.ToString();
+
+    [Fact]
+    public void PlacingABedHiresASubjectBesideItUpToTheLimit()
+    {
+        using var game = Game.Start();
+        double now = game.World.Calendar.TotalHours;
+        var s = game.Hire(Roles.Warrior, Feet);
+        Assert.Equal("pelsabex:bedfeet-south", Code(game, Feet));
+        Assert.Equal("pelsabex:bed-warrior-south", Code(game, Head));
+        var rec = Registry.Get(s.Uid);
+        Assert.Equal(now + 24, rec.PaidUntil, 3);
+        Assert.StartsWith("pelsabex:elvalio-warrior-", s.Code.ToString());
+        Assert.Equal(SubjectsConfig.Current.Health, s.GetBehavior<EntityBehaviorHealth>().Health);
+        Assert.Contains(game.Player.Messages, m => m.StartsWith(rec.Name + " the Warrior has moved into the bed"));
+
+        SubjectsConfig.Current.MaxPerPlayer = 1;
+        string fail = null;
+        Assert.False(game.Host.Place("pelsabex:bed-archer-north", new BlockPos(8, 1, 8), "north", out fail));
+        Assert.Equal("__ignore__", fail);
+        Assert.Contains(LHNotice.Shown, n => n.Text.Contains("You already have 1 subjects"));
+    }
+
+    [Fact]
+    public void BreakingTheFeetDismissesAndDropsTheNorthBed()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Archer, Feet);
+        string name = Registry.Get(s.Uid).Name;
+        Assert.True(game.Host.Break(Feet));
+        game.Host.Tick(100);
+        Assert.Equal(0, game.World.GetBlock(Head).Id);
+        Assert.Equal(0, game.World.GetBlock(Feet).Id);
+        Assert.Null(Registry.Get(s.Uid));
+        Assert.Null(game.World.GetEntityById(s.EntityId));
+        Assert.Single(game.World.Log, l => l.StartsWith("item pelsabex:bed-archer-north x1 dropped"));
+        Assert.Contains(name + " has been dismissed.", game.Player.Messages);
+    }
+
+    [Fact]
+    public void RemovingTheBedAcrossAnUnloadedChunkClearsItsFeetOnceLoaded()
+    {
+        using var game = Game.Start();
+        var feet = new BlockPos(31, 1, 3);
+        Assert.True(game.Host.Place("pelsabex:bed-warrior-east", feet, "east", out var fail), fail);
+        var s = game.World.LoadedEntities.Values.OfType<EntitySubject>().Single();
+        game.Host.Server.UnloadChunkColumn(0, 0);
+        game.World.SetBlock(0, feet.AddCopy(BlockFacing.EAST));
+        game.Host.Tick(100);
+        Assert.Equal(0, game.World.GetBlock(feet).Id);
+        Assert.True(Registry.Get(s.Uid) == null || Registry.Get(s.Uid).Dismissed);
+        Assert.Contains(game.Player.Messages, m => m.EndsWith("has been dismissed."));
+    }
+
+    [Fact]
+    public void AfterARestartACopiedBedIsUnlinkedAndADeadOnesBedVanishes()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, Feet);
+        var d = game.Hire(Roles.Archer, new BlockPos(10, 1, 10));
+        var copy = new BlockPos(-5, 1, -5);
+        game.World.SetBlock(game.World.GetBlock(Head).Id, copy);
+        ((BESubjectBed)game.World.GetBlockEntity(copy)).Uid = s.Uid;
+        Registry.Get(d.Uid).Alive = false;
+
+        using var again = game.Restart();
+        again.Host.Tick(200);
+        Assert.Null(((BESubjectBed)again.World.GetBlockEntity(copy)).Uid);
+        Assert.Equal(s.Uid, ((BESubjectBed)again.World.GetBlockEntity(Head)).Uid);
+        Assert.Null(Registry.Get(d.Uid));
+        Assert.Equal(0, again.World.GetBlock(new BlockPos(10, 1, 9)).Id);
+        Assert.Contains(again.World.Log, l => l.StartsWith("sound game:sounds/block/cloth"));
+    }
+
+    [Fact]
+    public void TheBedShowsItsNameInfoNorthDropAndRotation()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, Feet);
+        var feet = game.World.GetBlock(Feet);
+        var head = (BlockSubjectBed)game.World.GetBlock(Head);
+        Assert.Equal("pelsabex:bed-warrior-north", feet.OnPickBlock(game.World, Feet).Collectible.Code.ToString());
+        Assert.Equal("pelsabex:bed-warrior-north", head.GetDrops(game.World, Head, game.Player).Single().Collectible.Code.ToString());
+        Assert.Equal("pelsabex:bed-warrior-west", head.GetRotatedBlockCode(90).ToString());
+        Assert.Equal("Warrior's bed", feet.GetPlacedBlockName(game.World, Feet));
+        Assert.Equal(Registry.Get(s.Uid).Name + ", Warrior, serves Player", feet.GetPlacedBlockInfo(game.World, Feet, game.Player).Trim());
+        game.World.SetBlock(game.World.GetBlock(Head).Id, new BlockPos(9, 1, 9));
+        Assert.Equal("Empty bed", head.GetPlacedBlockInfo(game.World, new BlockPos(9, 1, 9), game.Player).Trim());
+    }
+
+    [Fact]
+    public void TalkingToTheRecruiterOpensItsWindowAndItGreets()
+    {
+        using var game = Game.Start();
+        game.Chat("/subjects recruiter");
+        var r = game.World.LoadedEntities.Values.OfType<EntityRecruiter>().Single();
+        Assert.Equal("Recruiter", r.WatchedAttributes.GetTreeAttribute("nametag").GetString("name"));
+        Assert.True(r.WatchedAttributes.GetTreeAttribute("lhprices").HasAttribute(Roles.Warrior));
+        Assert.False(r.ReceiveDamage(new DamageSource(), 5));
+        game.Host.Tick(100);
+        game.Host.Interact(r.EntityId);
+        Assert.Contains(game.Host.Client.OpenedGuis, g => g is GuiRecruiter);
+        Assert.True(r.AnimManager.ActiveAnimationsByAnimCode.ContainsKey("greet"));
+    }
+
+    [Fact]
+    public void InteractingWithASubjectOpensItsWindowSwapsHandsBindsTheBatonOrSaysWhomItServes()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, Feet);
+        game.Host.Interact(s.EntityId);
+        Assert.Contains(game.Host.Client.OpenedGuis, g => g is GuiSubject);
+        game.Host.Client.OpenedGuis.ToList().ForEach(g => g.TryClose());
+
+        game.Host.Give("game:blade-falx-iron");
+        game.Player.Entity.Controls.Sneak = true;
+        game.Host.Interact(s.EntityId);
+        Assert.Equal("game:blade-falx-iron", s.RightHandItemSlot.Itemstack?.Collectible.Code.ToString());
+        game.Player.Entity.Controls.Sneak = false;
+
+        game.Host.Give("pelsabex:baton");
+        game.Host.Interact(s.EntityId);
+        Assert.Equal(s.EntityId, game.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetLong("lhsubjEid"));
+
+        s.Data.SetString("owner", "player-2");
+        s.Data.SetString("ownerName", "Other");
+        game.Host.Interact(s.EntityId);
+        Assert.Contains("I serve Other.", game.Player.Messages);
+    }
+
+    [Fact]
+    public void HoverInfoShowsRoleOwnerAndStatus()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Archer, Feet);
+        game.Host.Tick(1000);
+        string info = s.GetInfoText();
+        Assert.Contains("Role: Archer", info);
+        Assert.Contains("Serves: Player", info);
+        Assert.False(string.IsNullOrEmpty(s.Status));
+        Assert.Contains(Vintagestory.API.Config.Lang.Get("pelsabex:" + s.Status), info);
+    }
+
+    [Fact]
+    public void AFemaleSubjectIsDressedOnceInIssuedClothesWithoutBeard()
+    {
+        using var game = Game.Start();
+        var s = (EntitySubject)game.Host.Spawn("pelsabex:elvalio-warrior-female", Feet);
+        var parts = s.WatchedAttributes.GetTreeAttribute("skinConfig").GetTreeAttribute("appliedParts");
+        Assert.Equal("none", parts.GetString("beard"));
+        Assert.Equal("none", parts.GetString("mustache"));
+        var worn = Enumerable.Range(0, 12).Select(i => s.Inv[i].Itemstack).Where(x => x != null).ToList();
+        Assert.NotEmpty(worn);
+        Assert.All(worn, x => Assert.True(InventorySubject.IsIssued(x)));
+        s.EnsureLook();
+        Assert.Equal(worn.Count, Enumerable.Range(0, 12).Count(i => !s.Inv[i].Empty));
+    }
+
+    [Fact]
+    public void ASubjectWhoseBedWasBrokenWhileUnloadedLeavesOnLoad()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, Feet);
+        s.RightHandItemSlot.Itemstack = new ItemStack(game.World.GetItem(new AssetLocation("game:blade-falx-iron")));
+        s.Pos.SetPos(100.5, 1, 100.5);
+        game.Host.Server.UnloadChunkColumn(3, 3);
+        var rec = Registry.Get(s.Uid);
+        Assert.Equal(100, rec.LastX);
+        game.Host.Break(Head);
+        Assert.True(rec.Dismissed);
+
+        game.Host.Server.LoadChunkColumn(3, 3);
+        game.Host.Tick(100);
+        Assert.Null(Registry.Get(s.Uid));
+        Assert.Null(game.World.GetEntityById(s.EntityId));
+        Assert.Contains(game.World.Log, l => l.StartsWith("item game:blade-falx-iron x1 dropped"));
+    }
+
+    [Fact]
+    public void DeathDropsGearMarksTheRecordVanishesTheBedAndTellsTheOwner()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, Feet);
+        s.RightHandItemSlot.Itemstack = new ItemStack(game.World.GetItem(new AssetLocation("game:blade-falx-iron")));
+        var rec = Registry.Get(s.Uid);
+        s.Die();
+        Assert.False(rec.Alive);
+        Assert.Equal(0, game.World.GetBlock(Head).Id);
+        Assert.Contains(game.World.Log, l => l.StartsWith("item game:blade-falx-iron x1 dropped"));
+        Assert.DoesNotContain(game.World.Log, l => l.StartsWith("item game:clothes"));
+        Assert.Contains(rec.Name + " the Warrior has died.", game.Player.Messages);
+    }
+
+    static ItemStack Stack(Game game, string code, int n = 1) => new(GameHost.Collectible(game.World, code), n);
+
+    [Fact]
+    public void TheInventoryKeepsIssuedClothesAmmoAndCarrySlotsAndOnlyItsNearOwnerIn()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, Feet);
+        var inv = s.Inv;
+        Assert.Equal(21, inv.Count);
+        Assert.Contains(Enumerable.Range(0, 12), i => !inv[i].Empty && !inv[i].CanTake());
+        var arrows = new DummySlot(Stack(game, "game:arrow-flint", 4));
+        var blade = new DummySlot(Stack(game, "game:blade-falx-iron"));
+        Assert.True(inv[InventorySubject.Ammo].CanHold(arrows));
+        Assert.False(inv[InventorySubject.Ammo].CanHold(blade));
+        Assert.False(inv[InventorySubject.Carry].CanHold(blade));
+
+        game.Player.Entity.Pos.SetPos(s.Pos.X + 3, s.Pos.Y, s.Pos.Z);
+        Assert.True(inv.CanPlayerAccess(game.Player, s.Pos));
+        game.Player.Entity.Pos.SetPos(s.Pos.X + 11, s.Pos.Y, s.Pos.Z);
+        Assert.False(inv.CanPlayerAccess(game.Player, s.Pos));
+        game.Player.Entity.Pos.SetPos(s.Pos.X + 3, s.Pos.Y, s.Pos.Z);
+        s.Data.SetString("owner", "player-2");
+        Assert.False(inv.CanPlayerAccess(game.Player, s.Pos));
+    }
+
+    [Fact]
+    public void AHurtSubjectOutsideFightsUsesAPoulticeFromItsKit()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, Feet);
+        var health = s.GetBehavior<EntityBehaviorHealth>();
+        s.Inv[19].Itemstack = Stack(game, "game:poultice", 2);
+        health.Health = health.MaxHealth * 0.4f;
+        float before = health.Health;
+        game.Host.Tick(3100);
+        Assert.Equal(before + 6, health.Health, 2);
+        Assert.Equal(1, s.Inv[19].StackSize);
+        Assert.Contains(game.World.Log, l => l.StartsWith("sound game:sounds/player/poultice-applied"));
+    }
+
+    [Fact]
+    public void HeldIdleAnimationsFollowTheHands()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, Feet);
+        s.RightHandItemSlot.Itemstack = Stack(game, "game:blade-falx-iron");
+        game.Host.Tick(300);
+        Assert.True(s.AnimManager.IsAnimationActive("holdbothhands"));
+        s.RightHandItemSlot.Itemstack = null;
+        game.Host.Tick(300);
+        Assert.False(s.AnimManager.IsAnimationActive("holdbothhands"));
+    }
+
+    [Fact]
+    public void HitsFromTheOwnerAreRefusedAndAnAttackerBecomesTheTargetOfTheSubjectAndItsFriends()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, Feet);
+        var mate = game.Hire(Roles.Warrior, new BlockPos(7, 1, 3));
+        game.Host.Tick(100);
+        var hit = new DamageSource { Source = EnumDamageSource.Player, Type = EnumDamageType.SlashingAttack, SourceEntity = game.Player.Entity };
+        Assert.False(s.ReceiveDamage(hit, 3));
+        Assert.False(s.IsAssistTarget(game.Player.Entity));
+
+        var wolf = game.Host.Spawn("game:wolf-adult-male", new BlockPos(5, 1, 6));
+        Assert.True(s.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Entity, Type = EnumDamageType.PiercingAttack, SourceEntity = wolf }, 3));
+        Assert.True(s.IsAssistTarget(wolf));
+        Assert.True(mate.IsAssistTarget(wolf));
+    }
+
+    /// <summary>A granite wall two high along z 10 with a closed plank door at x 3; the door's lower cell.</summary>
+    static BlockPos WallWithDoor(Game game)
+    {
+        int rock = game.World.GetBlock(new AssetLocation("game:rock-granite")).Id;
+        for (int x = -24; x < 24; x++)
+            for (int y = 1; y < 3; y++)
+                if (x != 3) game.World.SetBlock(rock, new BlockPos(x, y, 10));
+        var door = new BlockPos(3, 1, 10);
+        game.World.SetBlock(game.World.GetBlock(new AssetLocation("game:door-plank-north-down-closed-left")).Id, door);
+        game.World.SetBlock(game.World.GetBlock(new AssetLocation("game:door-plank-north-up-closed-left")).Id, door.UpCopy());
+        return door;
+    }
+
+    [Fact]
+    public void ASubjectGoingHomeOpensTheDoorOnItsWayAndClosesItBehind()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, Feet);
+        var door = WallWithDoor(game);
+        s.Pos.SetPos(3.5, 1, 16.5);
+        bool opened = false;
+        for (int i = 0; i < 300 && !opened; i++)
+        {
+            game.Host.Tick(100);
+            opened = Doors.IsOpen(game.World, door);
+        }
+        Assert.True(opened);
+        game.Host.Tick(8000);
+        Assert.True(s.Pos.Z < 9);
+        Assert.False(Doors.IsOpen(game.World, door));
+    }
+}
