@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game's dressed humanoids (Vintagestory.GameContent): the humanoid entity that
  * wears clothes, the skin-part behaviour whose selected parts live in the watched "skinConfig"
- * tree, and the off-hand slot (Vintagestory.API.Common).
+ * tree, the wearable item (armour when it names protection modifiers), and the off-hand slot
+ * (Vintagestory.API.Common).
  */
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
@@ -19,6 +20,16 @@ namespace Vintagestory.API.Common
 namespace Vintagestory.GameContent
 {
     public partial class EntityDressedHumanoid : EntityHumanoid { }
+
+    /// <summary>Clothes and armour; an armour piece (category armorhead/armorbody/armorlegs) protects by its "protectionModifiers".</summary>
+    public class ItemWearable : Item, IWearableStatsSupplier
+    {
+        public bool IsArmorType(ItemSlot slot)
+            => Attributes?["clothescategory"].AsString()?.StartsWith("armor", StringComparison.OrdinalIgnoreCase) == true;
+
+        public ProtectionModifiers GetProtectionModifiers(ItemSlot slot)
+            => Attributes?["protectionModifiers"].Token?.ToObject<ProtectionModifiers>() ?? new ProtectionModifiers();
+    }
 
     /// <summary>A part of the look that can be switched, such as hair or beard.</summary>
     public class SkinnablePart

@@ -90,6 +90,7 @@ public class GameHost
         api.RegisterBlockEntityClass("Quern", typeof(BlockEntityQuern));
         api.RegisterItemClass("Item", typeof(Item));
         api.RegisterItemClass("ItemBow", typeof(ItemBow));
+        api.RegisterItemClass("ItemWearable", typeof(ItemWearable));
         api.RegisterEntity("EntityAgent", typeof(EntityAgent));
         api.RegisterEntity("EntityPlayer", typeof(EntityPlayer));
         api.RegisterEntity("EntityItem", typeof(EntityItem));

@@ -312,4 +312,66 @@ public class SubjectLifeTests
         Assert.True(s.Pos.Z < 9);
         Assert.False(Doors.IsOpen(game.World, door));
     }
+
+    /// <summary>A second player, Thief, standing at pos.</summary>
+    static ServerPlayer Stranger(Game game, BlockPos pos)
+    {
+        var thief = new ServerPlayer { PlayerUID = "player-2", PlayerName = "Thief" };
+        var e = (EntityPlayer)game.World.ClassRegistry.CreateEntity(game.World.GetEntityType(new AssetLocation("game:player")));
+        e.PlayerUID = thief.PlayerUID;
+        e.WatchedAttributes.SetString("playerUID", thief.PlayerUID);
+        e.Pos.SetPos(pos.X + 0.5, pos.Y, pos.Z + 0.5);
+        thief.Entity = e;
+        game.World.SpawnEntity(e);
+        game.Host.Server.Players.Add(thief);
+        return thief;
+    }
+
+    [Fact]
+    public void BreakingAReinforcedBlockRaisesTheAlarmTellsTheOwnerAndTheFightersAttack()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, Feet);
+        var block = new BlockPos(6, 1, 6);
+        game.World.SetBlock(game.World.GetBlock(new AssetLocation("game:rock-granite")).Id, block);
+        game.Host.Server.ModLoader.GetModSystem<ModSystemBlockReinforcement>().SetReinforcment(block,
+            new BlockReinforcement { Strength = 5, PlayerUID = game.Player.PlayerUID });
+        var thief = Stranger(game, new BlockPos(7, 1, 6));
+        float mul = 1;
+        game.Host.Server.RaiseBreakBlock(thief, new BlockSelection { Position = block }, ref mul);
+        Assert.Contains(game.Player.Messages, m => m.Contains("Thief is breaking"));
+        game.Host.Tick(1200);
+        Assert.True(s.IsAssistTarget(thief.Entity));
+
+        int before = game.Player.Messages.Count;
+        game.Host.Break(block);
+        Assert.Equal(before, game.Player.Messages.Count);
+    }
+
+    [Fact]
+    public void AFacingShieldAbsorbsAHitAndArmourLessensOneFromBehind()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, Feet);
+        var health = s.GetBehavior<EntityBehaviorHealth>();
+        s.Inv[InventorySubject.LeftHand].Itemstack = Stack(game, "game:shield-wood");
+        foreach (var (slot, part) in new[] { (InventorySubject.Head, "head"), (InventorySubject.Body, "body"), (InventorySubject.Legs, "legs") })
+            s.Inv[slot].Itemstack = Stack(game, "game:armor-" + part + "-leather");
+        var wolf = game.Host.Spawn("game:wolf-adult-male", new BlockPos((int)s.Pos.X, 1, (int)s.Pos.Z + 3));
+        var bite = new DamageSource { Source = EnumDamageSource.Entity, Type = EnumDamageType.SlashingAttack, SourceEntity = wolf };
+        double yaw = 0, pitch = 0;
+        bite.GetAttackAngle(s.Pos.XYZ, ref yaw, ref pitch);
+
+        float before = health.Health;
+        s.Pos.Yaw = (float)yaw;
+        s.ReceiveDamage(bite, 3);
+        Assert.Equal(before, health.Health);
+        Assert.Contains(game.World.Log, l => l.StartsWith("sound game:sounds/held/shieldblock-wood-light"));
+
+        s.Pos.Yaw = (float)yaw + GameMath.PI;
+        s.ReceiveDamage(bite, 10);
+        Assert.Equal(before - 4, health.Health, 2);
+        Assert.Contains(new[] { InventorySubject.Head, InventorySubject.Body, InventorySubject.Legs },
+            i => s.Inv[i].Itemstack.Attributes.GetInt("durability", 400) < 400);
+    }
 }
