@@ -34,4 +34,7 @@ public partial class EntityPlayer : EntityAgent
 public partial class EntityItem : Entity
 {
     public ItemStack Itemstack;
+
+    /// <summary>The lying stack's name.</summary>
+    public override string GetName() => Itemstack?.GetName();
 }
