@@ -14,6 +14,9 @@ public static class Lang
         foreach (var kv in file) entries[Full(kv.Key, domain)] = kv.Value;
     }
 
+    /// <summary>The host unloads every lang file when it stops.</summary>
+    internal static void Unload() => entries.Clear();
+
     static string Full(string key, string domain = "game") => key.Contains(':') ? key : domain + ":" + key;
 
     public static bool HasTranslation(string key) => entries.ContainsKey(Full(key));

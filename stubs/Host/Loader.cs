@@ -264,7 +264,7 @@ public class GameHost
 
     bool stopped;
 
-    /// <summary>The player leaves and every system is disposed, once; the world is not saved.</summary>
+    /// <summary>The player leaves, every system is disposed and the lang unloaded, once; the world is not saved.</summary>
     public void Stop()
     {
         if (stopped) return;
@@ -272,6 +272,8 @@ public class GameHost
         if (Player != null) Server.RaisePlayerDisconnect(Player);
         Client?.OpenedGuis.ToList().ForEach(g => g.TryClose());
         foreach (var s in clientSystems.Concat(serverSystems)) s.Dispose();
+        // The loaded assets go with the stopped game; a start loads them again.
+        Lang.Unload();
     }
 }
 
