@@ -4,10 +4,10 @@
  * the inventory's rules, self-heal, held animations, armour, friendly fire, doors and the
  * break-in alarm.
  */
-using System.Text;
 using LHCore.Ui;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
 using Vintagestory.StandIn;
 using Vintagestory.GameContent;
 using Xunit;
@@ -311,6 +311,20 @@ public class SubjectLifeTests
         game.Host.Tick(8000);
         Assert.True(s.Pos.Z < 9);
         Assert.False(Doors.IsOpen(game.World, door));
+    }
+
+    [Fact]
+    public void ALockedDoorIsUsedOnlyWhenTheOwnerListedItsGroup()
+    {
+        using var game = Game.Start();
+        var door = WallWithDoor(game);
+        game.Host.Server.PlayerGroupsById[7] = new PlayerGroup { Uid = 7, Name = "Guards" };
+        game.Player.PlayerGroupMemberships[7] = new PlayerGroupMembership { GroupUid = 7, GroupName = "Guards" };
+        game.Host.Server.ModLoader.GetModSystem<ModSystemBlockReinforcement>().SetReinforcment(door,
+            new BlockReinforcement { Strength = 5, Locked = true, GroupUid = 7 });
+        Assert.Null(Doors.Usable(game.World, door, game.Player.PlayerUID));
+        game.Chat("/subjects doorgroup add Guards");
+        Assert.Equal(door, Doors.Usable(game.World, door, game.Player.PlayerUID));
     }
 
     /// <summary>A second player, Thief, standing at pos.</summary>
