@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game's dressed humanoids (Vintagestory.GameContent): the humanoid entity that
  * wears clothes, the skin-part behaviour whose selected parts live in the watched "skinConfig"
- * tree, and the off-hand slot (Vintagestory.API.Common).
+ * tree, the wearable item (armour when it names protection modifiers), and the off-hand slot
+ * (Vintagestory.API.Common).
  */
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
@@ -20,13 +21,23 @@ namespace Vintagestory.GameContent
 {
     public partial class EntityDressedHumanoid : EntityHumanoid { }
 
+    /// <summary>Clothes and armour; an armour piece (category armorhead/armorbody/armorlegs) protects by its "protectionModifiers".</summary>
+    public class ItemWearable : Item, IWearableStatsSupplier
+    {
+        public bool IsArmorType(ItemSlot slot)
+            => Attributes?["clothescategory"].AsString()?.StartsWith("armor", StringComparison.OrdinalIgnoreCase) == true;
+
+        public ProtectionModifiers GetProtectionModifiers(ItemSlot slot)
+            => Attributes?["protectionModifiers"].Token?.ToObject<ProtectionModifiers>() ?? new ProtectionModifiers();
+    }
+
     /// <summary>A part of the look that can be switched, such as hair or beard.</summary>
     public class SkinnablePart
     {
         public string Code;
     }
 
-    /// <summary>Skin parts listed in the JSON ("skinnableParts"); the chosen variant per part is watched.</summary>
+    /// <summary>Skin parts listed in the entity type's attributes ("skinnableParts"); the chosen variant per part is watched.</summary>
     public partial class EntityBehaviorExtraSkinnable : EntityBehavior
     {
         public Dictionary<string, SkinnablePart> AvailableSkinPartsByCode = new();
@@ -35,7 +46,8 @@ namespace Vintagestory.GameContent
 
         public override void Initialize(EntityProperties properties, JsonObject attributes)
         {
-            foreach (var part in attributes["skinnableParts"].AsArray() ?? Array.Empty<JsonObject>())
+            // The parts are listed in the entity type's attributes, as in the game.
+            foreach (var part in properties.Attributes?["skinnableParts"].AsArray() ?? Array.Empty<JsonObject>())
                 if (part["code"].AsString() is { } code) AvailableSkinPartsByCode[code] = new SkinnablePart { Code = code };
         }
 

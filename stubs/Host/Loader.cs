@@ -92,6 +92,7 @@ public class GameHost
         api.RegisterBlockEntityClass("Quern", typeof(BlockEntityQuern));
         api.RegisterItemClass("Item", typeof(Item));
         api.RegisterItemClass("ItemBow", typeof(ItemBow));
+        api.RegisterItemClass("ItemWearable", typeof(ItemWearable));
         api.RegisterEntity("EntityAgent", typeof(EntityAgent));
         api.RegisterEntity("EntityPlayer", typeof(EntityPlayer));
         api.RegisterEntity("EntityItem", typeof(EntityItem));
@@ -274,7 +275,7 @@ public class GameHost
 
     bool stopped;
 
-    /// <summary>The player leaves and every system is disposed, once; the world is not saved.</summary>
+    /// <summary>The player leaves, every system is disposed and the lang unloaded, once; the world is not saved.</summary>
     public void Stop()
     {
         if (stopped) return;
@@ -356,6 +357,16 @@ public static class AssetLoader
         c.AttackPower = (float?)Field(json, "attackpower") ?? c.AttackPower;
         c.AttackRange = (float?)Field(json, "attackrange") ?? c.AttackRange;
         c.ToolTier = (int?)Field(json, "tooltier") ?? 0;
+        c.HeldTpIdleAnimation = (string)Field(json, "heldTpIdleAnimation");
+        c.HeldLeftTpIdleAnimation = (string)Field(json, "heldLeftTpIdleAnimation");
+        // The game's collectible behaviours the stand-in has, by their JSON name.
+        if (Field(json, "behaviors") is JArray behaviors)
+            c.CollectibleBehaviors = behaviors.OfType<JObject>().Where(b => (string)Field(b, "name") == "HealingItem").Select(b =>
+            {
+                var h = new CollectibleBehaviorHealingItem(c);
+                h.Initialize(new JsonObject(Field(b, "properties")));
+                return (CollectibleBehavior)h;
+            }).ToArray();
         if (Field(json, "tool") is JValue tool && Enum.TryParse<EnumTool>((string)tool, true, out var t)) c.Tool = t;
         if (Field(json, "grindingProps") is JObject g && Field(g, "groundStack") is JObject gs)
             c.GrindingProps = new GrindingProperties
