@@ -28,6 +28,8 @@ public partial class EntityPlayer : EntityAgent
 
     /// <summary>The player this entity belongs to.</summary>
     public IPlayer Player => World?.PlayerByUid(PlayerUID);
+
+    public override string GetName() => Player?.PlayerName ?? base.GetName();
 }
 
 /// <summary>A stack lying in the world.</summary>
