@@ -38,6 +38,7 @@ host.Stop();
 GameHost Begin()
 {
     var h = new GameHost(dataPath, typeof(SubjectsSystem).Assembly, assets);
+    h.Server.HostLogger.Echo = Environment.GetEnvironmentVariables().Keys.Cast<string>().Any(k => k.StartsWith("LH_SUBJECTS_"));
     h.Start();
     h.Join("player-1", "Player");
     return h;

@@ -92,9 +92,14 @@ namespace Vintagestory.GameContent
         protected AiTaskBaseTargetable(EntityAgent entity, JsonObject taskConfig, JsonObject aiConfig) : base(entity, taskConfig, aiConfig)
         {
             seekingRange = taskConfig["seekingRange"].AsFloat(25);
+            targetEntityCodes = taskConfig["entityCodes"].AsArray()?.Select(c => c.AsString()).ToArray();
         }
 
-        public virtual bool IsTargetableEntity(Entity e, float range) => e != null && e != entity && e.Alive && CanSense(e, range);
+        /// <summary>The "entityCodes" patterns a target's code must match ('*' for any run), or null for any.</summary>
+        protected string[] targetEntityCodes;
+
+        public virtual bool IsTargetableEntity(Entity e, float range) => e != null && e != entity && e.Alive && CanSense(e, range)
+            && (targetEntityCodes == null || e.Code != null && targetEntityCodes.Any(c => Vintagestory.API.Util.WildcardUtil.Match(c, e.Code.Path)));
         public virtual bool IsTargetableEntityNoTagsAll(Entity e, float range) => IsTargetableEntity(e, range);
 
         /// <summary>Alive, in the same dimension and within range; players in creative or spectator mode go unseen.</summary>

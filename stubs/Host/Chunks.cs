@@ -107,8 +107,15 @@ namespace Vintagestory.StandIn
             }
         }
 
-        /// <summary>Lets a kept-loaded column unload again (the game's own name for it).</summary>
-        public void RemoveChunkColumnFromForceLoadedList(long index2d) => ForceLoaded.Remove(index2d);
+        /// <summary>Lets a kept-loaded column unload again (the game's own name for it); out of every player's sight (4 columns) it unloads.</summary>
+        public void RemoveChunkColumnFromForceLoadedList(long index2d)
+        {
+            ForceLoaded.Remove(index2d);
+            int cx = (int)(index2d >> 32), cz = (int)(uint)index2d;
+            if (LoadedEntities.Values.OfType<EntityPlayer>().Any(p => Math.Abs(Floor((int)Math.Floor(p.Pos.X)) - cx) <= 4 && Math.Abs(Floor((int)Math.Floor(p.Pos.Z)) - cz) <= 4)) return;
+            UnloadedColumns.Add(index2d);
+            UnloadEntitiesOf(cx, cz);
+        }
     }
 
     public partial class ServerApi

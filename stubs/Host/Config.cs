@@ -14,6 +14,9 @@ public static class Lang
         foreach (var kv in file) entries[Full(kv.Key, domain)] = kv.Value;
     }
 
+    /// <summary>Forgets every entry (a stopped game's lang goes with it).</summary>
+    public static void Clear() => entries.Clear();
+
     static string Full(string key, string domain = "game") => key.Contains(':') ? key : domain + ":" + key;
 
     public static bool HasTranslation(string key) => entries.ContainsKey(Full(key));

@@ -154,7 +154,7 @@ public abstract partial class InventoryBase : IInventory
         var from = mgr.GetInventory(invIds[0])?[slotIds[0]];
         var to = mgr.GetInventory(invIds[1])?[slotIds[1]];
         if (from == null || to == null || from.Empty || !from.CanTake() || !to.CanTakeFrom(from)) return false;
-        if (!from.Inventory.HasOpened(player) || !to.Inventory.HasOpened(player)) return false;
+        if (!from.Inventory.CanPlayerModify(player, player.Entity?.Pos) || !to.Inventory.CanPlayerModify(player, player.Entity?.Pos)) return false;
         if (!to.Empty && to.Itemstack.Collectible != from.Itemstack.Collectible) return false;
         int qty = Math.Min(op.RequestedQuantity <= 0 ? from.Itemstack.StackSize : op.RequestedQuantity, from.Itemstack.StackSize);
         if (to.Empty) to.Itemstack = from.Itemstack.GetEmptyClone();
@@ -173,7 +173,8 @@ public abstract partial class InventoryBase : IInventory
         var mgr = owningPlayer.InventoryManager;
         var a = mgr.GetInventory(invIds[0])?[slotIds[0]];
         var b = mgr.GetInventory(invIds[1])?[slotIds[1]];
-        return a != null && b != null && a.TryFlipWith(b);
+        return a != null && b != null && a.Inventory.CanPlayerModify(owningPlayer, owningPlayer.Entity?.Pos)
+            && b.Inventory.CanPlayerModify(owningPlayer, owningPlayer.Entity?.Pos) && a.TryFlipWith(b);
     }
 
     public IEnumerator<ItemSlot> GetEnumerator()

@@ -62,6 +62,7 @@ public class GameHost
             systems.Add((ModSystem)Activator.CreateInstance(t));
         systems.RemoveAll(s => !s.ShouldLoad(api.Side));
         systems.Sort((a, b) => a.ExecuteOrder().CompareTo(b.ExecuteOrder()));
+        (api is ServerApi sa ? sa.Systems : ((ClientApi)api).Systems).AddRange(systems);
         foreach (var s in systems) s.Start(api);
         foreach (var root in assetRoots) AssetLoader.Load(world, root);
         foreach (var s in systems) s.AssetsFinalize(api);
@@ -270,6 +271,7 @@ public class GameHost
         if (Player != null) Server.RaisePlayerDisconnect(Player);
         Client?.OpenedGuis.ToList().ForEach(g => g.TryClose());
         foreach (var s in clientSystems.Concat(serverSystems)) s.Dispose();
+        Lang.Clear();
     }
 }
 
