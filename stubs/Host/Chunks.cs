@@ -107,6 +107,12 @@ namespace Vintagestory.StandIn
             }
         }
 
+        /// <summary>The column's block entities start again, as the game makes them anew when a column loads.</summary>
+        public void InitBlockEntitiesOf(int cx, int cz)
+        {
+            foreach (var be in blockEntities.Values.Where(b => Floor(b.Pos.X) == cx && Floor(b.Pos.Z) == cz).ToList()) be.Initialize(Api);
+        }
+
         /// <summary>Lets a kept-loaded column unload again (the game's own name for it); out of every player's sight (4 columns) it unloads.</summary>
         public void RemoveChunkColumnFromForceLoadedList(long index2d)
         {
@@ -123,7 +129,7 @@ namespace Vintagestory.StandIn
         public void LoadChunkColumnPriority(int chunkX, int chunkZ, ChunkLoadOptions options = null)
         {
             long i = Vintagestory.StandIn.World.Index2D(chunkX, chunkZ);
-            if (HostWorld.UnloadedColumns.Remove(i)) HostWorld.LoadEntitiesOf(chunkX, chunkZ);
+            if (HostWorld.UnloadedColumns.Remove(i)) { HostWorld.LoadEntitiesOf(chunkX, chunkZ); HostWorld.InitBlockEntitiesOf(chunkX, chunkZ); }
             if (options?.KeepLoaded == true) HostWorld.ForceLoaded.Add(i);
             options?.OnLoaded?.Invoke();
         }

@@ -134,7 +134,7 @@ public partial class World : IServerWorldAccessor, IBlockAccessor
         e.OnEntityDespawn(data);
     }
 
-    public BlockEntity GetBlockEntity(BlockPos pos) => blockEntities.TryGetValue(pos, out var be) ? be : null;
+    public BlockEntity GetBlockEntity(BlockPos pos) => blockEntities.TryGetValue(pos, out var be) && IsLoaded(Floor(pos.X), Floor(pos.Z)) ? be : null;
 
     public void SetBlockEntity(BlockEntity be) => blockEntities[be.Pos.Copy()] = be;
 
