@@ -226,7 +226,10 @@ namespace Vintagestory.StandIn
 {
     public partial class World
     {
-        public long ElapsedMilliseconds { get; set; }
+        /// <summary>The host's clock; while a main-thread task runs, the real time it takes is added, as the game's clock runs on.</summary>
+        public long ElapsedMilliseconds { get => elapsedMs + (TaskClock?.ElapsedMilliseconds ?? 0); set => elapsedMs = value; }
+        long elapsedMs;
+        public System.Diagnostics.Stopwatch TaskClock;
         public Random Rand { get; } = new();
         /// <summary>The temperature everywhere, in °C.</summary>
         public float Temperature = 15;

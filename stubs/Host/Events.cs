@@ -118,7 +118,8 @@ namespace Vintagestory.StandIn
             {
                 Action a;
                 lock (tasks) { if (tasks.Count == 0) return; a = tasks.Dequeue(); }
-                a();
+                world.TaskClock = System.Diagnostics.Stopwatch.StartNew();
+                try { a(); } finally { world.TaskClock = null; }
             }
         }
     }
