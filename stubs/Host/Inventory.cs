@@ -45,6 +45,9 @@ public partial class ItemSlotCharacter : ItemSlot
     public EnumCharacterDressType Type;
 
     public ItemSlotCharacter(EnumCharacterDressType type, InventoryBase inventory) : base(inventory) { Type = type; }
+
+    /// <summary>Only clothing of the slot's dress type.</summary>
+    public override bool CanHold(ItemSlot sourceSlot) => base.CanHold(sourceSlot) && IsDressType(sourceSlot?.Itemstack, Type);
 }
 
 public class WeightedSlot
