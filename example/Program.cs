@@ -42,6 +42,7 @@ host.Stop();
 GameHost Begin()
 {
     var h = new GameHost(dataPath, typeof(SubjectsSystem).Assembly, assets);
+    h.Server.HostLogger.Echo = Environment.GetEnvironmentVariables().Keys.Cast<string>().Any(k => k.StartsWith("LH_SUBJECTS_"));
     h.Start();
     h.Join("player-1", "Player");
     foreach (var m in h.Player.Messages) Console.WriteLine("chat: " + m);

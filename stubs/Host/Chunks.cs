@@ -107,8 +107,21 @@ namespace Vintagestory.StandIn
             }
         }
 
-        /// <summary>Lets a kept-loaded column unload again (the game's own name for it).</summary>
-        public void RemoveChunkColumnFromForceLoadedList(long index2d) => ForceLoaded.Remove(index2d);
+        /// <summary>The column's block entities start again, as the game makes them anew when a column loads.</summary>
+        public void InitBlockEntitiesOf(int cx, int cz)
+        {
+            foreach (var be in blockEntities.Values.Where(b => Floor(b.Pos.X) == cx && Floor(b.Pos.Z) == cz).ToList()) be.Initialize(Api);
+        }
+
+        /// <summary>Lets a kept-loaded column unload again (the game's own name for it); out of every player's sight (4 columns) it unloads.</summary>
+        public void RemoveChunkColumnFromForceLoadedList(long index2d)
+        {
+            ForceLoaded.Remove(index2d);
+            int cx = (int)(index2d >> 32), cz = (int)(uint)index2d;
+            if (LoadedEntities.Values.OfType<EntityPlayer>().Any(p => Math.Abs(Floor((int)Math.Floor(p.Pos.X)) - cx) <= 4 && Math.Abs(Floor((int)Math.Floor(p.Pos.Z)) - cz) <= 4)) return;
+            UnloadedColumns.Add(index2d);
+            UnloadEntitiesOf(cx, cz);
+        }
     }
 
     public partial class ServerApi
@@ -116,7 +129,7 @@ namespace Vintagestory.StandIn
         public void LoadChunkColumnPriority(int chunkX, int chunkZ, ChunkLoadOptions options = null)
         {
             long i = Vintagestory.StandIn.World.Index2D(chunkX, chunkZ);
-            if (HostWorld.UnloadedColumns.Remove(i)) HostWorld.LoadEntitiesOf(chunkX, chunkZ);
+            if (HostWorld.UnloadedColumns.Remove(i)) { HostWorld.LoadEntitiesOf(chunkX, chunkZ); HostWorld.InitBlockEntitiesOf(chunkX, chunkZ); }
             if (options?.KeepLoaded == true) HostWorld.ForceLoaded.Add(i);
             options?.OnLoaded?.Invoke();
         }

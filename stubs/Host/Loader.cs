@@ -63,6 +63,7 @@ public class GameHost
             systems.Add((ModSystem)Activator.CreateInstance(t));
         systems.RemoveAll(s => !s.ShouldLoad(api.Side));
         systems.Sort((a, b) => a.ExecuteOrder().CompareTo(b.ExecuteOrder()));
+        (api is ServerApi sa ? sa.Systems : ((ClientApi)api).Systems).AddRange(systems);
         foreach (var s in systems) s.Start(api);
         foreach (var root in assetRoots) AssetLoader.Load(world, root);
         foreach (var c in world.Items.Cast<CollectibleObject>().Concat(world.Blocks))
