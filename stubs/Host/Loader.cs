@@ -46,11 +46,13 @@ public class GameHost
     public void Start()
     {
         StartSide(Server, serverSystems, () => { foreach (var s in serverSystems) s.StartServerSide(Server); });
-        Server.HostWorld.DefaultSpawnPosition = new EntityPos { X = 0.5, Y = 1, Z = 0.5 };
+        // The world is flat granite with its top at y 0, and the spawn stands on it near the
+        // middle of the map, where the game's coordinates are positive too.
+        Server.HostWorld.DefaultSpawnPosition = new EntityPos { X = 512.5, Y = 1, Z = 512.5 };
+        Server.HostWorld.GroundBlockId = Server.HostWorld.GetBlock(new AssetLocation("game:rock-granite"))?.Id ?? 0;
         // The save game is read before the world's blocks and entities load, as in the game.
         Server.RaiseSaveGameLoaded();
-        if (File.Exists(WorldFile)) WorldStore.Load(Server.HostWorld, WorldFile);
-        else LayFloor(Server.HostWorld);
+        WorldStore.Load(Server.HostWorld, WorldFile);
         Server.RaiseRunPhase(EnumServerRunPhase.GameReady);
         Server.RaiseRunPhase(EnumServerRunPhase.WorldReady);
     }
@@ -70,16 +72,6 @@ public class GameHost
             c.GrindingProps?.GroundStack?.Resolve(world, "grindingProps of " + c.Code);
         foreach (var s in systems) s.AssetsFinalize(api);
         startSide();
-    }
-
-    /// <summary>A new world's ground: a granite floor around the spawn, its top at y 0.</summary>
-    static void LayFloor(World world)
-    {
-        var rock = world.GetBlock(new AssetLocation("game:rock-granite"));
-        if (rock == null) return;
-        for (int x = -24; x < 24; x++)
-            for (int z = -24; z < 24; z++)
-                world.SetBlock(rock.Id, new BlockPos(x, 0, z));
     }
 
     /// <summary>The game's own classes that the asset JSON names.</summary>

@@ -87,7 +87,15 @@ public partial class World : IServerWorldAccessor, IBlockAccessor
 
     public Block GetBlock(AssetLocation code) => Blocks.FirstOrDefault(b => b.Code.Equals(code));
 
-    public Block GetBlock(BlockPos pos) => Blocks[solid.TryGetValue(pos, out var id) ? id : 0];
+    /// <summary>
+    /// The flat world's ground: every cell at y 0 and below that nothing else was put in holds
+    /// this block (none while 0), as in a superflat world.
+    /// </summary>
+    public int GroundBlockId;
+
+    bool Ground(BlockPos pos) => GroundBlockId != 0 && pos.Y <= 0 && pos.dimension == 0;
+
+    public Block GetBlock(BlockPos pos) => Blocks[solid.TryGetValue(pos, out var id) ? id : Ground(pos) ? GroundBlockId : 0];
 
     public Block GetBlock(BlockPos pos, int layer)
         => layer == BlockLayersAccess.Fluid ? Blocks[fluid.TryGetValue(pos, out var id) ? id : 0] : GetBlock(pos);
@@ -110,7 +118,8 @@ public partial class World : IServerWorldAccessor, IBlockAccessor
         if (block.IsLiquid()) { fluid[pos.Copy()] = blockId; return; }
         if (blockId == 0) fluid.Remove(pos);
         if (old.Id == blockId) return;
-        if (blockId == 0) solid.Remove(pos); else solid[pos.Copy()] = blockId;
+        // Air dug out of the ground is kept, so the cell stays empty.
+        if (blockId == 0 && !Ground(pos)) solid.Remove(pos); else solid[pos.Copy()] = blockId;
         if (Loading) return;
         if (old.Id != 0) old.OnBlockRemoved(this, pos);
         if (block.EntityClass != null) SpawnBlockEntity(block.EntityClass, pos);
@@ -138,12 +147,12 @@ public partial class World : IServerWorldAccessor, IBlockAccessor
 
     public void SetBlockEntity(BlockEntity be) => blockEntities[be.Pos.Copy()] = be;
 
-    /// <summary>The highest non-air solid block of the column, 0 where it holds none.</summary>
+    /// <summary>The highest non-air solid block of the column (the ground's top is 0), 0 where it holds none.</summary>
     public int GetTerrainMapheightAt(BlockPos pos)
     {
         int top = 0;
-        foreach (var p in solid.Keys)
-            if (p.X == pos.X && p.Z == pos.Z && p.dimension == pos.dimension && p.Y > top) top = p.Y;
+        foreach (var (p, id) in solid)
+            if (id != 0 && p.X == pos.X && p.Z == pos.Z && p.dimension == pos.dimension && p.Y > top) top = p.Y;
         return top;
     }
 

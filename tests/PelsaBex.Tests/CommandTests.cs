@@ -61,9 +61,10 @@ public class CommandTests
     {
         using var game = Game.Start();
         game.Chat("/subjects recruiter");
-        game.Player.Entity.Pos.SetPos(7.5, 1, 0.5);
+        var at = game.Player.Entity.Pos.XYZ;
+        game.Player.Entity.Pos.SetPos(at.X + 7, at.Y, at.Z);
         Assert.Equal(new[] { "No recruiter within 5 blocks." }, game.Chat("/subjects removerecruiter"));
-        game.Player.Entity.Pos.SetPos(4.5, 1, 0.5);
+        game.Player.Entity.Pos.SetPos(at.X + 4, at.Y, at.Z);
         Assert.Equal(new[] { "Recruiter removed." }, game.Chat("/subjects removerecruiter"));
         game.Host.Tick(100);
         Assert.Empty(game.World.LoadedEntities.Values.OfType<EntityRecruiter>());
