@@ -143,6 +143,8 @@ namespace Vintagestory.API.Common.Entities
     public abstract partial class EntityBehavior
     {
         public virtual void Notify(string key, object data) { }
+        /// <summary>The entity is being written down (saved, or sent); a behaviour puts its state into the entity's trees.</summary>
+        public virtual void ToBytes(bool forClient) { }
         public virtual void OnGameTick(float deltaTime) { }
         /// <summary>Lets a behaviour change or cancel incoming damage.</summary>
         public virtual void OnEntityReceiveDamage(DamageSource damageSource, ref float damage) { }
@@ -204,6 +206,9 @@ namespace Vintagestory.GameContent
             var tree = entity.WatchedAttributes.GetTreeAttribute(InventoryClassName);
             if (tree != null) Inventory?.FromTreeAttributes(tree);
         }
+
+        /// <summary>The entity is being written down: its inventory goes into the watched tree first.</summary>
+        public override void ToBytes(bool forClient) => storeInv();
 
         /// <summary>Writes the inventory into the entity's watched tree named for the inventory class.</summary>
         public void storeInv()

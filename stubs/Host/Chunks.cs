@@ -1,6 +1,7 @@
 /*
  * Stand-in for the game's chunk columns: every column counts as loaded until it is unloaded, and
- * loading one again runs the caller's OnLoaded. A chunk lists the loaded entities standing in it.
+ * loading one again runs the caller's OnLoaded. A chunk lists the loaded entities standing in it;
+ * an unloaded column keeps its entities as data and makes them anew when it loads.
  * Force-loaded columns (KeepLoaded) refuse to unload until released.
  */
 using Vintagestory.API.Common.Entities;
@@ -79,8 +80,8 @@ namespace Vintagestory.StandIn
 
         static int Floor(int v) => (int)Math.Floor(v / (double)GlobalConstants.ChunkSize);
 
-        /// <summary>Entities of unloaded columns, kept until their column loads again.</summary>
-        readonly Dictionary<long, List<Entity>> stored = new();
+        /// <summary>Entities of unloaded columns, kept as the game keeps them in the column's data until it loads again.</summary>
+        readonly Dictionary<long, List<Newtonsoft.Json.Linq.JObject>> stored = new();
 
         /// <summary>Each entity standing in the column leaves the world as unloaded and is kept for its reload.</summary>
         public void UnloadEntitiesOf(int cx, int cz)
@@ -92,19 +93,14 @@ namespace Vintagestory.StandIn
                 e.OnEntityDespawn(new EntityDespawnData { Reason = EnumDespawnReason.Unload });
                 LoadedEntities.Remove(e.EntityId);
             }
-            if (gone.Count > 0) stored[Index2D(cx, cz)] = gone;
+            if (gone.Count > 0) stored[Index2D(cx, cz)] = gone.Select(WorldStore.EntityToJson).Where(j => j != null).ToList();
         }
 
-        /// <summary>The column's kept entities come back, as loaded from the save.</summary>
+        /// <summary>The column's kept entities come back as new entities made from what was kept, as from the save.</summary>
         public void LoadEntitiesOf(int cx, int cz)
         {
             if (!stored.Remove(Index2D(cx, cz), out var back)) return;
-            foreach (var e in back)
-            {
-                e.State = EnumEntityState.Active;
-                LoadedEntities[e.EntityId] = e;
-                e.OnEntityLoaded();
-            }
+            foreach (var j in back) WorldStore.EntityFromJson(this, j);
         }
 
         /// <summary>The column's block entities start again, as the game makes them anew when a column loads.</summary>

@@ -33,23 +33,7 @@ public static class WorldStore
             be.ToTreeAttributes(tree);
             blockEntities.Add(new JObject { ["pos"] = PosToJson(be.Pos), ["class"] = className, ["tree"] = TreeCodec.ToJson(tree) });
         }
-        var entities = new JArray();
-        foreach (var e in world.LoadedEntities.Values.Concat(world.StoredEntities()))
-        {
-            if (e is EntityPlayer || e is EntityItem { Itemstack: null } || (e.Code == null && e is not EntityItem)) continue;
-            var json = new JObject
-            {
-                ["id"] = e.EntityId,
-                ["x"] = e.Pos.X, ["y"] = e.Pos.Y, ["z"] = e.Pos.Z,
-                ["yaw"] = e.Pos.Yaw, ["pitch"] = e.Pos.Pitch, ["dim"] = e.Pos.Dimension,
-                ["alive"] = e.Alive,
-                ["watched"] = TreeCodec.ToJson(e.WatchedAttributes),
-                ["attributes"] = TreeCodec.ToJson(e.Attributes)
-            };
-            if (e is EntityItem item) json["itemstack"] = TreeCodec.StackToJson(item.Itemstack);
-            else json["code"] = e.Code.ToString();
-            entities.Add(json);
-        }
+        var entities = new JArray(world.LoadedEntities.Values.Select(EntityToJson).Where(j => j != null).Concat(world.StoredEntities()));
         var root = new JObject { ["blocks"] = blocks, ["blockEntities"] = blockEntities, ["entities"] = entities };
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file)));
         File.WriteAllText(file, root.ToString(Formatting.None));
@@ -89,41 +73,63 @@ public static class WorldStore
             be.Initialize(world.Api);
         }
 
-        foreach (JObject j in root["entities"])
+        foreach (JObject j in root["entities"]) EntityFromJson(world, j);
+    }
+
+    /// <summary>What the game keeps of an entity; null for a player's entity and for what cannot be made again.</summary>
+    public static JObject EntityToJson(Entity e)
+    {
+        if (e is EntityPlayer || e is EntityItem { Itemstack: null } || (e.Code == null && e is not EntityItem)) return null;
+        foreach (var b in e.SidedBehaviors) b.ToBytes(false);
+        var json = new JObject
         {
-            long id = (long)j["id"];
-            Entity entity;
-            EntityProperties type = null;
-            if (j.ContainsKey("itemstack"))
-            {
-                var stack = TreeCodec.StackFromJson((JObject)j["itemstack"], world);
-                if (stack == null) continue;
-                entity = new EntityItem { Itemstack = stack };
-            }
-            else
-            {
-                type = world.GetEntityType(new AssetLocation((string)j["code"]));
-                if (type == null)
-                {
-                    world.Logger.Warning("Saved entity {0} ({1}) not loaded: no such entity type", id, (string)j["code"]);
-                    continue;
-                }
-                entity = world.ClassRegistry.CreateEntity(type);
-            }
-            entity.EntityId = id;
-            world.KeepEntityIdsAbove(id);
-            entity.World = world;
-            entity.Pos.SetPos((double)j["x"], (double)j["y"], (double)j["z"]);
-            entity.Pos.Yaw = (float)j["yaw"];
-            entity.Pos.Pitch = (float)j["pitch"];
-            entity.Pos.Dimension = (int)j["dim"];
-            entity.Alive = (bool)j["alive"];
-            TreeCodec.Fill(entity.WatchedAttributes, (JObject)j["watched"], world);
-            TreeCodec.Fill(entity.Attributes, (JObject)j["attributes"], world);
-            if (type != null) entity.Initialize(type, world.Api, 0);
-            world.LoadedEntities[id] = entity;
-            entity.OnEntityLoaded();
+            ["id"] = e.EntityId,
+            ["x"] = e.Pos.X, ["y"] = e.Pos.Y, ["z"] = e.Pos.Z,
+            ["yaw"] = e.Pos.Yaw, ["pitch"] = e.Pos.Pitch, ["dim"] = e.Pos.Dimension,
+            ["alive"] = e.Alive,
+            ["watched"] = TreeCodec.ToJson(e.WatchedAttributes),
+            ["attributes"] = TreeCodec.ToJson(e.Attributes)
+        };
+        if (e is EntityItem item) json["itemstack"] = TreeCodec.StackToJson(item.Itemstack);
+        else json["code"] = e.Code.ToString();
+        return json;
+    }
+
+    /// <summary>A new entity made from what was kept, put into the world and told it was loaded.</summary>
+    public static void EntityFromJson(World world, JObject j)
+    {
+        long id = (long)j["id"];
+        Entity entity;
+        EntityProperties type = null;
+        if (j.ContainsKey("itemstack"))
+        {
+            var stack = TreeCodec.StackFromJson((JObject)j["itemstack"], world);
+            if (stack == null) return;
+            entity = new EntityItem { Itemstack = stack };
         }
+        else
+        {
+            type = world.GetEntityType(new AssetLocation((string)j["code"]));
+            if (type == null)
+            {
+                world.Logger.Warning("Saved entity {0} ({1}) not loaded: no such entity type", id, (string)j["code"]);
+                return;
+            }
+            entity = world.ClassRegistry.CreateEntity(type);
+        }
+        entity.EntityId = id;
+        world.KeepEntityIdsAbove(id);
+        entity.World = world;
+        entity.Pos.SetPos((double)j["x"], (double)j["y"], (double)j["z"]);
+        entity.Pos.Yaw = (float)j["yaw"];
+        entity.Pos.Pitch = (float)j["pitch"];
+        entity.Pos.Dimension = (int)j["dim"];
+        entity.Alive = (bool)j["alive"];
+        TreeCodec.Fill(entity.WatchedAttributes, (JObject)j["watched"], world);
+        TreeCodec.Fill(entity.Attributes, (JObject)j["attributes"], world);
+        if (type != null) entity.Initialize(type, world.Api, 0);
+        world.LoadedEntities[id] = entity;
+        entity.OnEntityLoaded();
     }
 
     /// <summary>The block's own EntityClass when it names this type, else the first class registered for it.</summary>
@@ -149,7 +155,7 @@ public partial class World
     internal IEnumerable<BlockEntity> BlockEntities() => blockEntities.Values;
 
     /// <summary>The entities an unloaded column keeps until it loads again.</summary>
-    internal IEnumerable<Entity> StoredEntities() => stored.Values.SelectMany(list => list);
+    internal IEnumerable<JObject> StoredEntities() => stored.Values.SelectMany(list => list);
 
     /// <summary>Makes later spawns take ids above one that was loaded from a save.</summary>
     internal void KeepEntityIdsAbove(long id) => nextEntityId = Math.Max(nextEntityId, id + 1);
