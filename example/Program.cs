@@ -35,7 +35,7 @@ while ((line = Console.ReadLine()) != null)
     foreach (var n in LHNotice.Shown.Skip(notices)) Console.WriteLine("notice: " + n);
     foreach (var l in host.Server.HostWorld.Log.Skip(log).Take(20)) Console.WriteLine("world: " + l);
     foreach (var l in host.Client.HostWorld.Log.Skip(clientLog).Take(20)) Console.WriteLine("client world: " + l);
-    if (host.Server.Stopped) { Console.WriteLine("the server shut down; restarting"); host.Stop(); host = Begin(); }
+    if (host.Server.Stopped) { Console.WriteLine("the server shut down"); break; }
 }
 host.Stop();
 
