@@ -31,8 +31,6 @@ public class GameHost
     readonly string[] assetRoots;
     readonly List<ModSystem> serverSystems = new(), clientSystems = new();
 
-    string WorldFile => Path.Combine(DataPath, "world.json");
-
     /// <summary>A server over the data folder, with the mod from its assembly and the asset folders (each holding domain folders).</summary>
     public GameHost(string dataPath, Assembly mod, params string[] assetRoots)
     {
@@ -52,7 +50,7 @@ public class GameHost
         Server.HostWorld.GroundBlockId = Server.HostWorld.GetBlock(new AssetLocation("game:rock-granite"))?.Id ?? 0;
         // The save game is read before the world's blocks and entities load, as in the game.
         Server.RaiseSaveGameLoaded();
-        WorldStore.Load(Server.HostWorld, WorldFile);
+        WorldStore.Load(Server.HostWorld, Server.WorldFile);
         Server.RaiseRunPhase(EnumServerRunPhase.GameReady);
         Server.RaiseRunPhase(EnumServerRunPhase.WorldReady);
     }
@@ -259,12 +257,7 @@ public class GameHost
         (slot.Itemstack?.Collectible as Item)?.OnHeldInteractStart(slot, Player.Entity, sel, null, true, ref handling);
     }
 
-    /// <summary>The game's save: the mod's data through GameWorldSave, then the blocks and entities.</summary>
-    public void Save()
-    {
-        Server.RaiseGameWorldSave();
-        WorldStore.Save(Server.HostWorld, WorldFile);
-    }
+    public void Save() => Server.SaveWorld();
 
     bool stopped;
 

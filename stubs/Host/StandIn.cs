@@ -217,9 +217,19 @@ public partial class ServerApi : ICoreServerAPI, IServerAPI, IWorldManagerAPI, I
     /// <summary>Set once ShutDown ran; the host stops its loop.</summary>
     public bool Stopped { get; private set; }
 
-    public void ShutDown()
+    /// <summary>The world's blocks and entities, kept in the data folder.</summary>
+    public string WorldFile => System.IO.Path.Combine(DataPath, "world.json");
+
+    /// <summary>The game's save: the mods' data through GameWorldSave, then the blocks and entities.</summary>
+    public void SaveWorld()
     {
         RaiseGameWorldSave();
+        WorldStore.Save(HostWorld, WorldFile);
+    }
+
+    public void ShutDown()
+    {
+        SaveWorld();
         Stopped = true;
     }
     public IWorldManagerAPI WorldManager => this;
