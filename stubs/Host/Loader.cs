@@ -338,7 +338,7 @@ public static class AssetLoader
         c.Code = code;
         foreach (var kv in variant) c.Variant[kv.Key] = kv.Value;
         c.Attributes = new JsonObject(Field(json, "attributes"));
-        c.MaxStackSize = (int?)Field(json, "maxstacksize") ?? (c is Block ? 64 : 64);
+        c.MaxStackSize = (int?)Field(json, "maxstacksize") ?? 64;
         c.Durability = (int?)Field(json, "durability") ?? 0;
         c.AttackPower = (float?)Field(json, "attackpower") ?? c.AttackPower;
         c.AttackRange = (float?)Field(json, "attackrange") ?? c.AttackRange;
