@@ -196,12 +196,7 @@ namespace Vintagestory.API.Common
         public virtual ItemStack TakeOut(int quantity)
         {
             if (Itemstack == null) return null;
-            if (quantity >= Itemstack.StackSize)
-            {
-                var all = Itemstack;
-                Itemstack = null;
-                return all;
-            }
+            if (quantity >= Itemstack.StackSize) return TakeOutWhole();
             var split = Itemstack.GetEmptyClone();
             split.StackSize = quantity;
             Itemstack.StackSize -= quantity;

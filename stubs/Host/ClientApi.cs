@@ -4,7 +4,6 @@
  * are fired by the host (PressKey, FireInWorldAction); chat lines are kept in Chat; opened dialogs
  * in OpenedGuis. No shader is ever active, so nothing is drawn.
  */
-using Newtonsoft.Json;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
@@ -60,16 +59,8 @@ public partial class ClientApi : ICoreClientAPI, IGuiAPI, IInputAPI, IModLoader
     public void RegisterEntityBehaviorClass(string className, Type entityBehavior) => HostWorld.HostClassRegistry.EntityBehaviorClasses[className] = entityBehavior;
     public void RegisterEntityRendererClass(string className, Type rendererType) => EntityRendererClasses[className] = rendererType;
 
-    string ConfigPath(string filename) => System.IO.Path.Combine(DataPath, "ModConfig", filename);
-
-    public T LoadModConfig<T>(string filename)
-        => File.Exists(ConfigPath(filename)) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(ConfigPath(filename))) : default;
-
-    public void StoreModConfig<T>(T config, string filename)
-    {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(ConfigPath(filename)));
-        File.WriteAllText(ConfigPath(filename), JsonConvert.SerializeObject(config, Formatting.Indented));
-    }
+    public T LoadModConfig<T>(string filename) => ModConfigFiles.Load<T>(DataPath, filename);
+    public void StoreModConfig<T>(T config, string filename) => ModConfigFiles.Store(DataPath, config, filename);
 
     public void ShowChatMessage(string message) => Chat.Add(message);
 

@@ -245,15 +245,22 @@ public partial class ServerApi : ICoreServerAPI, IServerAPI, IWorldManagerAPI, I
 
     public T GetModSystem<T>() where T : ModSystem => Systems.OfType<T>().FirstOrDefault();
 
-    string ConfigPath(string filename) => System.IO.Path.Combine(DataPath, "ModConfig", filename);
+    public T LoadModConfig<T>(string filename) => ModConfigFiles.Load<T>(DataPath, filename);
+    public void StoreModConfig<T>(T config, string filename) => ModConfigFiles.Store(DataPath, config, filename);
+}
+
+/// <summary>Mod configs as JSON files in the data folder's ModConfig/, for either side.</summary>
+public static class ModConfigFiles
+{
+    static string PathOf(string dataPath, string filename) => System.IO.Path.Combine(dataPath, "ModConfig", filename);
 
     /// <summary>Null when the file is absent; a broken file throws, as the game's does.</summary>
-    public T LoadModConfig<T>(string filename)
-        => File.Exists(ConfigPath(filename)) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(ConfigPath(filename))) : default;
+    public static T Load<T>(string dataPath, string filename)
+        => File.Exists(PathOf(dataPath, filename)) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(PathOf(dataPath, filename))) : default;
 
-    public void StoreModConfig<T>(T config, string filename)
+    public static void Store<T>(string dataPath, T config, string filename)
     {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(ConfigPath(filename)));
-        File.WriteAllText(ConfigPath(filename), JsonConvert.SerializeObject(config, Formatting.Indented), Encoding.UTF8);
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(PathOf(dataPath, filename)));
+        File.WriteAllText(PathOf(dataPath, filename), JsonConvert.SerializeObject(config, Formatting.Indented), Encoding.UTF8);
     }
 }
