@@ -266,6 +266,17 @@ public partial class EntitySidedProperties
     public List<EntityBehavior> Behaviors = new();
     public AnimationMetaData[] Animations = Array.Empty<AnimationMetaData>();
     public Dictionary<string, AnimationMetaData> AnimationsByMetaCode = new();
+    /// <summary>Client side: the shape, and its animations by code as the loader read them.</summary>
+    public CompositeShape Shape;
+    public Dictionary<string, ShapeAnimation> ShapeAnimations = new();
+}
+
+/// <summary>A shape's animation: its length in frames (30 a second) and what happens at its end.</summary>
+public class ShapeAnimation
+{
+    public string Code;
+    public int QuantityFrames;
+    public string OnAnimationEnd = "Repeat";
 }
 
 /// <summary>How an animation plays: its code, the shape's animation and its speed.</summary>

@@ -49,11 +49,26 @@ public class AnimationManager : IAnimationManager
 {
     public Entity Entity;
     public Dictionary<string, AnimationMetaData> ActiveAnimationsByAnimCode { get; } = new();
+    readonly Dictionary<string, float> playedSeconds = new();
 
     public bool StartAnimation(AnimationMetaData animdata)
     {
+        if (!ActiveAnimationsByAnimCode.ContainsKey(animdata.Animation)) playedSeconds[animdata.Animation] = 0;
         ActiveAnimationsByAnimCode[animdata.Animation] = animdata;
         return true;
+    }
+
+    /// <summary>Plays on: an animation whose shape stops (or eases out) at its end is over after its frames at 30 a second.</summary>
+    public void OnServerTick(float dt)
+    {
+        var shape = Entity?.Properties?.Client?.ShapeAnimations;
+        foreach (var (code, meta) in ActiveAnimationsByAnimCode.ToList())
+        {
+            playedSeconds[code] = playedSeconds.GetValueOrDefault(code) + dt * meta.AnimationSpeed;
+            if (shape != null && shape.TryGetValue(code, out var a) && a.OnAnimationEnd is "Stop" or "EaseOut"
+                && playedSeconds[code] * 30 >= a.QuantityFrames)
+                ActiveAnimationsByAnimCode.Remove(code);
+        }
     }
 
     /// <summary>Starts the animation the entity type configures under that code.</summary>
@@ -139,6 +154,7 @@ public partial class Entity
     /// <summary>Ticks each behaviour.</summary>
     public virtual void OnGameTick(float dt)
     {
+        if (World?.Side == EnumAppSide.Server) (AnimManager as AnimationManager)?.OnServerTick(dt);
         foreach (var b in SidedBehaviors.ToList()) b.OnGameTick(dt);
     }
     public virtual void OnInteract(EntityAgent byEntity, ItemSlot slot, Vec3d hitPosition, EnumInteractMode mode) { }

@@ -66,6 +66,7 @@ public class GameHost
         (api is ServerApi sa ? sa.Systems : ((ClientApi)api).Systems).AddRange(systems);
         foreach (var s in systems) s.Start(api);
         foreach (var root in assetRoots) AssetLoader.Load(world, root);
+        AssetLoader.LoadShapes(world, assetRoots);
         foreach (var c in world.Items.Cast<CollectibleObject>().Concat(world.Blocks))
             c.GrindingProps?.GroundStack?.Resolve(world, "grindingProps of " + c.Code);
         foreach (var s in systems) s.AssetsFinalize(api);
@@ -273,7 +274,7 @@ public class GameHost
     }
 }
 
-/// <summary>Reads asset folders: lang/en.json, blocktypes, itemtypes and entities of each domain.</summary>
+/// <summary>Reads asset folders: lang/en.json, blocktypes, itemtypes and entities of each domain, and the animations of the entities' shapes.</summary>
 public static class AssetLoader
 {
     public static void Load(World world, string root)
@@ -293,6 +294,17 @@ public static class AssetLoader
                     foreach (var (json, code, variant) in Expand(JObject.Parse(File.ReadAllText(file)), domain))
                         make(world, domain, json, code, variant);
             }
+        }
+    }
+
+    /// <summary>Reads the animations of each entity type's shape from the shapes folder of its domain.</summary>
+    public static void LoadShapes(World world, IEnumerable<string> roots)
+    {
+        foreach (var side in world.EntityTypes.Select(t => t.Client).Where(c => c?.Shape != null))
+        {
+            var file = roots.Select(r => Path.Combine(r, side.Shape.Base.Domain, "shapes", side.Shape.Base.Path + ".json")).FirstOrDefault(File.Exists);
+            foreach (var a in file == null ? new JArray() : Field(JObject.Parse(File.ReadAllText(file)), "animations") as JArray ?? new JArray())
+                side.ShapeAnimations[(string)Field((JObject)a, "code")] = a.ToObject<ShapeAnimation>();
         }
     }
 
@@ -403,6 +415,7 @@ public static class AssetLoader
                 BehaviorsAsJsonObj = (Field(side ?? new JObject(), "behaviors") as JArray ?? new JArray()).Select(b => new JsonObject(b)).ToArray(),
                 Animations = anims,
                 RendererName = (string)Field(side ?? new JObject(), "renderer"),
+                Shape = Field(side ?? new JObject(), "shape") is JObject shape ? new CompositeShape { Base = AssetLocation.Create((string)Field(shape, "base"), domain) } : null,
                 AnimationsByMetaCode = anims.GroupBy(a => a.Code).ToDictionary(g => g.Key, g => g.First()),
                 AnimationsByCrc32 = anims.GroupBy(a => a.CodeCrc32).ToDictionary(g => g.Key, g => g.First()),
             };

@@ -278,4 +278,27 @@ public class DutyAndFightTests
         Assert.Equal("st-stand", Status(s));
         Assert.False(Doors.IsOpen(game.World, door));
     }
+
+    [Fact]
+    public void AtHerPostSheGreetsTheOwnerThenIdlesAndLoopsColdIdleInTheCold()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, new BlockPos(3, 1, 3));
+        game.Player.Entity.Pos.SetPos(9.5, 1, 6.5);
+        Order(s, "stand");
+        var seen = new List<string>();
+        for (int i = 0; i < 600; i++)
+        {
+            game.Host.Tick(100);
+            seen.AddRange(s.AnimManager.ActiveAnimationsByAnimCode.Keys.Except(seen));
+        }
+        // A warrior bows to her owner; each one-shot ends, so further ones from the post's pool follow.
+        Assert.Contains("bow", seen);
+        Assert.True(seen.Count(c => c is "lookaround" or "headscratch" or "cough" or "stretch" or "nod") >= 2, string.Join(",", seen));
+        Assert.DoesNotContain("coldidle", seen);
+
+        game.World.Temperature = -5;
+        game.Host.Tick(31000);
+        Assert.True(s.AnimManager.IsAnimationActive("coldidle"));
+    }
 }
