@@ -117,6 +117,9 @@ void Run(string line)
             Console.WriteLine($"time is now {world.Calendar.TotalHours:0.00} h");
             break;
         }
+        case "temperature":
+            world.Temperature = float.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture);
+            break;
         case "save":
             host.Save();
             Console.WriteLine("saved");
@@ -128,7 +131,7 @@ void Run(string line)
             break;
         case "look":
             foreach (var e in world.LoadedEntities.Values)
-                Console.WriteLine($"  entity {e.EntityId} {e.Code} at {Where(e)}{(e.Alive ? "" : " (dead)")} {e.GetName()}");
+                Console.WriteLine($"  entity {e.EntityId} {e.Code} at {Where(e)}{(e.Alive ? "" : " (dead)")} {e.GetName()} {string.Join(" ", e.AnimManager.ActiveAnimationsByAnimCode.Keys)}");
             foreach (var rec in Registry.All)
                 Console.WriteLine($"  record {rec.Name} {rec.Role} mode {rec.Mode} status {rec.Status} bed {rec.BedX} {rec.BedY} {rec.BedZ}{(rec.Alive ? "" : " dead")}{(rec.Dismissed ? " dismissed" : "")}");
             foreach (var slot in ((PlayerInventoryManager)player.InventoryManager).Hotbar.Where(s => !s.Empty))
