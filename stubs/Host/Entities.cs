@@ -43,6 +43,7 @@ public interface IAnimationManager
     bool StartAnimation(string configCode);
     void StopAnimation(string code);
     bool IsAnimationActive(params string[] anims);
+    void OnServerTick(float dt);
 }
 
 public class AnimationManager : IAnimationManager
@@ -154,7 +155,7 @@ public partial class Entity
     /// <summary>Ticks each behaviour.</summary>
     public virtual void OnGameTick(float dt)
     {
-        if (World?.Side == EnumAppSide.Server) (AnimManager as AnimationManager)?.OnServerTick(dt);
+        if (World?.Side == EnumAppSide.Server) AnimManager.OnServerTick(dt);
         foreach (var b in SidedBehaviors.ToList()) b.OnGameTick(dt);
     }
     public virtual void OnInteract(EntityAgent byEntity, ItemSlot slot, Vec3d hitPosition, EnumInteractMode mode) { }

@@ -300,11 +300,13 @@ public static class AssetLoader
     /// <summary>Reads the animations of each entity type's shape from the shapes folder of its domain.</summary>
     public static void LoadShapes(World world, IEnumerable<string> roots)
     {
-        foreach (var side in world.EntityTypes.Select(t => t.Client).Where(c => c?.Shape != null))
+        // Each shape file is read once; the types that wear the same shape share its animations.
+        foreach (var wearers in world.EntityTypes.Select(t => t.Client).Where(c => c?.Shape != null).GroupBy(c => c.Shape.Base))
         {
-            var file = roots.Select(r => Path.Combine(r, side.Shape.Base.Domain, "shapes", side.Shape.Base.Path + ".json")).FirstOrDefault(File.Exists);
-            foreach (var a in file == null ? new JArray() : Field(JObject.Parse(File.ReadAllText(file)), "animations") as JArray ?? new JArray())
-                side.ShapeAnimations[(string)Field((JObject)a, "code")] = a.ToObject<ShapeAnimation>();
+            var file = roots.Select(r => Path.Combine(r, wearers.Key.Domain, "shapes", wearers.Key.Path + ".json")).FirstOrDefault(File.Exists);
+            var anims = (file == null ? new JArray() : Field(JObject.Parse(File.ReadAllText(file)), "animations") as JArray ?? new JArray())
+                .Select(a => a.ToObject<ShapeAnimation>()).ToDictionary(a => a.Code);
+            foreach (var side in wearers) side.ShapeAnimations = anims;
         }
     }
 
