@@ -24,6 +24,8 @@ namespace Vintagestory.API.Common
         void FinishExecute(bool cancelled);
         bool CanContinueExecute();
         bool Notify(string key, object data);
+        void OnStateChanged(EnumEntityState beforeState);
+        void OnEntityDespawn(EntityDespawnData reason);
     }
 
     /// <summary>One task of a creature's AI, created from its JSON config.</summary>

@@ -146,6 +146,9 @@ namespace Vintagestory.API.Common.Entities
         /// <summary>The entity is being written down (saved, or sent); a behaviour puts its state into the entity's trees.</summary>
         public virtual void ToBytes(bool forClient) { }
         public virtual void OnGameTick(float deltaTime) { }
+        public virtual void OnEntityDespawn(EntityDespawnData despawn) { }
+        /// <summary>The entity turned active or inactive (server side).</summary>
+        public virtual void OnStateChanged(EnumEntityState beforeState, ref EnumHandling handled) { }
         /// <summary>Lets a behaviour change or cancel incoming damage.</summary>
         public virtual void OnEntityReceiveDamage(DamageSource damageSource, ref float damage) { }
     }

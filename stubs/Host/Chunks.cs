@@ -2,7 +2,8 @@
  * Stand-in for the game's chunk columns: every column counts as loaded until it is unloaded, and
  * loading one again runs the caller's OnLoaded. A chunk lists the loaded entities standing in it;
  * an unloaded column keeps its entities as data and makes them anew when it loads.
- * Force-loaded columns (KeepLoaded) refuse to unload until released.
+ * Force-loaded columns (KeepLoaded) refuse to unload until released. Columns far from every
+ * player unload, and load again when a player comes near (see Simulation.cs).
  */
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
@@ -109,14 +110,27 @@ namespace Vintagestory.StandIn
             foreach (var be in blockEntities.Values.Where(b => Floor(b.Pos.X) == cx && Floor(b.Pos.Z) == cz).ToList()) be.Initialize(Api);
         }
 
-        /// <summary>Lets a kept-loaded column unload again (the game's own name for it); out of every player's sight (4 columns) it unloads.</summary>
+        /// <summary>Lets a kept-loaded column unload again (the game's own name for it); out of every player's view it unloads.</summary>
         public void RemoveChunkColumnFromForceLoadedList(long index2d)
         {
             ForceLoaded.Remove(index2d);
             int cx = (int)(index2d >> 32), cz = (int)(uint)index2d;
-            if (LoadedEntities.Values.OfType<EntityPlayer>().Any(p => Math.Abs(Floor((int)Math.Floor(p.Pos.X)) - cx) <= 4 && Math.Abs(Floor((int)Math.Floor(p.Pos.Z)) - cz) <= 4)) return;
-            UnloadedColumns.Add(index2d);
+            if (!InPlayerView(cx, cz)) UnloadColumn(cx, cz);
+        }
+
+        /// <summary>An unloaded column loads: its kept entities come back and its block entities start again.</summary>
+        public void LoadColumn(int cx, int cz)
+        {
+            if (UnloadedColumns.Remove(Index2D(cx, cz))) { LoadEntitiesOf(cx, cz); InitBlockEntitiesOf(cx, cz); }
+        }
+
+        /// <summary>Unloads the column unless it is kept loaded: its entities leave the world as unloaded, then its chunks go.</summary>
+        public void UnloadColumn(int cx, int cz)
+        {
+            long i = Index2D(cx, cz);
+            if (ForceLoaded.Contains(i) || UnloadedColumns.Contains(i)) return;
             UnloadEntitiesOf(cx, cz);
+            UnloadedColumns.Add(i);
         }
     }
 
@@ -124,9 +138,8 @@ namespace Vintagestory.StandIn
     {
         public void LoadChunkColumnPriority(int chunkX, int chunkZ, ChunkLoadOptions options = null)
         {
-            long i = Vintagestory.StandIn.World.Index2D(chunkX, chunkZ);
-            if (HostWorld.UnloadedColumns.Remove(i)) { HostWorld.LoadEntitiesOf(chunkX, chunkZ); HostWorld.InitBlockEntitiesOf(chunkX, chunkZ); }
-            if (options?.KeepLoaded == true) HostWorld.ForceLoaded.Add(i);
+            HostWorld.LoadColumn(chunkX, chunkZ);
+            if (options?.KeepLoaded == true) HostWorld.ForceLoaded.Add(Vintagestory.StandIn.World.Index2D(chunkX, chunkZ));
             options?.OnLoaded?.Invoke();
         }
 
@@ -134,13 +147,7 @@ namespace Vintagestory.StandIn
             => LoadChunkColumnPriority(chunkX, chunkZ, new ChunkLoadOptions { KeepLoaded = keepLoaded });
 
         /// <summary>Unloads the column unless it is kept loaded; its entities leave the world as unloaded.</summary>
-        public void UnloadChunkColumn(int chunkX, int chunkZ)
-        {
-            long i = Vintagestory.StandIn.World.Index2D(chunkX, chunkZ);
-            if (HostWorld.ForceLoaded.Contains(i)) return;
-            HostWorld.UnloadedColumns.Add(i);
-            HostWorld.UnloadEntitiesOf(chunkX, chunkZ);
-        }
+        public void UnloadChunkColumn(int chunkX, int chunkZ) => HostWorld.UnloadColumn(chunkX, chunkZ);
 
         public long MapChunkIndex2D(int chunkX, int chunkZ) => Vintagestory.StandIn.World.Index2D(chunkX, chunkZ);
         public IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ) => HostWorld.ChunkAt(chunkX, chunkY, chunkZ);

@@ -38,6 +38,8 @@ public static class GlobalConstants
     public const int GeneralChatGroup = 0;
     public const float PhysicsFrameTime = 1 / 30f;
     public const float GravityPerSecond = 0.37f;
+    /// <summary>Range in blocks within which an entity is simulated on the server.</summary>
+    public static int DefaultSimulationRange = 128;
     public static float OverallSpeedMultiplier = 1;
     public static string[] IgnoredStackAttributes = { "temperature" };
 }

@@ -100,6 +100,8 @@ public partial class Entity
 
     public EntityProperties Properties;
     public EnumEntityState State = EnumEntityState.Active;
+    /// <summary>How near (in blocks) a player must be for the entity to be active on the server.</summary>
+    public int SimulationRange = Vintagestory.API.Config.GlobalConstants.DefaultSimulationRange;
     public SyncedTreeAttribute WatchedAttributes = new();
     public SyncedTreeAttribute Attributes = new();
     public List<EntityBehavior> SidedBehaviors = new();
@@ -147,11 +149,30 @@ public partial class Entity
                 made.Add(((EntityBehavior)Activator.CreateInstance(type, this), json));
         SidedBehaviors.AddRange(made.Select(m => m.Item1));
         foreach (var (b, json) in made) b.Initialize(properties, json);
+        // A server entity starts active only within a player's simulation range; a client's always.
+        State = api.Side == EnumAppSide.Client || (World as Vintagestory.StandIn.World)?.InSimulationRange(this) != false
+            ? EnumEntityState.Active : EnumEntityState.Inactive;
     }
 
     public virtual void OnEntitySpawn() { }
     public virtual void OnEntityLoaded() { }
-    public virtual void OnEntityDespawn(EntityDespawnData despawn) { }
+
+    /// <summary>Each behaviour hears of the despawn.</summary>
+    public virtual void OnEntityDespawn(EntityDespawnData despawn)
+    {
+        foreach (var b in SidedBehaviors.ToList()) b.OnEntityDespawn(despawn);
+    }
+
+    /// <summary>The server turned the entity active or inactive; each behaviour hears of it until one prevents the rest.</summary>
+    public virtual void OnStateChanged(EnumEntityState beforeState)
+    {
+        var handling = EnumHandling.PassThrough;
+        foreach (var b in SidedBehaviors.ToList())
+        {
+            b.OnStateChanged(beforeState, ref handling);
+            if (handling == EnumHandling.PreventSubsequent) break;
+        }
+    }
     /// <summary>Ticks each behaviour.</summary>
     public virtual void OnGameTick(float dt)
     {

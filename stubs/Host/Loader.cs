@@ -160,7 +160,10 @@ public class GameHost
         }
     }
 
-    /// <summary>Time passes: server timers, then every entity (behaviours, then physics), then the client's timers.</summary>
+    /// <summary>
+    /// Time passes: server timers, columns loaded and unloaded around the players, then every
+    /// active entity (behaviours, then physics), then the client's timers.
+    /// </summary>
     public void Tick(int ms)
     {
         const int step = 33;
@@ -170,6 +173,7 @@ public class GameHost
             float dt = dtMs / 1000f;
             Server.Tick(dtMs);
             var world = Server.HostWorld;
+            world.LoadAroundPlayers();
             foreach (var e in world.LoadedEntities.Values.ToList())
             {
                 if (!world.LoadedEntities.ContainsKey(e.EntityId)) continue;
@@ -179,6 +183,8 @@ public class GameHost
                     world.Despawn(e, new EntityDespawnData { Reason = EnumDespawnReason.Death });
                     continue;
                 }
+                world.UpdateState(e);
+                if (e.State != EnumEntityState.Active) continue;
                 e.OnGameTick(dt);
                 foreach (var p in e.SidedBehaviors.OfType<IPhysicsTickable>().ToList()) p.OnPhysicsTick(dt);
                 foreach (var p in e.SidedBehaviors.OfType<IPhysicsTickable>().ToList()) p.AfterPhysicsTick(dt);
@@ -188,7 +194,7 @@ public class GameHost
         }
     }
 
-    /// <summary>The player puts a block down from the hand at pos, standing two blocks back from it and looking toward facing.</summary>
+    /// <summary>The player puts a block down from the hand at pos, standing two blocks back from it (its columns loaded) and looking toward facing.</summary>
     public bool Place(string blockCode, BlockPos pos, string facing, out string failureCode)
     {
         var world = Server.HostWorld;
@@ -196,6 +202,7 @@ public class GameHost
         var face = BlockFacing.FromCode(facing ?? "north");
         var from = pos.AddCopy(face.Opposite).AddCopy(face.Opposite);
         Player.Entity.Pos.SetPos(from.X + 0.5, from.Y, from.Z + 0.5);
+        world.LoadNearPlayers();
         failureCode = null;
         return block.TryPlaceBlock(world, Player, new ItemStack(block), new BlockSelection { Position = pos, Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 0, 0.5) }, ref failureCode);
     }

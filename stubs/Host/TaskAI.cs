@@ -77,6 +77,18 @@ public class AiTaskManager
         }
     }
 
+    /// <summary>Every task hears that the entity turned active or inactive.</summary>
+    public void OnStateChanged(EnumEntityState beforeState)
+    {
+        foreach (var task in AllTasks.ToList()) task.OnStateChanged(beforeState);
+    }
+
+    /// <summary>Every task hears of the entity's despawn.</summary>
+    public void OnEntityDespawn(EntityDespawnData reason)
+    {
+        foreach (var task in AllTasks.ToList()) task.OnEntityDespawn(reason);
+    }
+
     public void OnGameTick(float dt)
     {
         if (!entity.Alive) return;
@@ -126,11 +138,17 @@ public class EntityBehaviorTaskAI : EntityBehavior
         }
     }
 
+    /// <summary>The AI runs only while the entity is active.</summary>
     public override void OnGameTick(float deltaTime)
     {
+        if (entity.State != EnumEntityState.Active) return;
         PathTraverser.OnGameTick(deltaTime);
         TaskManager.OnGameTick(deltaTime);
     }
+
+    public override void OnStateChanged(EnumEntityState beforeState, ref EnumHandling handled) => TaskManager.OnStateChanged(beforeState);
+
+    public override void OnEntityDespawn(EntityDespawnData despawn) => TaskManager.OnEntityDespawn(despawn);
 
     public override void Notify(string key, object data) => TaskManager.Notify(key, data);
 

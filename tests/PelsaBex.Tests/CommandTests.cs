@@ -145,7 +145,10 @@ public class CommandTests
         Assert.Equal(new[] { $"{here.GetName()}: Home." }, Send(game, new RemoteMsg { Action = "home", Uid = here.Uid }));
         Assert.Equal("home", here.Mode);
 
-        game.Host.Server.UnloadChunkColumn(-1, 0);
+        // The player walks east: the away subject's column, five off, unloads.
+        game.Player.Entity.Pos.SetPos(150.5, 1, 3.5);
+        game.Host.Tick(100);
+        Assert.Null(game.World.GetEntityById(away.EntityId));
         Assert.Equal(new[] { "No post set yet." }, Send(game, new RemoteMsg { Action = "post", Uid = away.Uid }));
         Assert.Equal(new[] { $"{away.GetName()} is out of reach; the order waits: Home." }, Send(game, new RemoteMsg { Action = "home", Uid = away.Uid }));
         Assert.Equal("home", Registry.Get(away.Uid).PendingMode);

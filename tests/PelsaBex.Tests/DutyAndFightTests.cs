@@ -137,37 +137,72 @@ public class DutyAndFightTests
         Assert.Equal("st-noinput", Status(s));
     }
 
+    static int[] Grinding(Game game)
+    {
+        var tree = new TreeAttribute();
+        game.World.BlockAccessor.GetBlockEntity(Quern).ToTreeAttributes(tree);
+        return (tree["clientIdsGrinding"] as IntArrayAttribute)?.value ?? new int[0];
+    }
+
     [Fact]
-    public void TheQuernShowsGrindingWhileTheMillerWorks()
+    public void TheQuernShowsGrindingWhileTheMillerWorksAndStopsWhenHeIsGone()
     {
         using var game = Game.Start();
         var s = game.Hire(Roles.Miller, new BlockPos(3, 1, 3));
         Mill(game, s, 4);
         game.Host.Tick(12000);
         Assert.Equal("st-working", Status(s));
-        var tree = new TreeAttribute();
-        game.World.BlockAccessor.GetBlockEntity(Quern).ToTreeAttributes(tree);
-        Assert.NotEmpty((tree["clientIdsGrinding"] as IntArrayAttribute)?.value ?? new int[0]);
+        Assert.NotEmpty(Grinding(game));
+        // His despawn reaches the duty task, which stops the quern at once.
+        s.Die();
+        game.Host.Tick(100);
+        Assert.Empty(Grinding(game));
     }
 
     [Fact]
-    public void MissedCyclesAreCaughtUpOnlyForPaidTime()
+    public void MissedCyclesAreCaughtUpOnlyForPaidTimeWhenTheColumnLoadsAgain()
     {
         using var game = Game.Start();
         game.World.HostCalendar.Add(10);
         var s = game.Hire(Roles.Miller, new BlockPos(3, 1, 3));
         Mill(game, s, 20);
         double left = s.LastWorkHours;
+        // The player walks off, and the miller's column unloads.
+        game.Player.Entity.Pos.SetPos(1000.5, 1, 3.5);
+        game.Host.Tick(100);
+        Assert.Null(game.World.GetEntityById(s.EntityId));
 
-        using var again = game.Restart();
         // An hour away, paid for its first quarter: 900 game s at 30x are 30 real s, three 10 s cycles.
-        again.World.HostCalendar.Add(1);
+        game.World.HostCalendar.Add(1);
         var rec = Registry.Get(s.Uid);
         rec.PaidUntil = left + 0.25;
         rec.Balance = 0;
-        again.Host.Tick(100);
-        Assert.Equal(3, Output(again).StackSize);
+        game.Player.Entity.Pos.SetPos(9.5, 1, 3.5);
+        game.Host.Tick(100);
+        Assert.Equal(3, Output(game).StackSize);
         Assert.Equal("st-unpaid", rec.Status);
+    }
+
+    [Fact]
+    public void AMillerBeyondThePlayersRangeRestsThenCatchesUpWhenActiveAgain()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Miller, new BlockPos(3, 1, 3));
+        Mill(game, s, 20);
+        game.Host.Tick(12000);
+        Assert.Equal("st-working", Status(s));
+        int made = Output(game)?.StackSize ?? 0;
+        // 140 blocks off: the column stays loaded, the miller turns inactive and is not ticked.
+        game.Player.Entity.Pos.SetPos(143.5, 1, 3.5);
+        game.Host.Tick(100);
+        Assert.Equal(EnumEntityState.Inactive, s.State);
+        Assert.Empty(Grinding(game));
+
+        // A quarter hour passes (30 real s, three 10 s cycles); back in range he catches them up.
+        game.World.HostCalendar.Add(0.25f);
+        game.Player.Entity.Pos.SetPos(9.5, 1, 3.5);
+        game.Host.Tick(100);
+        Assert.Equal(made + 3, Output(game).StackSize);
     }
 
     [Fact]

@@ -26,6 +26,8 @@ public class ModStartTests
         var host = new GameHost(dataPath, typeof(SubjectsSystem).Assembly, Path.Combine(AppContext.BaseDirectory, "assets"));
         host.Start();
         host.Join("player-1", "Player");
+        // Back beside the subjects hired at 3, 1, 3, so their columns stay loaded.
+        host.Player.Entity.Pos.SetPos(3.5, 1, 5.5);
         return host;
     }
 

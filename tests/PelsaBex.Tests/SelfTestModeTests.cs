@@ -62,6 +62,8 @@ public class SelfTestModeTests
             Assert.True(game.Host.Server.Stopped);
             Assert.Contains(lines, l => l.Contains("жизнь: фаза 1 готово — да"));
             Assert.Contains(lines, l => l.Contains("жизнь: да — S1: койка на стыке столбцов — изголовье и изножье, человек нанят"));
+            // The far miller rests until the check drives his duty: the catch-up is there to count.
+            Assert.Contains(lines, l => l.Contains("жизнь: да — S4: досчитано"));
         }
         finally
         {

@@ -25,12 +25,14 @@ public sealed class Game : IDisposable
     /// <summary>A new world in a fresh data folder.</summary>
     public static Game Start() => new(Path.Combine(Path.GetTempPath(), "pelsabex-tests", Guid.NewGuid().ToString("N")));
 
-    /// <summary>Saved, stopped and started again on the same data folder.</summary>
+    /// <summary>Saved, stopped and started again on the same data folder; the player comes back where it stood.</summary>
     public Game Restart()
     {
         Host.Save();
         Host.Stop();
-        return new Game(Host.DataPath);
+        var again = new Game(Host.DataPath);
+        again.Player.Entity.Pos.SetPos(Player.Entity.Pos);
+        return again;
     }
 
     /// <summary>Runs a chat command as the player; the chat lines it brought.</summary>

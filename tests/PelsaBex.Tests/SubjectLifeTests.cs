@@ -64,8 +64,11 @@ public class SubjectLifeTests
         var feet = new BlockPos(31, 1, 3);
         Assert.True(game.Host.Place("pelsabex:bed-warrior-east", feet, "east", out var fail), fail);
         var s = game.World.LoadedEntities.Values.OfType<EntitySubject>().Single();
-        game.Host.Server.UnloadChunkColumn(0, 0);
+        // The player walks east until the feet's column, five off, unloads; the head's stays.
+        game.Player.Entity.Pos.SetPos(170.5, 1, 3.5);
+        game.Host.Tick(100);
         game.World.SetBlock(0, feet.AddCopy(BlockFacing.EAST));
+        Assert.NotEqual(0, game.World.GetBlock(feet).Id);
         game.Host.Tick(100);
         Assert.Equal(0, game.World.GetBlock(feet).Id);
         Assert.True(Registry.Get(s.Uid) == null || Registry.Get(s.Uid).Dismissed);
@@ -182,14 +185,15 @@ public class SubjectLifeTests
         using var game = Game.Start();
         var s = game.Hire(Roles.Warrior, Feet);
         s.RightHandItemSlot.Itemstack = new ItemStack(game.World.GetItem(new AssetLocation("game:blade-falx-iron")));
-        s.Pos.SetPos(100.5, 1, 100.5);
-        game.Host.Server.UnloadChunkColumn(3, 3);
+        // Walked off beyond the player's view: his column unloads and the record keeps where he stood.
+        s.Pos.SetPos(200.5, 1, 200.5);
+        game.Host.Tick(100);
         var rec = Registry.Get(s.Uid);
-        Assert.Equal(100, rec.LastX);
+        Assert.Equal(200, rec.LastX);
         game.Host.Break(Head);
         Assert.True(rec.Dismissed);
 
-        game.Host.Server.LoadChunkColumn(3, 3);
+        game.Player.Entity.Pos.SetPos(198.5, 1, 200.5);
         game.Host.Tick(100);
         Assert.Null(Registry.Get(s.Uid));
         Assert.Null(game.World.GetEntityById(s.EntityId));
