@@ -117,6 +117,12 @@ void Run(string line)
             Console.WriteLine($"time is now {world.Calendar.TotalHours:0.00} h");
             break;
         }
+        case "tp":
+            // As the game's teleport, the columns around the destination load first.
+            player.Entity.Pos.SetPos(double.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture), double.Parse(a[2], System.Globalization.CultureInfo.InvariantCulture), double.Parse(a[3], System.Globalization.CultureInfo.InvariantCulture));
+            world.LoadNearPlayers();
+            Console.WriteLine($"{player.PlayerName} is now at {Where(player.Entity)}");
+            break;
         case "temperature":
             world.Temperature = float.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture);
             break;
@@ -131,7 +137,7 @@ void Run(string line)
             break;
         case "look":
             foreach (var e in world.LoadedEntities.Values)
-                Console.WriteLine($"  entity {e.EntityId} {e.Code} at {Where(e)}{(e.Alive ? "" : " (dead)")} {e.GetName()} {string.Join(" ", e.AnimManager.ActiveAnimationsByAnimCode.Keys)}");
+                Console.WriteLine($"  entity {e.EntityId} {e.Code} at {Where(e)}{(e.Alive ? "" : " (dead)")}{(e.State == EnumEntityState.Inactive ? " (inactive)" : "")} {e.GetName()} {string.Join(" ", e.AnimManager.ActiveAnimationsByAnimCode.Keys)}");
             foreach (var rec in Registry.All)
                 Console.WriteLine($"  record {rec.Name} {rec.Role} mode {rec.Mode} status {rec.Status} bed {rec.BedX} {rec.BedY} {rec.BedZ}{(rec.Alive ? "" : " dead")}{(rec.Dismissed ? " dismissed" : "")}");
             foreach (var slot in ((PlayerInventoryManager)player.InventoryManager).Hotbar.Where(s => !s.Empty))
