@@ -1,7 +1,8 @@
 /*
  * The start: the game's part for PelsaBex on the stand-in game. It loads the mod's assets and the
  * stand-in game types, starts SubjectsSystem on a server side and a client side in one process,
- * joins a player, then reads lines from standard input and prints what each did. The world lives
+ * joins a player (others may join and leave), then reads lines from standard input and prints
+ * what each did. The world lives
  * in a data folder (the first argument, else ./pelsabex-world), so a later run continues it.
  */
 using LHCore.Ui;
@@ -14,8 +15,13 @@ using Vintagestory.StandIn;
 
 string dataPath = Path.GetFullPath(args.Length > 0 ? args[0] : "pelsabex-world");
 string assets = Path.Combine(AppContext.BaseDirectory, "assets");
+// How many lines of each list (chat, logs) were printed, and the notices printed: a newer notice
+// of the same code replaces the older one on screen, so each is known by itself, not by count.
+var printed = new Dictionary<object, int>();
+var noticed = new HashSet<Notice>(ReferenceEqualityComparer.Instance);
 GameHost host = Begin();
 Console.WriteLine($"PelsaBex started on the stand-in game, world in {dataPath}; player {host.Player.PlayerName} at {Where(host.Player.Entity)}");
+Report();
 
 string line;
 while ((line = Console.ReadLine()) != null)
@@ -23,18 +29,9 @@ while ((line = Console.ReadLine()) != null)
     line = line.Trim();
     if (line.Length == 0 || line.StartsWith('#')) continue;
     Console.WriteLine("> " + line);
-    int chat = host.Player.Messages.Count, clientChat = host.Client.Chat.Count, notices = LHNotice.Shown.Count, log = host.Server.HostWorld.Log.Count, clientLog = host.Client.HostWorld.Log.Count;
-    var was = host;
     try { Run(line); }
     catch (Exception e) { Console.WriteLine("error: " + e.Message); }
-    // After a restart the new player's join lines were printed by Begin.
-    if (host != was) (chat, clientChat, log, clientLog) = (host.Player.Messages.Count, host.Client.Chat.Count, host.Server.HostWorld.Log.Count, host.Client.HostWorld.Log.Count);
-    host.SyncClient();
-    foreach (var m in host.Player.Messages.Skip(chat)) Console.WriteLine("chat: " + m);
-    foreach (var m in host.Client.Chat.Skip(clientChat)) Console.WriteLine("client chat: " + m);
-    foreach (var n in LHNotice.Shown.Skip(notices)) Console.WriteLine("notice: " + n);
-    foreach (var l in host.Server.HostWorld.Log.Skip(log).Take(20)) Console.WriteLine("world: " + l);
-    foreach (var l in host.Client.HostWorld.Log.Skip(clientLog).Take(20)) Console.WriteLine("client world: " + l);
+    Report();
     if (host.Server.Stopped) { Console.WriteLine("the server shut down"); break; }
 }
 host.Stop();
@@ -45,20 +42,55 @@ GameHost Begin()
     h.Server.HostLogger.Echo = Environment.GetEnvironmentVariables().Keys.Cast<string>().Any(k => k.StartsWith("LH_SUBJECTS_"));
     h.Start();
     h.Join("player-1", "Player");
-    foreach (var m in h.Player.Messages) Console.WriteLine("chat: " + m);
     return h;
+}
+
+/// <summary>
+/// What came since the last report: each player's chat, the acting client's chat, notices, world
+/// effects on both sides, and the server's warnings and errors (the rest of its log is echoed
+/// when an LH_SUBJECTS_ variable is set).
+/// </summary>
+void Report()
+{
+    host.SyncClient();
+    foreach (var p in host.Server.Players) Print(p == host.Player ? "chat: " : $"chat to {p.PlayerName}: ", p.Messages);
+    if (host.Client != null) Print("client chat: ", host.Client.Chat);
+    lock (LHNotice.Shown) foreach (var n in LHNotice.Shown.Where(noticed.Add).ToList()) Console.WriteLine("notice: " + n);
+    Print("world: ", host.Server.HostWorld.Log);
+    if (host.Client != null) Print("client world: ", host.Client.HostWorld.Log);
+    if (!host.Server.HostLogger.Echo) Print("log: ", host.Server.HostLogger.Lines, l => l.StartsWith("[Warning]") || l.StartsWith("[Error]"));
+}
+
+void Print(string prefix, List<string> lines, Func<string, bool> keep = null)
+{
+    List<string> fresh;
+    lock (lines) fresh = lines.Skip(printed.GetValueOrDefault(lines)).ToList();
+    printed[lines] = printed.GetValueOrDefault(lines) + fresh.Count;
+    foreach (var l in fresh.Where(keep ?? (_ => true))) Console.WriteLine(prefix + l);
 }
 
 World ServerWorld() => host.Server.HostWorld;
 BlockPos Pos(string[] a, int i) => new(int.Parse(a[i]), int.Parse(a[i + 1]), int.Parse(a[i + 2]));
 string Where(Entity e) => $"{e.Pos.X:0.#} {e.Pos.Y:0.#} {e.Pos.Z:0.#}";
 LhDialog Window() => host.Client.OpenedGuis.OfType<LhDialog>().LastOrDefault();
+float Health(Entity e) => e.WatchedAttributes.GetTreeAttribute("health")?.GetFloat("currenthealth") ?? 0;
+
+/// <summary>The words, and a last word "#n" as the 0-based index n - 1 (else 0): "Hire #2" is the second Hire.</summary>
+(string, int) Indexed(string rest)
+{
+    rest = rest.Trim();
+    int last = rest.LastIndexOf(' ') + 1;
+    return rest.Length > last + 1 && rest[last] == '#' && int.TryParse(rest[(last + 1)..], out int n) && n > 0
+        ? (rest[..last].Trim(), n - 1) : (rest, 0);
+}
 
 void Run(string line)
 {
     var a = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
     var world = ServerWorld();
     var player = host.Player;
+    if (player == null && a[0] is not ("join" or "tick" or "temperature" or "spawn" or "save" or "restart"))
+        throw new Exception("nobody plays now: join <name> first");
     switch (a[0])
     {
         case var c when c.StartsWith('/'):
@@ -89,6 +121,30 @@ void Run(string line)
         case "sneak":
             player.Entity.Controls.Sneak = player.Entity.Controls.ShiftKey = a.Length < 2 || a[1] != "off";
             break;
+        case "ctrl":
+            player.Entity.Controls.CtrlKey = a.Length < 2 || a[1] != "off";
+            break;
+        case "join":
+        {
+            // One who played here comes back as itself; a new name is a new player.
+            var uid = host.Server.Players.FirstOrDefault(p => string.Equals(p.PlayerName, a[1], StringComparison.OrdinalIgnoreCase))?.PlayerUID
+                ?? "player-" + a[1].ToLowerInvariant();
+            host.Join(uid, a[1]);
+            Console.WriteLine($"{host.Player.PlayerName} joined at {Where(host.Player.Entity)} and acts from now on");
+            break;
+        }
+        case "leave":
+            host.Leave(player);
+            Console.WriteLine($"{player.PlayerName} left; nobody acts until the next join");
+            break;
+        case "hit":
+        {
+            var e = world.GetEntityById(long.Parse(a[1])) ?? throw new Exception("no entity " + a[1]);
+            float before = Health(e);
+            host.Hit(e.EntityId);
+            Console.WriteLine($"hit {e.Code}: health {before:0.##} -> {Health(e):0.##}{(e.Alive ? "" : ", dead")}");
+            break;
+        }
         case "interact":
             host.Interact(long.Parse(a[1]));
             break;
@@ -99,11 +155,17 @@ void Run(string line)
             Console.WriteLine(host.Client.PressKey(Enum.Parse<GlKeys>(a[1], true)) ? "handled" : "nothing bound");
             break;
         case "click":
-            Console.WriteLine((Window() ?? throw new Exception("no window open")).Click(line[6..].Trim()) ? "clicked" : "no such button");
+        {
+            var (label, i) = Indexed(line[5..]);
+            Console.WriteLine((Window() ?? throw new Exception("no window open")).Click(label, i) ? "clicked" : "no such button");
             break;
+        }
         case "type":
-            (Window() ?? throw new Exception("no window open")).TypeText(line[5..], submit: true);
+        {
+            var (text, i) = Indexed(line[4..]);
+            Console.WriteLine((Window() ?? throw new Exception("no window open")).TypeText(text, submit: true, index: i) ? "typed" : "no such field");
             break;
+        }
         case "close":
             Window()?.TryClose();
             break;
@@ -131,13 +193,27 @@ void Run(string line)
             break;
         case "look":
             foreach (var e in world.LoadedEntities.Values)
+            {
                 Console.WriteLine($"  entity {e.EntityId} {e.Code} at {Where(e)}{(e.Alive ? "" : " (dead)")} {e.GetName()} {string.Join(" ", e.AnimManager.ActiveAnimationsByAnimCode.Keys)}");
+                // The client's copy: the renderer made for it and its hover text.
+                if (host.Client.HostWorld.LoadedEntities.GetValueOrDefault(e.EntityId) is Entity copy)
+                    Console.WriteLine($"    renderer {host.Client.EntityRenderers.GetValueOrDefault(e.EntityId)?.GetType().Name ?? "none"}; info: {string.Join(" | ", copy.GetInfoText().Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))}");
+            }
             foreach (var rec in Registry.All)
                 Console.WriteLine($"  record {rec.Name} {rec.Role} mode {rec.Mode} status {rec.Status} bed {rec.BedX} {rec.BedY} {rec.BedZ}{(rec.Alive ? "" : " dead")}{(rec.Dismissed ? " dismissed" : "")}");
             foreach (var slot in ((PlayerInventoryManager)player.InventoryManager).Hotbar.Where(s => !s.Empty))
                 Console.WriteLine($"  hotbar {slot.Itemstack.Collectible.Code} x{slot.StackSize}");
             foreach (var l in world.Log.TakeLast(10)) Console.WriteLine("  log: " + l);
             break;
+        case "info":
+        {
+            // What the game shows on hover over the block, read on the client.
+            var (cw, pos) = (host.Client.HostWorld, Pos(a, 1));
+            var block = cw.GetBlock(pos);
+            Console.WriteLine($"{block.Code}: {block.GetPlacedBlockName(cw, pos)}");
+            foreach (var l in block.GetPlacedBlockInfo(cw, pos, player).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) Console.WriteLine("  " + l);
+            break;
+        }
         default:
             Console.WriteLine("unknown verb " + a[0]);
             break;

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the game's agents (Vintagestory.API.Common): entities that walk, with controls,
- * players' entities and dropped item stacks.
+ * and take a hit from whoever attacks them; players' entities and dropped item stacks.
  */
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
@@ -18,6 +18,21 @@ public partial class EntityAgent : Entity
 
     public virtual ItemSlot RightHandItemSlot => null;
     public virtual ItemSlot LeftHandItemSlot => null;
+
+    /// <summary>
+    /// A left click (Attack) hits: the held item's attack power (0.5 bare-handed) as blunt damage
+    /// from the attacker, a player's when it is a player; a right click does nothing here.
+    /// </summary>
+    public override void OnInteract(EntityAgent byEntity, ItemSlot slot, Vec3d hitPosition, EnumInteractMode mode)
+    {
+        if (mode != EnumInteractMode.Attack) return;
+        var stack = slot?.Itemstack;
+        ReceiveDamage(new DamageSource
+        {
+            Source = byEntity is EntityPlayer { Player: not null } ? EnumDamageSource.Player : EnumDamageSource.Entity,
+            SourceEntity = byEntity, Type = EnumDamageType.BluntAttack, DamageTier = stack?.Collectible.ToolTier ?? 0,
+        }, stack == null ? 0.5f : stack.Collectible.GetAttackPower(stack));
+    }
 }
 
 public partial class EntityHumanoid : EntityAgent { }

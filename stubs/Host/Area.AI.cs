@@ -234,10 +234,10 @@ namespace Vintagestory.StandIn
         /// <summary>The temperature everywhere, in °C.</summary>
         public float Temperature = 15;
 
-        /// <summary>The world's entities and the players' entities.</summary>
+        /// <summary>The world's entities and the entities of the players playing.</summary>
         IEnumerable<Entity> AllEntities()
         {
-            var players = (Api as ServerApi)?.Players.Select(p => (Entity)p.Entity).Where(e => e != null && !LoadedEntities.ContainsKey(e.EntityId)) ?? Enumerable.Empty<Entity>();
+            var players = (Api as ServerApi)?.Players.Where(p => p.ConnectionState == EnumClientState.Playing).Select(p => (Entity)p.Entity).Where(e => e != null && !LoadedEntities.ContainsKey(e.EntityId)) ?? Enumerable.Empty<Entity>();
             return LoadedEntities.Values.Concat(players).ToList();
         }
 

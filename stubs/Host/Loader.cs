@@ -3,8 +3,9 @@
  * mod. It registers the game's own classes, creates the mod's ModSystems from the mod's assembly
  * and calls Start, loads the block, item and entity types and the lang files from asset folders
  * (variant groups expanded, "...ByType" fields resolved), calls AssetsFinalize and
- * StartServerSide, raises the save game's load, joins a player with a client side of its own
- * (Start, AssetsFinalize, StartClientSide over a network to the server), and ticks the world.
+ * StartServerSide, raises the save game's load, joins players, each with a client side of its own
+ * (Start, AssetsFinalize, StartClientSide over a network to the server), lets them leave, and
+ * ticks the world.
  * The world's blocks and entities are kept in world.json in the data folder.
  */
 using System.Reflection;
@@ -100,14 +101,24 @@ public class GameHost
         AiTaskRegistry.Register<AiTaskLookAtEntity>("lookatentity");
     }
 
-    /// <summary>A player joins: its entity at the spawn, its client side started, then the server hears it plays.</summary>
+    /// <summary>The client sides of the players playing now; the acting player's is Client.</summary>
+    readonly List<ClientApi> clients = new();
+
+    /// <summary>
+    /// A player joins and acts from now on: its entity at the spawn, its client side started, then
+    /// the server hears it plays. One already playing is dropped first, as a second login drops
+    /// the first; a player who comes back keeps its inventory.
+    /// </summary>
     public ServerPlayer Join(string uid, string name)
     {
         var world = Server.HostWorld;
-        Player = Server.Players.FirstOrDefault(p => p.PlayerUID == uid);
+        var known = Server.Players.FirstOrDefault(p => p.PlayerUID == uid);
+        if (clients.Any(c => c.HostWorld.Player == known)) Leave(known);
+        Player = known;
         if (Player == null) Server.Players.Add(Player = new ServerPlayer { PlayerUID = uid, PlayerName = name });
+        Player.ConnectionState = EnumClientState.Playing;
         // The world's own player, as in a single-player game, may use every command.
-        Player.GrantedPrivileges.Add(Privilege.controlserver);
+        if (Player == Server.Players[0]) Player.GrantedPrivileges.Add(Privilege.controlserver);
         var type = world.GetEntityType(new AssetLocation("game:player"));
         var entity = (EntityPlayer)world.ClassRegistry.CreateEntity(type);
         entity.PlayerUID = uid;
@@ -115,16 +126,34 @@ public class GameHost
         var spawn = world.DefaultSpawnPosition ?? new EntityPos();
         entity.Pos.SetPos(spawn.X, spawn.Y, spawn.Z);
         Player.Entity = entity;
-        Player.InventoryManager = new PlayerInventoryManager(Player, Server);
+        Player.InventoryManager ??= new PlayerInventoryManager(Player, Server);
         world.SpawnEntity(entity);
 
         Client = new ClientApi(DataPath) { HostNetwork = new ClientNetwork(Server.HostNetwork, Player) };
         Client.HostWorld.ShareWith(world);
         Client.HostWorld.Player = Player;
+        clients.Add(Client);
         StartSide(Client, clientSystems, () => { foreach (var s in clientSystems) s.StartClientSide(Client); });
         Server.RaisePlayerNowPlaying(Player);
         SyncClient();
         return Player;
+    }
+
+    /// <summary>
+    /// The player disconnects: its client's windows close and its network is cut, the server
+    /// hears it leave and its entity leaves the world. When it was the acting player, nobody acts
+    /// until the next join.
+    /// </summary>
+    public void Leave(ServerPlayer player)
+    {
+        var client = clients.First(c => c.HostWorld.Player == player);
+        client.OpenedGuis.ToList().ForEach(g => g.TryClose());
+        Server.HostNetwork.Clients.Remove(client.HostNetwork);
+        clients.Remove(client);
+        player.ConnectionState = EnumClientState.Offline;
+        Server.RaisePlayerDisconnect(player);
+        Server.HostWorld.Despawn(player.Entity, new EntityDespawnData { Reason = EnumDespawnReason.Disconnect });
+        if (Player == player) (Player, Client) = (null, null);
     }
 
     /// <summary>
@@ -134,12 +163,16 @@ public class GameHost
     /// </summary>
     public void SyncClient()
     {
-        if (Client == null) return;
-        var cw = Client.HostWorld;
+        foreach (var client in clients) Sync(client);
+    }
+
+    void Sync(ClientApi client)
+    {
+        var cw = client.HostWorld;
         foreach (var id in cw.LoadedEntities.Keys.Where(id => !Server.HostWorld.LoadedEntities.ContainsKey(id)).ToList())
         {
             cw.Despawn(cw.LoadedEntities[id], new EntityDespawnData { Reason = EnumDespawnReason.OutOfRange });
-            Client.EntityRenderers.Remove(id);
+            client.EntityRenderers.Remove(id);
         }
         foreach (var e in Server.HostWorld.LoadedEntities.Values.ToList())
         {
@@ -152,11 +185,11 @@ public class GameHost
             copy.Pos = e.Pos;
             copy.WatchedAttributes = e.WatchedAttributes;
             copy.Alive = e.Alive;
-            copy.Initialize(type, Client, 0);
+            copy.Initialize(type, client, 0);
             cw.LoadedEntities[copy.EntityId] = copy;
             copy.OnEntityLoaded();
-            if (type.Client?.RendererName is string rn && Client.EntityRendererClasses.TryGetValue(rn, out var rt))
-                Client.EntityRenderers[copy.EntityId] = Activator.CreateInstance(rt, copy, Client);
+            if (type.Client?.RendererName is string rn && client.EntityRendererClasses.TryGetValue(rn, out var rt))
+                client.EntityRenderers[copy.EntityId] = Activator.CreateInstance(rt, copy, client);
         }
     }
 
@@ -184,7 +217,7 @@ public class GameHost
                 foreach (var p in e.SidedBehaviors.OfType<IPhysicsTickable>().ToList()) p.AfterPhysicsTick(dt);
             }
             SyncClient();
-            Client?.HostEvents.Tick(dtMs);
+            foreach (var client in clients) client.HostEvents.Tick(dtMs);
         }
     }
 
@@ -243,6 +276,14 @@ public class GameHost
         target.OnInteract(Player.Entity, slot, target.Pos.XYZ, EnumInteractMode.Interact);
     }
 
+    /// <summary>The player, standing beside the entity, left-clicks it with the held item; the server's entity takes the attack.</summary>
+    public void Hit(long entityId)
+    {
+        var target = Server.HostWorld.GetEntityById(entityId) ?? throw new ArgumentException("no entity " + entityId);
+        Player.Entity.Pos.SetPos(target.Pos.X + 1.5, target.Pos.Y, target.Pos.Z);
+        target.OnInteract(Player.Entity, Player.InventoryManager.ActiveHotbarSlot, target.Pos.XYZ, EnumInteractMode.Attack);
+    }
+
     /// <summary>A right click on the block's top face: the client's in-world action listeners, then the held item, the client's first, then the server's.</summary>
     public void Use(BlockPos pos)
     {
@@ -262,13 +303,12 @@ public class GameHost
 
     bool stopped;
 
-    /// <summary>The player leaves, every system is disposed and the lang unloaded, once; the world is not saved.</summary>
+    /// <summary>The players leave, every system is disposed and the lang unloaded, once; the world is not saved.</summary>
     public void Stop()
     {
         if (stopped) return;
         stopped = true;
-        if (Player != null) Server.RaisePlayerDisconnect(Player);
-        Client?.OpenedGuis.ToList().ForEach(g => g.TryClose());
+        foreach (var client in clients.ToList()) Leave((ServerPlayer)client.HostWorld.Player);
         foreach (var s in clientSystems.Concat(serverSystems)) s.Dispose();
         Lang.Unload();
     }

@@ -127,9 +127,10 @@ public partial class World : IServerWorldAccessor, IBlockAccessor
 
     public void RemoveBlockEntity(BlockPos pos) => blockEntities.Remove(pos);
 
-    /// <summary>A client world sees the server's blocks and block entities, as the game syncs them.</summary>
+    /// <summary>A client world sees the server's blocks, ground and block entities, as the game syncs them.</summary>
     public void ShareWith(World server)
     {
+        GroundBlockId = server.GroundBlockId;
         solid = server.solid;
         fluid = server.fluid;
         blockEntities = server.blockEntities;
