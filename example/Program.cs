@@ -2,8 +2,8 @@
  * The start: the game's part for PelsaBex on the stand-in game. It loads the mod's assets and the
  * stand-in game types, starts SubjectsSystem on a server side and a client side in one process,
  * joins a player (others may join and leave), then reads lines from standard input and prints
- * what each did. The world lives
- * in a data folder (the first argument, else ./pelsabex-world), so a later run continues it.
+ * what each did. The world lives in a data folder (the first argument, else ./pelsabex-world), so
+ * a later run continues it.
  */
 using LHCore.Ui;
 using PelsaBex;

@@ -74,9 +74,10 @@ public class CommandTests
     public void ActAsAKnownPlayerAStrangerOrOneself()
     {
         using var game = Game.Start();
-        game.Host.Server.Players.Add(new ServerPlayer { PlayerUID = "p2", PlayerName = "Bob" });
+        game.Host.Join("player-2", "Bob");
+        game.Host.Join("player-1", "Player");
         Assert.Equal(new[] { "Subjects now see you as Bob." }, game.Chat("/subjects actas bob"));
-        Assert.Equal(("p2", "Bob"), People.Who(game.Player));
+        Assert.Equal(("player-2", "Bob"), People.Who(game.Player));
         Assert.Equal(new[] { "Subjects see you as yourself again." }, game.Chat("/subjects actas"));
         Assert.Equal(new[] { "Subjects now see you as a stranger." }, game.Chat("/subjects actas"));
         Assert.Equal(People.StrangerUid("Stranger"), People.Who(game.Player).Uid);

@@ -138,10 +138,9 @@ public class ModStartTests
         game.Chat("/subjects friend add Bob");
         game.Chat("/subjects actas");
         Assert.True(People.ActingAs("player-1", out _));
-        game.Player.ConnectionState = EnumClientState.Offline;
-        subject.Die();
-        game.Host.Server.RaisePlayerDisconnect(game.Player);
+        game.Host.Leave(game.Player);
         Assert.False(People.ActingAs("player-1", out _));
+        subject.Die();
         GuiSubject.OnFriends(null);
 
         using var again = game.Restart();
@@ -186,6 +185,7 @@ public class ModStartTests
         var archer = game.Hire(Roles.Archer, new BlockPos(3, 1, 3));
         Assert.True(game.Host.Client.PressKey(GlKeys.N));
         game.Host.Tick(100);
+        Assert.IsType<SubjectRenderer>(game.Host.Client.EntityRenderers[archer.EntityId]);
         var list = game.Host.Client.OpenedGuis.OfType<GuiSubjects>().Single();
         Assert.Contains(list.TextLines(), l => l.Contains("Archer", StringComparison.OrdinalIgnoreCase));
 

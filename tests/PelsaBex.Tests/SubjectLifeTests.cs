@@ -142,10 +142,9 @@ public class SubjectLifeTests
         game.Host.Interact(s.EntityId);
         Assert.Equal(s.EntityId, game.Player.InventoryManager.ActiveHotbarSlot.Itemstack.Attributes.GetLong("lhsubjEid"));
 
-        s.Data.SetString("owner", "player-2");
-        s.Data.SetString("ownerName", "Other");
+        game.Host.Join("player-2", "Bob");
         game.Host.Interact(s.EntityId);
-        Assert.Contains("I serve Other.", game.Player.Messages);
+        Assert.Contains("I serve Player.", game.Player.Messages);
     }
 
     [Fact]
@@ -271,14 +270,16 @@ public class SubjectLifeTests
         var s = game.Hire(Roles.Warrior, Feet);
         var mate = game.Hire(Roles.Warrior, new BlockPos(7, 1, 3));
         game.Host.Tick(100);
-        var hit = new DamageSource { Source = EnumDamageSource.Player, Type = EnumDamageType.SlashingAttack, SourceEntity = game.Player.Entity };
-        Assert.False(s.ReceiveDamage(hit, 3));
+        var health = s.GetBehavior<EntityBehaviorHealth>();
+        game.Host.Hit(s.EntityId);
+        Assert.Equal(health.MaxHealth, health.Health);
         Assert.False(s.IsAssistTarget(game.Player.Entity));
 
-        var wolf = game.Host.Spawn("game:wolf-adult-male", new BlockPos(5, 1, 6));
-        Assert.True(s.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Entity, Type = EnumDamageType.PiercingAttack, SourceEntity = wolf }, 3));
-        Assert.True(s.IsAssistTarget(wolf));
-        Assert.True(mate.IsAssistTarget(wolf));
+        game.Host.Join("player-2", "Bob");
+        game.Host.Hit(s.EntityId);
+        Assert.True(health.Health < health.MaxHealth);
+        Assert.True(s.IsAssistTarget(game.Player.Entity));
+        Assert.True(mate.IsAssistTarget(game.Player.Entity));
     }
 
     /// <summary>A granite wall two high along z 10 with a closed plank door at x 3; the door's lower cell.</summary>
