@@ -10,6 +10,7 @@ using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
+using Vintagestory.GameContent;
 using Vintagestory.StandIn;
 
 string dataPath = Path.GetFullPath(args.Length > 0 ? args[0] : "pelsabex-world");
@@ -111,6 +112,25 @@ void Run(string line)
             foreach (var d in host.Client.OpenedGuis.OfType<LhDialog>())
                 foreach (var l in d.TextLines()) Console.WriteLine("  " + l);
             break;
+        case "slot":
+        {
+            var mgr = (PlayerInventoryManager)player.InventoryManager;
+            if (a[1] == "hotbar") host.ClickSlot(mgr.Hotbar, int.Parse(a[2]));
+            else if (!(Window() ?? throw new Exception("no window open")).ClickSlot(int.Parse(a[1]))) { Console.WriteLine("no such slot"); break; }
+            Console.WriteLine("mouse holds " + (mgr.MouseItemSlot.Itemstack is { } st ? $"{st.Collectible.Code} x{st.StackSize}" : "nothing"));
+            break;
+        }
+        case "put":
+            Console.WriteLine($"put {host.Put(Pos(a, 1))} into the container at {Pos(a, 1)}");
+            break;
+        case "contents":
+        {
+            var inv = (world.BlockAccessor.GetBlockEntity(Pos(a, 1)) as IBlockEntityContainer)?.Inventory ?? throw new Exception("no container there");
+            for (int i = 0; i < inv.Count; i++)
+                if (!inv[i].Empty) Console.WriteLine($"  slot {i} {inv[i].Itemstack.Collectible.Code} x{inv[i].StackSize}");
+            if (inv.All(sl => sl.Empty)) Console.WriteLine("  empty");
+            break;
+        }
         case "tick":
         {
             host.Tick((int)(double.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture) * 1000));
@@ -136,6 +156,7 @@ void Run(string line)
                 Console.WriteLine($"  record {rec.Name} {rec.Role} mode {rec.Mode} status {rec.Status} bed {rec.BedX} {rec.BedY} {rec.BedZ}{(rec.Alive ? "" : " dead")}{(rec.Dismissed ? " dismissed" : "")}");
             foreach (var slot in ((PlayerInventoryManager)player.InventoryManager).Hotbar.Where(s => !s.Empty))
                 Console.WriteLine($"  hotbar {slot.Itemstack.Collectible.Code} x{slot.StackSize}");
+            if (player.InventoryManager.MouseItemSlot.Itemstack is { } mouse) Console.WriteLine($"  mouse {mouse.Collectible.Code} x{mouse.StackSize}");
             foreach (var l in world.Log.TakeLast(10)) Console.WriteLine("  log: " + l);
             break;
         default:

@@ -2,8 +2,9 @@
  * Stand-in for the UI library's LHCore.Ui dialog layer: LhDialog, the window the mod's dialogs
  * derive from, and Live/Poke, the part of a window that rebuilds itself. An open LhDialog holds its
  * widget tree in memory (a title bar over Body()); a host program reads it as text (TextLines),
- * clicks a button by its label (Click) and types into a text field (TypeText). While open, the
- * client's ticks drive the Live timers (Tick). Nothing is drawn.
+ * clicks a button by its label (Click) or an item slot by its number (ClickSlot) and types into a
+ * text field (TypeText). While open, the client's ticks drive the Live timers (Tick). Nothing is
+ * drawn.
  */
 using Gui;
 using Gui.Widgets.Framework;
@@ -77,6 +78,14 @@ public abstract class LhDialog : GuiBase
             LeatherTab t => t.Click(),
             _ => false,
         };
+    }
+
+    /// <summary>Clicks the window's item slot that shows slot slotId of its inventory; false when the window shows none.</summary>
+    public bool ClickSlot(int slotId)
+    {
+        var box = Root?.Descendants().OfType<SlotBox>().FirstOrDefault(b => b.Slot.Inventory.GetSlotId(b.Slot) == slotId);
+        box?.Click();
+        return box != null;
     }
 
     static string LabelOf(Widget w) => w switch

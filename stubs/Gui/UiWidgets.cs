@@ -224,13 +224,15 @@ public class Plank : Widget
     public override IReadOnlyList<string> Lines() => ["-- " + Title + " --"];
 }
 
-/// <summary>An item slot; as text [ ] when empty, else [code xN].</summary>
+/// <summary>An item slot; as text [ ] when empty, else [code xN]. A click goes to its controller.</summary>
 public class SlotBox : Widget
 {
     public ItemSlot Slot { get; }
     public SlotController Controller { get; }
 
     public SlotBox(ItemSlot slot, SlotController controller) { Slot = slot; Controller = controller; }
+
+    public void Click() => Controller.Click(Slot);
 
     public override IReadOnlyList<string> Lines()
         => [Slot?.Itemstack is { } st ? "[" + st.Collectible.Code + " x" + st.StackSize + "]" : "[ ]"];

@@ -1,9 +1,13 @@
 /*
  * Stand-in for the game's inventories (Vintagestory.API.Common): slots holding one stack each,
- * inventories of slots, and the move operation that carries a stack from slot to slot.
+ * inventories of slots, and the move operation that carries a stack from slot to slot. A click
+ * on a slot moves between it and the player's mouse slot; on a client it only makes the packet
+ * the client sends, and the server makes the move.
  */
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
+using Vintagestory.StandIn;
 
 namespace Vintagestory.API.Common;
 
@@ -31,6 +35,23 @@ public partial class ItemSlot
     }
 
     public virtual void MarkDirty() => Inventory?.DidModifyItemSlot(this);
+
+    /// <summary>
+    /// A left click on the slot, the source being the mouse slot: an empty mouse takes the slot's
+    /// stack, the mouse's stack goes into an empty slot or onto a like stack, unlike stacks are
+    /// exchanged; each as the slots allow.
+    /// </summary>
+    public virtual void ActivateSlot(ItemSlot sourceSlot, ref ItemStackMoveOperation op)
+    {
+        if (Empty && sourceSlot.Empty) return;
+        if (sourceSlot.Empty) { op.RequestedQuantity = StackSize; TryPutInto(sourceSlot, ref op); }
+        else if (Empty || Itemstack.Equals(op.World, sourceSlot.Itemstack, GlobalConstants.IgnoredStackAttributes))
+        {
+            op.RequestedQuantity = sourceSlot.StackSize;
+            sourceSlot.TryPutInto(this, ref op);
+        }
+        else TryFlipWith(sourceSlot);
+    }
 }
 
 /// <summary>A slot outside any inventory.</summary>
@@ -138,15 +159,18 @@ public abstract partial class InventoryBase : IInventory
         return best;
     }
 
-    /// <summary>Left click: moves the held stack into the slot, or takes the slot's stack.</summary>
+    /// <summary>
+    /// A click on the slot with the mouse slot as source; with shift, the slot's stack goes to the
+    /// player's other open inventories instead. On a client nothing moves here: the player's own
+    /// slots are the server's in this stand-in, so the client returns the packet to send and the
+    /// server's move is the one.
+    /// </summary>
     public virtual object ActivateSlot(int slotId, ItemSlot sourceSlot, ref ItemStackMoveOperation op)
     {
-        var target = this[slotId];
-        if (sourceSlot.Empty) { if (target.CanTake()) { sourceSlot.Itemstack = target.Itemstack; target.Itemstack = null; } }
-        else if (target.Empty) { if (target.CanTakeFrom(sourceSlot)) { target.Itemstack = sourceSlot.Itemstack; sourceSlot.Itemstack = null; } }
-        else target.TryFlipWith(sourceSlot);
-        target.MarkDirty();
-        sourceSlot.MarkDirty();
+        if (Api?.Side == EnumAppSide.Client)
+            return new ActivateSlotPacket { InventoryId = InventoryID, SlotId = slotId, MouseButton = op.MouseButton, Modifiers = op.Modifiers };
+        if ((op.Modifiers & EnumModifierKey.SHIFT) != 0) op.ActingPlayer?.InventoryManager.TryTransferAway(this[slotId], ref op, false);
+        else this[slotId].ActivateSlot(sourceSlot, ref op);
         return null;
     }
 
@@ -208,6 +232,10 @@ public class DummyInventory : InventoryBase
 public partial interface IPlayerInventoryManager
 {
     ItemSlot ActiveHotbarSlot { get; }
+    /// <summary>The slot of the stack the player carries on the mouse cursor.</summary>
+    ItemSlot MouseItemSlot { get; }
+    /// <summary>A shift-click: the slot's stack into the best suited slots of the player's other open inventories.</summary>
+    object[] TryTransferAway(ItemSlot sourceSlot, ref ItemStackMoveOperation op, bool onlyPlayerInventory);
     Dictionary<string, IInventory> Inventories { get; }
     IInventory GetInventory(string inventoryId);
     object OpenInventory(IInventory inventory);

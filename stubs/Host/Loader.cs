@@ -21,7 +21,7 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.StandIn;
 
-public class GameHost
+public partial class GameHost
 {
     public readonly string DataPath;
     public readonly ServerApi Server;

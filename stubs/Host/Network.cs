@@ -2,7 +2,8 @@
  * Stand-in for the game's network API (Vintagestory.API.Common/.Server/.Client): named channels
  * whose message types are registered in order on both sides. Here server and client live in one
  * process: a packet is serialized with protobuf-net, carried to the other side, read back as the
- * type registered there under the same index and handed to that side's handler at once.
+ * type registered there under the same index and handed to that side's handler at once. The
+ * game's own client packet for a click on an inventory slot is carried too.
  */
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -51,6 +52,8 @@ namespace Vintagestory.API.Client
     {
         new IClientNetworkChannel RegisterChannel(string channelName);
         IClientNetworkChannel GetChannel(string channelName);
+        /// <summary>Sends one of the game's own client packets (here the inventory click) to the server.</summary>
+        void SendPacketClient(object packetClient);
     }
 
     public partial interface IClientNetworkChannel : INetworkChannel
@@ -133,6 +136,29 @@ namespace Vintagestory.StandIn
             if (!channels.TryGetValue(channelName, out var ch)) return;
             ch.Receive(from.Player, index, data);
         }
+
+        /// <summary>
+        /// A client's click on an inventory slot: the player's open inventory of that id applies it
+        /// with the player's mouse slot, under its own rules. The player's inventory list is shared
+        /// with the client here, so an inventory only the client opened is not found.
+        /// </summary>
+        internal void Receive(ClientNetwork from, object packet)
+        {
+            if (packet is not ActivateSlotPacket p) return;
+            var player = from.Player;
+            if (player.InventoryManager.GetInventory(p.InventoryId) is not InventoryBase inv || inv.Api?.Side == EnumAppSide.Client) return;
+            var op = new ItemStackMoveOperation(api.World, p.MouseButton, p.Modifiers, EnumMergePriority.AutoMerge) { ActingPlayer = player };
+            inv.ActivateSlot(p.SlotId, player.InventoryManager.MouseItemSlot, ref op);
+        }
+    }
+
+    /// <summary>The game's client packet for a click on an inventory slot.</summary>
+    public class ActivateSlotPacket
+    {
+        public string InventoryId;
+        public int SlotId;
+        public EnumMouseButton MouseButton;
+        public EnumModifierKey Modifiers;
     }
 
     public class ServerChannel : HostChannel, IServerNetworkChannel
@@ -193,6 +219,8 @@ namespace Vintagestory.StandIn
         public IClientNetworkChannel GetChannel(string channelName) => channels.GetValueOrDefault(channelName);
 
         internal void Send(string channelName, int index, byte[] data) => server.Receive(this, channelName, index, data);
+
+        public void SendPacketClient(object packetClient) => server.Receive(this, packetClient);
 
         internal void Receive(string channelName, int index, byte[] data)
         {

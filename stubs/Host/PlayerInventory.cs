@@ -1,7 +1,7 @@
 /*
  * Part of the stand-in for the Vintage Story game (namespace Vintagestory.StandIn): a player's
- * inventories. The hotbar (10 slots) and the character's clothes (15 slots) are the player's own
- * and always open to it; other inventories join while the player has them open.
+ * inventories. The hotbar (10 slots), the character's clothes (15 slots) and the mouse slot are
+ * the player's own and always open to it; other inventories join while the player has them open.
  */
 using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
@@ -29,7 +29,7 @@ public class PlayerInventory : InventoryBase
 public class PlayerInventoryManager : IPlayerInventoryManager
 {
     readonly IPlayer player;
-    public readonly PlayerInventory Hotbar, Character;
+    public readonly PlayerInventory Hotbar, Character, Mouse;
     /// <summary>The hotbar slot the player holds.</summary>
     public int ActiveSlot;
 
@@ -38,11 +38,14 @@ public class PlayerInventoryManager : IPlayerInventoryManager
         this.player = player;
         Hotbar = new PlayerInventory("hotbar", player.PlayerUID, api, 10);
         Character = new PlayerInventory("character", player.PlayerUID, api, 15);
+        Mouse = new PlayerInventory("mouse", player.PlayerUID, api, 1);
         OpenInventory(Hotbar);
         OpenInventory(Character);
+        OpenInventory(Mouse);
     }
 
     public ItemSlot ActiveHotbarSlot => Hotbar[ActiveSlot];
+    public ItemSlot MouseItemSlot => Mouse[0];
     public Dictionary<string, IInventory> Inventories { get; } = new();
 
     public IInventory GetInventory(string inventoryId) => Inventories.GetValueOrDefault(inventoryId);
@@ -78,5 +81,29 @@ public class PlayerInventoryManager : IPlayerInventoryManager
             if (itemstack.StackSize == 0) break;
         }
         return itemstack.StackSize < before;
+    }
+
+    /// <summary>
+    /// As much of the stack as fits goes, slot by best suited slot, into the other inventories the
+    /// player has open and may change (only his own when asked; never the mouse, and not his own
+    /// when it came from one of them). The list is shared with the client here, whose copies are
+    /// not the server's.
+    /// </summary>
+    public object[] TryTransferAway(ItemSlot sourceSlot, ref ItemStackMoveOperation op, bool onlyPlayerInventory)
+    {
+        var own = new IInventory[] { Hotbar, Character, Mouse };
+        bool fromOwn = own.Contains(sourceSlot.Inventory);
+        var sinks = Inventories.Values.OfType<InventoryBase>().Where(inv => inv != sourceSlot.Inventory && inv != Mouse && inv.Api?.Side != EnumAppSide.Client
+            && (onlyPlayerInventory ? own.Contains(inv) : !(fromOwn && own.Contains(inv))) && inv.CanPlayerModify(player, player.Entity?.Pos)).ToList();
+        var tried = new List<ItemSlot>();
+        var move = op;
+        while (!sourceSlot.Empty && sinks.Select(inv => inv.GetBestSuitedSlot(sourceSlot, move, tried)).Where(w => w.slot != null)
+                   .OrderByDescending(w => w.weight).FirstOrDefault() is { } best)
+        {
+            op.RequestedQuantity = sourceSlot.StackSize;
+            sourceSlot.TryPutInto(best.slot, ref op);
+            tried.Add(best.slot);
+        }
+        return null;
     }
 }

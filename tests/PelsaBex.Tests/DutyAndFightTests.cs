@@ -41,13 +41,14 @@ public class DutyAndFightTests
 
     static readonly BlockPos InPos = new(6, 1, 6), Quern = new(8, 1, 6), OutPos = new(10, 1, 6);
 
-    /// <summary>Input chest with grain, quern and output chest placed and bound; the miller sent to work.</summary>
+    /// <summary>Input chest (the grain put in by the player), quern and output chest placed and bound; the miller sent to work.</summary>
     static void Mill(Game game, EntitySubject s, int grain)
     {
         Assert.True(game.Host.Place("game:chest-north", InPos, "north", out _));
         Assert.True(game.Host.Place("game:quern-granite", Quern, "north", out _));
         Assert.True(game.Host.Place("game:chest-north", OutPos, "north", out _));
-        Work.InvAt(game.World, InPos)[0].Itemstack = new ItemStack(GameHost.Collectible(game.World, "game:grain-spelt"), grain);
+        game.Host.Give("game:grain-spelt", grain);
+        Assert.Equal(grain, game.Host.Put(InPos));
         Order(s, "bind-station", Quern);
         Order(s, "bind-in", InPos);
         Order(s, "bind-out", OutPos);

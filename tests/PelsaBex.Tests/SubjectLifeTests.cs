@@ -213,27 +213,43 @@ public class SubjectLifeTests
 
     static ItemStack Stack(Game game, string code, int n = 1) => new(GameHost.Collectible(game.World, code), n);
 
+    /// <summary>The subject's window on its gear tab, as the player opens it beside the subject.</summary>
+    static LhDialog GearTab(Game game, EntitySubject s)
+    {
+        game.Host.Interact(s.EntityId);
+        var window = game.Host.Client.OpenedGuis.OfType<LhDialog>().Last();
+        Assert.True(window.Click("Gear"));
+        return window;
+    }
+
     [Fact]
     public void TheInventoryKeepsIssuedClothesAmmoAndCarrySlotsAndOnlyItsNearOwnerIn()
     {
         using var game = Game.Start();
         var s = game.Hire(Roles.Warrior, Feet);
         var inv = s.Inv;
+        var mouse = game.Player.InventoryManager.MouseItemSlot;
         Assert.Equal(21, inv.Count);
-        Assert.Contains(Enumerable.Range(0, 12), i => !inv[i].Empty && !inv[i].CanTake());
-        var arrows = new DummySlot(Stack(game, "game:arrow-flint", 4));
-        var blade = new DummySlot(Stack(game, "game:blade-falx-iron"));
-        Assert.True(inv[InventorySubject.Ammo].CanHold(arrows));
-        Assert.False(inv[InventorySubject.Ammo].CanHold(blade));
-        Assert.False(inv[InventorySubject.Carry].CanHold(blade));
+        int issued = Enumerable.Range(0, 12).First(i => InventorySubject.IsIssued(inv[i].Itemstack));
+        var window = GearTab(game, s);
+        window.ClickSlot(issued);
+        Assert.True(mouse.Empty);
+        mouse.Itemstack = Stack(game, "game:blade-falx-iron");
+        window.ClickSlot(InventorySubject.Ammo);
+        Assert.True(inv[InventorySubject.Ammo].Empty);
+        Assert.False(inv[InventorySubject.Carry].CanHold(mouse));
 
-        game.Player.Entity.Pos.SetPos(s.Pos.X + 3, s.Pos.Y, s.Pos.Z);
-        Assert.True(inv.CanPlayerAccess(game.Player, s.Pos));
         game.Player.Entity.Pos.SetPos(s.Pos.X + 11, s.Pos.Y, s.Pos.Z);
-        Assert.False(inv.CanPlayerAccess(game.Player, s.Pos));
+        window.ClickSlot(InventorySubject.RightHand);
+        Assert.True(inv[InventorySubject.RightHand].Empty);
         game.Player.Entity.Pos.SetPos(s.Pos.X + 3, s.Pos.Y, s.Pos.Z);
         s.Data.SetString("owner", "player-2");
-        Assert.False(inv.CanPlayerAccess(game.Player, s.Pos));
+        window.ClickSlot(InventorySubject.RightHand);
+        Assert.True(inv[InventorySubject.RightHand].Empty);
+        s.Data.SetString("owner", game.Player.PlayerUID);
+        window.ClickSlot(InventorySubject.RightHand);
+        Assert.Equal("game:blade-falx-iron", inv[InventorySubject.RightHand].Itemstack?.Collectible.Code.ToString());
+        window.Click("Orders"); // the last tab is kept for the next window
     }
 
     [Fact]
@@ -242,12 +258,16 @@ public class SubjectLifeTests
         using var game = Game.Start();
         var s = game.Hire(Roles.Warrior, Feet);
         var health = s.GetBehavior<EntityBehaviorHealth>();
-        s.Inv[19].Itemstack = Stack(game, "game:poultice", 2);
+        game.Host.Give("game:poultice", 2);
+        game.Host.ClickSlot(((PlayerInventoryManager)game.Player.InventoryManager).Hotbar, 0);
+        var window = GearTab(game, s);
+        Assert.True(window.ClickSlot(InventorySubject.Gear1));
+        window.Click("Orders");
         health.Health = health.MaxHealth * 0.4f;
         float before = health.Health;
         game.Host.Tick(3100);
         Assert.Equal(before + 6, health.Health, 2);
-        Assert.Equal(1, s.Inv[19].StackSize);
+        Assert.Equal(1, s.Inv[InventorySubject.Gear1].StackSize);
         Assert.Contains(game.World.Log, l => l.StartsWith("sound game:sounds/player/poultice-applied"));
     }
 
