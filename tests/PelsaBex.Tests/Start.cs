@@ -28,10 +28,11 @@ public sealed class Game : IDisposable
     /// <summary>Saved, stopped and started again on the same data folder; the player comes back where it stood.</summary>
     public Game Restart()
     {
+        var at = Player?.Entity.Pos.Copy();
         Host.Save();
         Host.Stop();
         var again = new Game(Host.DataPath);
-        again.Player.Entity.Pos.SetPos(Player.Entity.Pos);
+        if (at != null) again.Player.Entity.Pos.SetPos(at);
         return again;
     }
 
