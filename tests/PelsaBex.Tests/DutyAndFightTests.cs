@@ -196,6 +196,8 @@ public class DutyAndFightTests
         Assert.Equal(3, game.World.Log.Count(l => l.StartsWith("sound game:sounds/bow-release")));
         Assert.True(s.Inv[17].Empty);
         Assert.Equal(25 - 3 * 5.5f, Health(wolf), 3);
+        game.Host.Tick(2000);
+        Assert.False(s.AnimManager.IsAnimationActive("bowhit"));
     }
 
     [Fact]

@@ -121,6 +121,8 @@ public class SubjectLifeTests
         game.Host.Interact(r.EntityId);
         Assert.Contains(game.Host.Client.OpenedGuis, g => g is GuiRecruiter);
         Assert.True(r.AnimManager.ActiveAnimationsByAnimCode.ContainsKey("greet"));
+        game.Host.Tick(2500);
+        Assert.False(r.AnimManager.ActiveAnimationsByAnimCode.ContainsKey("greet"));
     }
 
     [Fact]
