@@ -2,7 +2,8 @@
  * Members the subject and recruiter entities, their inventory, the baton, the book and the
  * client windows need on the game's shared types: world look-ups (entities by id and around a
  * point, players, items, clock, calendar, spawn), entity notifications, controls, positions,
- * stacks and slots (take, put, compare, resolve), inventories saved to and loaded from trees.
+ * stacks and slots (take, put, compare, resolve), inventories saved to and loaded from trees
+ * (an entity's, on the client, read again whenever the server changes its watched tree).
  */
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
@@ -199,6 +200,13 @@ namespace Vintagestory.GameContent
     public abstract partial class EntityBehaviorContainer
     {
         protected ICoreAPI Api;
+
+        /// <summary>On the client the inventory is read again whenever the server's copy of its watched tree changes.</summary>
+        public override void Initialize(EntityProperties properties, JsonObject attributes)
+        {
+            Api = entity.World.Api;
+            if (Api.Side == EnumAppSide.Client) entity.WatchedAttributes.RegisterModifiedListener(InventoryClassName, loadInv);
+        }
 
         /// <summary>Reads the inventory from the entity's watched tree named for the inventory class.</summary>
         public void loadInv()

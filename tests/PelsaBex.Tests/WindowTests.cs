@@ -200,6 +200,27 @@ public class WindowTests
     }
 
     [Fact]
+    public void TheWindowShowsWhatTheServerHandedTheSubject()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Archer, new BlockPos(3, 1, 3));
+        game.Player.Entity.Controls.Sneak = true;
+        foreach (var code in new[] { "game:bow-recurve", "game:arrow-flint" })
+        {
+            Hold(game, code);
+            game.Host.Interact(s.EntityId);
+        }
+        game.Player.Entity.Controls.Sneak = false;
+        game.Host.Interact(s.EntityId);
+        Assert.Contains("In hand: Recurve bow", Text(game));
+        Assert.True(Window(game).Click("Gear"));
+        string gear = Text(game);
+        Assert.True(Window(game).Click("Orders"));
+        Assert.Contains("[game:bow-recurve x1]", gear);
+        Assert.Contains("Ready: 1 arrows", gear);
+    }
+
+    [Fact]
     public void TheBookInHandOpensTheListWithAPagePerSubject()
     {
         using var game = Game.Start();
