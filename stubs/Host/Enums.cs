@@ -5,7 +5,7 @@
 namespace Vintagestory.API.Common
 {
     public enum EnumMergePriority { AutoMerge, DirectMerge, ConfirmedMerge }
-    public enum EnumCharacterDressType { Unknown = -1, Foot, Hand, Shoulder, UpperBody, LowerBody, UpperBodyOver, Neck, Head, Face, Emblem, Waist, ArmorHead, ArmorBody, ArmorLegs }
+    public enum EnumCharacterDressType { Unknown = -1, Head, Shoulder, UpperBody, LowerBody, Foot, Hand, Neck, Emblem, Face, Waist, Arm, UpperBodyOver, ArmorHead, ArmorBody, ArmorLegs }
     public interface IPlayerRole { }
     public class PlayerSpawnPos { }
     public class Entitlement { }

@@ -370,9 +370,15 @@ public class SubjectLifeTests
         using var game = Game.Start();
         var s = game.Hire(Roles.Warrior, Feet);
         var health = s.GetBehavior<EntityBehaviorHealth>();
-        s.Inv[InventorySubject.LeftHand].Itemstack = Stack(game, "game:shield-wood");
-        foreach (var (slot, part) in new[] { (InventorySubject.Head, "head"), (InventorySubject.Body, "body"), (InventorySubject.Legs, "legs") })
-            s.Inv[slot].Itemstack = Stack(game, "game:armor-" + part + "-leather");
+        // Each piece is handed over (sneak, interact) and goes to its own slot.
+        game.Player.Entity.Controls.Sneak = true;
+        foreach (var code in new[] { "game:shield-wood", "game:armor-head-leather", "game:armor-body-leather", "game:armor-legs-leather" })
+        {
+            game.Host.Give(code);
+            game.Host.Interact(s.EntityId);
+        }
+        game.Player.Entity.Controls.Sneak = false;
+        Assert.Equal("game:armor-head-leather", s.Inv[InventorySubject.Head].Itemstack?.Collectible.Code.ToString());
         var wolf = game.Host.Spawn("game:wolf-adult-male", new BlockPos((int)s.Pos.X, 1, (int)s.Pos.Z + 3));
         var bite = new DamageSource { Source = EnumDamageSource.Entity, Type = EnumDamageType.SlashingAttack, SourceEntity = wolf };
         double yaw = 0, pitch = 0;
