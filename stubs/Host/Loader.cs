@@ -121,6 +121,8 @@ public class GameHost
         Client = new ClientApi(DataPath) { HostNetwork = new ClientNetwork(Server.HostNetwork, Player) };
         Client.HostWorld.ShareWith(world);
         Client.HostWorld.Player = Player;
+        // The server tells the joining client the world's spawn, as the game does.
+        Client.HostWorld.DefaultSpawnPosition = world.DefaultSpawnPosition.Copy();
         StartSide(Client, clientSystems, () => { foreach (var s in clientSystems) s.StartClientSide(Client); });
         Server.RaisePlayerNowPlaying(Player);
         SyncClient();
@@ -130,12 +132,14 @@ public class GameHost
     /// <summary>
     /// The client's copies of the server's entities, as the game sends them: each server entity
     /// gets a client entity of its class, sharing its position and watched attributes; copies
-    /// of entities the server no longer has leave.
+    /// of entities the server no longer has leave. The server's calendar time comes along, and
+    /// the client's clock runs on from it.
     /// </summary>
     public void SyncClient()
     {
         if (Client == null) return;
         var cw = Client.HostWorld;
+        cw.HostCalendar.TotalHours = Server.HostWorld.HostCalendar.TotalHours;
         foreach (var id in cw.LoadedEntities.Keys.Where(id => !Server.HostWorld.LoadedEntities.ContainsKey(id)).ToList())
         {
             cw.Despawn(cw.LoadedEntities[id], new EntityDespawnData { Reason = EnumDespawnReason.OutOfRange });

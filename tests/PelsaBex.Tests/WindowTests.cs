@@ -239,6 +239,18 @@ public class WindowTests
     }
 
     [Fact]
+    public void TheBookReadsTheBedAndTheWageByTheServersSpawnAndTime()
+    {
+        using var game = Game.Start();
+        game.World.HostCalendar.Add(48);
+        game.Hire(Roles.Warrior, new BlockPos(515, 1, 515));
+        Hold(game, "pelsabex:subjectsbook");
+        game.Host.Use(new BlockPos(512, 0, 512));
+        Assert.Contains("Bed  3, 1, 2", Text(game));
+        Assert.Contains("Wage  paid 1 d", Text(game));
+    }
+
+    [Fact]
     public void TheClientDrawsASubjectWithTheModsRendererAndItsHeldItems()
     {
         using var game = Game.Start();
