@@ -10,6 +10,7 @@ using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
+using Vintagestory.GameContent;
 using Vintagestory.StandIn;
 
 string dataPath = Path.GetFullPath(args.Length > 0 ? args[0] : "pelsabex-world");
@@ -95,6 +96,15 @@ void Run(string line)
         case "use":
             host.Use(Pos(a, 1));
             break;
+        case "put":
+        {
+            // As the player opens the container and shift-clicks the held stack into it.
+            var held = player.InventoryManager.ActiveHotbarSlot;
+            var into = (world.BlockAccessor.GetBlockEntity(Pos(a, 1)) as IBlockEntityContainer)?.Inventory as InventoryBase ?? throw new Exception("no container there");
+            var slot = into.GetBestSuitedSlot(held).slot ?? throw new Exception("no room");
+            Console.WriteLine($"put {held.TryPutInto(world, slot, held.StackSize)} {slot.Itemstack.Collectible.Code} into {Pos(a, 1)}");
+            break;
+        }
         case "key":
             Console.WriteLine(host.Client.PressKey(Enum.Parse<GlKeys>(a[1], true)) ? "handled" : "nothing bound");
             break;

@@ -138,6 +138,30 @@ public class DutyAndFightTests
     }
 
     [Fact]
+    public void WoodcutterSplitsAndSawyerSawsLogsWithTheToolInHand()
+    {
+        using var game = Game.Start();
+        foreach (var (role, station, tool, product, z) in new[]
+                 { (Roles.Woodcutter, "immersivewoodworking:choppingblock", "game:axe-felling-copper", "game:firewood", 6),
+                   (Roles.Sawyer, "immersivewoodworking:sawhorse", "game:saw-copper", "game:plank-oak", 10) })
+        {
+            var s = game.Hire(role, new BlockPos(3, 1, z));
+            var (input, at, output) = (new BlockPos(6, 1, z), new BlockPos(8, 1, z), new BlockPos(10, 1, z));
+            Assert.True(game.Host.Place("game:chest-north", input, "north", out _));
+            Assert.True(game.Host.Place(station, at, "north", out _));
+            Assert.True(game.Host.Place("game:chest-north", output, "north", out _));
+            Work.InvAt(game.World, input)[0].Itemstack = new ItemStack(GameHost.Collectible(game.World, "game:log-placed-oak-ud"), 1);
+            Order(s, "bind-station", at);
+            Order(s, "bind-in", input);
+            Order(s, "bind-out", output);
+            Hand(game, s, tool);
+            Order(s, "work");
+            game.Host.Tick(60000); // the sawyer's cycle is 40 s
+            Assert.Equal(product, Work.InvAt(game.World, output)[0].Itemstack?.Collectible.Code.ToString());
+        }
+    }
+
+    [Fact]
     public void TheQuernShowsGrindingWhileTheMillerWorks()
     {
         using var game = Game.Start();
