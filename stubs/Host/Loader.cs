@@ -132,6 +132,8 @@ public partial class GameHost
         Client = new ClientApi(DataPath) { HostNetwork = new ClientNetwork(Server.HostNetwork, Player) };
         Client.HostWorld.ShareWith(world);
         Client.HostWorld.Player = Player;
+        // The server tells the joining client the world's spawn, as the game does.
+        Client.HostWorld.DefaultSpawnPosition = world.DefaultSpawnPosition.Copy();
         clients.Add(Client);
         StartSide(Client, clientSystems, () => { foreach (var s in clientSystems) s.StartClientSide(Client); });
         Server.RaisePlayerNowPlaying(Player);
@@ -159,7 +161,8 @@ public partial class GameHost
     /// <summary>
     /// The client's copies of the server's entities, as the game sends them: each server entity
     /// gets a client entity of its class, sharing its position and watched attributes; copies
-    /// of entities the server no longer has leave.
+    /// of entities the server no longer has leave. The server's calendar time comes along, and
+    /// the client's clock runs on from it.
     /// </summary>
     public void SyncClient()
     {
@@ -169,6 +172,7 @@ public partial class GameHost
     void Sync(ClientApi client)
     {
         var cw = client.HostWorld;
+        cw.HostCalendar.TotalHours = Server.HostWorld.HostCalendar.TotalHours;
         foreach (var id in cw.LoadedEntities.Keys.Where(id => !Server.HostWorld.LoadedEntities.ContainsKey(id)).ToList())
         {
             cw.Despawn(cw.LoadedEntities[id], new EntityDespawnData { Reason = EnumDespawnReason.OutOfRange });
