@@ -72,7 +72,20 @@ namespace Vintagestory.StandIn
 
         public static long Index2D(int cx, int cz) => ((long)cx << 32) ^ (uint)cz;
 
-        public bool IsLoaded(int cx, int cz) => !UnloadedColumns.Contains(Index2D(cx, cz));
+        /// <summary>Columns loaded on request (LoadChunkColumn), with when; the unloader leaves them to the asker for a while.</summary>
+        public readonly Dictionary<long, long> Requested = new();
+
+        /// <summary>
+        /// On the server a column is loaded while it is kept loaded, asked for, within a player's
+        /// view, or still holds what the unloader has yet to write down; a column far off that
+        /// nothing ever touched was never loaded. A client sees what the server has.
+        /// </summary>
+        public bool IsLoaded(int cx, int cz)
+        {
+            long i = Index2D(cx, cz);
+            if (UnloadedColumns.Contains(i)) return false;
+            return Side == EnumAppSide.Client || ForceLoaded.Contains(i) || Requested.ContainsKey(i) || InPlayerView(cx, cz) || Holds(cx, cz);
+        }
 
         public IWorldChunk ChunkAt(int cx, int cy, int cz) => IsLoaded(cx, cz) ? new WorldChunk(this, cx, cy, cz) : null;
 
@@ -121,6 +134,7 @@ namespace Vintagestory.StandIn
         /// <summary>An unloaded column loads: its kept entities come back and its block entities start again.</summary>
         public void LoadColumn(int cx, int cz)
         {
+            Requested[Index2D(cx, cz)] = ElapsedMilliseconds;
             if (UnloadedColumns.Remove(Index2D(cx, cz))) { LoadEntitiesOf(cx, cz); InitBlockEntitiesOf(cx, cz); }
         }
 
@@ -131,6 +145,7 @@ namespace Vintagestory.StandIn
             if (ForceLoaded.Contains(i) || UnloadedColumns.Contains(i)) return;
             UnloadEntitiesOf(cx, cz);
             UnloadedColumns.Add(i);
+            Requested.Remove(i);
         }
     }
 
