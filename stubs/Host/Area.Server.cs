@@ -355,6 +355,7 @@ namespace Vintagestory.StandIn
             var be = (BlockEntity)Activator.CreateInstance(HostClassRegistry.BlockEntityClasses[classname]);
             be.Pos = position.Copy();
             be.Block = GetBlock(position);
+            be.CreateBehaviors(be.Block, this);
             SetBlockEntity(be);
             be.Initialize(Api);
         }

@@ -35,6 +35,9 @@ namespace Vintagestory.StandIn
         public readonly Dictionary<string, Type> ItemClasses = new();
         public readonly Dictionary<string, Type> EntityClasses = new() { ["EntityProjectile"] = typeof(Vintagestory.GameContent.EntityProjectile) };
         public readonly Dictionary<string, Type> EntityBehaviorClasses = new();
+        /// <summary>The game's block and block entity behaviours, by the names the JSON gives them.</summary>
+        public readonly Dictionary<string, Type> BlockBehaviorClasses = new() { ["Door"] = typeof(Vintagestory.GameContent.BlockBehaviorDoor) };
+        public readonly Dictionary<string, Type> BlockEntityBehaviorClasses = new() { ["Door"] = typeof(Vintagestory.GameContent.BEBehaviorDoor) };
 
         public Entity CreateEntity(EntityProperties entityType)
         {

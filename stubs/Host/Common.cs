@@ -154,6 +154,10 @@ public partial class Block : CollectibleObject
     public Cuboidf[] CollisionBoxes;
     /// <summary>Non-null for water and other liquids.</summary>
     public string LiquidCode;
+    /// <summary>The behaviours the type's JSON adds ("behaviors").</summary>
+    public BlockBehavior[] BlockBehaviors = Array.Empty<BlockBehavior>();
+    /// <summary>The behaviours its block entity gets ("entityBehaviors").</summary>
+    public BlockEntityBehaviorType[] BlockEntityBehaviors = Array.Empty<BlockEntityBehaviorType>();
 
     public virtual Cuboidf[] GetCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => CollisionBoxes;
     public bool IsLiquid() => LiquidCode != null;
@@ -165,8 +169,15 @@ public partial class Block : CollectibleObject
         return DoPlaceBlock(world, byPlayer, blockSel, itemstack);
     }
 
+    /// <summary>Sets the block in the cell, unless a behaviour handles the placing its own way.</summary>
     public virtual bool DoPlaceBlock(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ItemStack byItemStack)
     {
+        foreach (var behavior in BlockBehaviors)
+        {
+            var handling = EnumHandling.PassThrough;
+            bool placed = behavior.DoPlaceBlock(world, byPlayer, blockSel, byItemStack, ref handling);
+            if (handling != EnumHandling.PassThrough) return placed;
+        }
         world.BlockAccessor.SetBlock(Id, blockSel.Position);
         return true;
     }
@@ -227,9 +238,30 @@ public partial class BlockEntity
 
     public T GetBehavior<T>() where T : class => Behaviors.OfType<T>().FirstOrDefault();
 
-    public virtual void Initialize(ICoreAPI api) { Api = api; }
-    public virtual void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldForResolving) { }
-    public virtual void ToTreeAttributes(ITreeAttribute tree) { }
+    /// <summary>Makes the behaviours the block's type names, by their registered classes.</summary>
+    public virtual void CreateBehaviors(Block block, IWorldAccessor worldForResolve)
+    {
+        var classes = ((Vintagestory.StandIn.World)worldForResolve).HostClassRegistry.BlockEntityBehaviorClasses;
+        foreach (var type in block.BlockEntityBehaviors)
+            if (classes.TryGetValue(type.Name, out var t)) Behaviors.Add((BlockEntityBehavior)Activator.CreateInstance(t, this));
+    }
+
+    public virtual void Initialize(ICoreAPI api)
+    {
+        Api = api;
+        var classes = ((Vintagestory.StandIn.World)api.World).HostClassRegistry.BlockEntityBehaviorClasses;
+        foreach (var b in Behaviors) b.Initialize(api, Block?.BlockEntityBehaviors.FirstOrDefault(t => classes.GetValueOrDefault(t.Name) == b.GetType())?.properties);
+    }
+
+    public virtual void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldForResolving)
+    {
+        foreach (var b in Behaviors) b.FromTreeAttributes(tree, worldForResolving);
+    }
+
+    public virtual void ToTreeAttributes(ITreeAttribute tree)
+    {
+        foreach (var b in Behaviors) b.ToTreeAttributes(tree);
+    }
     public virtual void GetBlockInfo(IPlayer forPlayer, System.Text.StringBuilder dsc) { }
     public virtual void OnBlockBroken(IPlayer byPlayer = null) { }
     public virtual void OnBlockRemoved() { }
@@ -241,7 +273,33 @@ public abstract class BlockEntityBehavior
     public BlockPos Pos => Blockentity.Pos;
     public Block Block => Blockentity.Block;
 
+    public ICoreAPI Api;
+
     protected BlockEntityBehavior(BlockEntity blockentity) { Blockentity = blockentity; }
+
+    public virtual void Initialize(ICoreAPI api, JsonObject properties) { Api = api; }
+    public virtual void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve) { }
+    public virtual void ToTreeAttributes(ITreeAttribute tree) { }
+}
+
+/// <summary>A behaviour the block type's JSON adds to a block.</summary>
+public abstract class BlockBehavior
+{
+    public Block block;
+
+    protected BlockBehavior(Block block) { this.block = block; }
+
+    public virtual void Initialize(JsonObject properties) { }
+
+    /// <summary>Places the block its own way when it sets handling to other than PassThrough.</summary>
+    public virtual bool DoPlaceBlock(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ItemStack byItemStack, ref EnumHandling handling) => false;
+}
+
+/// <summary>A block entity behaviour a block type names, with its properties.</summary>
+public class BlockEntityBehaviorType
+{
+    public string Name;
+    public JsonObject properties;
 }
 
 /// <summary>Entity types, as loaded from their JSON.</summary>

@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game's container block entities (Vintagestory.GameContent): a block entity
- * holding an inventory, the openable kind with lid sounds (chests), the quern with its input and
- * output slots, and the packet that opens or closes a container's lid on clients.
+ * holding an inventory, whose contents drop when it is broken, the openable kind with lid sounds
+ * (chests), the quern with its input and output slots, and the packet that opens or closes a
+ * container's lid on clients.
  */
 using ProtoBuf;
 using Vintagestory.API.Common;
@@ -26,6 +27,13 @@ public abstract class BlockEntityContainer : BlockEntity, IBlockEntityContainer
 
     IInventory IBlockEntityContainer.Inventory => Inventory;
 
+    /// <summary>The inventory, perhaps read from a save before, learns the API, as in the game's LateInitialize.</summary>
+    public override void Initialize(ICoreAPI api)
+    {
+        base.Initialize(api);
+        Inventory.Api = api;
+    }
+
     public override void ToTreeAttributes(ITreeAttribute tree)
     {
         base.ToTreeAttributes(tree);
@@ -36,6 +44,13 @@ public abstract class BlockEntityContainer : BlockEntity, IBlockEntityContainer
     {
         base.FromTreeAttributes(tree, worldForResolving);
         if (tree.GetTreeAttribute("inventory") is { } inv) Inventory.FromTreeAttributes(inv);
+    }
+
+    /// <summary>Broken on the server: what it held drops at the block's centre.</summary>
+    public override void OnBlockBroken(IPlayer byPlayer = null)
+    {
+        if (Api.Side == EnumAppSide.Server) Inventory.DropAll(Pos.ToVec3d().Add(0.5, 0.5, 0.5));
+        base.OnBlockBroken(byPlayer);
     }
 }
 

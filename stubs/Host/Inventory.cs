@@ -180,6 +180,17 @@ public abstract partial class InventoryBase : IInventory
             && b.Inventory.CanPlayerModify(owningPlayer, owningPlayer.Entity?.Pos) && a.TryFlipWith(b);
     }
 
+    /// <summary>Every stack spawned as an item entity at the position; the slots are left empty.</summary>
+    public virtual void DropAll(Vintagestory.API.MathTools.Vec3d pos, int maxStackSize = 0)
+    {
+        foreach (var slot in this.Where(s => !s.Empty))
+        {
+            Api.World.SpawnItemEntity(slot.Itemstack, pos);
+            slot.Itemstack = null;
+            slot.MarkDirty();
+        }
+    }
+
     public IEnumerator<ItemSlot> GetEnumerator()
     {
         for (int i = 0; i < Count; i++) yield return this[i];

@@ -82,6 +82,7 @@ public class GameHost
         api.RegisterBlockClass("BlockQuern", typeof(Block));
         api.RegisterBlockEntityClass("GenericTypedContainer", typeof(BlockEntityGenericTypedContainer));
         api.RegisterBlockEntityClass("Quern", typeof(BlockEntityQuern));
+        api.RegisterBlockEntityClass("Generic", typeof(BlockEntity));
         api.RegisterItemClass("Item", typeof(Item));
         api.RegisterItemClass("ItemBow", typeof(ItemBow));
         api.RegisterItemClass("ItemWearable", typeof(ItemWearable));
@@ -115,7 +116,7 @@ public class GameHost
         var spawn = world.DefaultSpawnPosition ?? new EntityPos();
         entity.Pos.SetPos(spawn.X, spawn.Y, spawn.Z);
         Player.Entity = entity;
-        Player.InventoryManager = new PlayerInventoryManager(Player, Server);
+        Player.InventoryManager ??= PlayerStore.Load(Server, Player);
         world.SpawnEntity(entity);
 
         Client = new ClientApi(DataPath) { HostNetwork = new ClientNetwork(Server.HostNetwork, Player) };
@@ -188,16 +189,28 @@ public class GameHost
         }
     }
 
-    /// <summary>The player puts a block down from the hand at pos, standing two blocks back from it and looking toward facing.</summary>
+    /// <summary>
+    /// The player takes the block from the hotbar into the hand and puts it down at pos, standing
+    /// two blocks back from it and looking toward facing; a placed block leaves the hand, as in
+    /// survival play.
+    /// </summary>
     public bool Place(string blockCode, BlockPos pos, string facing, out string failureCode)
     {
         var world = Server.HostWorld;
         var block = world.GetBlock(new AssetLocation(blockCode)) ?? throw new ArgumentException("no block " + blockCode);
+        var inv = (PlayerInventoryManager)Player.InventoryManager;
+        int held = Enumerable.Range(0, inv.Hotbar.Count).Where(i => inv.Hotbar[i].Itemstack?.Collectible == block).DefaultIfEmpty(-1).First();
+        if (held < 0) throw new InvalidOperationException("no " + blockCode + " in the hotbar");
+        inv.ActiveSlot = held;
         var face = BlockFacing.FromCode(facing ?? "north");
         var from = pos.AddCopy(face.Opposite).AddCopy(face.Opposite);
         Player.Entity.Pos.SetPos(from.X + 0.5, from.Y, from.Z + 0.5);
         failureCode = null;
-        return block.TryPlaceBlock(world, Player, new ItemStack(block), new BlockSelection { Position = pos, Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 0, 0.5) }, ref failureCode);
+        var slot = inv.ActiveHotbarSlot;
+        if (!block.TryPlaceBlock(world, Player, slot.Itemstack, new BlockSelection { Position = pos, Face = BlockFacing.UP, HitPosition = new Vec3d(0.5, 0, 0.5) }, ref failureCode)) return false;
+        if (Player.WorldData.CurrentGameMode != EnumGameMode.Creative) slot.TakeOut(1);
+        slot.MarkDirty();
+        return true;
     }
 
     /// <summary>The player breaks the block, unless a BreakBlock listener prevents it; false when prevented.</summary>
@@ -390,6 +403,16 @@ public static class AssetLoader
         Fill(block, json, code, variant);
         block.EntityClass = (string)Field(json, "entityClass");
         block.LiquidCode = (string)Field(json, "liquidCode");
+        // The game's block behaviours the stand-in has, by their JSON name, and its block entity's.
+        var classes = world.HostClassRegistry.BlockBehaviorClasses;
+        block.BlockBehaviors = (Field(json, "behaviors") as JArray ?? new JArray()).OfType<JObject>().Where(b => classes.ContainsKey((string)Field(b, "name"))).Select(b =>
+        {
+            var bh = (BlockBehavior)Activator.CreateInstance(classes[(string)Field(b, "name")], block);
+            bh.Initialize(new JsonObject(Field(b, "properties")));
+            return bh;
+        }).ToArray();
+        block.BlockEntityBehaviors = (Field(json, "entityBehaviors") as JArray ?? new JArray()).OfType<JObject>()
+            .Select(b => new BlockEntityBehaviorType { Name = (string)Field(b, "name"), properties = new JsonObject(Field(b, "properties")) }).ToArray();
         block.CollisionBoxes = Field(json, "collisionboxes") is JArray boxes ? boxes.Select(Box).ToArray()
             : Field(json, "collisionbox") is JToken one ? (one.Type == JTokenType.Null ? null : new[] { Box(one) })
             : new[] { new Cuboidf(0, 0, 0, 1, 1, 1) };

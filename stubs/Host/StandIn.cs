@@ -206,6 +206,8 @@ public partial class ServerApi : ICoreServerAPI, IServerAPI, IWorldManagerAPI, I
         HostWorld = new World(this, EnumAppSide.Server);
         SaveGame = new FileSaveGame(System.IO.Path.Combine(dataPath, "Saves"));
         foreach (var s in Systems) s.Start(this);
+        PlayerStore.LoadGroups(this);
+        PlayerStore.RegisterGroupCommand(this);
     }
 
     public EnumAppSide Side => EnumAppSide.Server;
@@ -220,10 +222,11 @@ public partial class ServerApi : ICoreServerAPI, IServerAPI, IWorldManagerAPI, I
     /// <summary>The world's blocks and entities, kept in the data folder.</summary>
     public string WorldFile => System.IO.Path.Combine(DataPath, "world.json");
 
-    /// <summary>The game's save: the mods' data through GameWorldSave, then the blocks and entities.</summary>
+    /// <summary>The game's save: the mods' data through GameWorldSave, the players' data, then the blocks and entities.</summary>
     public void SaveWorld()
     {
         RaiseGameWorldSave();
+        PlayerStore.Save(this);
         WorldStore.Save(HostWorld, WorldFile);
     }
 

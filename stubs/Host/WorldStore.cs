@@ -40,8 +40,8 @@ public static class WorldStore
     }
 
     /// <summary>
-    /// Reads the file into the world, when it exists: blocks first, then block entities (their saved
-    /// tree read before Initialize), then entities (trees and position set before Initialize, then
+    /// Reads the file into the world, when it exists: blocks first, then block entities (their
+    /// behaviours made and their saved tree read before Initialize), then entities (trees and position set before Initialize, then
     /// added to the world and told they were loaded). Unknown codes and classes are logged and skipped.
     /// </summary>
     public static void Load(World world, string file)
@@ -68,6 +68,7 @@ public static class WorldStore
             var be = (BlockEntity)Activator.CreateInstance(type);
             be.Pos = PosFromJson(j["pos"]);
             be.Block = world.GetBlock(be.Pos);
+            be.CreateBehaviors(be.Block, world);
             be.FromTreeAttributes(TreeCodec.FromJson((JObject)j["tree"], world), world);
             world.SetBlockEntity(be);
             be.Initialize(world.Api);
@@ -76,10 +77,13 @@ public static class WorldStore
         foreach (JObject j in root["entities"]) EntityFromJson(world, j);
     }
 
-    /// <summary>What the game keeps of an entity; null for a player's entity and for what cannot be made again.</summary>
+    /// <summary>
+    /// What the game keeps of an entity; null for a player's entity, for one that should despawn
+    /// (dead or removed, gone at the next tick) and for what cannot be made again.
+    /// </summary>
     public static JObject EntityToJson(Entity e)
     {
-        if (e is EntityPlayer || e is EntityItem { Itemstack: null } || (e.Code == null && e is not EntityItem)) return null;
+        if (e is EntityPlayer || e.ShouldDespawn || e is EntityItem { Itemstack: null } || (e.Code == null && e is not EntityItem)) return null;
         foreach (var b in e.SidedBehaviors) b.ToBytes(false);
         var json = new JObject
         {

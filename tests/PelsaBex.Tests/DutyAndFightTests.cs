@@ -44,8 +44,11 @@ public class DutyAndFightTests
     /// <summary>Input chest with grain, quern and output chest placed and bound; the miller sent to work.</summary>
     static void Mill(Game game, EntitySubject s, int grain)
     {
+        game.Host.Give("game:chest-north");
         Assert.True(game.Host.Place("game:chest-north", InPos, "north", out _));
+        game.Host.Give("game:quern-granite");
         Assert.True(game.Host.Place("game:quern-granite", Quern, "north", out _));
+        game.Host.Give("game:chest-north");
         Assert.True(game.Host.Place("game:chest-north", OutPos, "north", out _));
         Work.InvAt(game.World, InPos)[0].Itemstack = new ItemStack(GameHost.Collectible(game.World, "game:grain-spelt"), grain);
         Order(s, "bind-station", Quern);
@@ -132,7 +135,9 @@ public class DutyAndFightTests
         Assert.Equal(2, flour.StackSize);
         Assert.Contains(game.World.Log, l => l.StartsWith("sound game:sounds/block/chestopen at 6, 1, 6"));
 
+        Work.InvAt(game.World, InPos)[0].Itemstack = new ItemStack(GameHost.Collectible(game.World, "game:grain-spelt"), 3);
         Assert.True(game.Host.Break(InPos));
+        Assert.Contains(game.World.Log, l => l.StartsWith("item game:grain-spelt x3 dropped"));
         game.Host.Tick(6000);
         Assert.Equal("st-noinput", Status(s));
     }

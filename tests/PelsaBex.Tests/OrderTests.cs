@@ -115,6 +115,10 @@ public class OrderTests
         Assert.Contains("The baton is bound to " + s.GetName() + ".", Order(game, s, "baton"));
         var attrs = slot.Itemstack.Attributes;
         Assert.Equal((s.EntityId, s.Uid, s.GetName()), (attrs.GetLong("lhsubjEid"), attrs.GetString("lhsubjUid"), attrs.GetString("lhsubjName")));
+
+        using var again = game.Restart();
+        attrs = again.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Attributes;
+        Assert.Equal(s.Uid, attrs?.GetString("lhsubjUid"));
     }
 
     [Fact]
@@ -153,8 +157,11 @@ public class OrderTests
         using var game = Game.Start();
         var s = game.Hire(Roles.Miller, Bed);
         BlockPos quern = new(5, 1, 1), chestIn = new(5, 1, 3), chestOut = new(5, 1, 5);
+        game.Host.Give("game:quern-granite");
         Assert.True(game.Host.Place("game:quern-granite", quern, "north", out _));
+        game.Host.Give("game:chest-north");
         Assert.True(game.Host.Place("game:chest-north", chestIn, "north", out _));
+        game.Host.Give("game:chest-north");
         Assert.True(game.Host.Place("game:chest-north", chestOut, "north", out _));
 
         Assert.Contains("That is not a workstation for a Miller.", Order(game, s, "bind-station", at: chestIn));

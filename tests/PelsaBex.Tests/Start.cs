@@ -44,6 +44,7 @@ public sealed class Game : IDisposable
     /// <summary>A subject of the role hired by placing its bed at pos, facing north.</summary>
     public EntitySubject Hire(string role, BlockPos pos)
     {
+        Host.Give("pelsabex:bed-" + role + "-north");
         Assert.True(Host.Place("pelsabex:bed-" + role + "-north", pos, "north", out var fail), fail);
         return World.LoadedEntities.Values.OfType<EntitySubject>().OrderBy(e => e.EntityId).Last();
     }

@@ -33,9 +33,11 @@ public class SubjectLifeTests
         Assert.StartsWith("pelsabex:elvalio-warrior-", s.Code.ToString());
         Assert.Equal(SubjectsConfig.Current.Health, s.GetBehavior<EntityBehaviorHealth>().Health);
         Assert.Contains(game.Player.Messages, m => m.StartsWith(rec.Name + " the Warrior has moved into the bed"));
+        Assert.True(game.Player.InventoryManager.ActiveHotbarSlot.Empty);
 
         SubjectsConfig.Current.MaxPerPlayer = 1;
         string fail = null;
+        game.Host.Give("pelsabex:bed-archer-north");
         Assert.False(game.Host.Place("pelsabex:bed-archer-north", new BlockPos(8, 1, 8), "north", out fail));
         Assert.Equal("__ignore__", fail);
         Assert.Contains(LHNotice.Shown, n => n.Text.Contains("You already have 1 subjects"));
@@ -58,10 +60,21 @@ public class SubjectLifeTests
     }
 
     [Fact]
+    public void ASubjectDismissedRightBeforeASaveStaysGone()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, Feet);
+        Assert.True(game.Host.Break(Feet));
+        using var again = game.Restart();
+        Assert.Empty(again.World.LoadedEntities.Values.OfType<EntitySubject>());
+    }
+
+    [Fact]
     public void RemovingTheBedAcrossAnUnloadedChunkClearsItsFeetOnceLoaded()
     {
         using var game = Game.Start();
         var feet = new BlockPos(31, 1, 3);
+        game.Host.Give("pelsabex:bed-warrior-east");
         Assert.True(game.Host.Place("pelsabex:bed-warrior-east", feet, "east", out var fail), fail);
         var s = game.World.LoadedEntities.Values.OfType<EntitySubject>().Single();
         game.Host.Server.UnloadChunkColumn(0, 0);
@@ -282,12 +295,18 @@ public class SubjectLifeTests
     }
 
     /// <summary>A granite wall two high along z 10 with a closed plank door at x 3; the door's lower cell.</summary>
-    static BlockPos WallWithDoor(Game game)
+    /// <summary>A wall two high along z 10 with a doorway of the given width from x 3 on.</summary>
+    static void Wall(Game game, int gap)
     {
         int rock = game.World.GetBlock(new AssetLocation("game:rock-granite")).Id;
         for (int x = -24; x < 24; x++)
             for (int y = 1; y < 3; y++)
-                if (x != 3) game.World.SetBlock(rock, new BlockPos(x, y, 10));
+                if (x < 3 || x >= 3 + gap) game.World.SetBlock(rock, new BlockPos(x, y, 10));
+    }
+
+    static BlockPos WallWithDoor(Game game)
+    {
+        Wall(game, 1);
         var door = new BlockPos(3, 1, 10);
         game.World.SetBlock(game.World.GetBlock(new AssetLocation("game:door-plank-north-down-closed-left")).Id, door);
         game.World.SetBlock(game.World.GetBlock(new AssetLocation("game:door-plank-north-up-closed-left")).Id, door.UpCopy());
@@ -314,17 +333,39 @@ public class SubjectLifeTests
     }
 
     [Fact]
-    public void ALockedDoorIsUsedOnlyWhenTheOwnerListedItsGroup()
+    public void BothWingsOfADoubleDoorOpenForASubjectAndADoorNoHandOpensStaysShut()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, Feet);
+        Wall(game, 2);
+        BlockPos left = new(3, 1, 10), right = new(4, 1, 10), heavy = new(0, 1, 20);
+        foreach (var (code, at) in new[] { ("game:door-sleek-windowed", left), ("game:door-sleek-windowed", right), ("game:door-sleek-heavy", heavy) })
+        {
+            game.Host.Give(code);
+            Assert.True(game.Host.Place(code, at, "north", out var fail), fail);
+        }
+        s.Pos.SetPos(3.5, 1, 16.5);
+        for (int i = 0; i < 300 && !Doors.IsOpen(game.World, left); i++) game.Host.Tick(100);
+        Assert.True(Doors.IsOpen(game.World, left) && Doors.IsOpen(game.World, right));
+        Assert.Null(Doors.Usable(game.World, heavy, game.Player.PlayerUID));
+    }
+
+    [Fact]
+    public void ALockedDoorIsUsedOnlyWhileTheOwnerListedItsGroupAndIsInIt()
     {
         using var game = Game.Start();
         var door = WallWithDoor(game);
-        game.Host.Server.PlayerGroupsById[7] = new PlayerGroup { Uid = 7, Name = "Guards" };
-        game.Player.PlayerGroupMemberships[7] = new PlayerGroupMembership { GroupUid = 7, GroupName = "Guards" };
-        game.Host.Server.ModLoader.GetModSystem<ModSystemBlockReinforcement>().SetReinforcment(door,
-            new BlockReinforcement { Strength = 5, Locked = true, GroupUid = 7 });
+        Assert.Equal(new[] { "Group Guards created" }, game.Chat("/group create Guards"));
+        var reinforcement = game.Host.Server.ModLoader.GetModSystem<ModSystemBlockReinforcement>();
+        Assert.True(reinforcement.StrengthenBlock(door, game.Player, 5, game.Host.Server.GetPlayerGroupByName("Guards").Uid));
+        Assert.True(reinforcement.TryLock(door, game.Player, "game:padlock-iron"));
         Assert.Null(Doors.Usable(game.World, door, game.Player.PlayerUID));
         game.Chat("/subjects doorgroup add Guards");
-        Assert.Equal(door, Doors.Usable(game.World, door, game.Player.PlayerUID));
+
+        using var again = game.Restart();
+        Assert.Equal(door, Doors.Usable(again.World, door, again.Player.PlayerUID));
+        Assert.Equal(new[] { "You left Guards" }, again.Chat("/group leave Guards"));
+        Assert.Null(Doors.Usable(again.World, door, again.Player.PlayerUID));
     }
 
     /// <summary>A second player, Thief, standing at pos.</summary>
@@ -348,8 +389,7 @@ public class SubjectLifeTests
         var s = game.Hire(Roles.Warrior, Feet);
         var block = new BlockPos(6, 1, 6);
         game.World.SetBlock(game.World.GetBlock(new AssetLocation("game:rock-granite")).Id, block);
-        game.Host.Server.ModLoader.GetModSystem<ModSystemBlockReinforcement>().SetReinforcment(block,
-            new BlockReinforcement { Strength = 5, PlayerUID = game.Player.PlayerUID });
+        Assert.True(game.Host.Server.ModLoader.GetModSystem<ModSystemBlockReinforcement>().StrengthenBlock(block, game.Player, 5));
         var thief = Stranger(game, new BlockPos(7, 1, 6));
         float mul = 1;
         game.Host.Server.RaiseBreakBlock(thief, new BlockSelection { Position = block }, ref mul);

@@ -71,7 +71,9 @@ public class WindowTests
     {
         using var game = Game.Start();
         var s = game.Hire(Roles.Miller, new BlockPos(3, 1, 3));
+        game.Host.Give("game:quern-granite");
         Assert.True(game.Host.Place("game:quern-granite", new BlockPos(5, 1, 5), "north", out var fail), fail);
+        game.Host.Give("game:chest-east");
         Assert.True(game.Host.Place("game:chest-east", new BlockPos(6, 1, 5), "north", out _));
 
         foreach (var pos in new[] { new BlockPos(5, 1, 5), new BlockPos(6, 1, 5), new BlockPos(6, 1, 5) })
@@ -103,6 +105,7 @@ public class WindowTests
         Assert.Contains(game.Player.Messages, m => m.Contains("not a workstation for a Miller"));
         Assert.Null(s.StationPos);
 
+        game.Host.Give("game:quern-granite");
         Assert.True(game.Host.Place("game:quern-granite", new BlockPos(5, 1, 5), "north", out _));
         game.Host.Interact(s.EntityId);
         Assert.True(Window(game).Click("Set"));
