@@ -73,6 +73,15 @@ void Run(string line)
             Console.WriteLine(host.Break(Pos(a, 1)) ? $"broke {was} at {Pos(a, 1)}" : "the break was prevented");
             break;
         }
+        case "reinforce":
+        {
+            int group = a.Length > 4 ? (host.Server.GetPlayerGroupByName(a[4]) ?? throw new Exception("no group " + a[4])).Uid : 0;
+            Console.WriteLine(host.Server.GetModSystem<Vintagestory.GameContent.ModSystemBlockReinforcement>().StrengthenBlock(Pos(a, 1), player, 5, group) ? $"reinforced {Pos(a, 1)}" : "not reinforced");
+            break;
+        }
+        case "lock":
+            Console.WriteLine(host.Server.GetModSystem<Vintagestory.GameContent.ModSystemBlockReinforcement>().TryLock(Pos(a, 1), player, "game:padlock-iron") ? $"locked {Pos(a, 1)}" : "not locked");
+            break;
         case "spawn":
         {
             var e = host.Spawn(a[1], Pos(a, 2));

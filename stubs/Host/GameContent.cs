@@ -94,7 +94,12 @@ public class BEBehaviorDoor : BlockEntityBehavior
     public void ToggleDoorState(IPlayer byPlayer, bool opened)
     {
         Opened = opened;
-        if ((LeftDoor ?? RightDoor) is { } pair) pair.Opened = opened;
+        Blockentity.MarkDirty(true);
+        if ((LeftDoor ?? RightDoor) is { } pair)
+        {
+            pair.Opened = opened;
+            pair.Blockentity.MarkDirty(true);
+        }
         if (Api.Side == EnumAppSide.Server) Api.World.PlaySoundAt(opened ? doorBh.OpenSound : doorBh.CloseSound, Pos, 0, byPlayer);
     }
 
