@@ -262,6 +262,7 @@ public partial class BlockEntity
     {
         foreach (var b in Behaviors) b.ToTreeAttributes(tree);
     }
+
     public virtual void GetBlockInfo(IPlayer forPlayer, System.Text.StringBuilder dsc) { }
     public virtual void OnBlockBroken(IPlayer byPlayer = null) { }
     public virtual void OnBlockRemoved() { }

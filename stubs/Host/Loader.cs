@@ -190,18 +190,18 @@ public class GameHost
     }
 
     /// <summary>
-    /// The player takes the block from the hotbar into the hand and puts it down at pos, standing
-    /// two blocks back from it and looking toward facing; a placed block leaves the hand, as in
-    /// survival play.
+    /// The player takes the block into the hand (from the hotbar, unless held) and puts it down at
+    /// pos, standing two blocks back from it and looking toward facing; a placed block leaves the
+    /// hand, as in survival play.
     /// </summary>
     public bool Place(string blockCode, BlockPos pos, string facing, out string failureCode)
     {
         var world = Server.HostWorld;
         var block = world.GetBlock(new AssetLocation(blockCode)) ?? throw new ArgumentException("no block " + blockCode);
         var inv = (PlayerInventoryManager)Player.InventoryManager;
-        int held = Enumerable.Range(0, inv.Hotbar.Count).Where(i => inv.Hotbar[i].Itemstack?.Collectible == block).DefaultIfEmpty(-1).First();
-        if (held < 0) throw new InvalidOperationException("no " + blockCode + " in the hotbar");
-        inv.ActiveSlot = held;
+        if (inv.ActiveHotbarSlot.Itemstack?.Collectible != block)
+            inv.ActiveSlot = Enumerable.Range(0, inv.Hotbar.Count).FirstOrDefault(i => inv.Hotbar[i].Itemstack?.Collectible == block, -1) is int i and >= 0
+                ? i : throw new InvalidOperationException("no " + blockCode + " in the hotbar");
         var face = BlockFacing.FromCode(facing ?? "north");
         var from = pos.AddCopy(face.Opposite).AddCopy(face.Opposite);
         Player.Entity.Pos.SetPos(from.X + 0.5, from.Y, from.Z + 0.5);
