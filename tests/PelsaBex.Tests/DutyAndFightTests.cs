@@ -44,8 +44,11 @@ public class DutyAndFightTests
     /// <summary>Input chest (the grain put in by the player), quern and output chest placed and bound; the miller sent to work.</summary>
     static void Mill(Game game, EntitySubject s, int grain)
     {
+        game.Host.Give("game:chest-north");
         Assert.True(game.Host.Place("game:chest-north", InPos, "north", out _));
+        game.Host.Give("game:quern-granite");
         Assert.True(game.Host.Place("game:quern-granite", Quern, "north", out _));
+        game.Host.Give("game:chest-north");
         Assert.True(game.Host.Place("game:chest-north", OutPos, "north", out _));
         game.Host.Give("game:grain-spelt", grain);
         Assert.Equal(grain, game.Host.Put(InPos));
@@ -133,7 +136,9 @@ public class DutyAndFightTests
         Assert.Equal(2, flour.StackSize);
         Assert.Contains(game.World.Log, l => l.StartsWith("sound game:sounds/block/chestopen at 6, 1, 6"));
 
+        Work.InvAt(game.World, InPos)[0].Itemstack = new ItemStack(GameHost.Collectible(game.World, "game:grain-spelt"), 3);
         Assert.True(game.Host.Break(InPos));
+        Assert.Contains(game.World.Log, l => l.StartsWith("item game:grain-spelt x3 dropped"));
         game.Host.Tick(6000);
         Assert.Equal("st-noinput", Status(s));
     }
@@ -148,10 +153,13 @@ public class DutyAndFightTests
         {
             var s = game.Hire(role, new BlockPos(3, 1, z));
             var (input, at, output) = (new BlockPos(6, 1, z), new BlockPos(8, 1, z), new BlockPos(10, 1, z));
-            Assert.True(game.Host.Place("game:chest-north", input, "north", out _));
-            Assert.True(game.Host.Place(station, at, "north", out _));
-            Assert.True(game.Host.Place("game:chest-north", output, "north", out _));
-            Work.InvAt(game.World, input)[0].Itemstack = new ItemStack(GameHost.Collectible(game.World, "game:log-placed-oak-ud"), 1);
+            foreach (var (code, pos) in new[] { ("game:chest-north", input), (station, at), ("game:chest-north", output) })
+            {
+                game.Host.Give(code);
+                Assert.True(game.Host.Place(code, pos, "north", out _));
+            }
+            game.Host.Give("game:log-placed-oak-ud");
+            Assert.Equal(1, game.Host.Put(input));
             Order(s, "bind-station", at);
             Order(s, "bind-in", input);
             Order(s, "bind-out", output);
