@@ -125,7 +125,12 @@ public class DutyAndFightTests
         using var game = Game.Start();
         var s = game.Hire(Roles.Miller, new BlockPos(3, 1, 3));
         Mill(game, s, 2);
-        game.Host.Tick(40000);
+        game.Host.Tick(12000);
+        Assert.Equal("st-working", Status(s));
+        var tree = new TreeAttribute();
+        game.World.BlockAccessor.GetBlockEntity(Quern).ToTreeAttributes(tree);
+        Assert.NotEmpty((tree["clientIdsGrinding"] as IntArrayAttribute)?.value ?? new int[0]);
+        game.Host.Tick(28000);
 
         var flour = Output(game);
         Assert.Equal("game:flour-spelt", flour.Collectible.Code.ToString());
@@ -135,19 +140,6 @@ public class DutyAndFightTests
         Assert.True(game.Host.Break(InPos));
         game.Host.Tick(6000);
         Assert.Equal("st-noinput", Status(s));
-    }
-
-    [Fact]
-    public void TheQuernShowsGrindingWhileTheMillerWorks()
-    {
-        using var game = Game.Start();
-        var s = game.Hire(Roles.Miller, new BlockPos(3, 1, 3));
-        Mill(game, s, 4);
-        game.Host.Tick(12000);
-        Assert.Equal("st-working", Status(s));
-        var tree = new TreeAttribute();
-        game.World.BlockAccessor.GetBlockEntity(Quern).ToTreeAttributes(tree);
-        Assert.NotEmpty((tree["clientIdsGrinding"] as IntArrayAttribute)?.value ?? new int[0]);
     }
 
     [Fact]

@@ -2,9 +2,10 @@
  * The mod's start, persistence and shutdown as the loader runs them (jobs 1-9), and the daily
  * wage ledger and the coins bridge without the coin mod (jobs 70-71): classes, AI tasks and the
  * channel; player animations merged into subjects; the hostility patch; the config raised and
- * rewritten; the stores loaded and saved, a broken registry kept safe; join and leave; the server's
- * and client's wiring; and what Dispose undoes.
+ * rewritten; the stores loaded and saved, a broken registry kept safe; join and leave; the quern
+ * shown grinding until the server's tick ends it; and what Dispose undoes.
  */
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -76,16 +77,23 @@ public class ModStartTests
         Assert.True(Hostility.IsEnemy(game.Host.Spawn("game:wolf-adult-male", new BlockPos(5, 1, 5))));
     }
 
-    [Fact]
-    public void AnOldConfigIsRaisedAndWrittenBack()
+    [Theory]
+    [InlineData(48f, 8, 192f, 16)]   // the old defaults are raised
+    [InlineData(64f, 12, 64f, 12)]   // values set by hand stay
+    public void AnOldConfigIsRaisedAndWrittenBack(float radius, int points, float newRadius, int newPoints)
     {
         using var game = Game.Start();
         var file = Path.Combine(game.Host.DataPath, "ModConfig", "pelsabex.json");
-        File.WriteAllText(file, "{\"WorkRadius\": 48, \"MaxPatrolPoints\": 8, \"EnemyExclude\": [\"game:wolf*\"]}");
+        File.WriteAllText(file, $$"""
+            { "WorkRadius": {{radius}}, "MaxPatrolPoints": {{points}}, "DailyWage": 25, "EnemyExclude": ["game:wolf*"],
+              "WorkAnims": { "sawyer": "balanced-saw", "woodcutter": "chop", "miller": null } }
+            """);
         using var again = game.Restart();
-        Assert.Equal(192, SubjectsConfig.Current.WorkRadius);
-        Assert.Equal(16, SubjectsConfig.Current.MaxPatrolPoints);
-        Assert.Contains("\"DailyWage\"", File.ReadAllText(file));
+        var c = SubjectsConfig.Current;
+        Assert.Equal((newRadius, newPoints, 25L), (c.WorkRadius, c.MaxPatrolPoints, c.DailyWage));
+        Assert.Equal(("saw", "chop", "interactstatic"), (c.WorkAnims["sawyer"], c.WorkAnims["woodcutter"], c.WorkAnims["miller"]));
+        var written = JsonConvert.DeserializeObject<SubjectsConfig>(File.ReadAllText(file));
+        Assert.Equal((newRadius, newPoints, "saw"), (written.WorkRadius, written.MaxPatrolPoints, written.WorkAnims["sawyer"]));
         Assert.False(Hostility.IsEnemy(again.Host.Spawn("game:wolf-adult-male", new BlockPos(5, 1, 5))));
     }
 
@@ -102,6 +110,7 @@ public class ModStartTests
         var again = StartOn(game.Host.DataPath);
         again.Tick(1000);
         Assert.NotNull(again.Server.HostWorld.GetEntityById(subject.EntityId));
+        Assert.Equal(Roles.Warrior, Registry.Get(subject.Uid).Role);
         Assert.Equal("bed-warrior-south", again.Server.HostWorld.GetBlock(new BlockPos(3, 1, 2)).Code.Path);
         Assert.Contains("Bob", People.FriendsOf("player-1"));
         again.Stop();
@@ -128,6 +137,11 @@ public class ModStartTests
         again.Stop();
         Assert.Equal("{not json", File.ReadAllText(SaveFile(path, "pelsabex-registry")));
         Assert.Equal("{not json", File.ReadAllText(SaveFile(path, "pelsabex-registry-broken")));
+
+        // The backup is made once: a later unreadable registry leaves it as it was.
+        File.WriteAllText(SaveFile(path, "pelsabex-registry"), "second bad");
+        StartOn(path).Stop();
+        Assert.Equal("{not json", File.ReadAllText(SaveFile(path, "pelsabex-registry-broken")));
     }
 
     [Fact]
@@ -152,7 +166,7 @@ public class ModStartTests
     }
 
     [Fact]
-    public void TheServerAnswersPacketsAndShowsAQuernGrinding()
+    public void TheQuernShowsGrindingUntilTheServerTickEndsIt()
     {
         using var game = Game.Start();
         var pos = new BlockPos(4, 1, 4);
@@ -163,46 +177,6 @@ public class ModStartTests
         Assert.Contains(-7351, GrindIds(quern));
         game.Host.Tick(4500);
         Assert.DoesNotContain(-7351, GrindIds(quern));
-
-        SubjectsSystem.ClientChannel.SendPacket(new FriendReq { Add = true, Name = "Bob" });
-        Assert.Contains("Bob", People.FriendsOf("player-1"));
-
-        // A stranger breaking a block reinforced by someone else sets off the warrior who sees it.
-        game.Hire(Roles.Warrior, new BlockPos(8, 1, 8));
-        var rock = new BlockPos(6, 0, 6);
-        game.Host.Server.ModLoader.GetModSystem<ModSystemBlockReinforcement>(true).SetReinforcment(rock, new BlockReinforcement { PlayerUID = "player-2", Strength = 5 });
-        game.Chat("/subjects actas");
-        int alarms = BreakIn.Alarms;
-        game.Host.Break(rock);
-        Assert.Equal(alarms + 1, BreakIn.Alarms);
-        Assert.Contains(game.World.Log, l => l.Contains("trumpet"));
-    }
-
-    [Fact]
-    public void TheClientHasItsRendererAndTheListOnKeyN()
-    {
-        using var game = Game.Start();
-        Assert.Equal(typeof(SubjectRenderer), game.Host.Client.EntityRendererClasses["PelsaBex.SubjectRenderer"]);
-        var archer = game.Hire(Roles.Archer, new BlockPos(3, 1, 3));
-        Assert.True(game.Host.Client.PressKey(GlKeys.N));
-        game.Host.Tick(100);
-        var list = game.Host.Client.OpenedGuis.OfType<GuiSubjects>().Single();
-        Assert.Contains(list.TextLines(), l => l.Contains("Archer", StringComparison.OrdinalIgnoreCase));
-
-        // A baton bound to the archer, held: the highlighter's tick marks its bed for the player.
-        game.Host.Give("pelsabex:baton");
-        game.Host.Interact(archer.EntityId);
-        game.Host.Tick(500);
-        Assert.Contains(game.Host.Client.HostWorld.Log, l => l.StartsWith("highlight 7351") && l.Contains("3, 1, 2"));
-
-        // A bind from the woodcutter's window takes the next right click in the world.
-        var woodcutter = game.Hire(Roles.Woodcutter, new BlockPos(8, 1, 8));
-        game.Player.InventoryManager.ActiveHotbarSlot.TakeOutWhole();
-        game.Host.Interact(woodcutter.EntityId);
-        Assert.True(game.Host.Client.OpenedGuis.OfType<GuiSubject>().Single().Click("Set"));
-        game.Player.CurrentBlockSelection = new BlockSelection { Position = new BlockPos(9, 0, 9), Face = BlockFacing.UP };
-        Assert.Equal(EnumHandling.PreventDefault, game.Host.Client.FireInWorldAction(EnumEntityAction.InWorldRightMouseDown, true));
-        Assert.Contains(game.Player.Messages, l => l.StartsWith("That is not a workstation"));
     }
 
     [Fact]

@@ -192,6 +192,10 @@ public class OrderTests
         Assert.NotEqual(mode, sawyer.SawMode);
         Order(game, sawyer, "sawmode", 2);
         Assert.Equal("beams", sawyer.SawMode);
+
+        var woodcutter = game.Hire(Roles.Woodcutter, new BlockPos(6, 1, 3));
+        Order(game, woodcutter, "sawmode", 2);
+        Assert.Equal("planks", woodcutter.SawMode);
     }
 
     [Fact]

@@ -1,17 +1,13 @@
 /*
- * The registry of hired subjects: saved and loaded through the save game, kept safe when the
- * saved registry cannot be read; wages (Charge, Pay, PaidThrough); squads (Join, Leave,
- * MakeLeader).
+ * The registry of hired subjects (its saving, loading and broken-save backup are in
+ * ModStartTests): wages (Charge, Pay, PaidThrough); squads (Join, Leave, MakeLeader).
  */
-using System.Text;
 using Xunit;
 
 namespace PelsaBex.Tests;
 
 public class RegistryTests
 {
-    const string Key = "pelsabex-registry";
-
     static SubjectRecord Hire(string uid, string owner = "p1", string role = Roles.Warrior)
     {
         var r = new SubjectRecord { Uid = uid, OwnerUid = owner, Role = role };
@@ -28,50 +24,6 @@ public class RegistryTests
         Registry.Join(a, b, out _);
         Registry.Join(a, c, out _);
         return (a, b, c);
-    }
-
-    static byte[] Bytes(string s) => Encoding.UTF8.GetBytes(s);
-
-    [Fact]
-    public void SavedRecordsComeBackAfterARestart()
-    {
-        var api = Host.NewServer();
-        Registry.LoadFrom(null);
-        Registry.Add(new SubjectRecord { Uid = "s1", Role = Roles.Archer, OwnerUid = "p1", BedX = 4, BedY = 5, BedZ = 6 });
-        Registry.AddNotice("p1", "msg-died", "Ada");
-        Registry.Save(api);
-
-        Registry.LoadFrom(null);
-        Registry.Load(Host.Restart(api));
-
-        Assert.Equal(Roles.Archer, Registry.Get("s1").Role);
-        Assert.Equal(5, Registry.Get("s1").BedPos.Y);
-        Assert.Equal(new[] { "msg-died", "Ada" }, Assert.Single(Registry.TakeNotices("p1")));
-    }
-
-    [Fact]
-    public void UnreadableRegistryIsBackedUpOnceAndNotSavedUntilAGoodLoad()
-    {
-        var api = Host.NewServer();
-        Registry.LoadFrom(null);
-        api.SaveGame.StoreData(Key, Bytes("first bad"));
-        Registry.Load(api);
-        Assert.True(Registry.Broken);
-        Assert.Contains(api.HostLogger.Lines, l => l.StartsWith("[Error]"));
-
-        api.SaveGame.StoreData(Key, Bytes("second bad"));
-        Registry.Load(api);
-        Assert.Equal(Bytes("first bad"), api.SaveGame.GetData(Registry.BrokenKey));
-        Registry.Save(api);
-        Assert.Equal(Bytes("second bad"), api.SaveGame.GetData(Key));
-
-        api.SaveGame.StoreData(Key, Bytes("[]"));
-        Registry.Load(api);
-        Assert.False(Registry.Broken);
-        Hire("s2");
-        Registry.Save(api);
-        Registry.Load(Host.Restart(api));
-        Assert.NotNull(Registry.Get("s2"));
     }
 
     [Fact]

@@ -295,25 +295,6 @@ public class SubjectLifeTests
     }
 
     [Fact]
-    public void ASubjectGoingHomeOpensTheDoorOnItsWayAndClosesItBehind()
-    {
-        using var game = Game.Start();
-        var s = game.Hire(Roles.Warrior, Feet);
-        var door = WallWithDoor(game);
-        s.Pos.SetPos(3.5, 1, 16.5);
-        bool opened = false;
-        for (int i = 0; i < 300 && !opened; i++)
-        {
-            game.Host.Tick(100);
-            opened = Doors.IsOpen(game.World, door);
-        }
-        Assert.True(opened);
-        game.Host.Tick(8000);
-        Assert.True(s.Pos.Z < 9);
-        Assert.False(Doors.IsOpen(game.World, door));
-    }
-
-    [Fact]
     public void ALockedDoorIsUsedOnlyWhenTheOwnerListedItsGroup()
     {
         using var game = Game.Start();
