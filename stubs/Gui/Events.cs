@@ -1,7 +1,6 @@
 /*
  * Stand-in for the UI library's Gui.Widgets.Events: pointer events and the widgets that take
- * them. There is no pointer here; a host program can deliver events through the detector's
- * Enter/Exit/Down/Up/Move.
+ * them. There is no pointer here, so no event is ever delivered.
  */
 using Gui.Widgets.Framework;
 using Gui.Widgets.Input;
@@ -17,28 +16,14 @@ public class PointerEvent
     public PointerEvent(float x, float y) { X = x; Y = y; }
 }
 
-/// <summary>Passes pointer events over its child to the given callbacks.</summary>
+/// <summary>Would pass pointer events over its child to the given callbacks (enter, exit, down, up,
+/// move); with no pointer here they are not kept.</summary>
 public class GestureDetector : SingleChildWidget
 {
-    readonly Action<PointerEvent> onEnter, onExit, onDown, onUp, onMove;
-
     /// <summary>The unnamed arguments (2, 8, 9 and 10) are always null in the callers; they are ignored.</summary>
     public GestureDetector(Widget child, object arg2, Action<PointerEvent> onEnter, Action<PointerEvent> onExit,
         Action<PointerEvent> onDown, Action<PointerEvent> onUp, Action<PointerEvent> onMove,
-        object arg8, object arg9, object arg10) : base(child)
-    {
-        this.onEnter = onEnter;
-        this.onExit = onExit;
-        this.onDown = onDown;
-        this.onUp = onUp;
-        this.onMove = onMove;
-    }
-
-    public void Enter(PointerEvent e) => onEnter?.Invoke(e);
-    public void Exit(PointerEvent e) => onExit?.Invoke(e);
-    public void Down(PointerEvent e) => onDown?.Invoke(e);
-    public void Up(PointerEvent e) => onUp?.Invoke(e);
-    public void Move(PointerEvent e) => onMove?.Invoke(e);
+        object arg8, object arg9, object arg10) : base(child) { }
 }
 
 /// <summary>A region that shows a cursor while the pointer is over it. There is no pointer here, so

@@ -3,15 +3,12 @@
  */
 namespace Gui.Rendering;
 
-/// <summary>Space on each side of a widget, in GUI units.</summary>
+/// <summary>Space on each side of a widget, in GUI units; only the left side shows in the text view.</summary>
 public readonly struct EdgeInsets
 {
-    public readonly float Left, Top, Right, Bottom;
+    public readonly float Left;
 
-    EdgeInsets(float left, float top, float right, float bottom)
-    {
-        Left = left; Top = top; Right = right; Bottom = bottom;
-    }
+    EdgeInsets(float left) { Left = left; }
 
-    public static EdgeInsets Only(float left, float top, float right, float bottom) => new(left, top, right, bottom);
+    public static EdgeInsets Only(float left, float top, float right, float bottom) => new(left);
 }

@@ -55,25 +55,23 @@ public static class W
     public static Widget Well(Widget child, float pad, float? width = null, object arg4 = null) => new Well(child);
 
     /// <summary>An item slot of a watched inventory. The third argument is always null in the callers; it is ignored.</summary>
-    public static Widget Slot(ItemSlot slot, SlotController ctl, object arg3, float size) => new SlotBox(slot, ctl);
+    public static Widget Slot(ItemSlot slot, SlotController ctl, object arg3, float size) => new SlotBox(slot);
 }
 
-/// <summary>Text styles.</summary>
+/// <summary>Text styles. Nothing is drawn here, so a face, its size and colour, and centring are not kept.</summary>
 public static class T
 {
-    public static TextStyle Body(float size = 14f, Vector4? color = null) => Face("body", size, color);
-    public static TextStyle Caption(float size = 13f, Vector4? color = null) => Face("caption", size, color);
-    public static TextStyle Strong(float size = 15f, Vector4? color = null) => Face("strong", size, color);
-    public static TextStyle Label(float size, Vector4? color) => Face("label", size, color);
-    public static TextStyle Num(float size, Vector4? color) => Face("num", size, color);
-    public static TextStyle Title(float size, Vector4? color) => Face("title", size, color);
+    public static TextStyle Body(float size = 14f, Vector4? color = null) => new();
+    public static TextStyle Caption(float size = 13f, Vector4? color = null) => new();
+    public static TextStyle Strong(float size = 15f, Vector4? color = null) => new();
+    public static TextStyle Label(float size, Vector4? color) => new();
+    public static TextStyle Num(float size, Vector4? color) => new();
+    public static TextStyle Title(float size, Vector4? color) => new();
 
     /// <summary>The style kept to one line, cut where it does not fit.</summary>
     public static TextStyle OneLine(TextStyle s) => s with { OneLine = true };
 
-    public static TextStyle Centered(TextStyle s) => s with { Centered = true };
-
-    static TextStyle Face(string font, float size, Vector4? color) => new() { Font = font, Size = size, Color = color };
+    public static TextStyle Centered(TextStyle s) => s;
 }
 
 /// <summary>The palette.</summary>
@@ -103,8 +101,6 @@ public class Plate : Widget
     public bool Enabled { get; }
     /// <summary>Why the plate is disabled.</summary>
     public string Reason { get; }
-    /// <summary>The explanation shown on hover.</summary>
-    public string Hint { get; }
     /// <summary>Stamped: the selected or leading choice.</summary>
     public bool Accent { get; }
 
@@ -116,7 +112,6 @@ public class Plate : Widget
         this.onClick = onClick;
         Enabled = enabled;
         Reason = reason;
-        Hint = hint;
         Accent = accent;
     }
 
@@ -228,18 +223,15 @@ public class Plank : Widget
 public class SlotBox : Widget
 {
     public ItemSlot Slot { get; }
-    public SlotController Controller { get; }
 
-    public SlotBox(ItemSlot slot, SlotController controller) { Slot = slot; Controller = controller; }
+    public SlotBox(ItemSlot slot) { Slot = slot; }
 
     public override IReadOnlyList<string> Lines()
         => [Slot?.Itemstack is { } st ? "[" + st.Collectible.Code + " x" + st.StackSize + "]" : "[ ]"];
 }
 
-/// <summary>A child with the tooltip shown on hover.</summary>
+/// <summary>A child with the tooltip shown on hover; there is no pointer here, so the tooltip is not kept.</summary>
 public class Tip : SingleChildWidget
 {
-    public string Tooltip { get; }
-
-    public Tip(Widget child, string tooltip) : base(child) { Tooltip = tooltip; }
+    public Tip(Widget child, string tooltip) : base(child) { }
 }

@@ -1,4 +1,5 @@
 /*
+ * Part of the stand-in for the Vintage Story game (Vintagestory.API.*, and the stand-in world).
  * Members the AI tasks and path planning need on shared stand-in types: the world's clock, dice,
  * calendar, entity queries, ray trace, climate and entity spawning; vector arithmetic; weapon and
  * armour reading on collectibles; damage angles; players' modes and connection; server tick
@@ -42,7 +43,7 @@ namespace Vintagestory.API.Common
         ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues);
     }
 
-    public enum EnumGetClimateMode { WorldGenValues, NowValues, ForSuppliedDateValues, ForSuppliedDate_TemperatureOnly }
+    public enum EnumGetClimateMode { NowValues = 1 }
 
     public class ClimateCondition
     {
@@ -119,14 +120,6 @@ namespace Vintagestory.API.Common
     public partial class Item
     {
         public CompositeShape Shape;
-    }
-
-    public partial class ItemStack
-    {
-    }
-
-    public partial class ItemSlot
-    {
     }
 
     public partial class AssetLocation
@@ -310,10 +303,6 @@ namespace Vintagestory.StandIn
     public partial class HostLogger
     {
         public void Debug(string format, params object[] args) => Add("Debug", format, args);
-    }
-
-    public partial class ServerPlayer
-    {
     }
 
     public partial class ServerApi

@@ -1,4 +1,6 @@
 /*
+ * Part of the stand-in for the Vintage Story game (Vintagestory.API.*, GameContent, and the
+ * stand-in world).
  * Members the subject and recruiter entities, their inventory, the baton, the book and the
  * client windows need on the game's shared types: world look-ups (entities by id and around a
  * point, players, items, clock, calendar, spawn), entity notifications, controls, positions,
@@ -14,11 +16,6 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.API.Common
 {
-
-    public partial interface ICoreAPI
-    {
-    }
-
     public partial interface IWorldAccessor
     {
         void HighlightBlocks(IPlayer player, int slotId, List<BlockPos> blocks, List<int> colors, EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary, float scale = 1);
@@ -40,10 +37,6 @@ namespace Vintagestory.API.Common
         public bool ShiftKey, CtrlKey, Sneak, Jump;
     }
 
-    public partial class EntityPlayer
-    {
-    }
-
     public abstract partial class CollectibleObject
     {
         /// <summary>Set when the collectible is loaded into a game.</summary>
@@ -59,11 +52,6 @@ namespace Vintagestory.API.Common
         /// <summary>The idle animation its JSON names for a held item in that hand; null when none.</summary>
         public virtual string GetHeldTpIdleAnimation(ItemSlot activeHotbarSlot, Entity forEntity, EnumHand hand)
             => hand == EnumHand.Left ? HeldLeftTpIdleAnimation : HeldTpIdleAnimation;
-    }
-
-    public partial class ItemStack
-    {
-
     }
 
     public partial class ItemSlot
@@ -136,10 +124,6 @@ namespace Vintagestory.API.Common
 
 namespace Vintagestory.API.Common.Entities
 {
-    public partial class Entity
-    {
-    }
-
     public abstract partial class EntityBehavior
     {
         public virtual void Notify(string key, object data) { }
@@ -161,35 +145,6 @@ namespace Vintagestory.API.MathTools
         {
             var spawn = api.World.DefaultSpawnPosition;
             return new Vec3i(X - (int)(spawn?.X ?? 0), Y, Z - (int)(spawn?.Z ?? 0));
-        }
-    }
-
-    public partial class Vec3d
-    {
-    }
-}
-
-namespace Vintagestory.API.Datastructures
-{
-    public partial interface ITreeAttribute
-    {
-    }
-
-    public partial class TreeAttribute
-    {
-
-        /// <summary>Both trees hold the same keys and values, the ignored keys aside; nested trees compare deeply.</summary>
-        internal static bool SameValues(ITreeAttribute a, ITreeAttribute b, string[] ignore)
-        {
-            if (a is not TreeAttribute ta || b is not TreeAttribute tb) return a == b;
-            var keys = ta.values.Keys.Union(tb.values.Keys).Where(k => ignore == null || !ignore.Contains(k));
-            foreach (var k in keys)
-            {
-                object x = ta[k], y = tb[k];
-                if (x is ITreeAttribute tx && y is ITreeAttribute ty) { if (!SameValues(tx, ty, ignore)) return false; }
-                else if (!Equals(x, y)) return false;
-            }
-            return true;
         }
     }
 }
@@ -236,10 +191,6 @@ namespace Vintagestory.StandIn
     public partial class ServerPlayer
     {
         public BlockSelection CurrentBlockSelection { get; set; }
-    }
-
-    public partial class ServerApi
-    {
     }
 }
 

@@ -1,4 +1,5 @@
 /*
+ * Part of the stand-in for the Vintage Story game (Vintagestory.API.*, and the stand-in world).
  * Members the server side, blocks, block entities and station work need on the shared stand-in
  * types: the world's entity, item, sound, ray and chunk calls; block variants and placement;
  * stack, slot and tree helpers; and the server player's chat, language and privileges.
@@ -18,7 +19,7 @@ namespace Vintagestory.API.Common
     public enum EnumItemClass { Block, Item }
 
     [Flags]
-    public enum EnumBlockAccessFlags { None = 0, BuildOrBreak = 1, Use = 2, Traverse = 4 }
+    public enum EnumBlockAccessFlags { BuildOrBreak = 1, Use = 2 }
 
     public partial interface ICoreAPI
     {
@@ -299,10 +300,6 @@ namespace Vintagestory.API.MathTools
 
 namespace Vintagestory.API.Client
 {
-    public partial interface IInputAPI
-    {
-    }
-
     public partial interface ICoreClientAPI
     {
         new IClientNetworkAPI Network { get; }

@@ -33,7 +33,7 @@ namespace Vintagestory.StandIn
         public readonly Dictionary<string, Type> BlockClasses = new();
         public readonly Dictionary<string, Type> BlockEntityClasses = new();
         public readonly Dictionary<string, Type> ItemClasses = new();
-        public readonly Dictionary<string, Type> EntityClasses = new() { ["EntityProjectile"] = typeof(Vintagestory.GameContent.EntityProjectile) };
+        public readonly Dictionary<string, Type> EntityClasses = new();
         public readonly Dictionary<string, Type> EntityBehaviorClasses = new();
 
         public Entity CreateEntity(EntityProperties entityType)

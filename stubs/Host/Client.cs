@@ -45,7 +45,7 @@ public class KeyCombination
 
 public enum GlKeys { A = 83, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z }
 
-public enum HotkeyType { GUIOrOtherControls, MovementControls, CharacterControls, InventoryHotkeys, HelpAndOverlays }
+public enum HotkeyType { CharacterControls = 2 }
 
 /// <summary>One line of a held item's help: what a mouse button (with a hotkey) does.</summary>
 public class WorldInteraction
@@ -55,7 +55,7 @@ public class WorldInteraction
     public string HotKeyCode;
 }
 
-public enum EnumDialogType { Dialog, HUD }
+public enum EnumDialogType { Dialog }
 
 /// <summary>A composed window part of the game's own dialogs, with its bounds on screen.</summary>
 public class GuiComposer

@@ -16,14 +16,13 @@ namespace Vintagestory.API.Common
     {
         public EnumCommandStatus Status;
         public string StatusMessage;
-        public string ErrorCode;
         public object Data;
 
         public static TextCommandResult Success(string message = "", object data = null)
             => new() { Status = EnumCommandStatus.Success, StatusMessage = message, Data = data };
 
         public static TextCommandResult Error(string message, string errorCode = "")
-            => new() { Status = EnumCommandStatus.Error, StatusMessage = message, ErrorCode = errorCode };
+            => new() { Status = EnumCommandStatus.Error, StatusMessage = message };
     }
 
     /// <summary>Who runs the command.</summary>
@@ -41,7 +40,6 @@ namespace Vintagestory.API.Common
         public List<ICommandArgumentParser> Parsers = new();
 
         public object this[int index] => Parsers[index].GetValue();
-        public int ArgCount => Parsers.Count;
     }
 
     /// <summary>The words of a command line not yet read.</summary>
@@ -102,7 +100,6 @@ namespace Vintagestory.API.Common
 
     public class CommandArgumentParsers
     {
-        public ICommandArgumentParser Word(string argName) => new StringArgParser(argName, true, false);
         public ICommandArgumentParser OptionalWord(string argName) => new StringArgParser(argName, false, false);
         public ICommandArgumentParser All(string argName) => new StringArgParser(argName, true, true);
         public ICommandArgumentParser OptionalAll(string argName) => new StringArgParser(argName, false, true);

@@ -8,7 +8,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common;
 
-public enum EnumAppSide { Server = 1, Client = 2, Universal = 3 }
+public enum EnumAppSide { Server = 1, Client = 2 }
 
 /// <summary>Which layer of a cell a block read looks at.</summary>
 public static class BlockLayersAccess
@@ -285,8 +285,6 @@ public partial class AnimationMetaData
     public string Code;
     public string Animation;
     public float AnimationSpeed = 1;
-    public float Weight = 1;
-    public string[] ElementWeight;
     public AnimationTrigger TriggeredBy;
 
     public AnimationMetaData Clone() => (AnimationMetaData)MemberwiseClone();
@@ -294,6 +292,4 @@ public partial class AnimationMetaData
 
 public class AnimationTrigger
 {
-    public bool DefaultAnim;
-    public string[] OnControls;
 }

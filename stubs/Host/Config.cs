@@ -19,8 +19,6 @@ public static class Lang
 
     static string Full(string key, string domain = "game") => key.Contains(':') ? key : domain + ":" + key;
 
-    public static bool HasTranslation(string key) => entries.ContainsKey(Full(key));
-
     /// <summary>Only one language is loaded here, so every language code reads it.</summary>
     public static string GetL(string langcode, string key, params object[] args) => Get(key, args);
 

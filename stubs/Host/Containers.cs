@@ -58,7 +58,6 @@ public partial class BlockEntityQuern : BlockEntityOpenableContainer
     protected override int SlotCount => 2;
 
     public ItemSlot InputSlot => Inventory[0];
-    public ItemSlot OutputSlot => Inventory[1];
 
     /// <summary>Its own method, as the game's quern has, so a patch on it reaches querns only.</summary>
     public override void ToTreeAttributes(ITreeAttribute tree) => base.ToTreeAttributes(tree);

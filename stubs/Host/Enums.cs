@@ -4,24 +4,24 @@
  */
 namespace Vintagestory.API.Common
 {
-    public enum EnumMergePriority { AutoMerge, DirectMerge, ConfirmedMerge }
-    public enum EnumCharacterDressType { Unknown = -1, Foot, Hand, Shoulder, UpperBody, LowerBody, UpperBodyOver, Neck, Head, Face, Emblem, Waist, ArmorHead, ArmorBody, ArmorLegs }
+    public enum EnumMergePriority { AutoMerge }
+    public enum EnumCharacterDressType { Foot, Hand, Shoulder, UpperBody, LowerBody, UpperBodyOver, Neck, Head, Face, Emblem, Waist, ArmorHead, ArmorBody, ArmorLegs }
     public interface IPlayerRole { }
     public class PlayerSpawnPos { }
     public class Entitlement { }
-    public enum EnumGameMode { Guest, Survival, Creative, Spectator }
-    public enum EnumClientState { Offline, Connecting, Connected, Queued, Playing }
-    public enum EnumChatType { CommandSuccess, CommandError, OwnMessage, OthersMessage, Notification, JoinLeave, AllGroups }
+    public enum EnumGameMode { Survival = 1, Creative, Spectator }
+    public enum EnumClientState { Offline, Playing = 4 }
+    public enum EnumChatType { CommandSuccess, CommandError, Notification = 4 }
     public delegate void OnEntityAction(EnumEntityAction action, bool on, ref EnumHandling handled);
-    public enum EnumEntityAction { None = -1, Forward, Backward, Left, Right, Jump, Sneak, Sprint, Glide, FloorSit, LeftMouseDown, RightMouseDown, Up, Down, CtrlKey, ShiftKey, InWorldLeftMouseDown, InWorldRightMouseDown }
+    public enum EnumEntityAction { InWorldRightMouseDown = 16 }
     public class FuzzyEntityPos { }
-    public enum EnumHandling { PassThrough, Handled, PreventDefault, PreventSubsequent }
-    public enum EnumHandHandling { NotHandled, Handled, PreventDefault, PreventDefaultAnimation, PreventDefaultAction }
-    public enum EnumInteractMode { Attack, Interact }
-    public enum EnumMouseButton { None = -1, Left, Middle, Right, Button4, Button5 }
-    public enum EnumDespawnReason { Death, Combusted, OutOfRange, PickedUp, Unload, Disconnect, Expire, Removed }
+    public enum EnumHandling { PassThrough, PreventDefault = 2 }
+    public enum EnumHandHandling { NotHandled, PreventDefault = 2, PreventDefaultAction = 4 }
+    public enum EnumInteractMode { Interact = 1 }
+    public enum EnumMouseButton { Left, Right = 2 }
+    public enum EnumDespawnReason { Death, OutOfRange = 2, Unload = 4, Disconnect, Removed = 7 }
     public enum EnumEntityState { Active, Inactive, Despawned }
-    public enum EnumTool { Knife, Pickaxe, Axe, Sword, Shovel, Hammer, Spear, Bow, Shears, Sickle, Hoe, Saw, Chisel, Scythe, Sling, Wrench, Probe, Meter, Drill, Mace, Polearm, Halberd, Javelin, Crossbow, Firearm }
+    public enum EnumTool { Axe = 2, Sword, Spear = 6, Bow, Saw = 11 }
 }
 namespace Vintagestory.API.Server
 {

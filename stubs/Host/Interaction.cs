@@ -32,12 +32,11 @@ public partial class DamageSource
     public Entity GetCauseEntity() => CauseEntity ?? SourceEntity;
 }
 
-public enum EnumDamageSource { Block, Player, Fall, Drown, Revive, Void, Explosion, Machine, Unknown, Internal, Entity, Weather, Suicide }
+public enum EnumDamageSource { Player = 1, Explosion = 6, Internal = 9, Entity = 10, Suicide = 12 }
 
-public enum EnumDamageType { Gravity, Fire, BluntAttack, SlashingAttack, PiercingAttack, Suffocation, Heal, Poison, Hunger, Crushing, Frost, Electricity, Heat, Injury }
+public enum EnumDamageType { BluntAttack = 2, SlashingAttack = 3, PiercingAttack = 4, Heal = 6 }
 
 public class EntityDespawnData
 {
     public EnumDespawnReason Reason;
-    public DamageSource DamageSourceForDeath;
 }

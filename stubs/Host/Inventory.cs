@@ -60,20 +60,18 @@ public class ItemStackMoveOperation
 {
     public IWorldAccessor World;
     public EnumMouseButton MouseButton;
-    public EnumModifierKey Modifiers;
-    public EnumMergePriority CurrentPriority;
     public int RequestedQuantity;
     public int MovedQuantity;
     public IPlayer ActingPlayer;
 
     public ItemStackMoveOperation(IWorldAccessor world, EnumMouseButton mouseButton, EnumModifierKey modifiers, EnumMergePriority currentPriority, int requestedQuantity = 0)
     {
-        World = world; MouseButton = mouseButton; Modifiers = modifiers; CurrentPriority = currentPriority; RequestedQuantity = requestedQuantity;
+        World = world; MouseButton = mouseButton; RequestedQuantity = requestedQuantity;
     }
 }
 
 [Flags]
-public enum EnumModifierKey { CTRL = 1, ALT = 2, SHIFT = 4 }
+public enum EnumModifierKey { }
 
 public partial interface IInventory : IEnumerable<ItemSlot>
 {

@@ -14,8 +14,6 @@ public partial class BlockPos : IEquatable<BlockPos>
     public BlockPos(int x, int y, int z) { X = x; Y = y; Z = z; }
     public BlockPos(int x, int y, int z, int dim) { X = x; Y = y; Z = z; dimension = dim; }
 
-    public int dim => dimension;
-
     public BlockPos Copy() => new(X, Y, Z, dimension);
     public BlockPos AddCopy(int dx, int dy, int dz) => new(X + dx, Y + dy, Z + dz, dimension);
     public BlockPos UpCopy(int n = 1) => AddCopy(0, n, 0);
@@ -110,15 +108,10 @@ public static class GameMath
     public const float PI = (float)Math.PI;
     public const float TWOPI = (float)(Math.PI * 2);
     public const float DEG2RAD = (float)Math.PI / 180;
-    public const float RAD2DEG = 180 / (float)Math.PI;
-    public const float DEG = DEG2RAD;
 
     /// <summary>The remainder that is never negative.</summary>
     public static int Mod(int k, int n) => ((k % n) + n) % n;
     public static float Mod(float k, float n) => ((k % n) + n) % n;
-    public static double Mod(double k, double n) => ((k % n) + n) % n;
-    public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
-    public static double Clamp(double v, double min, double max) => v < min ? min : v > max ? max : v;
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
 
     /// <summary>The signed shortest turn from one angle to another, in radians.</summary>

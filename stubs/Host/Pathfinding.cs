@@ -11,7 +11,7 @@ using Vintagestory.GameContent;
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumAICreatureType { Default, LandCreature, Humanoid, HeightOnly, Climber, Swimmer }
+    public enum EnumAICreatureType { Default, Humanoid = 2 }
 }
 
 namespace Vintagestory.GameContent

@@ -103,9 +103,9 @@ namespace Vintagestory.API.Client
     using Vintagestory.API.Common.Entities;
     using Vintagestory.API.MathTools;
 
-    public enum EnumHighlightBlocksMode { Absolute, CenteredToSelectedBlock, AttachedToSelectedBlock, CenteredToBlockSelectionIndex, AttachedToBlockSelectionIndex }
+    public enum EnumHighlightBlocksMode { Absolute }
 
-    public enum EnumHighlightShape { Arbitrary, Cube, Cylinder, Ball, Cubes }
+    public enum EnumHighlightShape { Arbitrary }
 
     public partial interface IShaderProgram
     {

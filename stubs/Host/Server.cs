@@ -53,7 +53,6 @@ public class PlayerGroup
 {
     public int Uid;
     public string Name;
-    public string OwnerUID;
 }
 
 public class PlayerGroupMembership
