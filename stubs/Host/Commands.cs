@@ -16,14 +16,13 @@ namespace Vintagestory.API.Common
     {
         public EnumCommandStatus Status;
         public string StatusMessage;
-        public string ErrorCode;
         public object Data;
 
         public static TextCommandResult Success(string message = "", object data = null)
             => new() { Status = EnumCommandStatus.Success, StatusMessage = message, Data = data };
 
         public static TextCommandResult Error(string message, string errorCode = "")
-            => new() { Status = EnumCommandStatus.Error, StatusMessage = message, ErrorCode = errorCode };
+            => new() { Status = EnumCommandStatus.Error, StatusMessage = message };
     }
 
     /// <summary>Who runs the command.</summary>
@@ -41,7 +40,6 @@ namespace Vintagestory.API.Common
         public List<ICommandArgumentParser> Parsers = new();
 
         public object this[int index] => Parsers[index].GetValue();
-        public int ArgCount => Parsers.Count;
     }
 
     /// <summary>The words of a command line not yet read.</summary>

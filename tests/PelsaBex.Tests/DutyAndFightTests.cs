@@ -129,7 +129,12 @@ public class DutyAndFightTests
         using var game = Game.Start();
         var s = game.Hire(Roles.Miller, new BlockPos(3, 1, 3));
         Mill(game, s, 2);
-        game.Host.Tick(40000);
+        game.Host.Tick(12000);
+        Assert.Equal("st-working", Status(s));
+        var tree = new TreeAttribute();
+        game.World.BlockAccessor.GetBlockEntity(Quern).ToTreeAttributes(tree);
+        Assert.NotEmpty((tree["clientIdsGrinding"] as IntArrayAttribute)?.value ?? new int[0]);
+        game.Host.Tick(28000);
 
         var flour = Output(game);
         Assert.Equal("game:flour-spelt", flour.Collectible.Code.ToString());
@@ -170,20 +175,6 @@ public class DutyAndFightTests
         }
     }
 
-    [Fact]
-    public void TheQuernShowsGrindingWhileTheMillerWorks()
-    {
-        using var game = Game.Start();
-        var s = game.Hire(Roles.Miller, new BlockPos(3, 1, 3));
-        Mill(game, s, 4);
-        game.Host.Tick(12000);
-        Assert.Equal("st-working", Status(s));
-        var tree = new TreeAttribute();
-        game.World.BlockAccessor.GetBlockEntity(Quern).ToTreeAttributes(tree);
-        Assert.NotEmpty((tree["clientIdsGrinding"] as IntArrayAttribute)?.value ?? new int[0]);
-    }
-
-    [Fact]
     public void MissedCyclesAreCaughtUpOnlyForPaidTime()
     {
         using var game = Game.Start();
