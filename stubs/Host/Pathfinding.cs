@@ -88,15 +88,25 @@ namespace Vintagestory.Essentials
             task.Finished = true;
         }
 
-        /// <summary>A cell stops a body when its block has collision boxes; doors let a humanoid through.</summary>
+        /// <summary>
+        /// A cell stops a body when its block has collision boxes, or the block below reaches into
+        /// it (a fence, 1.5 high); doors let a humanoid through.
+        /// </summary>
         static bool Free(IBlockAccessor ba, BlockPos p, bool humanoid)
         {
             var b = ba.GetBlock(p);
+            if (Top(ba, p.DownCopy()) > 1) return false;
             if (b.GetCollisionBoxes(ba, p) is not { Length: > 0 }) return true;
             return humanoid && (b is BlockBaseDoor || ba.GetBlockEntity(p)?.GetBehavior<BEBehaviorDoor>() != null);
         }
 
         static bool Solid(IBlockAccessor ba, BlockPos p) => ba.GetBlock(p).GetCollisionBoxes(ba, p) is { Length: > 0 };
+
+        /// <summary>The top of the cell's collision boxes above its floor, 0 for none.</summary>
+        static double Top(IBlockAccessor ba, BlockPos p) => ba.GetBlock(p).GetCollisionBoxes(ba, p) is { Length: > 0 } bs ? bs.Max(b => b.Y2) : 0;
+
+        /// <summary>Where a body standing in the cell has its feet: on the boxes below, or at the cell's floor in liquid.</summary>
+        static double Feet(IBlockAccessor ba, BlockPos p) => Solid(ba, p.DownCopy()) ? p.Y - 1 + Top(ba, p.DownCopy()) : p.Y;
 
         /// <summary>Solid floor below and room for the body's height.</summary>
         static bool Standable(IBlockAccessor ba, BlockPos p, int height, bool humanoid)
@@ -108,7 +118,7 @@ namespace Vintagestory.Essentials
 
         static int Dist(BlockPos a, BlockPos b) => Math.Abs(a.X - b.X) + Math.Abs(a.Y - b.Y) + Math.Abs(a.Z - b.Z);
 
-        /// <summary>A* over standable cells: 4 directions, up one step, down as far as maxFallHeight.</summary>
+        /// <summary>A* over standable cells: 4 directions, up no more than the step height, down as far as maxFallHeight.</summary>
         public static List<Vec3d> FindPath(IBlockAccessor ba, PathfinderTask t)
         {
             int height = Math.Max(1, (int)Math.Ceiling(t.collisionBox.Y2 - t.collisionBox.Y1 - 0.01));
@@ -131,7 +141,11 @@ namespace Vintagestory.Essentials
                         var n = cur.AddCopy(dx, dy, dz);
                         if (t.maxRange >= 0 && Math.Abs(n.X - start.X) + Math.Abs(n.Z - start.Z) > t.maxRange) break;
                         // Rising needs head room above the current cell; a drop ends at the first cell that is not free.
-                        if (dy > 0) { if (!Free(ba, cur.UpCopy(height), humanoid) || !Standable(ba, n, height, humanoid)) continue; }
+                        if (dy > 0)
+                        {
+                            if (!Free(ba, cur.UpCopy(height), humanoid) || !Standable(ba, n, height, humanoid)
+                                || Feet(ba, n) - Feet(ba, cur) > t.stepHeight) continue;
+                        }
                         else if (!Free(ba, n, humanoid)) break;
                         else if (!Standable(ba, n, height, humanoid)) continue;
                         int c = cost[cur] + 1 + Math.Abs(dy);
@@ -174,8 +188,8 @@ namespace Vintagestory.Essentials
 
     /// <summary>
     /// Moves the entity's position toward each waypoint in turn at its speed (blocks per 1/60 s).
-    /// A step into a wall is refused, a one-block ledge is climbed; two seconds without progress
-    /// count as stuck.
+    /// A step into a wall is refused, a rise up to the step height is climbed; two seconds without
+    /// progress count as stuck.
     /// </summary>
     public class WaypointsTraverser : PathTraverserBase
     {
@@ -219,47 +233,70 @@ namespace Vintagestory.Essentials
         {
             if (!Active) return;
             var pos = entity.Pos;
+            // As the game's traverser: the waypoint to reach, or one of the two after it, counts as
+            // reached within targetDistance across, forgiving up to 1 block above it or 0.5 below.
+            for (int k = 0; k < 3 && index + k < waypoints.Count; k++)
+            {
+                if (Near(waypoints[index + k]) >= Math.Max(targetDistance, 0.05) * Math.Max(targetDistance, 0.05)) continue;
+                index += k + 1;
+                if (index >= waypoints.Count) { var g = onGoal; Stop(); g?.Invoke(); return; }
+                CurrentTarget.Set(waypoints[index].X, waypoints[index].Y, waypoints[index].Z);
+                bestDist = double.MaxValue; stuckSec = 0;
+                break;
+            }
             double dx = CurrentTarget.X - pos.X, dy = CurrentTarget.Y - pos.Y, dz = CurrentTarget.Z - pos.Z;
             double dist = Math.Sqrt(dx * dx + dy * dy + dz * dz);
             double step = movingSpeed * dt * 60 * GlobalConstants.OverallSpeedMultiplier;
-            bool last = index >= waypoints.Count - 1;
-            if (last ? dist <= Math.Max(targetDistance, 0.05) : dist <= Math.Max(step, 0.15))
-            {
-                if (last) { var g = onGoal; Stop(); g?.Invoke(); return; }
-                index++;
-                CurrentTarget.Set(waypoints[index].X, waypoints[index].Y, waypoints[index].Z);
-                bestDist = double.MaxValue; stuckSec = 0;
-                return;
-            }
             double f = Math.Min(1, step / dist);
-            Move(pos.X + dx * f, pos.Y + dy * f, pos.Z + dz * f);
+            // A wall met at a slant is slid along, one axis kept, as the game's physics does.
+            entity.CollidedHorizontally = !Move(pos.X + dx * f, pos.Y + dy * f, pos.Z + dz * f)
+                && !Move(pos.X + dx * f, pos.Y + dy * f, pos.Z) && !Move(pos.X, pos.Y + dy * f, pos.Z + dz * f);
             pos.Yaw = (float)Math.Atan2(dx, dz);
             entity.Controls.WalkVector.Set(dx * f, 0, dz * f);
 
-            if (dist < bestDist - 0.01) { bestDist = dist; stuckSec = 0; }
+            double near = Near(CurrentTarget);
+            if (near < bestDist - 0.01) { bestDist = near; stuckSec = 0; }
             else if ((stuckSec += dt) > 2)
             {
                 var s = onStuck; Stop(); s?.Invoke();
             }
         }
 
-        /// <summary>Takes the new position unless the body's centre would stand in a block's box; a ledge of one block is stepped onto.</summary>
-        void Move(double x, double y, double z)
+        /// <summary>The game's squared distance to a waypoint: across, plus what of the height lies beyond 1 above it or 0.5 below.</summary>
+        double Near(Vec3d t)
+        {
+            var pos = entity.Pos;
+            double dy2 = (t.Y - pos.Y) * (t.Y - pos.Y);
+            return (t.X - pos.X) * (t.X - pos.X) + (t.Z - pos.Z) * (t.Z - pos.Z) + Math.Max(0, dy2 - (pos.Y > t.Y ? 1 : 0.5));
+        }
+
+        /// <summary>
+        /// Takes the new position unless the body would stand in a block's box there; a rise up to
+        /// the entity's step height is stepped onto (a fence, 1.5 high, is not). An open door lets
+        /// the body through.
+        /// </summary>
+        bool Move(double x, double y, double z)
         {
             var ba = entity.World.BlockAccessor;
-            var feet = new BlockPos((int)Math.Floor(x), (int)Math.Floor(y + 0.01), (int)Math.Floor(z), entity.Pos.Dimension);
-            bool Blocked(BlockPos p) => ba.GetBlock(p).GetCollisionBoxes(ba, p) is { Length: > 0 } boxes
-                && boxes.Any(b => x - p.X >= b.X1 && x - p.X <= b.X2 && z - p.Z >= b.Z1 && z - p.Z <= b.Z2)
-                && ba.GetBlockEntity(p)?.GetBehavior<BEBehaviorDoor>() is not { Opened: true }
-                && !(ba.GetBlock(p) is BlockBaseDoor door && door.IsOpened());
-            entity.CollidedHorizontally = false;
-            if (Blocked(feet.UpCopy()) || (Blocked(feet) && Blocked(feet.UpCopy(2))))
+            double height = entity.CollisionBox.Y2 - entity.CollisionBox.Y1;
+            float stepHeight = entity.GetBehavior<EntityBehaviorControlledPhysics>()?.StepHeight ?? 0.6f;
+            var boxes = new List<(double lo, double hi)>();
+            for (int cy = (int)Math.Floor(y) - 1; cy <= (int)Math.Floor(y + height + stepHeight); cy++)
             {
-                entity.CollidedHorizontally = true;
-                return;
+                var p = new BlockPos((int)Math.Floor(x), cy, (int)Math.Floor(z), entity.Pos.Dimension);
+                if (ba.GetBlockEntity(p)?.GetBehavior<BEBehaviorDoor>() is { Opened: true } || ba.GetBlock(p) is BlockBaseDoor door && door.IsOpened()) continue;
+                foreach (var b in ba.GetBlock(p).GetCollisionBoxes(ba, p) ?? Array.Empty<Cuboidf>())
+                    if (x - p.X >= b.X1 && x - p.X <= b.X2 && z - p.Z >= b.Z1 && z - p.Z <= b.Z2) boxes.Add((p.Y + b.Y1, p.Y + b.Y2));
             }
-            if (Blocked(feet)) y = feet.Y + 1;
+            bool Hits(double at) => boxes.Any(b => b.lo < at + height && b.hi > at + 0.01);
+            if (Hits(y))
+            {
+                double top = boxes.Where(b => b.lo < y + height && b.hi > y + 0.01).Max(b => b.hi);
+                if (top - entity.Pos.Y > stepHeight || Hits(top)) return false;
+                y = top;
+            }
             entity.Pos.SetPos(x, y, z);
+            return true;
         }
     }
 }

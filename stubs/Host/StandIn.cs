@@ -147,14 +147,11 @@ public partial class World : IServerWorldAccessor, IBlockAccessor
 
     public void SetBlockEntity(BlockEntity be) => blockEntities[be.Pos.Copy()] = be;
 
-    /// <summary>The highest non-air solid block of the column (the ground's top is 0), 0 where it holds none.</summary>
-    public int GetTerrainMapheightAt(BlockPos pos)
-    {
-        int top = 0;
-        foreach (var (p, id) in solid)
-            if (id != 0 && p.X == pos.X && p.Z == pos.Z && p.dimension == pos.dimension && p.Y > top) top = p.Y;
-        return top;
-    }
+    /// <summary>
+    /// The topmost solid block of the column as world generation left it, which placing or removing
+    /// blocks does not change (as the game's map): the flat ground's top, y 0.
+    /// </summary>
+    public int GetTerrainMapheightAt(BlockPos pos) => 0;
 
     public void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffsetFromCenter, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1)
         => Log.Add($"sound {location} at {pos}");

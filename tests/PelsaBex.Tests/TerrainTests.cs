@@ -1,7 +1,7 @@
 /*
  * Ground and RouteLogic on a small rock floor built in the stand-in world: where a body stands
- * and settles, straight walks, the step hop, a column's surface; a leader's trail, follower
- * slots, spreading, retreat, route safety and finishing raw waypoints.
+ * and settles, straight walks, the step hop; a leader's trail, follower slots, spreading,
+ * retreat, route safety and finishing raw waypoints.
  */
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
@@ -99,14 +99,6 @@ public class TerrainTests
         Assert.True(Ground.StepAssist(e, 1000, ref last));
         Assert.Equal((Ground.StepJump, 1000L), (e.Pos.Motion.Y, last));
         Assert.False(Ground.StepAssist(e, 1400, ref last));
-    }
-
-    [Fact]
-    public void SurfaceStandsOnTheColumnTop()
-    {
-        Put(rock, 1, 5, 1);
-        Assert.Equal(P(1, 6, 1), Ground.Surface(api.World.BlockAccessor, 1, 1, 0));
-        Assert.Null(Ground.Surface(api.World.BlockAccessor, 20, 20, 0));
     }
 
     [Fact]
