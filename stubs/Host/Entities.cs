@@ -163,15 +163,11 @@ public partial class Entity
         foreach (var b in SidedBehaviors.ToList()) b.OnEntityDespawn(despawn);
     }
 
-    /// <summary>The server turned the entity active or inactive; each behaviour hears of it until one prevents the rest.</summary>
+    /// <summary>The server turned the entity active or inactive; each behaviour hears of it.</summary>
     public virtual void OnStateChanged(EnumEntityState beforeState)
     {
         var handling = EnumHandling.PassThrough;
-        foreach (var b in SidedBehaviors.ToList())
-        {
-            b.OnStateChanged(beforeState, ref handling);
-            if (handling == EnumHandling.PreventSubsequent) break;
-        }
+        foreach (var b in SidedBehaviors.ToList()) b.OnStateChanged(beforeState, ref handling);
     }
     /// <summary>Ticks each behaviour.</summary>
     public virtual void OnGameTick(float dt)

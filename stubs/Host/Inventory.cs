@@ -81,20 +81,19 @@ public class ItemStackMoveOperation
 {
     public IWorldAccessor World;
     public EnumMouseButton MouseButton;
-    public EnumModifierKey Modifiers;
-    public EnumMergePriority CurrentPriority;
     public int RequestedQuantity;
     public int MovedQuantity;
+    public EnumModifierKey Modifiers;
     public IPlayer ActingPlayer;
 
     public ItemStackMoveOperation(IWorldAccessor world, EnumMouseButton mouseButton, EnumModifierKey modifiers, EnumMergePriority currentPriority, int requestedQuantity = 0)
     {
-        World = world; MouseButton = mouseButton; Modifiers = modifiers; CurrentPriority = currentPriority; RequestedQuantity = requestedQuantity;
+        World = world; MouseButton = mouseButton; Modifiers = modifiers; RequestedQuantity = requestedQuantity;
     }
 }
 
 [Flags]
-public enum EnumModifierKey { CTRL = 1, ALT = 2, SHIFT = 4 }
+public enum EnumModifierKey { SHIFT = 4 }
 
 public partial interface IInventory : IEnumerable<ItemSlot>
 {
@@ -202,6 +201,17 @@ public abstract partial class InventoryBase : IInventory
         var b = mgr.GetInventory(invIds[1])?[slotIds[1]];
         return a != null && b != null && a.Inventory.CanPlayerModify(owningPlayer, owningPlayer.Entity?.Pos)
             && b.Inventory.CanPlayerModify(owningPlayer, owningPlayer.Entity?.Pos) && a.TryFlipWith(b);
+    }
+
+    /// <summary>Every stack spawned as an item entity at the position; the slots are left empty.</summary>
+    public virtual void DropAll(Vintagestory.API.MathTools.Vec3d pos, int maxStackSize = 0)
+    {
+        foreach (var slot in this.Where(s => !s.Empty))
+        {
+            Api.World.SpawnItemEntity(slot.Itemstack, pos);
+            slot.Itemstack = null;
+            slot.MarkDirty();
+        }
     }
 
     public IEnumerator<ItemSlot> GetEnumerator()

@@ -25,15 +25,12 @@ public sealed class Game : IDisposable
     /// <summary>A new world in a fresh data folder.</summary>
     public static Game Start() => new(Path.Combine(Path.GetTempPath(), "pelsabex-tests", Guid.NewGuid().ToString("N")));
 
-    /// <summary>Saved, stopped and started again on the same data folder; the player comes back where it stood.</summary>
+    /// <summary>Saved, stopped and started again on the same data folder.</summary>
     public Game Restart()
     {
-        var at = Player?.Entity.Pos.Copy();
         Host.Save();
         Host.Stop();
-        var again = new Game(Host.DataPath);
-        if (at != null) again.Player.Entity.Pos.SetPos(at);
-        return again;
+        return new Game(Host.DataPath);
     }
 
     /// <summary>Runs a chat command as the player; the chat lines it brought.</summary>
@@ -47,6 +44,7 @@ public sealed class Game : IDisposable
     /// <summary>A subject of the role hired by placing its bed at pos, facing north.</summary>
     public EntitySubject Hire(string role, BlockPos pos)
     {
+        Host.Give("pelsabex:bed-" + role + "-north");
         Assert.True(Host.Place("pelsabex:bed-" + role + "-north", pos, "north", out var fail), fail);
         return World.LoadedEntities.Values.OfType<EntitySubject>().OrderBy(e => e.EntityId).Last();
     }
