@@ -1,9 +1,10 @@
 /*
- * Stand-in for the game's chunk columns: every column counts as loaded until it is unloaded, and
- * loading one again runs the caller's OnLoaded. A chunk lists the loaded entities standing in it;
- * an unloaded column keeps its entities as data and makes them anew when it loads.
- * Force-loaded columns (KeepLoaded) refuse to unload until released. Columns far from every
- * player unload, and load again when a player comes near (see Simulation.cs).
+ * Stand-in for the game's chunk columns: a column is loaded while it is kept loaded, asked for,
+ * near a player or holding what the unloader has yet to write down, and loading one runs the
+ * caller's OnLoaded. A chunk lists the loaded entities standing in it; an unloaded column keeps
+ * its entities as data and makes them anew when it loads. Force-loaded columns (KeepLoaded)
+ * refuse to unload until released. Columns far from every player unload, and load again when a
+ * player comes near (see Simulation.cs).
  */
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
@@ -131,7 +132,7 @@ namespace Vintagestory.StandIn
             if (!InPlayerView(cx, cz)) UnloadColumn(cx, cz);
         }
 
-        /// <summary>An unloaded column loads: its kept entities come back and its block entities start again.</summary>
+        /// <summary>A column is asked for: an unloaded one loads, its kept entities come back and its block entities start again.</summary>
         public void LoadColumn(int cx, int cz)
         {
             Requested[Index2D(cx, cz)] = ElapsedMilliseconds;

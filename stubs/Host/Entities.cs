@@ -169,6 +169,7 @@ public partial class Entity
         var handling = EnumHandling.PassThrough;
         foreach (var b in SidedBehaviors.ToList()) b.OnStateChanged(beforeState, ref handling);
     }
+
     /// <summary>Ticks each behaviour.</summary>
     public virtual void OnGameTick(float dt)
     {
