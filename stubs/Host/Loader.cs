@@ -262,6 +262,8 @@ public partial class GameHost
     /// <summary>The player breaks the block, unless a BreakBlock listener prevents it; false when prevented.</summary>
     public bool Break(BlockPos pos)
     {
+        // As in the game, air cannot be selected, so there is nothing to break.
+        if (Server.HostWorld.GetBlock(pos).Id == 0) throw new InvalidOperationException("no block there");
         float mult = 1;
         if (Server.RaiseBreakBlock(Player, new BlockSelection { Position = pos }, ref mult) == EnumHandling.PreventDefault) return false;
         Server.HostWorld.BreakBlock(pos, Player, mult);
