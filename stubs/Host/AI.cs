@@ -433,26 +433,32 @@ namespace Vintagestory.GameContent
         }
     }
 
-    /// <summary>Now and then walks to a random standable spot within a few blocks.</summary>
+    /// <summary>Now and then walks to a random standable spot no farther than maxDistanceToSpawn from where it spawned.</summary>
     public partial class AiTaskWander : AiTaskBase
     {
         readonly float moveSpeed, chance, range;
         bool done;
+        /// <summary>Where the entity stood when its AI first ran: its spawn.</summary>
+        BlockPos spawn;
 
         public AiTaskWander(EntityAgent entity, JsonObject taskConfig, JsonObject aiConfig) : base(entity, taskConfig, aiConfig)
         {
             moveSpeed = taskConfig["movespeed"].AsFloat(0.015f);
             chance = taskConfig["wanderChance"].AsFloat(0.02f);
-            range = taskConfig["maxDistance"].AsFloat(6);
+            range = taskConfig["maxDistanceToSpawn"].AsFloat(6);
         }
 
-        public override bool ShouldExecute() => world.Rand.NextDouble() < chance;
+        public override bool ShouldExecute()
+        {
+            spawn ??= entity.Pos.AsBlockPos;
+            return world.Rand.NextDouble() < chance;
+        }
 
         public override void StartExecute()
         {
             base.StartExecute();
             var ba = world.BlockAccessor;
-            var p = entity.Pos.AsBlockPos.AddCopy((int)((world.Rand.NextDouble() * 2 - 1) * range), 0, (int)((world.Rand.NextDouble() * 2 - 1) * range));
+            var p = spawn.AddCopy((int)((world.Rand.NextDouble() * 2 - 1) * range), 0, (int)((world.Rand.NextDouble() * 2 - 1) * range));
             bool Free(BlockPos q) => ba.GetBlock(q).GetCollisionBoxes(ba, q) is not { Length: > 0 };
             done = !Free(p) || !Free(p.UpCopy()) || Free(p.DownCopy());
             if (!done) pathTraverser.WalkTowards(new Vec3d(p.X + 0.5, p.Y, p.Z + 0.5), moveSpeed, 0.5f, () => done = true, () => done = true);
