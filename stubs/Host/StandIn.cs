@@ -144,7 +144,8 @@ public partial class World : IServerWorldAccessor, IBlockAccessor
         e.OnEntityDespawn(data);
     }
 
-    public BlockEntity GetBlockEntity(BlockPos pos) => blockEntities.TryGetValue(pos, out var be) && IsLoaded(Floor(pos.X), Floor(pos.Z)) ? be : null;
+    /// <summary>The block entity at pos, unless its column is unloaded (a column holding one is loaded otherwise).</summary>
+    public BlockEntity GetBlockEntity(BlockPos pos) => blockEntities.TryGetValue(pos, out var be) && !UnloadedColumns.Contains(Index2D(Floor(pos.X), Floor(pos.Z))) ? be : null;
 
     public void SetBlockEntity(BlockEntity be) => blockEntities[be.Pos.Copy()] = be;
 
