@@ -6,7 +6,9 @@
  * StartServerSide, raises the save game's load, joins players, each with a client side of its own
  * (Start, AssetsFinalize, StartClientSide over a network to the server), lets them leave, and
  * ticks the world.
- * The world's blocks and entities are kept in world.json in the data folder.
+ * The world's blocks and entities are kept in world.json in the data folder. Other mods are
+ * installed as in the game, each a folder holding its modinfo.json, its dll and its assets/ in
+ * the data folder's Mods folder; their ModSystems start alongside the mod's.
  */
 using System.Reflection;
 using Newtonsoft.Json.Linq;
@@ -28,18 +30,33 @@ public partial class GameHost
     public readonly ServerApi Server;
     public ClientApi Client;
     public ServerPlayer Player;
-    readonly Assembly mod;
-    readonly string[] assetRoots;
+    readonly List<Assembly> mods = new();
+    readonly List<string> assetRoots;
     readonly List<ModSystem> serverSystems = new(), clientSystems = new();
 
-    /// <summary>A server over the data folder, with the mod from its assembly and the asset folders (each holding domain folders).</summary>
+    /// <summary>
+    /// A server over the data folder, with the mod from its assembly and the asset folders (each
+    /// holding domain folders), and the mods installed in the data folder's Mods folder.
+    /// </summary>
     public GameHost(string dataPath, Assembly mod, params string[] assetRoots)
     {
         DataPath = dataPath;
-        this.mod = mod;
-        this.assetRoots = assetRoots;
+        mods.Add(mod);
+        this.assetRoots = assetRoots.ToList();
+        var installed = Path.Combine(dataPath, "Mods");
+        foreach (var folder in (Directory.Exists(installed) ? Directory.GetDirectories(installed) : []).Order())
+        {
+            if (!File.Exists(Path.Combine(folder, "modinfo.json"))) continue;
+            mods.AddRange(Directory.GetFiles(folder, "*.dll").Order().Select(LoadOnce));
+            this.assetRoots.Add(Path.Combine(folder, "assets"));
+        }
         Server = new ServerApi(dataPath);
     }
+
+    /// <summary>A mod's assembly, loaded once a process: one of that name already loaded is used again.</summary>
+    static Assembly LoadOnce(string path)
+        => AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == AssemblyName.GetAssemblyName(path).Name)
+            ?? Assembly.LoadFrom(path);
 
     /// <summary>The server side: systems started, assets loaded, the world and the save game read.</summary>
     public void Start()
@@ -60,7 +77,7 @@ public partial class GameHost
     {
         var world = (World)api.World;
         RegisterGameClasses(api);
-        foreach (var t in mod.GetTypes().Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract))
+        foreach (var t in mods.SelectMany(m => m.GetTypes()).Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract))
             systems.Add((ModSystem)Activator.CreateInstance(t));
         systems.RemoveAll(s => !s.ShouldLoad(api.Side));
         systems.Sort((a, b) => a.ExecuteOrder().CompareTo(b.ExecuteOrder()));

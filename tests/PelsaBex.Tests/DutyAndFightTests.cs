@@ -155,6 +155,26 @@ public class DutyAndFightTests
         return (tree["clientIdsGrinding"] as IntArrayAttribute)?.value ?? new int[0];
     }
 
+    /// <summary>A crafter hired at row z, bound to its station between an input chest holding one log and an output chest, given the tool, at work.</summary>
+    static EntitySubject SetToWork(Game game, string role, string station, string tool, int z)
+    {
+        var s = game.Hire(role, new BlockPos(3, 1, z));
+        var (input, at, output) = (new BlockPos(6, 1, z), new BlockPos(8, 1, z), new BlockPos(10, 1, z));
+        foreach (var (code, pos) in new[] { ("game:chest-north", input), (station, at), ("game:chest-north", output) })
+        {
+            game.Host.Give(code);
+            Assert.True(game.Host.Place(code, pos, "north", out _));
+        }
+        game.Host.Give("game:log-placed-oak-ud");
+        Assert.Equal(1, game.Host.Put(input));
+        Order(s, "bind-station", at);
+        Order(s, "bind-in", input);
+        Order(s, "bind-out", output);
+        Hand(game, s, tool);
+        Order(s, "work");
+        return s;
+    }
+
     [Fact]
     public void WoodcutterSplitsAndSawyerSawsLogsWithTheToolInHand()
     {
@@ -163,23 +183,21 @@ public class DutyAndFightTests
                  { (Roles.Woodcutter, "immersivewoodworking:choppingblock", "game:axe-felling-copper", "game:firewood", 6),
                    (Roles.Sawyer, "immersivewoodworking:sawhorse", "game:saw-copper", "game:plank-oak", 10) })
         {
-            var s = game.Hire(role, new BlockPos(3, 1, z));
-            var (input, at, output) = (new BlockPos(6, 1, z), new BlockPos(8, 1, z), new BlockPos(10, 1, z));
-            foreach (var (code, pos) in new[] { ("game:chest-north", input), (station, at), ("game:chest-north", output) })
-            {
-                game.Host.Give(code);
-                Assert.True(game.Host.Place(code, pos, "north", out _));
-            }
-            game.Host.Give("game:log-placed-oak-ud");
-            Assert.Equal(1, game.Host.Put(input));
-            Order(s, "bind-station", at);
-            Order(s, "bind-in", input);
-            Order(s, "bind-out", output);
-            Hand(game, s, tool);
-            Order(s, "work");
+            SetToWork(game, role, station, tool, z);
             game.Host.Tick(60000); // the sawyer's cycle is 40 s
-            Assert.Equal(product, Work.InvAt(game.World, output)[0].Itemstack?.Collectible.Code.ToString());
+            Assert.Equal(product, Work.InvAt(game.World, new BlockPos(10, 1, z))[0].Itemstack?.Collectible.Code.ToString());
         }
+    }
+
+    [Fact]
+    public void WithImmersiveWoodworkingInstalledALogWearsTheAxeByThatModsNumber()
+    {
+        using var game = Game.Start("immersivewoodworking");
+        var s = SetToWork(game, Roles.Woodcutter, "immersivewoodworking:choppingblock", "game:axe-felling-copper", 6);
+        game.Host.Tick(30000);
+        Assert.Equal("game:firewood", Work.InvAt(game.World, new BlockPos(10, 1, 6))[0].Itemstack?.Collectible.Code.ToString());
+        var axe = s.RightHandItemSlot.Itemstack;
+        Assert.Equal(axe.Collectible.Durability - 3, axe.Collectible.GetRemainingDurability(axe));
     }
 
     [Fact]
