@@ -45,6 +45,9 @@ public partial class EntityPlayer : EntityAgent
     public IPlayer Player => World?.PlayerByUid(PlayerUID);
 
     public override string GetName() => Player?.PlayerName ?? base.GetName();
+
+    /// <summary>A dead player's entity stays in the world: the player comes back in it (GameHost.Tick).</summary>
+    public override bool ShouldDespawn => false;
 }
 
 /// <summary>A stack lying in the world.</summary>

@@ -113,6 +113,8 @@ namespace Vintagestory.API.Common
         public EnumTool? Tool;
         /// <summary>Uses before it breaks; 0 for things that do not wear.</summary>
         public int Durability;
+        /// <summary>The kinds of slot it may be put into ("storageFlags" in its JSON; General when absent).</summary>
+        public EnumItemStorageFlags StorageFlags = EnumItemStorageFlags.General;
         public GrindingProperties GrindingProps;
         /// <summary>The code's variant groups, in order, e.g. role=warrior, side=north.</summary>
         public RelaxedReadOnlyDictionary<string, string> Variant = new();

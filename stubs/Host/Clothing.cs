@@ -10,10 +10,13 @@ using Vintagestory.API.Datastructures;
 
 namespace Vintagestory.API.Common
 {
-    /// <summary>The left-hand slot.</summary>
+    /// <summary>The left-hand slot: it only accepts collectibles designated for the off hand (storage flag Offhand).</summary>
     public partial class ItemSlotOffhand : ItemSlot
     {
         public ItemSlotOffhand(InventoryBase inventory) : base(inventory) { }
+
+        public override bool CanHold(ItemSlot sourceSlot)
+            => base.CanHold(sourceSlot) && sourceSlot?.Itemstack?.Collectible is { } c && (c.StorageFlags & EnumItemStorageFlags.Offhand) != 0;
     }
 }
 

@@ -5,18 +5,20 @@
 namespace Vintagestory.API.Common
 {
     public enum EnumMergePriority { AutoMerge }
+    /// <summary>The kinds of slot a collectible may be put into.</summary>
+    [Flags] public enum EnumItemStorageFlags { General = 1, Offhand = 256 }
     public enum EnumCharacterDressType { Unknown = -1, Head, Shoulder, UpperBody, LowerBody, Foot, Hand, Neck, Emblem, Face, Waist, Arm, UpperBodyOver, ArmorHead, ArmorBody, ArmorLegs }
     public interface IPlayerRole { }
     public class PlayerSpawnPos { }
     public class Entitlement { }
     public enum EnumGameMode { Survival = 1, Creative, Spectator }
-    public enum EnumClientState { Offline, Playing = 4 }
+    public enum EnumClientState { Offline, Playing = 3 }
     public enum EnumChatType { CommandSuccess, CommandError, Notification = 4 }
     public delegate void OnEntityAction(EnumEntityAction action, bool on, ref EnumHandling handled);
     public enum EnumEntityAction { InWorldRightMouseDown = 16 }
     public class FuzzyEntityPos { }
     public enum EnumHandling { PassThrough, PreventDefault = 2 }
-    public enum EnumHandHandling { NotHandled, PreventDefault = 2, PreventDefaultAction = 4 }
+    public enum EnumHandHandling { NotHandled, PreventDefaultAction = 3, PreventDefault = 4 }
     public enum EnumInteractMode { Attack, Interact }
     public enum EnumMouseButton { Left, Right = 2 }
     public enum EnumDespawnReason { Death, OutOfRange = 2, Unload = 4, Disconnect, Removed = 7 }

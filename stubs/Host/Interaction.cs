@@ -32,7 +32,7 @@ public partial class DamageSource
     public Entity GetCauseEntity() => CauseEntity ?? SourceEntity;
 }
 
-public enum EnumDamageSource { Player = 1, Explosion = 6, Internal = 9, Entity = 10, Suicide = 12 }
+public enum EnumDamageSource { Player = 1, Suicide = 6, Internal = 7, Entity = 8, Explosion = 9 }
 
 public enum EnumDamageType { BluntAttack = 2, SlashingAttack = 3, PiercingAttack = 4, Heal = 6 }
 

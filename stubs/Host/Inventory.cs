@@ -93,7 +93,7 @@ public class ItemStackMoveOperation
 }
 
 [Flags]
-public enum EnumModifierKey { SHIFT = 4 }
+public enum EnumModifierKey { SHIFT = 2 }
 
 public partial interface IInventory : IEnumerable<ItemSlot>
 {

@@ -202,7 +202,8 @@ public partial class GameHost
 
     /// <summary>
     /// Time passes: server timers, columns loaded and unloaded around the players, then every
-    /// active entity (behaviours, then physics), then the client's timers.
+    /// active entity (behaviours, then physics), then the client's timers. A dead player comes
+    /// back, as the game's player who chooses to respawn: alive, at full health, at the spawn.
     /// </summary>
     public void Tick(int ms)
     {
@@ -217,6 +218,14 @@ public partial class GameHost
             foreach (var e in world.LoadedEntities.Values.ToList())
             {
                 if (!world.LoadedEntities.ContainsKey(e.EntityId)) continue;
+                if (e is EntityPlayer { Alive: false } dead)
+                {
+                    var spawn = world.DefaultSpawnPosition;
+                    dead.Pos.SetPos(spawn.X, spawn.Y, spawn.Z);
+                    if (dead.GetBehavior<EntityBehaviorHealth>() is { } health) health.Health = health.MaxHealth;
+                    dead.Alive = true;
+                    continue;
+                }
                 if (e.ShouldDespawn)
                 {
                     SyncClient(); // the client sees the death before the body goes
@@ -422,6 +431,7 @@ public static class AssetLoader
         c.Attributes = new JsonObject(Field(json, "attributes"));
         c.MaxStackSize = (int?)Field(json, "maxstacksize") ?? 64;
         c.Durability = (int?)Field(json, "durability") ?? 0;
+        c.StorageFlags = (EnumItemStorageFlags)((int?)Field(json, "storageFlags") ?? (int)EnumItemStorageFlags.General);
         c.AttackPower = (float?)Field(json, "attackpower") ?? c.AttackPower;
         c.AttackRange = (float?)Field(json, "attackrange") ?? c.AttackRange;
         c.ToolTier = (int?)Field(json, "tooltier") ?? 0;

@@ -200,7 +200,6 @@ public class DutyAndFightTests
     public void MissedCyclesAreCaughtUpOnlyForPaidTimeWhenTheColumnLoadsAgain()
     {
         using var game = Game.Start();
-        game.World.HostCalendar.Add(10);
         var s = game.Hire(Roles.Miller, new BlockPos(3, 1, 3));
         Mill(game, s, 20);
         double left = s.LastWorkHours;

@@ -255,6 +255,8 @@ public class SubjectLifeTests
         mouse.Itemstack = Stack(game, "game:blade-falx-iron");
         window.ClickSlot(InventorySubject.Ammo);
         Assert.True(inv[InventorySubject.Ammo].Empty);
+        window.ClickSlot(InventorySubject.LeftHand);
+        Assert.True(inv[InventorySubject.LeftHand].Empty);
         Assert.False(inv[InventorySubject.Carry].CanHold(mouse));
 
         game.Player.Entity.Pos.SetPos(s.Pos.X + 11, s.Pos.Y, s.Pos.Z);
