@@ -106,14 +106,23 @@ void Run(string line)
             Console.WriteLine(host.Break(Pos(a, 1)) ? $"broke {was} at {Pos(a, 1)}" : "the break was prevented");
             break;
         }
+        case "remove":
+        {
+            // As the game's world edit: air set in the block's place, without the break path.
+            var was = world.GetBlock(Pos(a, 1));
+            if (was.Id == 0) throw new Exception("no block there");
+            world.BlockAccessor.SetBlock(0, Pos(a, 1));
+            Console.WriteLine($"removed {was.Code} at {Pos(a, 1)}");
+            break;
+        }
         case "reinforce":
         {
             int group = a.Length > 4 ? (host.Server.GetPlayerGroupByName(a[4]) ?? throw new Exception("no group " + a[4])).Uid : 0;
-            Console.WriteLine(host.Server.GetModSystem<Vintagestory.GameContent.ModSystemBlockReinforcement>().StrengthenBlock(Pos(a, 1), player, 5, group) ? $"reinforced {Pos(a, 1)}" : "not reinforced");
+            Console.WriteLine(host.Server.GetModSystem<ModSystemBlockReinforcement>().StrengthenBlock(Pos(a, 1), player, 5, group) ? $"reinforced {Pos(a, 1)}" : "not reinforced");
             break;
         }
         case "lock":
-            Console.WriteLine(host.Server.GetModSystem<Vintagestory.GameContent.ModSystemBlockReinforcement>().TryLock(Pos(a, 1), player, "game:padlock-iron") ? $"locked {Pos(a, 1)}" : "not locked");
+            Console.WriteLine(host.Server.GetModSystem<ModSystemBlockReinforcement>().TryLock(Pos(a, 1), player, "game:padlock-iron") ? $"locked {Pos(a, 1)}" : "not locked");
             break;
         case "spawn":
         {

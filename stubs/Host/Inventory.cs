@@ -80,15 +80,13 @@ public class WeightedSlot
 public class ItemStackMoveOperation
 {
     public IWorldAccessor World;
-    public EnumMouseButton MouseButton;
     public int RequestedQuantity;
     public int MovedQuantity;
-    public EnumModifierKey Modifiers;
     public IPlayer ActingPlayer;
 
     public ItemStackMoveOperation(IWorldAccessor world, EnumMouseButton mouseButton, EnumModifierKey modifiers, EnumMergePriority currentPriority, int requestedQuantity = 0)
     {
-        World = world; MouseButton = mouseButton; Modifiers = modifiers; RequestedQuantity = requestedQuantity;
+        World = world; RequestedQuantity = requestedQuantity;
     }
 }
 
@@ -159,17 +157,15 @@ public abstract partial class InventoryBase : IInventory
     }
 
     /// <summary>
-    /// A click on the slot with the mouse slot as source; with shift, the slot's stack goes to the
-    /// player's other open inventories instead. On a client nothing moves here: the player's own
-    /// slots are the server's in this stand-in, so the client returns the packet to send and the
-    /// server's move is the one.
+    /// A click on the slot with the mouse slot as source. On a client nothing moves here: the
+    /// player's own slots are the server's in this stand-in, so the client returns the packet to
+    /// send and the server's move is the one.
     /// </summary>
     public virtual object ActivateSlot(int slotId, ItemSlot sourceSlot, ref ItemStackMoveOperation op)
     {
         if (Api?.Side == EnumAppSide.Client)
-            return new ActivateSlotPacket { InventoryId = InventoryID, SlotId = slotId, MouseButton = op.MouseButton, Modifiers = op.Modifiers };
-        if ((op.Modifiers & EnumModifierKey.SHIFT) != 0) op.ActingPlayer?.InventoryManager.TryTransferAway(this[slotId], ref op, false);
-        else this[slotId].ActivateSlot(sourceSlot, ref op);
+            return new ActivateSlotPacket { InventoryId = InventoryID, SlotId = slotId };
+        this[slotId].ActivateSlot(sourceSlot, ref op);
         return null;
     }
 
@@ -204,7 +200,7 @@ public abstract partial class InventoryBase : IInventory
     }
 
     /// <summary>Every stack spawned as an item entity at the position; the slots are left empty.</summary>
-    public virtual void DropAll(Vintagestory.API.MathTools.Vec3d pos, int maxStackSize = 0)
+    public virtual void DropAll(Vintagestory.API.MathTools.Vec3d pos)
     {
         foreach (var slot in this.Where(s => !s.Empty))
         {
@@ -244,8 +240,6 @@ public partial interface IPlayerInventoryManager
     ItemSlot ActiveHotbarSlot { get; }
     /// <summary>The slot of the stack the player carries on the mouse cursor.</summary>
     ItemSlot MouseItemSlot { get; }
-    /// <summary>A shift-click: the slot's stack into the best suited slots of the player's other open inventories.</summary>
-    object[] TryTransferAway(ItemSlot sourceSlot, ref ItemStackMoveOperation op, bool onlyPlayerInventory);
     Dictionary<string, IInventory> Inventories { get; }
     IInventory GetInventory(string inventoryId);
     object OpenInventory(IInventory inventory);

@@ -147,7 +147,7 @@ namespace Vintagestory.StandIn
             if (packet is not ActivateSlotPacket p) return;
             var player = from.Player;
             if (player.InventoryManager.GetInventory(p.InventoryId) is not InventoryBase inv || inv.Api?.Side == EnumAppSide.Client) return;
-            var op = new ItemStackMoveOperation(api.World, p.MouseButton, p.Modifiers, EnumMergePriority.AutoMerge) { ActingPlayer = player };
+            var op = new ItemStackMoveOperation(api.World, EnumMouseButton.Left, 0, EnumMergePriority.AutoMerge) { ActingPlayer = player };
             inv.ActivateSlot(p.SlotId, player.InventoryManager.MouseItemSlot, ref op);
         }
     }
@@ -157,8 +157,6 @@ namespace Vintagestory.StandIn
     {
         public string InventoryId;
         public int SlotId;
-        public EnumMouseButton MouseButton;
-        public EnumModifierKey Modifiers;
     }
 
     public class ServerChannel : HostChannel, IServerNetworkChannel

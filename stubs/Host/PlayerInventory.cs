@@ -82,28 +82,4 @@ public class PlayerInventoryManager : IPlayerInventoryManager
         }
         return itemstack.StackSize < before;
     }
-
-    /// <summary>
-    /// As much of the stack as fits goes, slot by best suited slot, into the other inventories the
-    /// player has open and may change (only his own when asked; never the mouse, and not his own
-    /// when it came from one of them). The list is shared with the client here, whose copies are
-    /// not the server's.
-    /// </summary>
-    public object[] TryTransferAway(ItemSlot sourceSlot, ref ItemStackMoveOperation op, bool onlyPlayerInventory)
-    {
-        var own = new IInventory[] { Hotbar, Character, Mouse };
-        bool fromOwn = own.Contains(sourceSlot.Inventory);
-        var sinks = Inventories.Values.OfType<InventoryBase>().Where(inv => inv != sourceSlot.Inventory && inv != Mouse && inv.Api?.Side != EnumAppSide.Client
-            && (onlyPlayerInventory ? own.Contains(inv) : !(fromOwn && own.Contains(inv))) && inv.CanPlayerModify(player, player.Entity?.Pos)).ToList();
-        var tried = new List<ItemSlot>();
-        var move = op;
-        while (!sourceSlot.Empty && sinks.Select(inv => inv.GetBestSuitedSlot(sourceSlot, move, tried)).Where(w => w.slot != null)
-                   .OrderByDescending(w => w.weight).FirstOrDefault() is { } best)
-        {
-            op.RequestedQuantity = sourceSlot.StackSize;
-            sourceSlot.TryPutInto(best.slot, ref op);
-            tried.Add(best.slot);
-        }
-        return null;
-    }
 }

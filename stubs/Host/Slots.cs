@@ -1,7 +1,7 @@
 /*
  * Part of the stand-in game's start (GameHost, namespace Vintagestory.StandIn): the player's
- * clicks on inventory slots, sent by his client and applied by the server, and the shift-click
- * that puts the held stack into a container.
+ * clicks on inventory slots, sent by its client and applied by the server, and the held stack
+ * put into a container.
  */
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
@@ -12,21 +12,30 @@ namespace Vintagestory.StandIn;
 public partial class GameHost
 {
     /// <summary>
-    /// The player clicks a slot of an inventory he has open (his hotbar shows under every
-    /// window): his client sends the click, and the server moves between the slot and his mouse slot.
+    /// The player clicks a slot of an inventory it has open (its hotbar shows under every
+    /// window): its client sends the click, and the server moves between the slot and its mouse slot.
     /// </summary>
-    public void ClickSlot(IInventory inv, int slotId, EnumModifierKey modifiers = 0)
-        => Client.HostNetwork.SendPacketClient(new ActivateSlotPacket { InventoryId = inv.InventoryID, SlotId = slotId, MouseButton = EnumMouseButton.Left, Modifiers = modifiers });
+    public void ClickSlot(IInventory inv, int slotId)
+        => Client.HostNetwork.SendPacketClient(new ActivateSlotPacket { InventoryId = inv.InventoryID, SlotId = slotId });
 
-    /// <summary>The player opens the container at pos, shift-clicks the held stack into it and closes it; how many went in.</summary>
+    /// <summary>
+    /// The player opens the container at pos, puts the held stack into the container's best suited
+    /// slots, as far as they take it, and closes it; how many reached the container.
+    /// </summary>
     public int Put(BlockPos pos)
     {
-        var inv = (Server.HostWorld.BlockAccessor.GetBlockEntity(pos) as IBlockEntityContainer)?.Inventory ?? throw new ArgumentException("no container at " + pos);
+        var inv = (Server.HostWorld.BlockAccessor.GetBlockEntity(pos) as IBlockEntityContainer)?.Inventory as InventoryBase ?? throw new ArgumentException("no container at " + pos);
         var mgr = (PlayerInventoryManager)Player.InventoryManager;
-        int before = mgr.ActiveHotbarSlot.StackSize;
+        var held = mgr.ActiveHotbarSlot;
+        int before = inv.Sum(s => s.StackSize);
         mgr.OpenInventory(inv);
-        ClickSlot(mgr.Hotbar, mgr.ActiveSlot, EnumModifierKey.SHIFT);
+        var tried = new List<ItemSlot>();
+        while (!held.Empty && inv.CanPlayerModify(Player, Player.Entity.Pos) && inv.GetBestSuitedSlot(held, null, tried).slot is { } slot)
+        {
+            held.TryPutInto(Server.HostWorld, slot, held.StackSize);
+            tried.Add(slot);
+        }
         mgr.CloseInventory(inv);
-        return before - mgr.ActiveHotbarSlot.StackSize;
+        return inv.Sum(s => s.StackSize) - before;
     }
 }

@@ -138,10 +138,8 @@ public class EntityBehaviorTaskAI : EntityBehavior
         }
     }
 
-    /// <summary>The AI runs only while the entity is active.</summary>
     public override void OnGameTick(float deltaTime)
     {
-        if (entity.State != EnumEntityState.Active) return;
         PathTraverser.OnGameTick(deltaTime);
         TaskManager.OnGameTick(deltaTime);
     }

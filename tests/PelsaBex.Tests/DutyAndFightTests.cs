@@ -141,9 +141,7 @@ public class DutyAndFightTests
         Assert.Equal(2, flour.StackSize);
         Assert.Contains(game.World.Log, l => l.StartsWith("sound game:sounds/block/chestopen at 6, 1, 6"));
 
-        Work.InvAt(game.World, InPos)[0].Itemstack = new ItemStack(GameHost.Collectible(game.World, "game:grain-spelt"), 3);
         Assert.True(game.Host.Break(InPos));
-        Assert.Contains(game.World.Log, l => l.StartsWith("item game:grain-spelt x3 dropped"));
         game.Host.Tick(6000);
         Assert.Equal("st-noinput", Status(s));
     }

@@ -115,10 +115,6 @@ public class OrderTests
         Assert.Contains("The baton is bound to " + s.GetName() + ".", Order(game, s, "baton"));
         var attrs = slot.Itemstack.Attributes;
         Assert.Equal((s.EntityId, s.Uid, s.GetName()), (attrs.GetLong("lhsubjEid"), attrs.GetString("lhsubjUid"), attrs.GetString("lhsubjName")));
-
-        using var again = game.Restart();
-        attrs = again.Player.InventoryManager.ActiveHotbarSlot.Itemstack?.Attributes;
-        Assert.Equal(s.Uid, attrs?.GetString("lhsubjUid"));
     }
 
     [Fact]

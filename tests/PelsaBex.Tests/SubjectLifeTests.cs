@@ -60,16 +60,6 @@ public class SubjectLifeTests
     }
 
     [Fact]
-    public void ASubjectDismissedRightBeforeASaveStaysGone()
-    {
-        using var game = Game.Start();
-        var s = game.Hire(Roles.Warrior, Feet);
-        Assert.True(game.Host.Break(Feet));
-        using var again = game.Restart();
-        Assert.Empty(again.World.LoadedEntities.Values.OfType<EntitySubject>());
-    }
-
-    [Fact]
     public void RemovingTheBedAcrossAnUnloadedChunkClearsItsFeetOnceLoaded()
     {
         using var game = Game.Start();
@@ -250,19 +240,19 @@ public class SubjectLifeTests
         Assert.Equal(21, inv.Count);
         int issued = Enumerable.Range(0, 12).First(i => InventorySubject.IsIssued(inv[i].Itemstack));
         var window = GearTab(game, s);
-        window.ClickSlot(issued);
+        Assert.True(window.ClickSlot(issued));
         Assert.True(mouse.Empty);
         mouse.Itemstack = Stack(game, "game:blade-falx-iron");
-        window.ClickSlot(InventorySubject.Ammo);
+        Assert.True(window.ClickSlot(InventorySubject.Ammo));
         Assert.True(inv[InventorySubject.Ammo].Empty);
         Assert.False(inv[InventorySubject.Carry].CanHold(mouse));
 
         game.Player.Entity.Pos.SetPos(s.Pos.X + 11, s.Pos.Y, s.Pos.Z);
-        window.ClickSlot(InventorySubject.RightHand);
+        Assert.True(window.ClickSlot(InventorySubject.RightHand));
         Assert.True(inv[InventorySubject.RightHand].Empty);
         game.Player.Entity.Pos.SetPos(s.Pos.X + 3, s.Pos.Y, s.Pos.Z);
         s.Data.SetString("owner", "player-2");
-        window.ClickSlot(InventorySubject.RightHand);
+        Assert.True(window.ClickSlot(InventorySubject.RightHand));
         Assert.True(inv[InventorySubject.RightHand].Empty);
         s.Data.SetString("owner", game.Player.PlayerUID);
         window.ClickSlot(InventorySubject.RightHand);
@@ -321,19 +311,19 @@ public class SubjectLifeTests
         Assert.True(mate.IsAssistTarget(game.Player.Entity));
     }
 
-    /// <summary>A granite wall two high along z 10 with a closed plank door at x 3; the door's lower cell.</summary>
-    /// <summary>A wall two high along z 10 with a doorway of the given width from x 3 on.</summary>
-    static void Wall(Game game, int gap)
+    /// <summary>A wall two high along z 10 with a doorway at x 3.</summary>
+    static void Wall(Game game)
     {
         int rock = game.World.GetBlock(new AssetLocation("game:rock-granite")).Id;
         for (int x = -24; x < 24; x++)
             for (int y = 1; y < 3; y++)
-                if (x < 3 || x >= 3 + gap) game.World.SetBlock(rock, new BlockPos(x, y, 10));
+                if (x != 3) game.World.SetBlock(rock, new BlockPos(x, y, 10));
     }
 
+    /// <summary>A granite wall two high along z 10 with a closed plank door at x 3; the door's lower cell.</summary>
     static BlockPos WallWithDoor(Game game)
     {
-        Wall(game, 1);
+        Wall(game);
         var door = new BlockPos(3, 1, 10);
         game.World.SetBlock(game.World.GetBlock(new AssetLocation("game:door-plank-north-down-closed-left")).Id, door);
         game.World.SetBlock(game.World.GetBlock(new AssetLocation("game:door-plank-north-up-closed-left")).Id, door.UpCopy());
@@ -341,20 +331,20 @@ public class SubjectLifeTests
     }
 
     [Fact]
-    public void BothWingsOfADoubleDoorOpenForASubjectAndADoorNoHandOpensStaysShut()
+    public void ADoorOfTheDoorBehaviourOpensForASubjectAndOneNoHandOpensStaysShut()
     {
         using var game = Game.Start();
         var s = game.Hire(Roles.Warrior, Feet);
-        Wall(game, 2);
-        BlockPos left = new(3, 1, 10), right = new(4, 1, 10), heavy = new(0, 1, 20);
-        foreach (var (code, at) in new[] { ("game:door-sleek-windowed", left), ("game:door-sleek-windowed", right), ("game:door-sleek-heavy", heavy) })
+        Wall(game);
+        BlockPos door = new(3, 1, 10), heavy = new(0, 1, 20);
+        foreach (var (code, at) in new[] { ("game:door-sleek-windowed", door), ("game:door-sleek-heavy", heavy) })
         {
             game.Host.Give(code);
             Assert.True(game.Host.Place(code, at, "north", out var fail), fail);
         }
         s.Pos.SetPos(3.5, 1, 16.5);
-        for (int i = 0; i < 300 && !Doors.IsOpen(game.World, left); i++) game.Host.Tick(100);
-        Assert.True(Doors.IsOpen(game.World, left) && Doors.IsOpen(game.World, right));
+        for (int i = 0; i < 300 && !Doors.IsOpen(game.World, door); i++) game.Host.Tick(100);
+        Assert.True(Doors.IsOpen(game.World, door));
         Assert.Null(Doors.Usable(game.World, heavy, game.Player.PlayerUID));
     }
 

@@ -227,30 +227,22 @@ public class WindowTests
     public void TheBookInHandOpensTheListWithAPagePerSubject()
     {
         using var game = Game.Start();
-        game.Hire(Roles.Warrior, new BlockPos(3, 1, 3));
-        var b = game.Hire(Roles.Woodcutter, new BlockPos(6, 1, 3));
+        game.World.HostCalendar.Add(48);
+        game.Hire(Roles.Warrior, new BlockPos(515, 1, 515));
+        var b = game.Hire(Roles.Woodcutter, new BlockPos(518, 1, 515));
         Hold(game, "pelsabex:subjectsbook");
-        game.Host.Use(new BlockPos(0, 0, 0));
+        game.Host.Use(new BlockPos(512, 0, 512));
         Assert.IsType<GuiSubjectsBook>(Window(game));
         Assert.Contains("Carries nothing.", Text(game));
+        // The bed and the wage read by the server's spawn and time.
+        Assert.Contains("Bed  3, 1, 2", Text(game));
+        Assert.Contains("Wage  paid 1 d", Text(game));
 
         Assert.True(Window(game).Click(b.GetName() + " · Woodcutter"));
         Assert.Contains("[*" + b.GetName() + " · Woodcutter*]", Text(game));
         Assert.DoesNotContain("-- Fighting --", Text(game));
         Assert.True(Window(game).Click("All subjects"));
         Assert.IsType<GuiSubjects>(Window(game));
-    }
-
-    [Fact]
-    public void TheBookReadsTheBedAndTheWageByTheServersSpawnAndTime()
-    {
-        using var game = Game.Start();
-        game.World.HostCalendar.Add(48);
-        game.Hire(Roles.Warrior, new BlockPos(515, 1, 515));
-        Hold(game, "pelsabex:subjectsbook");
-        game.Host.Use(new BlockPos(512, 0, 512));
-        Assert.Contains("Bed  3, 1, 2", Text(game));
-        Assert.Contains("Wage  paid 1 d", Text(game));
     }
 
     [Fact]
