@@ -55,8 +55,10 @@ public partial class GameHost
 
     /// <summary>A mod's assembly, loaded once a process: one of that name already loaded is used again.</summary>
     static Assembly LoadOnce(string path)
-        => AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == AssemblyName.GetAssemblyName(path).Name)
-            ?? Assembly.LoadFrom(path);
+    {
+        var name = AssemblyName.GetAssemblyName(path).Name;
+        return AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name) ?? Assembly.LoadFrom(path);
+    }
 
     /// <summary>The server side: systems started, assets loaded, the world and the save game read.</summary>
     public void Start()
