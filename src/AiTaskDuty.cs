@@ -174,6 +174,11 @@ namespace PelsaBex
         /// </summary>
         private string activeKey;
         /// <summary>
+        /// True while the walk under way was started for a patrol point, so PatrolGiveUp leaves
+        /// walks home and squad walks alone.
+        /// </summary>
+        private bool patrolWalk;
+        /// <summary>
         /// True when the current walk replays a cached route; RememberRoute then skips it and
         /// ForgetRoute drops it on failure.
         /// </summary>
@@ -459,6 +464,7 @@ namespace PelsaBex
                 if (!moving && now >= nextTryMs)
                 {
                     legKey = mode == "patrol" ? PatrolLegKey(subj) : null;
+                    patrolWalk = mode == "patrol";
                     dutyTarget = target;
                     dutyReach = reach;
                     // Walk receives the mode's own near, not the widened reach.
@@ -619,6 +625,7 @@ namespace PelsaBex
         // Walks along the leader's trail when possible, otherwise plans a path.
         private void WalkToSlot(Vec3d target, int trailIdx, float near, float speed, string anim)
         {
+            patrolWalk = false;
             // The trail is walked directly only with no recent failures and a slot index inside
             // the trail. There must also be at least one trail step between the entry point and
             // the slot, and the route must pass TrailSafe. Otherwise an ordinary Walk is made.
@@ -722,6 +729,7 @@ namespace PelsaBex
                     formAt = ahead.Clone();
                     formTrail = -1;
                     spreadUntil = now + 1500;
+                    patrolWalk = false;
                     Walk(spot, 0.3f, WalkSpeed);
                     return;
                 }
@@ -1111,7 +1119,7 @@ namespace PelsaBex
         private void PatrolGiveUp()
         {
             EntitySubject s = Self;
-            if (s == null || s.Mode != "patrol" || noPath < 4) return;
+            if (s == null || s.Mode != "patrol" || !patrolWalk || noPath < 4) return;
             int n = s.PointCount;
             if (n < 2) return;
             int at = GameMath.Mod(s.PatrolIndex, n);

@@ -37,6 +37,8 @@ public class AiTaskSubjectSeek : global::Vintagestory.GameContent.AiTaskSeekEnti
     Vec3d? routeGoal;
     long nextPlanMs;
     long startMs;
+    /// <summary>When the route request being waited for was accepted.</summary>
+    long requestMs;
     long progressMs;
     Vec3d? progressPos;
     /// <summary>
@@ -145,13 +147,11 @@ public class AiTaskSubjectSeek : global::Vintagestory.GameContent.AiTaskSeekEnti
             return false;
         if (ShooterInPosition(target))
             return false;
-        carefulFrom = null;
         if (me?.Pursue == "careful")
         {
             if (target.Pos.Y < entity.Pos.Y - 1.2) return false;
             // 64 is 8 blocks squared on the horizontal plane.
             if (target.Pos.XYZ.HorizontalSquareDistanceTo(entity.Pos.XYZ) > 64.0) return false;
-            carefulFrom = entity.Pos.XYZ.Clone();
         }
         // Example: a bare hand (reach 1.5) gives 1.2 blocks, and a polearm with reach 4 gives 3.
         double stop = Targets.Polearm(entity) ? Targets.Reach(entity) * 0.75 : Targets.Reach(entity) * 0.6 + 0.3;
@@ -188,6 +188,8 @@ public class AiTaskSubjectSeek : global::Vintagestory.GameContent.AiTaskSeekEnti
         currentFollowTime = 0;
         long now = entity.World.ElapsedMilliseconds;
         startMs = progressMs = now;
+        // The careful anchor is where this chase starts; a notice during the chase leaves it.
+        carefulFrom = (entity as EntitySubject)?.Pursue == "careful" ? entity.Pos.XYZ.Clone() : null;
         progressPos = entity.Pos.XYZ.Clone();
         routeGoal = null;
         following = false;
@@ -309,7 +311,7 @@ public class AiTaskSubjectSeek : global::Vintagestory.GameContent.AiTaskSeekEnti
                 else if (!following)
                     nextPlanMs = now + 600;
             }
-            else if (now - startMs > 8000 && !following)
+            else if (now - requestMs > 8000 && !following)
             {
                 failTargetId = targetEntity.EntityId;
                 noPath = Math.Max(noPath, 3);
@@ -328,6 +330,7 @@ public class AiTaskSubjectSeek : global::Vintagestory.GameContent.AiTaskSeekEnti
                 if (planner.Request(toTarget, saidHint: (noPath > 0), pad: noPath > 0 ? 2 : 1))
                 {
                     routeGoal = toTarget.Clone();
+                    requestMs = now;
                     nextPlanMs = now + RepathMs;
                 }
                 else

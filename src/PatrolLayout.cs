@@ -25,7 +25,7 @@ namespace PelsaBex
         {
             // The last term is what the row gives up to the well, plus 4 more. Example: wd 300
             // without scrolling gives RowW 292, so the result is 300 - addW - gap - 12.
-            return wd - addW - gap - (wd - RowW(wd, scroll) - 4f);
+            return wd - addW - gap - (wd - RowW(wd, scroll) + 4f);
         }
     }
 }

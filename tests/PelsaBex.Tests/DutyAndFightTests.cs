@@ -330,6 +330,43 @@ public class DutyAndFightTests
     }
 
     [Fact]
+    public void ACarefulChaseStopsEightBlocksFromItsStartThoughAnotherWolfIsNoticedOnTheWay()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, new BlockPos(3, 1, 3));
+        Order(s, "pursue", value: 2);
+        game.Player.Entity.Pos.SetPos(-15.5, 1, -15.5);
+        var wolf = StillWolf(game, new BlockPos(3, 1, 9));
+        game.Host.Tick(500);
+        // A notice of a wolf too far for a careful chase arrives while this one runs.
+        s.Notify("seekEntity", StillWolf(game, new BlockPos(3, 1, 30)));
+        wolf.Pos.SetPos(3.5, 1, 20.5);
+        game.Host.Tick(6000);
+        Assert.True(s.Pos.Z < 13, s.Pos.XYZ.ToString());
+    }
+
+    [Fact]
+    public void AChaseOfNineSecondsStillWaitsForTheRouteItAsksFor()
+    {
+        using var game = Game.Start();
+        var s = game.Hire(Roles.Warrior, new BlockPos(3, 1, 3));
+        game.Player.Entity.Pos.SetPos(-15.5, 1, -15.5);
+        var wolf = StillWolf(game, new BlockPos(3, 1, 8));
+        for (int i = 0; i < 90; i++)
+        {
+            wolf.Pos.SetPos(s.Pos.X, 1, s.Pos.Z + 4);
+            game.Host.Tick(100);
+        }
+        // The wolf is now on a pillar no route reaches: the first search asks again with a longer fall.
+        int rock = game.World.GetBlock(new AssetLocation("game:rock-granite")).Id;
+        var top = new BlockPos((int)s.Pos.X, 1, (int)s.Pos.Z + 4);
+        for (int y = 1; y <= 3; y++) game.World.SetBlock(rock, top.AddCopy(0, y - 1, 0));
+        wolf.Pos.SetPos(top.X + 0.5, 4, top.Z + 0.5);
+        game.Host.Tick(300);
+        Assert.Contains(s.GetBehavior<EntityBehaviorTaskAI>().TaskManager.ActiveTasksBySlot, t => t is AiTaskSubjectSeek);
+    }
+
+    [Fact]
     public void FollowersTakeTheirSlotsBehindTheLeader()
     {
         using var game = Game.Start();

@@ -64,6 +64,8 @@ public class WindowTests
         Assert.Equal("stand", s.Mode);
         Assert.Equal("hold", s.Pursue);
         Assert.Contains("[*Hold*]", Text(game));
+        // A patrol point's stepper leaves the row's padding and 4 more to the well.
+        Assert.Equal(300f - 150f - 6f - 12f, PatrolLayout.StepW(300f, 150f, 6f, false));
     }
 
     [Fact]
