@@ -72,7 +72,7 @@ internal class FakePlayer
 		var mgr = Stub.Make<IPlayerInventoryManager>((n, a) =>
 			n switch
 			{
-				"get_ActiveHotbarSlot" => (object)Active,
+				"get_ActiveHotbarSlot" => Active,
 				"get_Inventories" => Inventories,
 				"GetInventory" when a.Length == 1 => Inventories.TryGetValue((string)a[0], out var i) ? i : null,
 				"OpenInventory" => Open((IInventory)a[0]),

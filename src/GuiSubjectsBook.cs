@@ -254,7 +254,7 @@ namespace PelsaBex
 
                 //  Fewer than two points is muted.
                 duty.Add(Field(L("bk-points"), r.Points.ToString(), w,
-                    r.Points < 2 ? Pal.Muted : (Vector4?)null));
+                    r.Points < 2 ? Pal.Muted : null));
                 // GroupIndex 0 marks the lead. Any other index names the lead, or shows ? when the
                 // lead's row is missing from the list.
                 if (r.Group != null)
@@ -290,7 +290,7 @@ namespace PelsaBex
             {
                 //  Below half health reads as danger.
                 life.Add(Field(L("bk-hp"), L("tag-hp", Math.Round(r.Health), Math.Round(r.MaxHealth)), w,
-                    r.Health < r.MaxHealth * 0.5f ? Pal.Danger : (Vector4?)null));
+                    r.Health < r.MaxHealth * 0.5f ? Pal.Danger : null));
             }
             // A negative PaidDays means he has no wage and gets a plain line. From zero up, 0.05
             // days or less reads as unpaid. Above that the days show to one decimal, so 2.46 shows
@@ -328,7 +328,7 @@ namespace PelsaBex
 
                     //  No arrows left reads as danger.
                     howv.Add(Field(L("bk-arrows"), r.Arrows.ToString(), w,
-                        r.Arrows <= 0 ? Pal.Danger : (Vector4?)null));
+                        r.Arrows <= 0 ? Pal.Danger : null));
                 }
 
                 sections.Add(Ux.Section(w, L("sec-fight"), null, null, howv.ToArray()));

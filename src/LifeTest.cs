@@ -781,7 +781,7 @@ namespace PelsaBex
                 // Creates a second entity of the same type and copies the data attribute, so the
                 // copy has the same uid under a new entity id.
                 var sp = (EntitySubject)w.ClassRegistry.CreateEntity(src.Properties);
-                sp.WatchedAttributes["lhsubj"] = (IAttribute)src.Data.Clone();
+                sp.WatchedAttributes["lhsubj"] = src.Data.Clone();
                 sp.Pos.SetFrom(src.Pos);
                 // Offset by 1.5 blocks so the copy's drops can be told apart from the original's
                 // position.

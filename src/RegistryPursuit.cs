@@ -36,7 +36,7 @@ public static class Rules
         if (lastHours <= 0 || countTo <= lastHours || cycleSec <= 0 || max <= 0) return 0;
         // The time ratio is floored at 1, so a zero or fractional ratio never inflates the result.
         double realSec = (countTo - lastHours) * 3600.0 / System.Math.Max(1, gameSecPerRealSec);
-        return (int)System.Math.Min((double)max, System.Math.Floor(realSec / cycleSec));
+        return (int)System.Math.Min(max, System.Math.Floor(realSec / cycleSec));
     }
 
     public static bool CatchUpWhileUnpaid(bool caughtUp, bool paid, bool modeWork) => !caughtUp && !paid && modeWork;

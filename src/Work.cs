@@ -333,7 +333,7 @@ public static class Work
     // For a quern `LoadStation` goes into the grinder's input slot only.
     static IEnumerable<ItemSlot> LoadSlots(EntitySubject s, IInventory si)
         => s.World.BlockAccessor.GetBlockEntity(s.StationPos) is BlockEntityQuern bq
-            ? new[] { bq.InputSlot } : (IEnumerable<ItemSlot>)si;
+            ? new[] { bq.InputSlot } : si;
 
     /// <summary>The material a working cycle would take, for the adverts (spec §9.8). Null when there is none.</summary>
     public static ItemStack Material(EntitySubject s) => NextInput(s, out _, out _)?.Itemstack;

@@ -272,7 +272,7 @@ public static partial class SelfTest
             ba.SetBlock(block.Id, p);
             if (ba.GetBlockEntity(p) is not BESubjectBed be) return null;
             be.Role = role;
-            be.Hire(WorkOwner, "Работа", (IServerPlayer?)null);
+            be.Hire(WorkOwner, "Работа", null);
             var rec = Registry.Get(be.Uid);
             if (rec == null) return null;
             // PaidUntil is in calendar hours because it is added to TotalHours.
@@ -452,7 +452,7 @@ public static partial class SelfTest
                 return;
             }
             bed.Role = "miller";
-            bed.Hire(WorkOwner, "Работа", (IServerPlayer?)null);
+            bed.Hire(WorkOwner, "Работа", null);
             var rec = Registry.Get(bed.Uid);
             var miller = rec == null ? null : w.GetEntityById(rec.EntityId) as EntitySubject;
             if (miller == null)
@@ -491,7 +491,7 @@ public static partial class SelfTest
             var calendar = w.Calendar;
             // Twelve is scaled by SpeedOfTime and CalendarSpeedMul and divided by 3600 to give
             // hours. With 60 and 0.5 that is 360 / 3600 = 0.1 hours added while the land is away.
-            added = (float)(12 * calendar.SpeedOfTime * calendar.CalendarSpeedMul / 3600);
+            added = 12 * calendar.SpeedOfTime * calendar.CalendarSpeedMul / 3600;
             calendar.Add(added);
             // The reload is requested 5000 ms later and runs through the main-thread queue.
             api.Event.RegisterCallback(_ => OnMainThread(RequestLoad), 5000);

@@ -66,7 +66,7 @@ public static partial class SelfTest
         }
         catch (Exception ex)
         {
-            ((ICoreAPI)api).Logger.Error("[pelsabex] арена «{0}»: ошибка {1}", label, ex);
+            api.Logger.Error("[pelsabex] арена «{0}»: ошибка {1}", label, ex);
             // The exception is caught here, so one broken arena becomes a failed check that
             // carries the exception type and message, and the caller goes on.
             Check(false, "арена «" + label + "»: без исключений (" + ex.GetType().Name + ": " + ex.Message + ")");
