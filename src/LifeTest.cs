@@ -298,7 +298,7 @@ namespace PelsaBex
         /// </summary>
         private static void GiveHand(EntitySubject e, ItemStack st)
         {
-            var hand = e.Inv[15];
+            var hand = e.Inv[InventorySubject.RightHand];
             hand.Itemstack = st;
             hand.MarkDirty();
             e.SyncHands();
@@ -547,7 +547,7 @@ namespace PelsaBex
                 Registry.Pay(Registry.Get(u2), bal2, w.Calendar.TotalHours, wage);
                 GiveHand(s2, Stick(2));
                 // в сумку — прямо в слот
-                var under = s2.Inv[18];
+                var under = s2.Inv[InventorySubject.Gear1];
                 // Slot 18 gets 5 sticks, so the expected drop is 2 from the hand plus 5 here.
                 under.Itemstack = Stick(5);
                 under.MarkDirty();
@@ -761,7 +761,7 @@ namespace PelsaBex
                 // differ while the uid stays the same.
                 Check(!ReferenceEquals(a, s3a), "S3: это новая сущность из сохранения (не старая из памяти)");
                 Check(a.Uid == s3a.Uid && Registry.Get(a.Uid)?.Active == true, "S3: тот же uid, запись живая");
-                Check(a.Inv[15].Itemstack?.StackSize == 4, "S3: палки в руке сохранились");
+                Check(a.Inv[InventorySubject.RightHand].Itemstack?.StackSize == 4, "S3: палки в руке сохранились");
 
                 var be = ba.GetBlockEntity(bed3) as BESubjectBed;
                 Check(be != null && be.Uid == a.Uid, "S3: койка — его");
@@ -1011,7 +1011,7 @@ namespace PelsaBex
                 var r = Registry.Get(d.R1a);
                 // The record must still point to the same entity id after the restart.
                 Check(r?.Active == true && r.EntityId == d.R1aId, "R1: запись жива, id сущности прежний");
-                Check(a.Inv[15].Itemstack?.StackSize == 4, "R1: палки в руке");
+                Check(a.Inv[InventorySubject.RightHand].Itemstack?.StackSize == 4, "R1: палки в руке");
                 Check(a.GroupUid == d.R1a && b.GroupUid == d.R1a && Registry.Get(d.R1b)?.Group == d.R1a, "R1: группа");
                 var be = ba.GetBlockEntity(B(d.R1Bed)) as BESubjectBed;
                 Check(be != null && be.Uid == d.R1a, "R1: койка его");

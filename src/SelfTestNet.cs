@@ -506,55 +506,55 @@ namespace PelsaBex
             int sword0 = CountItem(sword);
             // Slot 15 is the subject's hand. The sword count must not change, since the stack only
             // moves.
-            var okDress = A.Move(A.Bag, 0, inv, 15, 1);
-            check(okDress && inv[15].Itemstack?.Collectible == sword
+            var okDress = A.Move(A.Bag, 0, inv, InventorySubject.RightHand, 1);
+            check(okDress && inv[InventorySubject.RightHand].Itemstack?.Collectible == sword
                   && A.Bag[0].Empty && CountItem(sword) == sword0,
                 "сеть: меч из сумки в руку подданного — переложен, меч один");
 
             // The other player with the same window: move, click and flip must all be refused.
             B.Inventories[inv.InventoryID] = inv;
-            bool becameHand = B.Move(inv, 15, B.Bag, 0, 1);
+            bool becameHand = B.Move(inv, InventorySubject.RightHand, B.Bag, 0, 1);
             // Op builds the click operation passed by reference to ActivateSlot.
             var forged = B.Op(EnumMouseButton.Left, 1);
-            inv.ActivateSlot(15, B.Mouse, ref forged);
+            inv.ActivateSlot(InventorySubject.RightHand, B.Mouse, ref forged);
             // Drag, click and flip must all fail. The sword must still be in slot 15, with B's bag
             // slot and mouse empty.
-            bool becameSword = B.Flip(inv, 15, B.Bag, 0);
+            bool becameSword = B.Flip(inv, InventorySubject.RightHand, B.Bag, 0);
             check(!becameHand && !becameSword
                   && B.Bag[0].Empty && B.Mouse.Empty
-                  && inv[15].Itemstack?.Collectible == sword,
+                  && inv[InventorySubject.RightHand].Itemstack?.Collectible == sword,
                 "сеть: второй игрок (не хозяин) в том же снаряжении — забрать меч перетаскиванием, щелчком, обменом нельзя");
             B.Inventories.Remove(inv.InventoryID);
 
             // The owner takes the sword by a click; a move out of the now empty slot moves nothing.
             var labourForge = A.Op(EnumMouseButton.Left, 1);
-            inv.ActivateSlot(15, A.Mouse, ref labourForge);
+            inv.ActivateSlot(InventorySubject.RightHand, A.Mouse, ref labourForge);
             // After the click, slot 15 is empty and the sword is on the owner's mouse. A move from
             // the empty slot must return false. The count stays the same because CountItem
             // includes the mouse slot.
-            bool fromASlot = A.Move(inv, 15, A.Bag, 1, 1);
+            bool fromASlot = A.Move(inv, InventorySubject.RightHand, A.Bag, 1, 1);
             check(A.Mouse.Itemstack?.Collectible == sword && !fromASlot && CountItem(sword) == sword0,
                 "сеть: меч взят щелчком, повторный перенос из пустой ячейки — ничего (мечей "
                 + CountItem(sword) + ")");
             // A second left click with the sword on the mouse puts it back into slot 15.
             var forge = A.Op(EnumMouseButton.Left, 1);
-            inv.ActivateSlot(15, A.Mouse, ref forge);
-            check(inv[15].Itemstack?.Collectible == sword && A.Mouse.Empty,
+            inv.ActivateSlot(InventorySubject.RightHand, A.Mouse, ref forge);
+            check(inv[InventorySubject.RightHand].Itemstack?.Collectible == sword && A.Mouse.Empty,
                 "сеть: меч положен обратно щелчком");
 
             // The window is still open, but at 12 blocks both the move and the click must leave
             // slot 15 alone.
             SetP(A, wp2.AddCopy(12, 0, 0));
-            bool farMove = A.Move(inv, 15, A.Bag, 1, 1);
+            bool farMove = A.Move(inv, InventorySubject.RightHand, A.Bag, 1, 1);
             var forgeFar = A.Op(EnumMouseButton.Left, 1);
-            inv.ActivateSlot(15, A.Mouse, ref forgeFar);
+            inv.ActivateSlot(InventorySubject.RightHand, A.Mouse, ref forgeFar);
             check(!farMove && A.Mouse.Empty
-                  && inv[15].Itemstack?.Collectible == sword,
+                  && inv[InventorySubject.RightHand].Itemstack?.Collectible == sword,
                 "сеть: снаряжение открыто, игрок ушёл за " + 12.0.ToString()
                 + " бл. — ячейки не трогаются");
 
             SetP(A, wp2.AddCopy(1.5, 0, 0), 1);
-            bool farMove2 = A.Move(inv, 15, A.Bag, 1, 1);
+            bool farMove2 = A.Move(inv, InventorySubject.RightHand, A.Bag, 1, 1);
             check(!farMove2,
                 "сеть: снаряжение открыто, игрок в другом измерении — ячейки не трогаются");
             SetP(A, wp2.AddCopy(9, 0, 0));
@@ -569,11 +569,11 @@ namespace PelsaBex
             A.Bag[2].MarkDirty();
             // The flint stack stays in the bag because each move is refused. Slot 20 is the hidden
             // "carries" slot and slot 17 is the arrow slot.
-            check(!A.Move(A.Bag, 2, inv, 20, 5)
-                  && inv[20].Empty,
+            check(!A.Move(A.Bag, 2, inv, InventorySubject.Carry, 5)
+                  && inv[InventorySubject.Carry].Empty,
                 "сеть: положить в скрытую ячейку «несёт» перетаскиванием — отказ");
-            check(!A.Move(A.Bag, 2, inv, 17, 5)
-                  && inv[17].Empty,
+            check(!A.Move(A.Bag, 2, inv, InventorySubject.Ammo, 5)
+                  && inv[InventorySubject.Ammo].Empty,
                 "сеть: не стрелы в ячейку стрел — отказ");
             check(!Throws(delegate
                   {
@@ -586,7 +586,7 @@ namespace PelsaBex
                 "сеть: номер ячейки вне снаряжения — без исключений, ничего не сдвинулось");
 
             // Issued clothing never leaves the window by the owner's ordinary moves.
-            int xSlot = Enumerable.Range(0, 12).FirstOrDefault(i => InventorySubject.IsIssued(inv[i].Itemstack), -1);
+            int xSlot = Enumerable.Range(0, InventorySubject.Clothes).FirstOrDefault(i => InventorySubject.IsIssued(inv[i].Itemstack), -1);
             if (xSlot >= 0)
             {
                 // The stack reference is kept so that the checks can prove the same object stayed
@@ -649,8 +649,8 @@ namespace PelsaBex
                 A.Bag[4].Itemstack = new ItemStack(bow, 1);
                 A.Bag[4].MarkDirty();
                 // A bow is not an arrow, so slot 17 must stay empty.
-                check(!A.Move(A.Bag, 4, inv, 17, 1)
-                      && inv[17].Empty,
+                check(!A.Move(A.Bag, 4, inv, InventorySubject.Ammo, 1)
+                      && inv[InventorySubject.Ammo].Empty,
                     "сеть: лук в ячейку стрел — отказ");
                 A.Bag[4].Itemstack = null;
             }
@@ -662,7 +662,7 @@ namespace PelsaBex
             SetP(A, wp2.AddCopy(13, 0, 0));
             OrderX(A, war, "hand");
             check(A.Active.StackSize == 3
-                  && inv[15].Itemstack?.Collectible == sword,
+                  && inv[InventorySubject.RightHand].Itemstack?.Collectible == sword,
                 "сеть: Shift+ПКМ издалека — отказ");
             SetP(A, wp2.AddCopy(1.5, 0, 0), 1);
             OrderX(A, war, "hand");
@@ -672,7 +672,7 @@ namespace PelsaBex
             // stay unchanged.
             B.Active.Itemstack = new ItemStack(flint, 1);
             OrderX(B, war, "hand");
-            check(inv[15].Itemstack?.Collectible == sword
+            check(inv[InventorySubject.RightHand].Itemstack?.Collectible == sword
                   && B.Active.StackSize == 1, "сеть: Shift+ПКМ чужим — отказ");
             B.Active.Itemstack = null;
             // The flint baseline is taken after B's flint is cleared, so that stack is not
@@ -681,7 +681,7 @@ namespace PelsaBex
             OrderX(A, war, "hand");
             // The honest swap puts the flint in the subject's hand, empties the owner's hand and
             // hands the sword back through Given. Both item totals must match their baselines.
-            check(inv[15].Itemstack?.Collectible == flint
+            check(inv[InventorySubject.RightHand].Itemstack?.Collectible == flint
                   && A.Active.Empty
                   && A.Given.Any(g => g.Collectible == sword)
                   && CountItem(sword) == sword0 && CountItem(flint) == fl0,
@@ -692,8 +692,8 @@ namespace PelsaBex
             // Given is cleared and the counts are taken again just before death. A second sword in
             // slot 18 means the drop must include it too.
             A.Given.Clear();
-            inv[18].Itemstack = new ItemStack(sword, 1);
-            inv[18].MarkDirty();
+            inv[InventorySubject.Gear1].Itemstack = new ItemStack(sword, 1);
+            inv[InventorySubject.Gear1].MarkDirty();
             int sword1 = CountItem(sword), fl1 = CountItem(flint);
             bool wasOpen = inv.HasOpened(A.Player);
             war.Die(EnumDespawnReason.Death,
@@ -710,9 +710,9 @@ namespace PelsaBex
             inv.Open(A.Player);
             A.Bag[5].Itemstack = new ItemStack(flint, 2);
             A.Bag[5].MarkDirty();
-            bool undeadMove = A.Move(A.Bag, 5, inv, 19, 2);
+            bool undeadMove = A.Move(A.Bag, 5, inv, InventorySubject.Gear2, 2);
             check(!undeadMove && A.Bag[5].StackSize == 2
-                  && inv[19].Empty,
+                  && inv[InventorySubject.Gear2].Empty,
                 "сеть: мёртвому в старое окно положить вещь — отказ (вещь не пропала)");
             // The dead subject's point count is the baseline, so orders to it must leave it
             // unchanged.

@@ -332,15 +332,15 @@ namespace PelsaBex
             // is read right after each call, so every entry shows its own search.
             PathfindSystem ps = api.ModLoader.GetModSystem<PathfindSystem>();
             Cuboidf cb = e.CollisionBox.Clone();
-            cb.Y2 = cb.Y1 + 1.95f;
+            cb.Y2 = cb.Y1 + PathPlanner.BodyHeight;
             float sh = e.GetBehavior<EntityBehaviorControlledPhysics>()?.StepHeight ?? 1f;
             StringBuilder sb = new StringBuilder("A*: ");
-            foreach (int lim in new[] { 4000, 12000 })
+            foreach (int lim in new[] { PathPlanner.DepthNormal, PathPlanner.DepthDeep })
             {
                 Stopwatch sw = Stopwatch.StartNew();
                 List<Vec3d> waypoints = ps.FindPathAsWaypoints(a, b, -1, 1, sh, cb, lim, 0, EnumAICreatureType.Humanoid);
                 sw.Stop();
-                sb.Append($"{(lim == 4000 ? "обычный" : "глубокий")} {ps.astar.NodesChecked} узлов {sw.Elapsed.TotalMilliseconds:0.0} мс путь {(waypoints == null ? "нет" : waypoints.Count.ToString())}; ");
+                sb.Append($"{(lim == PathPlanner.DepthNormal ? "обычный" : "глубокий")} {ps.astar.NodesChecked} узлов {sw.Elapsed.TotalMilliseconds:0.0} мс путь {(waypoints == null ? "нет" : waypoints.Count.ToString())}; ");
             }
             return sb.ToString();
         }
