@@ -333,67 +333,67 @@ namespace PelsaBex
             var millPos = miller.Pos.AsBlockPos;
             // These three positions lie within three blocks of the miller, inside the 8-block
             // reach once the owner stands next to the miller.
-            var millStH = millPos.AddCopy(2, 0, 2);      // station
-            var muStH = millPos.AddCopy(-2, 0, 2);       // chest offered as a station, then bound as input
-            var outSt = millPos.AddCopy(0, 0, 3);        // chest for the output
+            var stationPos = millPos.AddCopy(2, 0, 2);      // station
+            var inChestPos = millPos.AddCopy(-2, 0, 2);     // chest offered as a station, then bound as input
+            var outChestPos = millPos.AddCopy(0, 0, 3);     // chest for the output
             if (millBase != null && chestBlock != null)
             {
-                ba.SetBlock(millBase.Id, millStH);
-                ba.SetBlock(chestBlock.Id, muStH);
-                ba.SetBlock(chestBlock.Id, outSt);
+                ba.SetBlock(millBase.Id, stationPos);
+                ba.SetBlock(chestBlock.Id, inChestPos);
+                ba.SetBlock(chestBlock.Id, outChestPos);
                 // The owner moves beside the miller so that distance is not the reason for the
                 // refusals that follow.
                 SetP(A, miller.Pos.XYZ.AddCopy(0, 0, 1));
                 // The station is valid, but the warrior is the target, and warriors take no
                 // station.
-                OrderX(A, war, "bind-station", millStH.X, millStH.Y, millStH.Z);
+                OrderX(A, war, "bind-station", stationPos.X, stationPos.Y, stationPos.Z);
                 check(war.StationPos == null, "сеть: станок ратнику — отказ");
                 OrderX(A, miller, "stand");
                 OrderX(A, miller, "addpoint");
                 OrderX(A, miller, "patrol");
                 check(miller.PostPos == null && miller.Points.Count == 0 && miller.Mode != "patrol",
                     "сеть: пост, точки, патруль ремесленнику — отказ");
-                OrderX(A, miller, "bind-station", muStH.X, muStH.Y, muStH.Z);
+                OrderX(A, miller, "bind-station", inChestPos.X, inChestPos.Y, inChestPos.Z);
                 check(miller.StationPos == null, "сеть: сундук вместо станка — отказ");
                 // Five blocks above the station there is no block, so the input binding must stay
                 // null.
-                OrderX(A, miller, "bind-in", millStH.X, millStH.Y + 5, millStH.Z);   // no block there
+                OrderX(A, miller, "bind-in", stationPos.X, stationPos.Y + 5, stationPos.Z);   // no block there
                 check(miller.InPos == null, "сеть: «сундук» в воздухе — отказ");
                 // With no station, input or output bound, work mode must be refused.
                 OrderX(A, miller, "work");
                 check(miller.Mode != "work", "сеть: «Работать» без станка и сундуков — отказ");
-                OrderX(A, miller, "bind-station", millStH.X, millStH.Y, millStH.Z);
-                OrderX(A, miller, "bind-in", muStH.X, muStH.Y, muStH.Z);
+                OrderX(A, miller, "bind-station", stationPos.X, stationPos.Y, stationPos.Z);
+                OrderX(A, miller, "bind-in", inChestPos.X, inChestPos.Y, inChestPos.Z);
                 // The last three messages sent to the owner are added to the text to help diagnose
                 // a failed honest binding.
-                check(miller.StationPos != null && miller.StationPos.Equals(millStH)
+                check(miller.StationPos != null && miller.StationPos.Equals(stationPos)
                       && miller.InPos != null,
                     "сеть: честная привязка станка и сундука сырья (" + millBase.Code.ToString()
                     + "; ответы: " + string.Join(" | ", A.Messages.TakeLast(3)) + ")");
                 // At 30 blocks the owner is past the 8-block reach, so the output chest is refused
                 // on distance alone.
                 SetP(A, miller.Pos.XYZ.AddCopy(30, 0, 0));
-                OrderX(A, miller, "bind-out", outSt.X, outSt.Y, outSt.Z);
+                OrderX(A, miller, "bind-out", outChestPos.X, outChestPos.Y, outChestPos.Z);
                 check(miller.OutPos == null, "сеть: сундук дальше 8 блоков от игрока — отказ");
                 // The same chest on another player's land claim is refused.
                 SetP(A, miller.Pos.XYZ.AddCopy(0, 0, 1));
                 // The claim belongs to the other uid. Its area covers the output chest's column
                 // from one block below to two above.
                 var claim = new LandClaim {OwnedByPlayerUid = other, LastKnownOwnerName = "Чужой", Description = "selftest"};
-                claim.Areas.Add(new Cuboidi(outSt.X, outSt.Y - 1, outSt.Z,
-                    outSt.X + 1, outSt.Y + 2, outSt.Z + 1));
+                claim.Areas.Add(new Cuboidi(outChestPos.X, outChestPos.Y - 1, outChestPos.Z,
+                    outChestPos.X + 1, outChestPos.Y + 2, outChestPos.Z + 1));
                 // Adding a claim might throw. In that case the claim check is reported as not set
                 // up, and the honest binding below still runs.
                 if (!Throws(delegate { w.Claims.Add(claim); }))
                 {
-                    OrderX(A, miller, "bind-out", outSt.X, outSt.Y, outSt.Z);
+                    OrderX(A, miller, "bind-out", outChestPos.X, outChestPos.Y, outChestPos.Z);
                     check(miller.OutPos == null, "сеть: сундук на чужом участке — отказ");
                     // The claim is removed before the honest bind, because that bind reuses the
                     // same chest.
                     w.Claims.Remove(claim);
                 }
                 else check(false, "сеть: участок для проверки не создан");
-                OrderX(A, miller, "bind-out", outSt.X, outSt.Y, outSt.Z);
+                OrderX(A, miller, "bind-out", outChestPos.X, outChestPos.Y, outChestPos.Z);
                 check(miller.OutPos != null, "сеть: сундук готового — привязан");
                 // The other player's work order comes after all three bindings are valid, so
                 // ownership is the only reason left to refuse it.
@@ -513,22 +513,22 @@ namespace PelsaBex
 
             // The other player with the same window: move, click and flip must all be refused.
             B.Inventories[inv.InventoryID] = inv;
-            bool becameHand = B.Move(inv, InventorySubject.RightHand, B.Bag, 0, 1);
+            bool dragged = B.Move(inv, InventorySubject.RightHand, B.Bag, 0, 1);
             // Op builds the click operation passed by reference to ActivateSlot.
             var forged = B.Op(EnumMouseButton.Left, 1);
             inv.ActivateSlot(InventorySubject.RightHand, B.Mouse, ref forged);
             // Drag, click and flip must all fail. The sword must still be in slot 15, with B's bag
             // slot and mouse empty.
-            bool becameSword = B.Flip(inv, InventorySubject.RightHand, B.Bag, 0);
-            check(!becameHand && !becameSword
+            bool flipped = B.Flip(inv, InventorySubject.RightHand, B.Bag, 0);
+            check(!dragged && !flipped
                   && B.Bag[0].Empty && B.Mouse.Empty
                   && inv[InventorySubject.RightHand].Itemstack?.Collectible == sword,
                 "сеть: второй игрок (не хозяин) в том же снаряжении — забрать меч перетаскиванием, щелчком, обменом нельзя");
             B.Inventories.Remove(inv.InventoryID);
 
             // The owner takes the sword by a click; a move out of the now empty slot moves nothing.
-            var labourForge = A.Op(EnumMouseButton.Left, 1);
-            inv.ActivateSlot(InventorySubject.RightHand, A.Mouse, ref labourForge);
+            var forgeTake = A.Op(EnumMouseButton.Left, 1);
+            inv.ActivateSlot(InventorySubject.RightHand, A.Mouse, ref forgeTake);
             // After the click, slot 15 is empty and the sword is on the owner's mouse. A move from
             // the empty slot must return false. The count stays the same because CountItem
             // includes the mouse slot.
@@ -611,27 +611,27 @@ namespace PelsaBex
                 // Prefers a slot where the second warrior already has an issued item. If there is
                 // none and its window opened, a clone of the first warrior's issued stack is
                 // placed there, so there is something to swap.
-                var hope = inv2 != null && InventorySubject.IsIssued(inv2[xSlot].Itemstack)
+                var theirSlot = inv2 != null && InventorySubject.IsIssued(inv2[xSlot].Itemstack)
                     ? xSlot : -1;
-                if (hope < 0 && inv2 != null && inv2.HasOpened(A.Player))
+                if (theirSlot < 0 && inv2 != null && inv2.HasOpened(A.Player))
                 {
                     var copy = dressed.Clone();
                     inv2[xSlot].Itemstack = copy;
                     inv2[xSlot].MarkDirty();
-                    hope = xSlot;
+                    theirSlot = xSlot;
                 }
-                if (hope >= 0 && inv2.HasOpened(A.Player))
+                if (theirSlot >= 0 && inv2.HasOpened(A.Player))
                 {
-                    var their = inv2[hope].Itemstack;
+                    var their = inv2[theirSlot].Itemstack;
                     // The owner stands at the midpoint between the two warriors, whose beds are
                     // four blocks apart. Both windows are then close enough that distance cannot
                     // explain a refusal.
                     SetP(A, war.Pos.XYZ.Clone().Add(war2.Pos.XYZ).Mul(0.5));
-                    A.Flip(inv2, hope, inv, xSlot);  // their piece comes here
-                    A.Flip(inv, xSlot, inv2, hope);  // to us again
+                    A.Flip(inv2, theirSlot, inv, xSlot);  // their piece comes here
+                    A.Flip(inv, xSlot, inv2, theirSlot);  // to us again
                     // Success is judged by reference: each slot must still hold its own original
                     // stack.
-                    check(inv2[hope].Itemstack == their
+                    check(inv2[theirSlot].Itemstack == their
                           && inv[xSlot].Itemstack == dressed,
                         "сеть: выданную вещь одного подданного обменять на выданную другого (два окна) — отказ");
                 }
@@ -729,26 +729,26 @@ namespace PelsaBex
             A.Inventories.Remove(inv.InventoryID);
 
             // 9. Groups: only the owner's own living fighters, up to the size limit.
-            var warRec = Registry.Get(war2.Uid);
+            var war2Rec = Registry.Get(war2.Uid);
             var foreignRec = Registry.Get(foreign.Uid);
             var millerRec = Registry.Get(miller.Uid);
             // The foreign archer as leader must leave both records without a group.
             sys.OnRemote(A.Player, new RemoteMsg {Action = "join", Uid = war2.Uid, Leader = foreign.Uid});
-            check((warRec == null || warRec.Group == null) && foreignRec?.Group == null,
+            check((war2Rec == null || war2Rec.Group == null) && foreignRec?.Group == null,
                 "сеть: в группу к чужому подданному — отказ");
             sys.OnRemote(B.Player, new RemoteMsg {Action = "join", Uid = foreign.Uid, Leader = war2.Uid});
-            check((warRec == null || warRec.Group == null) && foreignRec?.Group == null,
+            check((war2Rec == null || war2Rec.Group == null) && foreignRec?.Group == null,
                 "сеть: чужой ставит своего в мою группу — отказ");
             // Joining a subject to itself must be refused.
             sys.OnRemote(A.Player, new RemoteMsg {Action = "join", Uid = war2.Uid, Leader = war2.Uid});
-            check(warRec?.Group == null, "сеть: в группу к самому себе — отказ");
+            check(war2Rec?.Group == null, "сеть: в группу к самому себе — отказ");
             // A craftsman cannot join a warrior's group.
             sys.OnRemote(A.Player, new RemoteMsg {Action = "join", Uid = miller.Uid, Leader = war2.Uid});
-            check((millerRec == null || millerRec.Group == null) && warRec?.Group == null,
+            check((millerRec == null || millerRec.Group == null) && war2Rec?.Group == null,
                 "сеть: ремесленника в группу — отказ");
             sys.OnRemote(A.Player, new RemoteMsg
                 {Action = "join", Uid = war2.Uid, Leader = war.Uid});   // the leader is dead
-            check(warRec?.Group == null, "сеть: в группу к погибшему — отказ");
+            check(war2Rec?.Group == null, "сеть: в группу к погибшему — отказ");
             // Hires MaxGroupSize + 1 extra warriors for the owner, three blocks apart at z-20.
             // Those that are hired are added to extra and later cleaned up by Run.
             for (int li = 0; li < cfg.MaxGroupSize + 1; li++)
@@ -758,7 +758,7 @@ namespace PelsaBex
                     {Action = "join", Uid = e2.Uid, Leader = war2.Uid});
             // Expected size is MaxGroupSize but at least 2. Example: with a limit of 4, five
             // extras ask to join war2's group, and the group must end up with exactly 4 members.
-            int inGroup0 = warRec?.Group == null ? 0 : Registry.GroupOf(warRec.Group).Count;
+            int inGroup0 = war2Rec?.Group == null ? 0 : Registry.GroupOf(war2Rec.Group).Count;
             check(inGroup0 == Math.Max(2, cfg.MaxGroupSize),
                 "сеть: группа не больше " + cfg.MaxGroupSize + " (послали "
                 + (extra.Count + 1) + ", вышло " + inGroup0 + ")");
@@ -767,7 +767,7 @@ namespace PelsaBex
             // Neither a leave nor a lead request from the other player may change the group. war2
             // must stay grouped at index 0, the leader.
             sys.OnRemote(B.Player, new RemoteMsg {Action = "lead", Uid = extra[0]?.Uid});
-            check(warRec?.Group != null && warRec.GroupIndex == 0,
+            check(war2Rec?.Group != null && war2Rec.GroupIndex == 0,
                 "сеть: чужой выводит из моей группы / меняет ведущего — отказ");
             // The owner's lead order moves extra[0] to index 0.
             sys.OnRemote(A.Player, new RemoteMsg {Action = "lead", Uid = extra[0]?.Uid});
