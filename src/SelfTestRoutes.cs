@@ -686,12 +686,12 @@ namespace PelsaBex
                     Patrol(e, 600, o.AddCopy(5, 0, 2), o.AddCopy(13, 1, 2));
                     Tr tw = new Tr(e, "в реке");
                     Ctr ct = new Ctr();
-                    double y12 = double.MaxValue;
+                    double lowestY = double.MaxValue;
                     // Runs the full 450 ticks (15 s). From tick 60 on it keeps the lowest relative
                     // height. Staying above −1.9 means the warrior never sank to the floor at −2.
-                    int n2 = Sim(new[] { tw }, 450, delegate (int k) { if (k > 60) y12 = Math.Min(y12, e.Pos.Y - o.Y); return false; }, o);
+                    int n2 = Sim(new[] { tw }, 450, delegate (int k) { if (k > 60) lowestY = Math.Min(lowestY, e.Pos.Y - o.Y); return false; }, o);
                     Report("ждёт в реке", ct, n2 / 30.0, tw);
-                    Check(y12 > -1.9, $"маршруты2: ждёт в воде — держится на плаву (ниже всего {y12:0.00}, дно −2, плыл {tw.Swim / 30.0:0.0} с)");
+                    Check(lowestY > -1.9, $"маршруты2: ждёт в воде — держится на плаву (ниже всего {lowestY:0.00}, дно −2, плыл {tw.Swim / 30.0:0.0} с)");
                 }
             }
         }
@@ -924,8 +924,8 @@ namespace PelsaBex
                     return tr.Reached >= 0 && k > tr.Reached + 300;
                 }, o, delegate (Tr x) { return x.Reached < 0; });
             Report("пост на помосте", c, d / 30.0, tr);
-            bool framed = tr.Reached >= 0 && drift < 0.3 && tr.MaxDrop < 1.3;
-            Check(framed, $"маршруты2: пост на помосте — поднялся лестницей и стоит на месте (дошёл {(tr.Reached >= 0 ? "да" : "нет")}, сдвиг на посту {drift:0.00})");
+            bool stood = tr.Reached >= 0 && drift < 0.3 && tr.MaxDrop < 1.3;
+            Check(stood, $"маршруты2: пост на помосте — поднялся лестницей и стоит на месте (дошёл {(tr.Reached >= 0 ? "да" : "нет")}, сдвиг на посту {drift:0.00})");
             // маршрут жезла: предпросмотр по трём точкам, разрывом считается скачок больше двух клеток
             e.Points = new List<BlockPos> { o.AddCopy(7, 0, 2), o.AddCopy(7, 3, 7), o.AddCopy(14, 0, 12) };
             e.PointWaits = new[] { 10, 10, 10 };
