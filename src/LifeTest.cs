@@ -547,10 +547,10 @@ namespace PelsaBex
                 Registry.Pay(Registry.Get(u2), bal2, w.Calendar.TotalHours, wage);
                 GiveHand(s2, Stick(2));
                 // в сумку — прямо в слот
-                var under = s2.Inv[InventorySubject.Gear1];
+                var gearSlot = s2.Inv[InventorySubject.Gear1];
                 // Slot 18 gets 5 sticks, so the expected drop is 2 from the hand plus 5 here.
-                under.Itemstack = Stick(5);
-                under.MarkDirty();
+                gearSlot.Itemstack = Stick(5);
+                gearSlot.MarkDirty();
                 at2 = At(cD, 0);
                 MoveTo(s2, at2);
             });
@@ -776,7 +776,7 @@ namespace PelsaBex
 
             // --- S5: копии одной сущности: гибель копии не трогает настоящего,
             //         лишняя копия уходит при загрузке ---
-            EntitySubject SpawnDare(EntitySubject src)
+            EntitySubject SpawnCopy(EntitySubject src)
             {
                 // Creates a second entity of the same type and copies the data attribute, so the
                 // copy has the same uid under a new entity id.
@@ -803,7 +803,7 @@ namespace PelsaBex
                 bed8 = At(cK, 0);
                 s8 = HireAt(bed8, "warrior");
                 // The copy shares the uid but has a different entity id.
-                copy1 = SpawnDare(s8); // тот же uid, другой id
+                copy1 = SpawnCopy(s8); // тот же uid, другой id
                 GiveHand(copy1, Stick(2));
                 Check(copy1.Uid == s8.Uid && copy1.EntityId != s8.EntityId, "S5: копия — тот же uid, другой id");
                 // Killing the copy must leave the record, the bed and the original untouched,
@@ -815,7 +815,7 @@ namespace PelsaBex
                     "S5: вещи копии выпали (" + CountNear(copy1.Pos.AsBlockPos, "stick", 2f) + ")");
                 // A second copy is left alive through the unload; loading the column must remove
                 // it, not the original.
-                copy2 = SpawnDare(s8); // вторая копия настоящего
+                copy2 = SpawnCopy(s8); // вторая копия настоящего
                 Release(cK, scz);
             });
             When("S5: выгружена", () => !Loaded(cK, scz), () => { });
