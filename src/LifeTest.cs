@@ -242,8 +242,7 @@ namespace PelsaBex
         /// </summary>
         private static int Col(int n)
         {
-            int cx = scx + 8 + 4 * n;
-            return cx;
+            return scx + 8 + 4 * n;
         }
 
         /// <summary>

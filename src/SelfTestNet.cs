@@ -615,8 +615,7 @@ namespace PelsaBex
                     ? xSlot : -1;
                 if (theirSlot < 0 && inv2 != null && inv2.HasOpened(A.Player))
                 {
-                    var copy = dressed.Clone();
-                    inv2[xSlot].Itemstack = copy;
+                    inv2[xSlot].Itemstack = dressed.Clone();
                     inv2[xSlot].MarkDirty();
                     theirSlot = xSlot;
                 }
