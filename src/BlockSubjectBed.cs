@@ -57,23 +57,23 @@ public class BlockSubjectBed : Block
         // Example: facing east, opp is west, the clicked cell P gets bedfeet-west and P+east gets
         // this block with side west, whose FeetPos is P again.
         BlockFacing dir = SuggestedHVOrientation(byPlayer, blockSel)[0];
-        BlockSelection feet = new BlockSelection
+        BlockSelection head = new BlockSelection
         {
             Position = blockSel.Position.AddCopy(dir),
             Face = BlockFacing.UP,
         };
-        if (!CanPlaceBlock(world, byPlayer, feet, ref failureCode)) return false;
+        if (!CanPlaceBlock(world, byPlayer, head, ref failureCode)) return false;
 
         string opp = dir.Opposite.Code;
-        Block headBlock = world.GetBlock(new AssetLocation("pelsabex", "bedfeet-" + opp));
-        Block feetBlock = world.GetBlock(CodeWithVariant("side", opp));
+        Block feetBlock = world.GetBlock(new AssetLocation("pelsabex", "bedfeet-" + opp));
+        Block headBlock = world.GetBlock(CodeWithVariant("side", opp));
         // Either block code missing aborts before anything is placed.
-        if (headBlock == null || feetBlock == null) return false;
+        if (feetBlock == null || headBlock == null) return false;
 
         // The bedfeet block is placed first; the second call runs this type's DoPlaceBlock, which
         // hires.
-        headBlock.DoPlaceBlock(world, byPlayer, blockSel, itemstack);
-        feetBlock.DoPlaceBlock(world, byPlayer, feet, itemstack);
+        feetBlock.DoPlaceBlock(world, byPlayer, blockSel, itemstack);
+        headBlock.DoPlaceBlock(world, byPlayer, head, itemstack);
         return true;
     }
 
