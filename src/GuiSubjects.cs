@@ -127,12 +127,12 @@ public class GuiSubjects: LhDialog {
 
         // Picking a leader — under the title, because it's this list's
         // modal state. An overlay would close the very column it offers.
-        SubjectRow pr=pick==null ? null : rows.FirstOrDefault(x => x.Uid==pick);
+        SubjectRow picked=pick==null ? null : rows.FirstOrDefault(x => x.Uid==pick);
         // A picked subject who vanished from the latest list ends the pick rather than leaving a
         // banner for nobody.
-        if(pick!=null && pr==null) pick=null;
-        if(pr!=null) col.Add(W.Well(Ux.Line(528f,
-            W.Txt(L("ui-list-pick", pr.Name, maxGroup),
+        if(pick!=null && picked==null) pick=null;
+        if(picked!=null) col.Add(W.Well(Ux.Line(528f,
+            W.Txt(L("ui-list-pick", picked.Name, maxGroup),
                 T.Body(color: Pal.Brass)),
             new Widget[] { Ux.Btn(L("btn-grp-done"), () => { pick=null; poke.Fire(); }, 92f,
                 accent: true) }), pad: 6, width: Wd));
@@ -147,7 +147,7 @@ public class GuiSubjects: LhDialog {
             for(int i=0; i<rows.Count; ) {
                 SubjectRow r=rows[i];
                 if(bits.Count>0) bits.Add(W.Rule(516f));      // one class at a time
-                if(r.Group==null) { bits.Add(RowWidget(r, pr, 516f)); i++; continue; }
+                if(r.Group==null) { bits.Add(RowWidget(r, picked, 516f)); i++; continue; }
                 // A straight run of one group, however the server chose
                 // to send it.
                 string gid=r.Group;
@@ -160,9 +160,9 @@ public class GuiSubjects: LhDialog {
                 // separated by others produce a second block. GroupIndex 0 keeps full width, and
                 // the rest indent 12 at width 504, which still totals 516.
                 for(; i<rows.Count && rows[i].Group==gid; i++)
-                    grp.Add(rows[i].GroupIndex==0 ? RowWidget(rows[i], pr, 516f)
+                    grp.Add(rows[i].GroupIndex==0 ? RowWidget(rows[i], picked, 516f)
                                                    : W.Pad(EdgeInsets.Only(12f, 0f, 0f, 0f),
-                                                        RowWidget(rows[i], pr, 504f)));
+                                                        RowWidget(rows[i], picked, 504f)));
                 bits.Add(W.Col(gap: 4f, children: grp.ToArray()));
             }
             col.Add(new ScrollWell(W.Pad(EdgeInsets.Only(4f, 2f, 4f, 2f), W.Col(gap: 4f, children: bits.ToArray())),
@@ -180,13 +180,13 @@ public class GuiSubjects: LhDialog {
             string reason=null)=>new Plate(label, a, enabled, reason, null, 76f, BtnH, 14f, accent);
 
     // The card shows their condition, where they are and what they can be told.
-    Widget RowWidget(SubjectRow r, SubjectRow pr, float width) {
+    Widget RowWidget(SubjectRow r, SubjectRow picked, float width) {
         bool crafter=Roles.IsCrafter(r.Role);    // workers hold no post, walk no beat
         // Group rows show which place; members and the unrostered go
         // without — the assignment is the leader's line.
         bool head=r.Group!=null && r.GroupIndex==0;
         var me=capi.World.Player?.Entity;
-        Widget hp=null, pa=null;
+        Widget hp=null, paid=null;
         // Health shows only for loaded subjects with a known maximum; below half it is marked
         // critical, so 9 of 20 is critical and 10 of 20 is not.
         if(r.Loaded && r.MaxHealth>0) hp=W.Tip(W.Tag(L("tag-hp", System.Math.Round(r.Health), System.Math.Round(r.MaxHealth)),
@@ -194,8 +194,8 @@ public class GuiSubjects: LhDialog {
         // A negative PaidDays hides the tag entirely. At 0.05 or less it reads as unpaid and
         // critical, so 0.04 shows unpaid and 2.5 shows "2.5".
         if(r.PaidDays>=0)
-            pa=W.Tip(W.Tag(r.PaidDays>0.05f ? L("tag-days", r.PaidDays.ToString("0.#"))
-                                              : L("tag-unpaid"),
+            paid=W.Tip(W.Tag(r.PaidDays>0.05f ? L("tag-days", r.PaidDays.ToString("0.#"))
+                                                : L("tag-unpaid"),
                 critical: r.PaidDays<=0.05f, unknown: false), L("tip-paid"));
         Widget stateLine=Ux.Line(width,
             W.Row(gap: 8, children: new[] {
@@ -203,7 +203,7 @@ public class GuiSubjects: LhDialog {
                 W.Txt(r.Name, T.OneLine(T.Strong(color: head ? Pal.Brass : Pal.Parchment))),
                 W.Txt(Roles.Name(r.Role), T.OneLine(T.Caption())),
             }),
-            new Widget[] { hp, pa });
+            new Widget[] { hp, paid });
 
         // State (post/patrol) and where-am-I.
         var bits=new List<string> { Ux.What(r.Mode, r.Status) };
@@ -212,10 +212,10 @@ public class GuiSubjects: LhDialog {
             // blocks the subject reads as "here".
             double dx=r.X+0.5-me.Pos.X, dz=r.Z+0.5-me.Pos.Z;
             int d=(int)System.Math.Round(System.Math.Sqrt(dx*dx+dz*dz));
-            var s=capi.World.DefaultSpawnPosition;
+            var spawn=capi.World.DefaultSpawnPosition;
             bits.Add(d<3 ? L("ui-l-here")
                          : L("ui-l-where", d, L("dir-"+Dir(dx,dz)),
-                             r.X-(s==null?0:(int)s.X), r.Y, r.Z-(s==null?0:(int)s.Z)));
+                             r.X-(spawn==null?0:(int)spawn.X), r.Y, r.Z-(spawn==null?0:(int)spawn.Z)));
         }
         if(!r.Loaded) bits.Add(L("ui-l-unloaded"));
         if(r.Pending!=null) bits.Add(L("ui-l-pending", L("mode-"+r.Pending)));
@@ -236,7 +236,7 @@ public class GuiSubjects: LhDialog {
                 enabled: r.HasPost && !follower, reason: why ?? L("why-post")));
             buttons.Add(Btn(L("btn-l-patrol"), () => Remote("patrol", r.Uid),
                 enabled: r.Points>=2 && !follower, reason: why ?? L("why-patrol")));
-            buttons.AddRange(GroupButtons(r, pr));
+            buttons.AddRange(GroupButtons(r, picked));
         } else buttons.Add(Btn(L("btn-l-work"), () => Remote("work", r.Uid),
                 enabled: r.WorkReady, reason: L("why-work")));
         // stateLine and lines[1] are placed here directly, and the button row is added after them.
@@ -247,11 +247,11 @@ public class GuiSubjects: LhDialog {
     // a group; Join (your line shows only in someone else's pick) opens
     // the choice, and Group closes it. No own line means no group — the
     // leader's line carries Release and Lead to the follower's.
-    IEnumerable<Widget> GroupButtons(SubjectRow r, SubjectRow pr) {
+    IEnumerable<Widget> GroupButtons(SubjectRow r, SubjectRow picked) {
         // Without a pick, this line offers its own group action; during a pick, other lines may
         // offer Join to the picked one.
         int cap=maxGroup;
-        if(pr==null) {
+        if(picked==null) {
             if(r.Group==null) {
                 yield return Btn(L("btn-grp-new"), () => { pick=r.Uid; poke.Fire(); });
                 yield break;
@@ -266,15 +266,15 @@ public class GuiSubjects: LhDialog {
             yield return Btn(L("btn-grp-leave"), () => Remote("leave", r.Uid));
             yield break;
         }
-        if(r.Uid==pr.Uid) yield break;          // someone else's line asks
+        if(r.Uid==picked.Uid) yield break;      // someone else's line asks
         // A picked subject with no group becomes the group id itself, so a fresh group counts as
         // size 1 (just the picker).
-        string gid=pr.Group??pr.Uid;
+        string gid=picked.Group??picked.Uid;
         if(r.Group==gid) yield break;
-        int size=pr.Group==null ? 1 : rows.Count(x => x.Group==gid);
+        int size=picked.Group==null ? 1 : rows.Count(x => x.Group==gid);
         // Join sends this row's Uid with the picked row as leader; the server decides the outcome,
         // and the next list shows it.
-        yield return Btn(L("btn-grp-join"), () => Remote("join", r.Uid, pr.Uid),
+        yield return Btn(L("btn-grp-join"), () => Remote("join", r.Uid, picked.Uid),
             accent: true, enabled: size<cap);
     }
 
