@@ -217,10 +217,10 @@ namespace PelsaBex
             var info = new List<Widget>();
 
             var me = capi.World.Player?.Entity;
-            var home = capi.World.DefaultSpawnPosition;
+            var spawn = capi.World.DefaultSpawnPosition;
             // With no spawn position the offsets are zero, and absolute X and Z are shown. Y is
             // always absolute.
-            int hx = home == null ? 0 : (int)home.X, hz = home == null ? 0 : (int)home.Z;
+            int sx = spawn == null ? 0 : (int)spawn.X, sz = spawn == null ? 0 : (int)spawn.Z;
             // Without a player entity the distance line is left out, but the bed is still listed.
             if (me != null)
             {
@@ -232,11 +232,11 @@ namespace PelsaBex
                 // Under three blocks reads as here. Otherwise the line gives the distance, the
                 // word from GuiSubjects.Dir and the spawn-relative position.
                 info.Add(Field(L("bk-now"), dist < 3 ? L("ui-l-here") :
-                    L("ui-l-where", dist, L("dir-" + GuiSubjects.Dir(dx, dz)), r.X - hx, r.Y, r.Z - hz), w));
+                    L("ui-l-where", dist, L("dir-" + GuiSubjects.Dir(dx, dz)), r.X - sx, r.Y, r.Z - sz), w));
             }
             // The bed is listed even for an unloaded subject, with X and Z offset from spawn like
             // the position above.
-            info.Add(Field(L("bk-bed"), L("bk-xyz", r.BedX - hx, r.BedY, r.BedZ - hz), w));
+            info.Add(Field(L("bk-bed"), L("bk-xyz", r.BedX - sx, r.BedY, r.BedZ - sz), w));
             if (!r.Loaded)
             {
                 //  An unloaded subject's figures are not live, so say so.
