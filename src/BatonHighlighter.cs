@@ -236,12 +236,12 @@ public class BatonHighlighter
         // Positions and then colours are serialised, so a change in either changes the string.
         foreach (BlockPos p in pos) sb.Append(p.X).Append(',').Append(p.Y).Append(',').Append(p.Z).Append(';');
         foreach (int c in col) sb.Append(c).Append(';');
-        string s2 = sb.ToString();
+        string batch = sb.ToString();
         // With the baton put away the lists are empty, so the string differs from a non-empty
         // shown and the empty batch is sent, which clears the slot.
-        if (s2 == shown && !dirty) return;
+        if (batch == shown && !dirty) return;
 
-        shown = s2;
+        shown = batch;
         dirty = false;
         capi.World.HighlightBlocks(plr, SlotId, pos, col, EnumHighlightBlocksMode.Absolute, EnumHighlightShape.Arbitrary, 1f);
     }
