@@ -40,7 +40,6 @@ public class GuiRecruiter : LhDialog {
         foreach (var role in Roles.All) {
             // Only roles with an entry in the tree are listed; with no tree, the well stays empty.
             if (tree == null || !tree.HasAttribute(role)) continue;
-            string r2 = role;
             long price = tree?.GetLong(role) ?? 0;
             // The rule goes before each row except the first, so no line sits above the first row.
             if (roles.Count > 0) roles.Add(W.Rule(Wd - 12));
@@ -52,7 +51,7 @@ public class GuiRecruiter : LhDialog {
                 W.Txt(price > 0 ? Coins.Format(price) : L("rec-free"),
                       T.Num(14f, price > 0 ? Pal.Money : Pal.Muted)),
                 Ux.Btn(L("rec-buy-free"), () => SubjectsSystem.ClientChannel?.SendPacket(
-                    new BuyMsg() { Recruiter = r.EntityId, Role = r2 }),
+                    new BuyMsg() { Recruiter = r.EntityId, Role = role }),
                     92f, true, true)));
         }
         rows.Add(W.Well(W.Pad(Gui.Rendering.EdgeInsets.Only(0, 0, 0, 3),
