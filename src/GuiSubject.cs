@@ -310,9 +310,9 @@ public class GuiSubject : LhDialog
             Ux.CenterH(Wd, W.RowTop(8f, new Widget[] { SlotCol(ClothTop), model, SlotCol(ClothBottom) })),
             Ux.CenterH(Wd, W.RowTop(12f, new Widget[]
             {
-                Group(L("ui-gear-armor-s"), 12, 13, 14),
-                Group(L("ui-gear-hands-s"), 15, 16, 17),
-                Group(L("ui-gear-kit-s"), 18, 19)
+                Group(L("ui-gear-armor-s"), InventorySubject.Head, InventorySubject.Body, InventorySubject.Legs),
+                Group(L("ui-gear-hands-s"), InventorySubject.RightHand, InventorySubject.LeftHand, InventorySubject.Ammo),
+                Group(L("ui-gear-kit-s"), InventorySubject.Gear1, InventorySubject.Gear2)
             }))
         };
 
@@ -320,8 +320,8 @@ public class GuiSubject : LhDialog
         // reported before missing arrows, and the muted colour is used only when both are present.
         if (s.Role == "archer")
         {
-            bool hasBow = InventorySubject.IsBow(s.Inv?[15]?.Itemstack);
-            ItemSlot ammo = s.Inv?[17];
+            bool hasBow = InventorySubject.IsBow(s.Inv?[InventorySubject.RightHand]?.Itemstack);
+            ItemSlot ammo = s.Inv?[InventorySubject.Ammo];
             int arrows = InventorySubject.IsArrow(ammo?.Itemstack) ? ammo.StackSize : 0;
             string text = !hasBow ? L("ui-archer-nobow")
                 : arrows == 0 ? L("ui-archer-noarrows")
@@ -559,7 +559,7 @@ public class GuiSubject : LhDialog
         };
 
         // The item in slot 15 is shown first, falling back to the right-hand slot.
-        ItemStack held = s.Inv?[15]?.Itemstack ?? s.RightHandItemSlot?.Itemstack;
+        ItemStack held = s.Inv?[InventorySubject.RightHand]?.Itemstack ?? s.RightHandItemSlot?.Itemstack;
         string hand = held == null ? L("ui-hand-empty") : L("ui-hand", held.GetName());
 
         Widget pay = null;
