@@ -752,14 +752,14 @@ public class GuiSubject : LhDialog
         }, null);
 
         col.Add(Ux.Section(Wd, L("sec-dgroups"), L("ui-dgroups-help"),
-            W.Tag(L("ui-friends-n", doorGroups.Count, 8), false, false), new Widget[]
+            W.Tag(L("ui-friends-n", doorGroups.Count, DoorGroups.Max), false, false), new Widget[]
             {
                 list,
                 W.Row(6f, new Widget[]
                 {
                     new SizedBox(284f, null, field, null),
-                    Ux.Btn(L("btn-friend-add"), AddDoorGroup, 110f, false, doorGroups.Count < 8, null, 30f,
-                        L("err-dgroup-max", "", 8))
+                    Ux.Btn(L("btn-friend-add"), AddDoorGroup, 110f, false, doorGroups.Count < DoorGroups.Max, null, 30f,
+                        L("err-dgroup-max", "", DoorGroups.Max))
                 })
             }));
     }
@@ -793,14 +793,14 @@ public class GuiSubject : LhDialog
         }, null);
 
         col.Add(Ux.Section(Wd, L("sec-friends"), L("ui-friends-help"),
-            W.Tag(L("ui-friends-n", friends.Count, 32), false, false), new Widget[]
+            W.Tag(L("ui-friends-n", friends.Count, People.MaxFriends), false, false), new Widget[]
             {
                 list,
                 W.Row(6f, new Widget[]
                 {
                     new SizedBox(284f, null, field, null),
-                    Ux.Btn(L("btn-friend-add"), AddFriend, 110f, false, friends.Count < 32, null, 30f,
-                        L("err-friend-max", 32))
+                    Ux.Btn(L("btn-friend-add"), AddFriend, 110f, false, friends.Count < People.MaxFriends, null, 30f,
+                        L("err-friend-max", People.MaxFriends))
                 })
             }));
     }
