@@ -602,8 +602,8 @@ public class GuiSubject : LhDialog
             {
                 Ux.Btns(Wd, new Func<float, Widget>[]
                 {
-                    w => Ux.Btn(L("btn-wage-add", 1, Coins.Format(wage)), () => Send("wage", value: 1), w, false, true, null, 30f, null),
-                    w => Ux.Btn(L("btn-wage-add", 7, Coins.Format(wage * 7L)), () => Send("wage", value: 7), w, false, true, null, 30f, null)
+                    w => Ux.Btn(L("btn-wage-add", 1, Coins.Format(wage)), () => Send("wage", value: 1), w, false, true, null, Ux.BtnH, null),
+                    w => Ux.Btn(L("btn-wage-add", 7, Coins.Format(wage * 7L)), () => Send("wage", value: 7), w, false, true, null, Ux.BtnH, null)
                 })
             }));
         }
@@ -616,12 +616,12 @@ public class GuiSubject : LhDialog
             {
                 TryClose();
                 GuiSubjects.Open(capi);
-            }, 150f, false, true, L("hint-all"), 30f, null),
+            }, 150f, false, true, L("hint-all"), Ux.BtnH, null),
             Ux.Btn(L("btn-book"), () =>
             {
                 TryClose();
                 GuiSubjectsBook.Open(capi);
-            }, 150f, false, true, L("hint-book"), 30f, null)
+            }, 150f, false, true, L("hint-book"), Ux.BtnH, null)
         }), new Widget[] { Ux.Help(L("ui-help")) }));
 
         return new SizedBox(Wd, null, W.Col(10f, col.ToArray()), null);
@@ -638,8 +638,8 @@ public class GuiSubject : LhDialog
         {
             Ux.Btns(Wd, new Func<float, Widget>[]
             {
-                w => Ux.Btn(L("btn-stand"), () => Send("stand"), w, false, !follower, L("hint-stand"), 30f, why),
-                w => Ux.Btn(L("btn-home"), () => Send("home"), w, false, true, null, 30f, null)
+                w => Ux.Btn(L("btn-stand"), () => Send("stand"), w, false, !follower, L("hint-stand"), Ux.BtnH, why),
+                w => Ux.Btn(L("btn-home"), () => Send("home"), w, false, true, null, Ux.BtnH, null)
             })
         }));
 
@@ -678,9 +678,9 @@ public class GuiSubject : LhDialog
             points,
             Ux.Btns(Wd, new Func<float, Widget>[]
             {
-                w => Ux.Btn(L("btn-point-last"), () => Send("removelast"), w, false, n > 0, null, 26f, null),
-                w => Ux.Btn(L("btn-point-clear"), () => Send("clearpoints"), w, false, n > 0, null, 26f, null),
-                w => Ux.Btn(L("btn-patrol"), () => Send("patrol"), w, true, n >= 2 && !follower, null, 26f,
+                w => Ux.Btn(L("btn-point-last"), () => Send("removelast"), w, false, n > 0, null, Ux.SmallH, null),
+                w => Ux.Btn(L("btn-point-clear"), () => Send("clearpoints"), w, false, n > 0, null, Ux.SmallH, null),
+                w => Ux.Btn(L("btn-patrol"), () => Send("patrol"), w, true, n >= 2 && !follower, null, Ux.SmallH,
                     follower ? why : L("why-patrol"))
             })
         }));
@@ -734,7 +734,7 @@ public class GuiSubject : LhDialog
             {
                 Ux.Btn(L("btn-friend-remove"),
                     () => SubjectsSystem.ClientChannel?.SendPacket(new DoorGroupReq { Add = false, Name = name }),
-                    80f, false, true, null, 26f, null)
+                    80f, false, true, null, Ux.SmallH, null)
             }));
         }
         Widget list = rows.Count == 0
@@ -758,7 +758,7 @@ public class GuiSubject : LhDialog
                 W.Row(6f, new Widget[]
                 {
                     new SizedBox(284f, null, field, null),
-                    Ux.Btn(L("btn-friend-add"), AddDoorGroup, 110f, false, doorGroups.Count < DoorGroups.Max, null, 30f,
+                    Ux.Btn(L("btn-friend-add"), AddDoorGroup, 110f, false, doorGroups.Count < DoorGroups.Max, null, Ux.BtnH,
                         L("err-dgroup-max", "", DoorGroups.Max))
                 })
             }));
@@ -777,7 +777,7 @@ public class GuiSubject : LhDialog
             {
                 Ux.Btn(L("btn-friend-remove"),
                     () => SubjectsSystem.ClientChannel?.SendPacket(new FriendReq { Add = false, Name = name }),
-                    80f, false, true, null, 26f, null)
+                    80f, false, true, null, Ux.SmallH, null)
             }));
         }
         Widget list = rows.Count == 0
@@ -799,7 +799,7 @@ public class GuiSubject : LhDialog
                 W.Row(6f, new Widget[]
                 {
                     new SizedBox(284f, null, field, null),
-                    Ux.Btn(L("btn-friend-add"), AddFriend, 110f, false, friends.Count < People.MaxFriends, null, 30f,
+                    Ux.Btn(L("btn-friend-add"), AddFriend, 110f, false, friends.Count < People.MaxFriends, null, Ux.BtnH,
                         L("err-friend-max", People.MaxFriends))
                 })
             }));
@@ -813,7 +813,7 @@ public class GuiSubject : LhDialog
             Ux.Line(Wd, W.Txt(name, T.Body(14f, null)), new Widget[]
             {
                 W.Tag(L(set ? "tag-set" : "tag-unset"), !set, false),
-                Ux.Btn(L(set ? "btn-rebind" : "btn-bind"), () => Bind(action, hint), 96f, false, true, null, 26f, null)
+                Ux.Btn(L(set ? "btn-rebind" : "btn-bind"), () => Bind(action, hint), 96f, false, true, null, Ux.SmallH, null)
             });
 
         var rows = new List<Widget>
@@ -838,8 +838,8 @@ public class GuiSubject : LhDialog
         bool ready = s.StationPos != null && s.InPos != null && s.OutPos != null;
         col.Add(Ux.Btns(Wd, new Func<float, Widget>[]
         {
-            w => Ux.Btn(L("btn-work"), () => Send("work"), w, true, ready, null, 30f, L("why-work")),
-            w => Ux.Btn(L("btn-home"), () => Send("home"), w, false, true, null, 30f, null)
+            w => Ux.Btn(L("btn-work"), () => Send("work"), w, true, ready, null, Ux.BtnH, L("why-work")),
+            w => Ux.Btn(L("btn-home"), () => Send("home"), w, false, true, null, Ux.BtnH, null)
         }));
 
         DoorGroupsSection(col);
