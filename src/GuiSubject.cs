@@ -403,7 +403,7 @@ public class GuiSubject : LhDialog
                     continue;
                 return true;
             }
-            foreach (KeyValuePair<string, GuiComposer> pair in (IEnumerable<KeyValuePair<string, GuiComposer>>)dialog.Composers)
+            foreach (KeyValuePair<string, GuiComposer> pair in dialog.Composers)
             {
                 ElementBounds bounds = pair.Value?.Bounds;
                 if (bounds != null && Overlap(x, y, w, h, bounds.absX, bounds.absY, bounds.OuterWidth, bounds.OuterHeight))
