@@ -174,9 +174,9 @@ public abstract class ServerPlayerStub
 		if (made == null) made = Emit();
 		var o = (ServerPlayerStub)Activator.CreateInstance(made);
 		o.f = f; o.mgr = mgr; o.data = data; o.Role = role;
-		// The cast goes through object because ServerPlayerStub has no static relation to
+		// The cast is checked only at run time: ServerPlayerStub has no static relation to
 		// IServerPlayer; only the emitted subclass implements it.
-		return (IServerPlayer)(object)o;
+		return (IServerPlayer)o;
 	}
 
 	private static System.Type made;
