@@ -156,7 +156,7 @@ public class EntitySubject : EntityHumanoid
   /// <summary>
   /// Inventory slots searched, in this order, for a healing item.
   /// </summary>
-  static readonly int[] HealSlots = { 18, 19 };
+  static readonly int[] HealSlots = { InventorySubject.Gear1, InventorySubject.Gear2 };
 
   /// <summary>
   /// Never null: a missing tree is created and attached. CreateData marks nothing dirty; the next
@@ -626,7 +626,7 @@ public class EntitySubject : EntityHumanoid
   /// </summary>
   void ApplyBowDraw()
   {
-    ItemStack bow = Inv?[15]?.Itemstack;
+    ItemStack bow = Inv?[InventorySubject.RightHand]?.Itemstack;
     if (bow == null) return;
     int draw = WatchedAttributes.GetInt(BowDrawKey, 0);
     if (draw <= 0)
@@ -854,7 +854,7 @@ public class EntitySubject : EntityHumanoid
   /// <summary>
   /// Slot 15 is the right hand.
   /// </summary>
-  public override ItemSlot RightHandItemSlot => Inv?[15];
+  public override ItemSlot RightHandItemSlot => Inv?[InventorySubject.RightHand];
 
   /// <summary>
   /// Slot 16 is the left hand, but slot 20 is shown instead when 16 is empty and 20 is not.
@@ -865,8 +865,8 @@ public class EntitySubject : EntityHumanoid
     {
       InventorySubject inv = Inv;
       if (inv == null) return null;
-      ItemSlot left = inv[16];
-      ItemSlot alt = inv[20];
+      ItemSlot left = inv[InventorySubject.LeftHand];
+      ItemSlot alt = inv[InventorySubject.Carry];
       return !left.Empty || alt.Empty ? left : alt;
     }
   }
