@@ -335,7 +335,7 @@ namespace PelsaBex
             {
                 string err = People.AddFriend(pl.PlayerUID, pl.PlayerName, m.Name);
                 // The error key is told with 32 as its format argument.
-                if (err != null) Tell(pl, err, 32);
+                if (err != null) Tell(pl, err, People.MaxFriends);
                 else Tell(pl, "msg-friend-added", m.Name.Trim());
             }
             else if (People.RemoveFriend(pl.PlayerUID, m.Name))
@@ -361,7 +361,7 @@ namespace PelsaBex
             {
                 string err = DoorGroups.Add(pl, name);
                 // The error key gets the name and 8 as its arguments.
-                if (err != null) Tell(pl, err, name, 8);
+                if (err != null) Tell(pl, err, name, DoorGroups.Max);
                 else Tell(pl, "msg-dgroup-added", name);
             }
             else if (DoorGroups.Remove(pl.PlayerUID, name))
@@ -903,7 +903,7 @@ namespace PelsaBex
                     Pursue = s?.Pursue,
                     People = s?.People,
                     FireRange = s?.FireRange ?? 0,
-                    Arrows = s?.Inv?[17]?.StackSize ?? 0,
+                    Arrows = s?.Inv?[InventorySubject.Ammo]?.StackSize ?? 0,
                     Gear = GearCodes(s)
                 });
             }
@@ -927,10 +927,10 @@ namespace PelsaBex
             var codes = new List<string>();
             // Only slots from 12 upward are listed as gear, and slot 17 is skipped because arrows
             // are reported as a count instead.
-            for (int i = 12; i < inv.Count; i++)
+            for (int i = InventorySubject.Clothes; i < inv.Count; i++)
             {
                 CollectibleObject item = inv[i]?.Itemstack?.Collectible;
-                if (item?.Code == null || i == 17) continue;
+                if (item?.Code == null || i == InventorySubject.Ammo) continue;
                 // Блок («b:») или предмет («i:»).
                 codes.Add((inv[i].Itemstack.Class == EnumItemClass.Block ? "b:" : "i:") + item.Code);
             }
