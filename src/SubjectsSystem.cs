@@ -283,7 +283,7 @@ namespace PelsaBex
             var points = s.Points;
             if (points.Count >= cfg.MaxPatrolPoints) { Tell(pl, "err-points", cfg.MaxPatrolPoints); return; }
             var waits = s.PointWaits.Take(points.Count).ToList();
-            while (waits.Count < points.Count) waits.Add(10);
+            while (waits.Count < points.Count) waits.Add(EntitySubject.DefaultWait);
             points.Add(p.Copy());
             waits.Add(wait);
             s.Points = points;
@@ -604,7 +604,7 @@ namespace PelsaBex
                         if (near >= 0)
                         {
                             var waits = s.PointWaits.ToList();
-                            while (waits.Count < points.Count) waits.Add(10);
+                            while (waits.Count < points.Count) waits.Add(EntitySubject.DefaultWait);
                             points.RemoveAt(near);
                             waits.RemoveAt(near);
                             s.Points = points;
@@ -618,7 +618,7 @@ namespace PelsaBex
                         if (!NearBed(at)) { Tell(pl, "err-far", (int)cfg.WorkRadius); break; }
                         // Value 1 adds a pass-through point with wait 0; any other value adds a
                         // stop with wait 10.
-                        AddPoint(pl, s, at, m.Value == 1 ? 0 : 10, m.Value == 1 ? "ord-point-pass" : "ord-point-baton");
+                        AddPoint(pl, s, at, m.Value == 1 ? EntitySubject.PassWait : EntitySubject.DefaultWait, m.Value == 1 ? "ord-point-pass" : "ord-point-baton");
                         break;
                     }
                     // Точка под взглядом: новая — проходная, уже отмеченная —
@@ -633,16 +633,16 @@ namespace PelsaBex
                         if (ti < 0)
                         {
                             if (!NearBed(at)) { Tell(pl, "err-far", (int)cfg.WorkRadius); break; }
-                            AddPoint(pl, s, at, 0, "ord-point-pass");
+                            AddPoint(pl, s, at, EntitySubject.PassWait, "ord-point-pass");
                             break;
                         }
                         var tw = s.PointWaits.ToList();
-                        while (tw.Count < points.Count) tw.Add(10);
+                        while (tw.Count < points.Count) tw.Add(EntitySubject.DefaultWait);
                         // The toggle is 0 ↔ 10, so a stop with any other wait, such as 30, becomes
                         // a pass and returns later as 10.
-                        tw[ti] = tw[ti] == 0 ? 10 : 0;
+                        tw[ti] = tw[ti] == EntitySubject.PassWait ? EntitySubject.DefaultWait : EntitySubject.PassWait;
                         s.PointWaits = tw.ToArray();
-                        Tell(pl, tw[ti] == 0 ? "ord-point-topass" : "ord-point-tostop", ti + 1, tw[ti]);
+                        Tell(pl, tw[ti] == EntitySubject.PassWait ? "ord-point-topass" : "ord-point-tostop", ti + 1, tw[ti]);
                         break;
                     }
                     case "pointwait":
@@ -653,7 +653,7 @@ namespace PelsaBex
                         // Here m.X is a point index, not a coordinate; it must lie within the
                         // current points and the value must be one of WaitSteps.
                         if (m.X < 0 || m.X >= n || !EntitySubject.WaitSteps.Contains(m.Value)) break;
-                        while (waits.Count < n) waits.Add(10);
+                        while (waits.Count < n) waits.Add(EntitySubject.DefaultWait);
                         waits[m.X] = m.Value;
                         s.PointWaits = waits.ToArray();
                         break;
