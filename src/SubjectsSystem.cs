@@ -109,8 +109,8 @@ namespace PelsaBex
         {
             // The null-conditional chain yields null when the player entity type or its client
             // properties are missing, and then nothing is merged and 0 is returned.
-            var player = api.World.GetEntityType(new AssetLocation("game", "player"))?.Client?.Animations;
-            if (player == null) return 0;
+            var playerAnims = api.World.GetEntityType(new AssetLocation("game", "player"))?.Client?.Animations;
+            if (playerAnims == null) return 0;
 
             int added = 0;
             foreach (var entProps in api.World.EntityTypes)
@@ -125,7 +125,7 @@ namespace PelsaBex
                 // "walk" out. The set also grows as clones are added, so a code repeated in the
                 // player list is added only once.
                 var have = new HashSet<string>(list.Select(a => a.Code), StringComparer.OrdinalIgnoreCase);
-                foreach (var a in player)
+                foreach (var a in playerAnims)
                 {
                     if (a == null || a.Code == null || have.Contains(a.Code)) continue;
                     // Codes ending in "-fp" or "-ifp" are skipped; the summary treats them as
@@ -309,9 +309,9 @@ namespace PelsaBex
             // queued in the registry and sent by the PlayerNowPlaying handler at their next join.
             // A null owner drops the message.
             if (ownerUid == null) return;
-            var cp = w?.PlayerByUid(ownerUid) as IServerPlayer;
-            if (cp != null && cp.ConnectionState == EnumClientState.Playing)
-                Tell(cp, key, args);
+            var owner = w?.PlayerByUid(ownerUid) as IServerPlayer;
+            if (owner != null && owner.ConnectionState == EnumClientState.Playing)
+                Tell(owner, key, args);
             else
                 Registry.AddNotice(ownerUid, key, args);
         }
@@ -629,20 +629,20 @@ namespace PelsaBex
                         var points = s.Points;
                         // An unmarked target becomes a new pass-through point, and a marked one
                         // toggles between pass and stop.
-                        int ti = points.FindIndex(p => p.Equals(at) || Ground.Stand(sapi.World.BlockAccessor, p).Equals(at));
-                        if (ti < 0)
+                        int near = points.FindIndex(p => p.Equals(at) || Ground.Stand(sapi.World.BlockAccessor, p).Equals(at));
+                        if (near < 0)
                         {
                             if (!NearBed(at)) { Tell(pl, "err-far", (int)cfg.WorkRadius); break; }
                             AddPoint(pl, s, at, EntitySubject.PassWait, "ord-point-pass");
                             break;
                         }
-                        var tw = s.PointWaits.ToList();
-                        while (tw.Count < points.Count) tw.Add(EntitySubject.DefaultWait);
+                        var waits = s.PointWaits.ToList();
+                        while (waits.Count < points.Count) waits.Add(EntitySubject.DefaultWait);
                         // The toggle is 0 ↔ 10, so a stop with any other wait, such as 30, becomes
                         // a pass and returns later as 10.
-                        tw[ti] = tw[ti] == EntitySubject.PassWait ? EntitySubject.DefaultWait : EntitySubject.PassWait;
-                        s.PointWaits = tw.ToArray();
-                        Tell(pl, tw[ti] == EntitySubject.PassWait ? "ord-point-topass" : "ord-point-tostop", ti + 1, tw[ti]);
+                        waits[near] = waits[near] == EntitySubject.PassWait ? EntitySubject.DefaultWait : EntitySubject.PassWait;
+                        s.PointWaits = waits.ToArray();
+                        Tell(pl, waits[near] == EntitySubject.PassWait ? "ord-point-topass" : "ord-point-tostop", near + 1, waits[near]);
                         break;
                     }
                     case "pointwait":
