@@ -69,7 +69,7 @@ public class EntitySubject : EntityHumanoid
   /// Tick-time accumulators: healing runs every 3 s and held-animation refresh every 0.25 s.
   /// </summary>
   float healAcc;
-  float bowAcc;
+  float heldAnimAcc;
 
   /// <summary>
   /// Watched key holding the bow draw stage, which clients turn into the bow's renderVariant.
@@ -691,9 +691,9 @@ public class EntitySubject : EntityHumanoid
     RecordTrail();
     doors.Tick(this, dt);
     TickAlarm(dt);
-    if ((bowAcc += dt) >= 0.25f)
+    if ((heldAnimAcc += dt) >= 0.25f)
     {
-      bowAcc = 0f;
+      heldAnimAcc = 0f;
       UpdateHeldAnims();
     }
     if ((healAcc += dt) < 3f) return;
