@@ -5,7 +5,7 @@ namespace PelsaBex;
 
 public delegate Vintagestory.API.MathTools.Cuboidf[] BoxesAt(Vintagestory.API.MathTools.BlockPos p);
 
-/// <summary>Goal words, pinned by RULE_GOAL_WORD_CONTRACT (spec §5.2).</summary>
+/// <summary>Goal words.</summary>
 public static class Modes
 {
     public const string Home   = "home";
