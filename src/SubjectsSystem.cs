@@ -373,7 +373,7 @@ namespace PelsaBex
         /// <summary>
         /// /subjects doorgroup [add|remove] [группа] — без слов показать список.
         /// </summary>
-        Vintagestory.API.Common.TextCommandResult DoorGroupCmd(IServerPlayer pl, string verb, string name)
+        TextCommandResult DoorGroupCmd(IServerPlayer pl, string verb, string name)
         {
             // Any verb other than "add" or "remove", including none or an unknown word, falls
             // through to showing the list.
@@ -395,7 +395,7 @@ namespace PelsaBex
         /// <summary>
         /// /subjects friend [add|remove] [ник] — без слов показать список.
         /// </summary>
-        Vintagestory.API.Common.TextCommandResult FriendCmd(IServerPlayer pl, string verb, string nick)
+        TextCommandResult FriendCmd(IServerPlayer pl, string verb, string nick)
         {
             // As with door groups, an unknown or missing verb only lists friends, and add or
             // remove without a nick is an error.
