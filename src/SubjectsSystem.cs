@@ -109,8 +109,8 @@ namespace PelsaBex
         {
             // The null-conditional chain yields null when the player entity type or its client
             // properties are missing, and then nothing is merged and 0 is returned.
-            var player = api.World.GetEntityType(new AssetLocation("game", "player"))?.Client?.Animations;
-            if (player == null) return 0;
+            var playerAnims = api.World.GetEntityType(new AssetLocation("game", "player"))?.Client?.Animations;
+            if (playerAnims == null) return 0;
 
             int added = 0;
             foreach (var entProps in api.World.EntityTypes)
@@ -125,7 +125,7 @@ namespace PelsaBex
                 // "walk" out. The set also grows as clones are added, so a code repeated in the
                 // player list is added only once.
                 var have = new HashSet<string>(list.Select(a => a.Code), StringComparer.OrdinalIgnoreCase);
-                foreach (var a in player)
+                foreach (var a in playerAnims)
                 {
                     if (a == null || a.Code == null || have.Contains(a.Code)) continue;
                     // Codes ending in "-fp" or "-ifp" are skipped; the summary treats them as
@@ -283,7 +283,7 @@ namespace PelsaBex
             var points = s.Points;
             if (points.Count >= cfg.MaxPatrolPoints) { Tell(pl, "err-points", cfg.MaxPatrolPoints); return; }
             var waits = s.PointWaits.Take(points.Count).ToList();
-            while (waits.Count < points.Count) waits.Add(10);
+            while (waits.Count < points.Count) waits.Add(EntitySubject.DefaultWait);
             points.Add(p.Copy());
             waits.Add(wait);
             s.Points = points;
@@ -309,9 +309,9 @@ namespace PelsaBex
             // queued in the registry and sent by the PlayerNowPlaying handler at their next join.
             // A null owner drops the message.
             if (ownerUid == null) return;
-            var cp = w?.PlayerByUid(ownerUid) as IServerPlayer;
-            if (cp != null && cp.ConnectionState == EnumClientState.Playing)
-                Tell(cp, key, args);
+            var owner = w?.PlayerByUid(ownerUid) as IServerPlayer;
+            if (owner != null && owner.ConnectionState == EnumClientState.Playing)
+                Tell(owner, key, args);
             else
                 Registry.AddNotice(ownerUid, key, args);
         }
@@ -335,7 +335,7 @@ namespace PelsaBex
             {
                 string err = People.AddFriend(pl.PlayerUID, pl.PlayerName, m.Name);
                 // The error key is told with 32 as its format argument.
-                if (err != null) Tell(pl, err, 32);
+                if (err != null) Tell(pl, err, People.MaxFriends);
                 else Tell(pl, "msg-friend-added", m.Name.Trim());
             }
             else if (People.RemoveFriend(pl.PlayerUID, m.Name))
@@ -361,7 +361,7 @@ namespace PelsaBex
             {
                 string err = DoorGroups.Add(pl, name);
                 // The error key gets the name and 8 as its arguments.
-                if (err != null) Tell(pl, err, name, 8);
+                if (err != null) Tell(pl, err, name, DoorGroups.Max);
                 else Tell(pl, "msg-dgroup-added", name);
             }
             else if (DoorGroups.Remove(pl.PlayerUID, name))
@@ -373,7 +373,7 @@ namespace PelsaBex
         /// <summary>
         /// /subjects doorgroup [add|remove] [группа] — без слов показать список.
         /// </summary>
-        Vintagestory.API.Common.TextCommandResult DoorGroupCmd(IServerPlayer pl, string verb, string name)
+        TextCommandResult DoorGroupCmd(IServerPlayer pl, string verb, string name)
         {
             // Any verb other than "add" or "remove", including none or an unknown word, falls
             // through to showing the list.
@@ -395,7 +395,7 @@ namespace PelsaBex
         /// <summary>
         /// /subjects friend [add|remove] [ник] — без слов показать список.
         /// </summary>
-        Vintagestory.API.Common.TextCommandResult FriendCmd(IServerPlayer pl, string verb, string nick)
+        TextCommandResult FriendCmd(IServerPlayer pl, string verb, string nick)
         {
             // As with door groups, an unknown or missing verb only lists friends, and add or
             // remove without a nick is an error.
@@ -604,7 +604,7 @@ namespace PelsaBex
                         if (near >= 0)
                         {
                             var waits = s.PointWaits.ToList();
-                            while (waits.Count < points.Count) waits.Add(10);
+                            while (waits.Count < points.Count) waits.Add(EntitySubject.DefaultWait);
                             points.RemoveAt(near);
                             waits.RemoveAt(near);
                             s.Points = points;
@@ -618,7 +618,7 @@ namespace PelsaBex
                         if (!NearBed(at)) { Tell(pl, "err-far", (int)cfg.WorkRadius); break; }
                         // Value 1 adds a pass-through point with wait 0; any other value adds a
                         // stop with wait 10.
-                        AddPoint(pl, s, at, m.Value == 1 ? 0 : 10, m.Value == 1 ? "ord-point-pass" : "ord-point-baton");
+                        AddPoint(pl, s, at, m.Value == 1 ? EntitySubject.PassWait : EntitySubject.DefaultWait, m.Value == 1 ? "ord-point-pass" : "ord-point-baton");
                         break;
                     }
                     // Точка под взглядом: новая — проходная, уже отмеченная —
@@ -629,20 +629,20 @@ namespace PelsaBex
                         var points = s.Points;
                         // An unmarked target becomes a new pass-through point, and a marked one
                         // toggles between pass and stop.
-                        int ti = points.FindIndex(p => p.Equals(at) || Ground.Stand(sapi.World.BlockAccessor, p).Equals(at));
-                        if (ti < 0)
+                        int near = points.FindIndex(p => p.Equals(at) || Ground.Stand(sapi.World.BlockAccessor, p).Equals(at));
+                        if (near < 0)
                         {
                             if (!NearBed(at)) { Tell(pl, "err-far", (int)cfg.WorkRadius); break; }
-                            AddPoint(pl, s, at, 0, "ord-point-pass");
+                            AddPoint(pl, s, at, EntitySubject.PassWait, "ord-point-pass");
                             break;
                         }
-                        var tw = s.PointWaits.ToList();
-                        while (tw.Count < points.Count) tw.Add(10);
+                        var waits = s.PointWaits.ToList();
+                        while (waits.Count < points.Count) waits.Add(EntitySubject.DefaultWait);
                         // The toggle is 0 ↔ 10, so a stop with any other wait, such as 30, becomes
                         // a pass and returns later as 10.
-                        tw[ti] = tw[ti] == 0 ? 10 : 0;
-                        s.PointWaits = tw.ToArray();
-                        Tell(pl, tw[ti] == 0 ? "ord-point-topass" : "ord-point-tostop", ti + 1, tw[ti]);
+                        waits[near] = waits[near] == EntitySubject.PassWait ? EntitySubject.DefaultWait : EntitySubject.PassWait;
+                        s.PointWaits = waits.ToArray();
+                        Tell(pl, waits[near] == EntitySubject.PassWait ? "ord-point-topass" : "ord-point-tostop", near + 1, waits[near]);
                         break;
                     }
                     case "pointwait":
@@ -653,7 +653,7 @@ namespace PelsaBex
                         // Here m.X is a point index, not a coordinate; it must lie within the
                         // current points and the value must be one of WaitSteps.
                         if (m.X < 0 || m.X >= n || !EntitySubject.WaitSteps.Contains(m.Value)) break;
-                        while (waits.Count < n) waits.Add(10);
+                        while (waits.Count < n) waits.Add(EntitySubject.DefaultWait);
                         waits[m.X] = m.Value;
                         s.PointWaits = waits.ToArray();
                         break;
@@ -903,7 +903,7 @@ namespace PelsaBex
                     Pursue = s?.Pursue,
                     People = s?.People,
                     FireRange = s?.FireRange ?? 0,
-                    Arrows = s?.Inv?[17]?.StackSize ?? 0,
+                    Arrows = s?.Inv?[InventorySubject.Ammo]?.StackSize ?? 0,
                     Gear = GearCodes(s)
                 });
             }
@@ -927,10 +927,10 @@ namespace PelsaBex
             var codes = new List<string>();
             // Only slots from 12 upward are listed as gear, and slot 17 is skipped because arrows
             // are reported as a count instead.
-            for (int i = 12; i < inv.Count; i++)
+            for (int i = InventorySubject.Clothes; i < inv.Count; i++)
             {
                 CollectibleObject item = inv[i]?.Itemstack?.Collectible;
-                if (item?.Code == null || i == 17) continue;
+                if (item?.Code == null || i == InventorySubject.Ammo) continue;
                 // Блок («b:») или предмет («i:»).
                 codes.Add((inv[i].Itemstack.Class == EnumItemClass.Block ? "b:" : "i:") + item.Code);
             }
