@@ -38,7 +38,7 @@ public class InventorySubject : InventoryBase
     public const double AccessRange = 10d;
 
     // Slot positions of the earlier eight-slot layout.
-    private static readonly int[] OldLayout = new int[] { 15, 16, 12, 13, 14, 17, 18, 19 };
+    private static readonly int[] OldLayout = new int[] { RightHand, LeftHand, Head, Body, Legs, Ammo, Gear1, Gear2 };
 
     private readonly ItemSlot[] slots;
     public EntitySubject Subject;

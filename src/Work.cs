@@ -111,7 +111,7 @@ public static class Work
     /// The carry slot is index 20 of the subject's inventory; null when the subject has no
     /// inventory.
     /// </summary>
-    public static ItemSlot Carry(EntitySubject s) => s.Inv?[20];
+    public static ItemSlot Carry(EntitySubject s) => s.Inv?[InventorySubject.Carry];
 
     /// <summary>
     /// Null when the station block has no container entity.
