@@ -30,13 +30,13 @@ public static class BreakIn
         // Blocks without reinforcement or with zero strength raise nothing.
         if (rf == null || rf.Strength <= 0) return;
 
-        // The owner check uses the first item of People.Who rather than always the player's uid;
-        // group membership is only honoured when that item equals the player's uid.
-        string pid = People.Who(byPlayer).Item1;
-        bool notOwner = pid != byPlayer.PlayerUID;
+        // The owner check uses the uid from People.Who rather than always the player's uid;
+        // group membership is only honoured when that uid equals the player's uid.
+        string pid = People.Who(byPlayer).Uid;
+        bool actingAsOther = pid != byPlayer.PlayerUID;
 
         if (rf.PlayerUID != null && rf.PlayerUID == pid) return;
-        if (!notOwner && rf.GroupUid != 0 && byPlayer.GetGroup(rf.GroupUid) != null) return;
+        if (!actingAsOther && rf.GroupUid != 0 && byPlayer.GetGroup(rf.GroupUid) != null) return;
 
         Report(w, byPlayer.Entity, sel.Position);
     }

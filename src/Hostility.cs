@@ -66,7 +66,7 @@ public static class Hostility
                         continue;
                     // A task is skipped only when "enabled" is an explicit boolean false; a
                     // missing or non-boolean value counts as enabled.
-                    if (task["enabled"] is JValue { Type: JTokenType.Boolean } body && !(bool)body)
+                    if (task["enabled"] is JValue { Type: JTokenType.Boolean } enabled && !(bool)enabled)
                         continue;
 
                     bool hasPlayer = false, hasSubject = false;

@@ -199,7 +199,7 @@ public static class Work
         var txn = carry != null && IsInput(s, carry);
         if (carry != null && !txn) return Step.Deliver;     // the wrong thing in hand: get rid of it
         var made = Made(s);                                  // finishing beats fetching more
-        var src = NextInput(s, out var product, out var need);
+        var src = NextInput(s, out var product, out _);
         // Made goods go out when nothing more can join them: no input, a product that is a
         // different item or would pass a full stack, or a missing tool. E.g. 60 made planks with a
         // max of 64 and 8 more per log gives 68, so deliver.
@@ -458,18 +458,18 @@ public static class Work
             var want = src.Itemstack;
             // E.g. a weaver needing 4 twine, with stacks of 2 and 3, plans 2 from the first slot
             // and 2 from the second.
-            var got = take;                                       // materials spent across several stacks
+            var left = take;                                      // materials spent across several stacks
             foreach (var slot in si)
             {
-                if (got <= 0) break;
+                if (left <= 0) break;
                 if (slot?.Itemstack == null || !slot.Itemstack.Equals(w, want, GlobalConstantsIgnored)) continue;
-                int n = Math.Min(got, slot.StackSize);
+                int n = Math.Min(left, slot.StackSize);
                 // The list is created on the first planned spend only, so null later means a
                 // single source slot.
                 spends ??= new(); spends.Add((slot, n));
-                got -= n;
+                left -= n;
             }
-            if (got > 0) return "st-nomaterial";                  // not enough in the whole store
+            if (left > 0) return "st-nomaterial";                  // not enough in the whole store
         }
         // Also covers a source found at the station or in the hands.
         if (product == null) return "st-nomaterial";
