@@ -19,10 +19,9 @@ using Vintagestory.GameContent;
 namespace PelsaBex;
 
 /// <summary>
-/// Roles, one at a time (spec §5.7): hands full -> to the station, fetch the input
+/// Roles, one at a time: hands full -> to the station, fetch the input
 /// from the local store, or empty-handed and nothing found -> pause/done; stations
 /// are never touched without material in hand.
-/// RULE_WORK_ONE_AT_A_TIME.
 /// </summary>
 public static class Work
 {
@@ -98,7 +97,7 @@ public static class Work
             && s.RightHandItemSlot?.Itemstack?.Collectible?.Tool != toolKind)
             return toolKind == EnumTool.Axe ? "st-noaxe" : "st-nosaw";
         // Something in hand already or partly made: no more fetching, no wrong trip
-        // to the station; the cycle finishes it or delivers it (spec §5.7).
+        // to the station; the cycle finishes it or delivers it.
         if (Carry(s)?.Empty == false || Made(s) != null) return null;
         // Can it fetch from the store, or does the station already hold an input?
         if (!CanFetch(s, si) && (StationInv(s) == null || FindInput(s, StationInv(s), out _, out _) == null))
@@ -182,7 +181,7 @@ public static class Work
         return src;
     }
 
-    // same merge as loading an input, so the made stack never grows past a full stack (spec §5.7)
+    // same merge as loading an input, so the made stack never grows past a full stack
     static bool Fits(EntitySubject s, ItemStack made, ItemStack product)
         => made == null || (made.Equals(s.World, product, GlobalConstantsIgnored)
                             && made.StackSize + product.StackSize <= made.Collectible.MaxStackSize);
@@ -211,7 +210,7 @@ public static class Work
             return Step.Deliver;
         }
         if (src != null) return Step.Station;
-        // idle at home, but the store has it: walk the cycle and do the hop (spec §5.7)
+        // idle at home, but the store has it: walk the cycle and do the hop
         var si = InvAt(s.World, s.InPos);
         return si != null && CanFetch(s, si) ? Step.Fetch : Step.Station;   // else it is the station's empty input
     }
@@ -237,7 +236,7 @@ public static class Work
     }
 
     /// <summary>
-    /// Relevance (spec §12 "Fetch relevance"): may this hop find something?
+    /// Fetch relevance: may this hop find something?
     /// Lenient counting, same recipe as the station's.
     /// Any doubt is left to the station's lazy delivery.
     /// </summary>
@@ -303,7 +302,7 @@ public static class Work
 
     /// <summary>
     /// Puts into the station what it is carrying that its recipe needs, as far as the
-    /// station's slots take it (spec §5.7).
+    /// station's slots take it.
     /// </summary>
     public static void LoadStation(EntitySubject s)
     {
@@ -335,7 +334,7 @@ public static class Work
         => s.World.BlockAccessor.GetBlockEntity(s.StationPos) is BlockEntityQuern bq
             ? new[] { bq.InputSlot } : si;
 
-    /// <summary>The material a working cycle would take, for the adverts (spec §9.8). Null when there is none.</summary>
+    /// <summary>The material a working cycle would take, for the adverts. Null when there is none.</summary>
     public static ItemStack Material(EntitySubject s) => NextInput(s, out _, out _)?.Itemstack;
 
     /// <summary>
@@ -348,13 +347,13 @@ public static class Work
         if (src == null || product == null) return "st-nomaterial";           // ingredient gone while away
         var made = Made(s);
         // Returns no token, so the cycle carries on and Next then chooses Deliver.
-        if (!Fits(s, made, product)) return null;           // a full stack somewhere; spec §5.7 item 2
+        if (!Fits(s, made, product)) return null;           // a full stack somewhere
         // need items are taken, e.g. TwinePerLinen twine for one linen, or one log.
         src.TakeOut(need); src.MarkDirty();
         // Products add up, e.g. two logs at 8 planks each leave 16 in the made stack.
         if (made == null) made = product; else made.StackSize += product.StackSize;
         SetMade(s, made);
-        Wear(s);                                            // edge and axe are worn by the work, not by being used elsewhere (spec §5.6)
+        Wear(s);                                            // edge and axe are worn by the work, not by being used elsewhere
         s.SyncHands();
         return null;
     }
@@ -372,7 +371,7 @@ public static class Work
         // An input in hand is kept for the station.
         if (carry?.Itemstack != null && !IsInput(s, carry.Itemstack))
         {
-            if (!CanFit(s.World, so, carry.Itemstack)) return "st-full";           // spec §5.7 item 1
+            if (!CanFit(s.World, so, carry.Itemstack)) return "st-full";
             Insert(s.World, so, carry.Itemstack);
             carry.Itemstack = null; carry.MarkDirty();                             // with others, never on the floor
         }
@@ -406,7 +405,7 @@ public static class Work
     static bool HasTool(EntitySubject s)
         => !NeedsTool(s.Role, out var want) || s.RightHandItemSlot?.Itemstack?.Collectible?.Tool == want;
 
-    /// <summary>Damage points taken off the buyer-supplied tool per working event (spec §5.6). What Work actually applies.</summary>
+    /// <summary>Damage points taken off the buyer-supplied tool per working event. What Work actually applies.</summary>
     internal static int ToolWear(string role)
         => role == "woodcutter" ? Iw("AxeDurabilityPerLog", 1)
          : role == "sawyer" ? (Iw("SawDurabilityPerStage", 0) is int perStage && perStage > 0 ? perStage * SawStages : 1)
@@ -474,7 +473,7 @@ public static class Work
         // Also covers a source found at the station or in the hands.
         if (product == null) return "st-nomaterial";
         // Checked before anything is taken, so a full output spends no input.
-        if (!CanFit(w, so, product)) return "st-full";           // spec §5.7 item 1
+        if (!CanFit(w, so, product)) return "st-full";
         // A single source from the station or the hands is spent in one take.
         if (spends == null) { src.TakeOut(take); src.MarkDirty(); }
         else foreach (var (slot, n) in spends) { slot.TakeOut(n); slot.MarkDirty(); }
@@ -485,13 +484,13 @@ public static class Work
         return null;
     }
 
-    // block-aligned like the meta gather, and RULE_NPC_CATCHUP_IF_BLOCK_LOADED
-    // counts the station block that is about to carry on (spec §5.2.2)
+    // block-aligned like the meta gather; catching up only where the block is loaded
+    // counts the station block that is about to carry on
     static bool Loaded(IWorldAccessor w, BlockPos p) => p == null || w.BlockAccessor.GetChunkAtBlockPos(p) != null;
 
     /// <returns>
     /// Operations run. -1 for held over: a body stops its in-game progress while its chunk is not loaded, and then the working time is the world's to use too,
-    /// at the next load (spec §5.2).
+    /// at the next load.
     /// </returns>
     public static int CatchUp(EntitySubject s)
     {
@@ -499,7 +498,7 @@ public static class Work
         // null position counts as loaded.
         if (!Loaded(s.World, s.StationPos) || !Loaded(s.World, s.InPos) || !Loaded(s.World, s.OutPos)) return -1;
         var cal = s.World.Calendar;
-        // payday withholds the working hours too, out of the same catch-up list (spec §5.10);
+        // payday withholds the working hours too, out of the same catch-up list;
         // unpaid means the contract is not staying on: no wage, no grinding
         var rec = Registry.Get(s.Uid);
         // A wage of zero or less means no pay limit; a subject with no registry record counts as
