@@ -78,7 +78,7 @@ namespace PelsaBex
         /// Index 17 of the subject's inventory serves as the arrow slot. Any agent that is not an
         /// EntitySubject gets null here, so it never counts as armed.
         /// </summary>
-        static Vintagestory.API.Common.ItemSlot AmmoSlot(EntityAgent e) => (e as EntitySubject)?.Inv?[17];
+        static Vintagestory.API.Common.ItemSlot AmmoSlot(EntityAgent e) => (e as EntitySubject)?.Inv?[InventorySubject.Ammo];
 
         public static bool Armed(EntityAgent e) => InventorySubject.IsBow(e.RightHandItemSlot?.Itemstack)
                                                    && InventorySubject.IsArrow(AmmoSlot(e)?.Itemstack);
