@@ -100,7 +100,7 @@ public class AiTaskSubjectKite : AiTaskBase
         Runs++;
         (entity as EntitySubject)?.MarkFight(enemy);
         // A refused route request ends the task on its first ContinueExecute.
-        if (!planner.Request(spot!, saidHint: false))
+        if (!planner.Request(spot!, deep: false))
             done = true;
         entity.AnimManager.StartAnimation(Targets.Anim(entity, "run")!);
     }

@@ -321,13 +321,13 @@ public class AiTaskSubjectSeek : global::Vintagestory.GameContent.AiTaskSeekEnti
         else if (now >= nextPlanMs)
         {
             // A new route is requested when there is no goal, the target has moved more than 2
-            // blocks from it, or the traverser has stopped. After failures, it passes saidHint
+            // blocks from it, or the traverser has stopped. After failures, it passes deep
             // true and pad 2 instead of 1.
             if (routeGoal == null || routeGoal.SquareDistanceTo(toTarget) > RepathMove * RepathMove
                 || !pathTraverser.Active)
             {
                 reqs++;
-                if (planner.Request(toTarget, saidHint: (noPath > 0), pad: noPath > 0 ? 2 : 1))
+                if (planner.Request(toTarget, deep: (noPath > 0), pad: noPath > 0 ? 2 : 1))
                 {
                     routeGoal = toTarget.Clone();
                     requestMs = now;

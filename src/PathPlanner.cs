@@ -91,9 +91,9 @@ public class PathPlanner
         return true;
     }
 
-    public bool Request(Vec3d target, bool saidHint, int pad = 1)
+    public bool Request(Vec3d target, bool deep, int pad = 1)
     {
-        return Request(target, saidHint, pad, false, StepFall);
+        return Request(target, deep, pad, false, StepFall);
     }
 
     private bool Request(Vec3d target, bool deep, int tolerance, bool tall, int fall)
@@ -103,9 +103,9 @@ public class PathPlanner
 
         // The target, floored to a block, becomes the search's end cell, and the start comes from
         // StartPos.
-        BlockPos start = new((int)Math.Floor(target.X), (int)Math.Floor(target.Y), (int)Math.Floor(target.Z), entity.Pos.Dimension);
+        BlockPos end = new((int)Math.Floor(target.X), (int)Math.Floor(target.Y), (int)Math.Floor(target.Z), entity.Pos.Dimension);
         // Replaces any running task, whose answer is then never read.
-        task = Enqueue(entity, StartPos(entity), start, deep, tolerance, tall, fall);
+        task = Enqueue(entity, StartPos(entity), end, deep, tolerance, tall, fall);
         if (task == null) return false;
         Requests++; if (deep) DeepRequests++;
         // Kept so Poll can ask the same question again with a taller box or a longer fall.
