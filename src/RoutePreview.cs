@@ -40,7 +40,7 @@ public class RoutePreview {
         public PathfinderTask? Task;
         public Vec3d From = null!, To = null!;
         public bool Tall, NoKnown;
-        public int Fall = 1;
+        public int Fall = PathPlanner.StepFall;
         public long DoneMs = -1, LegStartMs, TouchMs;
         public bool Done => DoneMs >= 0;
         /// <summary>
@@ -157,8 +157,8 @@ public class RoutePreview {
                 var to = Ground.StandNear(at, b);
                 if (!PathPlanner.TakeBudget(sapi.World)) return;
                 j.From = Center(from); j.To = Center(to);
-                j.Tall = false; j.Fall = 1; j.LegStartMs = now;
-                j.Task = PathPlanner.Enqueue(s, from, to, false, 0, false, 1);
+                j.Tall = false; j.Fall = PathPlanner.StepFall; j.LegStartMs = now;
+                j.Task = PathPlanner.Enqueue(s, from, to, false, 0, false, PathPlanner.StepFall);
                 // A task that cannot be queued counts as a failed leg, and the break leaves the
                 // outcome handling to the code below.
                 if (j.Task == null) { EndLeg(j, null); break; }
@@ -185,10 +185,10 @@ public class RoutePreview {
             }
             // Waypoints of null get one more attempt with Fall 2. The tall flag from any earlier
             // retry is kept.
-            if (wp == null && j.Fall < 2 && PathPlanner.TakeBudget(sapi.World)) {
+            if (wp == null && j.Fall < PathPlanner.MaxFall && PathPlanner.TakeBudget(sapi.World)) {
                 var from = new BlockPos((int)Math.Floor(j.From.X), (int)Math.Floor(j.From.Y), (int)Math.Floor(j.From.Z), s.Pos.Dimension);
                 var to = new BlockPos((int)Math.Floor(j.To.X), (int)Math.Floor(j.To.Y), (int)Math.Floor(j.To.Z), s.Pos.Dimension);
-                j.Fall = 2; j.LegStartMs = now;
+                j.Fall = PathPlanner.MaxFall; j.LegStartMs = now;
                 j.Task = PathPlanner.Enqueue(s, from, to, false, 0, j.Tall, j.Fall);
                 if (j.Task != null) return;
             }
