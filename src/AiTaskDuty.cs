@@ -721,7 +721,7 @@ namespace PelsaBex
             if (inPlace && !lmoving && now >= nextSpreadMs)
             {
                 nextSpreadMs = now + 1500;
-                Vec3d spot = RouteLogic.Spread(entity.Pos.XYZ, s.GroupmatePositions(), entity.Pos.Yaw, 1.25, 0.9);
+                Vec3d spot = RouteLogic.Spread(entity.Pos.XYZ, s.GroupmatePositions(), entity.Pos.Yaw, RouteLogic.Personal, 0.9);
                 if (spot != null && StandAt(spot) && Clear(entity.Pos.XYZ, spot))
                 {
                     inPlace = false;

@@ -236,7 +236,7 @@ public static class RouteLogic {
     /// weight 0.6 and moves me +0.9 in X. Neighbours closer than 0.05, or pushes that cancel out,
     /// fall back to the yaw-derived direction.
     /// </summary>
-    public static Vec3d? Spread(Vec3d? me, IList<Vec3d>? others, float yaw, double min = 1.25, double step = 0.9) {
+    public static Vec3d? Spread(Vec3d? me, IList<Vec3d>? others, float yaw, double min = Personal, double step = 0.9) {
         if (me == null || others == null) return null;
         double px = 0, pz = 0;
         bool crowded = false;
