@@ -269,7 +269,7 @@ public static class RouteLogic {
     /// Only spots at least 2 farther from the enemy than me, and less than 3 lower, are kept. hold
     /// also drops spots more than 0.5 lower. The score rewards distance from the enemy and climbing
     /// (2.5 per block), penalises descending (1.5 per block), and subtracts travel distance
-    /// weighted by Sink. For mine 5, far 9, dy +1 and a 4-block move, the score is 9 + 2.5 − 1.2 =
+    /// weighted by 0.3. For mine 5, far 9, dy +1 and a 4-block move, the score is 9 + 2.5 − 1.2 =
     /// 10.3.
     /// </summary>
     public static Vec3d? PickRetreat(Vec3d? me, Vec3d? enemy, IEnumerable<Vec3d>? spots, bool hold) {
@@ -283,7 +283,7 @@ public static class RouteLogic {
             double dy = s.Y - me.Y;
             if (far < mine + 2 || dy <= -3) continue;
             if (hold && dy < -0.5) continue;
-            double score = far + 2.5 * Math.Max(0, dy) - 1.5 * Math.Max(0, -dy) - Sink * Math.Sqrt(s.HorizontalSquareDistanceTo(me));
+            double score = far + 2.5 * Math.Max(0, dy) - 1.5 * Math.Max(0, -dy) - 0.3 * Math.Sqrt(s.HorizontalSquareDistanceTo(me));
             if (score > bestScore) { bestScore = score; best = s; }
         }
         return best;
