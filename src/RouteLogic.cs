@@ -300,12 +300,12 @@ public static class RouteLogic {
             Func<BlockPos, BlockPos, bool>? door = null) {
         headroom = false;
         var fwd = new List<Vec3d>(wp.Count + 2);
-        int up = (int)Math.Floor(from.Y + 0.01), ux = (int)Math.Floor(from.X), uz = (int)Math.Floor(from.Z);
+        int uy = (int)Math.Floor(from.Y + 0.01), ux = (int)Math.Floor(from.X), uz = (int)Math.Floor(from.Z);
         foreach (var p in wp) {
             int x = (int)Math.Floor(p.X), y = (int)Math.Floor(p.Y + 0.01), z = (int)Math.Floor(p.Z);
-            if (y > up && !Ground.FreeBelow(at, new BlockPos(ux, up + 2, uz, dim), 0.9f)) { headroom = true; return null; }
-            if (Math.Abs(x - ux) + Math.Abs(z - uz) == 1 && Ground.BodyCrosses(at, new BlockPos(ux, up, uz, dim), new BlockPos(x, y, z, dim))) {
-                if (door == null || !door(new BlockPos(ux, up, uz, dim), new BlockPos(x, y, z, dim))) {
+            if (y > uy && !Ground.FreeBelow(at, new BlockPos(ux, uy + 2, uz, dim), 0.9f)) { headroom = true; return null; }
+            if (Math.Abs(x - ux) + Math.Abs(z - uz) == 1 && Ground.BodyCrosses(at, new BlockPos(ux, uy, uz, dim), new BlockPos(x, y, z, dim))) {
+                if (door == null || !door(new BlockPos(ux, uy, uz, dim), new BlockPos(x, y, z, dim))) {
                     PanelRejects++;
                     return null;
                 }
@@ -313,8 +313,8 @@ public static class RouteLogic {
             }
             // Descending points keep their exact Y minus Sink, so CellY still maps them back to
             // the waypoint's cell.
-            fwd.Add(new Vec3d(x + 0.5, y < up ? p.Y - Sink : p.Y, z + 0.5));
-            ux = x; up = y; uz = z;
+            fwd.Add(new Vec3d(x + 0.5, y < uy ? p.Y - Sink : p.Y, z + 0.5));
+            ux = x; uy = y; uz = z;
         }
         var last = fwd.Count > 0 ? fwd[^1] : from;
         if (target != null && fwd.Count > 0 && last.HorizontalSquareDistanceTo(target) <= 1.0 && Math.Abs(last.Y - target.Y) < 0.6)
