@@ -77,12 +77,12 @@ public class AiTaskSubjectKite : AiTaskBase
                 var p = new BlockPos(bx, yb + dy, bz, dim);
                 if (!Ground.Standable(ba, p) || Ground.HeadInLiquid(ba, p))
                     continue;
-                var home = new Vec3d(bx + 0.5, yb + dy, bz + 0.5);
+                var candidate = new Vec3d(bx + 0.5, yb + dy, bz + 0.5);
                 // The first standable height decides the column; if it lies outside the leash, the
                 // column is dropped instead of trying lower blocks.
-                if (!s.WithinLeash(home))
+                if (!s.WithinLeash(candidate))
                     break;
-                cands.Add(home);
+                cands.Add(candidate);
                 break;
             }
         }
