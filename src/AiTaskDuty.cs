@@ -809,9 +809,8 @@ namespace PelsaBex
                 double k = LegLength / fullLeg;
                 int tx = (int)Math.Floor(bpos.X + ddx * k);
                 int tz = (int)Math.Floor(bpos.Z + ddz * k);
-                IWorldAccessor w = entity.World;
                 BlockPos le = Ground.Surface(
-                    w.BlockAccessor, tx, tz, entity.Pos.Dimension
+                    entity.World.BlockAccessor, tx, tz, entity.Pos.Dimension
                 );
                 if (le != null) { target = Center(le); near = 2f; }
             }
