@@ -721,7 +721,7 @@ namespace PelsaBex
             if (inPlace && !lmoving && now >= nextSpreadMs)
             {
                 nextSpreadMs = now + 1500;
-                Vec3d spot = RouteLogic.Spread(entity.Pos.XYZ, s.GroupmatePositions(), entity.Pos.Yaw, 1.25, 0.9);
+                Vec3d spot = RouteLogic.Spread(entity.Pos.XYZ, s.GroupmatePositions(), entity.Pos.Yaw, RouteLogic.Personal, 0.9);
                 if (spot != null && StandAt(spot) && Clear(entity.Pos.XYZ, spot))
                 {
                     inPlace = false;
@@ -809,9 +809,8 @@ namespace PelsaBex
                 double k = LegLength / fullLeg;
                 int tx = (int)Math.Floor(bpos.X + ddx * k);
                 int tz = (int)Math.Floor(bpos.Z + ddz * k);
-                IWorldAccessor w = entity.World;
                 BlockPos le = Ground.Surface(
-                    w.BlockAccessor, tx, tz, entity.Pos.Dimension
+                    entity.World.BlockAccessor, tx, tz, entity.Pos.Dimension
                 );
                 if (le != null) { target = Center(le); near = 2f; }
             }

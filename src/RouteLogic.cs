@@ -236,7 +236,7 @@ public static class RouteLogic {
     /// weight 0.6 and moves me +0.9 in X. Neighbours closer than 0.05, or pushes that cancel out,
     /// fall back to the yaw-derived direction.
     /// </summary>
-    public static Vec3d? Spread(Vec3d? me, IList<Vec3d>? others, float yaw, double min = 1.25, double step = 0.9) {
+    public static Vec3d? Spread(Vec3d? me, IList<Vec3d>? others, float yaw, double min = Personal, double step = 0.9) {
         if (me == null || others == null) return null;
         double px = 0, pz = 0;
         bool crowded = false;
@@ -269,7 +269,7 @@ public static class RouteLogic {
     /// Only spots at least 2 farther from the enemy than me, and less than 3 lower, are kept. hold
     /// also drops spots more than 0.5 lower. The score rewards distance from the enemy and climbing
     /// (2.5 per block), penalises descending (1.5 per block), and subtracts travel distance
-    /// weighted by Sink. For mine 5, far 9, dy +1 and a 4-block move, the score is 9 + 2.5 − 1.2 =
+    /// weighted by 0.3. For mine 5, far 9, dy +1 and a 4-block move, the score is 9 + 2.5 − 1.2 =
     /// 10.3.
     /// </summary>
     public static Vec3d? PickRetreat(Vec3d? me, Vec3d? enemy, IEnumerable<Vec3d>? spots, bool hold) {
@@ -283,7 +283,7 @@ public static class RouteLogic {
             double dy = s.Y - me.Y;
             if (far < mine + 2 || dy <= -3) continue;
             if (hold && dy < -0.5) continue;
-            double score = far + 2.5 * Math.Max(0, dy) - 1.5 * Math.Max(0, -dy) - Sink * Math.Sqrt(s.HorizontalSquareDistanceTo(me));
+            double score = far + 2.5 * Math.Max(0, dy) - 1.5 * Math.Max(0, -dy) - 0.3 * Math.Sqrt(s.HorizontalSquareDistanceTo(me));
             if (score > bestScore) { bestScore = score; best = s; }
         }
         return best;
@@ -300,12 +300,12 @@ public static class RouteLogic {
             Func<BlockPos, BlockPos, bool>? door = null) {
         headroom = false;
         var fwd = new List<Vec3d>(wp.Count + 2);
-        int up = (int)Math.Floor(from.Y + 0.01), ux = (int)Math.Floor(from.X), uz = (int)Math.Floor(from.Z);
+        int uy = (int)Math.Floor(from.Y + 0.01), ux = (int)Math.Floor(from.X), uz = (int)Math.Floor(from.Z);
         foreach (var p in wp) {
             int x = (int)Math.Floor(p.X), y = (int)Math.Floor(p.Y + 0.01), z = (int)Math.Floor(p.Z);
-            if (y > up && !Ground.FreeBelow(at, new BlockPos(ux, up + 2, uz, dim), 0.9f)) { headroom = true; return null; }
-            if (Math.Abs(x - ux) + Math.Abs(z - uz) == 1 && Ground.BodyCrosses(at, new BlockPos(ux, up, uz, dim), new BlockPos(x, y, z, dim))) {
-                if (door == null || !door(new BlockPos(ux, up, uz, dim), new BlockPos(x, y, z, dim))) {
+            if (y > uy && !Ground.FreeBelow(at, new BlockPos(ux, uy + 2, uz, dim), 0.9f)) { headroom = true; return null; }
+            if (Math.Abs(x - ux) + Math.Abs(z - uz) == 1 && Ground.BodyCrosses(at, new BlockPos(ux, uy, uz, dim), new BlockPos(x, y, z, dim))) {
+                if (door == null || !door(new BlockPos(ux, uy, uz, dim), new BlockPos(x, y, z, dim))) {
                     PanelRejects++;
                     return null;
                 }
@@ -313,8 +313,8 @@ public static class RouteLogic {
             }
             // Descending points keep their exact Y minus Sink, so CellY still maps them back to
             // the waypoint's cell.
-            fwd.Add(new Vec3d(x + 0.5, y < up ? p.Y - Sink : p.Y, z + 0.5));
-            ux = x; up = y; uz = z;
+            fwd.Add(new Vec3d(x + 0.5, y < uy ? p.Y - Sink : p.Y, z + 0.5));
+            ux = x; uy = y; uz = z;
         }
         var last = fwd.Count > 0 ? fwd[^1] : from;
         if (target != null && fwd.Count > 0 && last.HorizontalSquareDistanceTo(target) <= 1.0 && Math.Abs(last.Y - target.Y) < 0.6)
