@@ -281,7 +281,7 @@ public class DutyAndFightTests
         var wolf = StillWolf(game, new BlockPos(3, 1, 11));
         game.Host.Tick(12000);
         Assert.Equal(3, game.World.Log.Count(l => l.StartsWith("sound game:sounds/bow-release")));
-        Assert.True(s.Inv[17].Empty);
+        Assert.True(s.Inv[InventorySubject.Ammo].Empty);
         Assert.Equal(25 - 3 * 5.5f, Health(wolf), 3);
         game.Host.Tick(2000);
         Assert.False(s.AnimManager.IsAnimationActive("bowhit"));
