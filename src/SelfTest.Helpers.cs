@@ -48,7 +48,7 @@ public static partial class SelfTest
     }
 
     // Такт аудита: разбиение сущностей раз в шесть тактов (0.2 с), затем мозги всех, затем их физика.
-    static void Tick(int i, Entity[] es, ref cn a)
+    static void Tick(int i, Entity[] es, ref AuditMeasures a)
     {
         if (i % 6 == 0) a.partTick?.Invoke(a.partSys, new object[] { 0.2f });
         foreach (Entity e in es) TickSubject(e, 1 / 30f);
