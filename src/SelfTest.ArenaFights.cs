@@ -349,7 +349,7 @@ public static partial class SelfTest
             var b = Fight("лучник против волка", new[] { archer }, new[] { wolf }, 45 * 30);
             // Slot 17 holds the arrows; fired must equal arrows used up, which means one arrow per
             // shot.
-            int left = archer.Inv[17].StackSize;
+            int left = archer.Inv[InventorySubject.Ammo].StackSize;
             Check(b.ArrowsFired > 0 && b.ArrowsFired == 20 - left,
                 $"арена: стрелы тратятся из ячейки 17 по одной (выпущено {b.ArrowsFired}, осталось {left})");
             Check(b[wolf].RangedHits > 0, $"арена: стрелы попадают ({b[wolf].RangedHits} из {b.ArrowsFired})");
@@ -366,7 +366,7 @@ public static partial class SelfTest
             var archer = Hire("archer", at, new Vec3d(4.5, 0, 16.5), bow, 2);   // две стрелы
             var wolf = Mob(wolfT, at, new Vec3d(14.5, 0, 16.5), 200f);
             var b = Fight("стрелы кончились", new[] { archer }, new[] { wolf }, 30 * 30);
-            Check(archer.Inv[17].Empty && b.ArrowsFired == 2, $"арена: две стрелы — два выстрела ({b.ArrowsFired})");
+            Check(archer.Inv[InventorySubject.Ammo].Empty && b.ArrowsFired == 2, $"арена: две стрелы — два выстрела ({b.ArrowsFired})");
             // Whatever damage is not counted as ranged counts as melee, so this is the damage
             // dealt up close.
             Check(b[wolf].Taken - b[wolf].RangedTaken > 0,

@@ -589,7 +589,7 @@ public static partial class SelfTest
             e.State = EnumEntityState.Active;
             e.RightHandItemSlot.Itemstack = hand == null ? null : new ItemStack(hand, 1);
             e.RightHandItemSlot.MarkDirty();
-            if (arrows > 0) { e.Inv[17].Itemstack = new ItemStack(arrow, arrows); e.Inv[17].MarkDirty(); }
+            if (arrows > 0) { e.Inv[InventorySubject.Ammo].Itemstack = new ItemStack(arrow, arrows); e.Inv[InventorySubject.Ammo].MarkDirty(); }
             e.SyncHands();
             hired.Add(e);
             return e;
