@@ -41,7 +41,7 @@ namespace PelsaBex
                 // whatever variant that is.
                 var quern = w.Blocks.FirstOrDefault(b => b?.Code != null && b.Code.Domain == "game" && b.Code.Path.StartsWith("quern-"));
                 var grain = w.GetItem(new AssetLocation("game:grain-spelt"));
-                var spelt = w.GetItem(new AssetLocation("game:grain-rye"));
+                var rye = w.GetItem(new AssetLocation("game:grain-rye"));
                 var log = w.GetBlock(new AssetLocation("game:log-placed-oak-ud"));
                 var firewood = w.GetItem(new AssetLocation("game:firewood"));
                 var stick = w.GetItem(new AssetLocation("game:stick"));
@@ -55,7 +55,7 @@ namespace PelsaBex
                 // If any single block or item failed to resolve, the bench aborts: cycle lengths
                 // are restored and done is called directly, so UnloadStand is never reached on
                 // this path.
-                if (new object[] { stone, chest, quern, grain, spelt, log, firewood, stick, twine, axe, saw, loom }.Any(x => x == null))
+                if (new object[] { stone, chest, quern, grain, rye, log, firewood, stick, twine, axe, saw, loom }.Any(x => x == null))
                 {
                     Check(false, "работа: нет блоков/предметов для стенда");
                     bench.Finish();
@@ -79,10 +79,10 @@ namespace PelsaBex
                 // Input chest, station and output chest sit on one line along x, four blocks
                 // apart. The woodcutter and weaver lines below repeat this layout at z 8 and z 0.
                 var inMill = b0.AddCopy(2, 0, 4);    // сундук сырья жёрнова
-                var miller = b0.AddCopy(6, 0, 4);    // жёрнов
+                var mill = b0.AddCopy(6, 0, 4);      // жёрнов
                 var outMill = b0.AddCopy(10, 0, 4);  // сундук муки
                 ba.SetBlock(chest.Id, inMill);
-                ba.SetBlock(quern.Id, miller);
+                ba.SetBlock(quern.Id, mill);
                 ba.SetBlock(chest.Id, outMill);
                 var inMillInv = Work.InvAt(w, inMill);
                 var outMillInv = Work.InvAt(w, outMill);
@@ -93,7 +93,7 @@ namespace PelsaBex
                 Check(miller1 != null && m1duty != null && inMillInv != null && outMillInv != null, "работа: мельник нанят на стенде, сундуки на месте");
                 if (miller1 != null && m1duty != null && inMillInv != null && outMillInv != null)
                 {
-                    miller1.SetPos("station", miller);
+                    miller1.SetPos("station", mill);
                     miller1.SetPos("in", inMill);
                     miller1.SetPos("out", outMill);
                     miller1.Mode = "work";
@@ -106,7 +106,7 @@ namespace PelsaBex
                     // Часть А — «вживую», строго по действиям мельника.
                     PutInSlot(inMillInv, 0, new ItemStack(grain, 6));
                     m1duty.StartExecute();
-                    var ms = new MillerState { outInv = outMillInv, flour = flour, perGrain = perGrain, miller = miller1, md = m1duty, qp = miller, r0 = b0, grain = grain };
+                    var ms = new MillerState { outInv = outMillInv, flour = flour, perGrain = perGrain, miller = miller1, md = m1duty, qp = mill, r0 = b0, grain = grain };
                     var seen = new MillerTrace { statuses = new HashSet<string>(), trace = new StringBuilder(), state = ms };
                     Work.StationInv(miller1);
                     // The success condition needs all six grains' flour in the output chest plus
@@ -135,7 +135,7 @@ namespace PelsaBex
                     m1duty.FinishExecute(true);
                     // After FinishExecute the quern must no longer report grinding, so ending the
                     // duty also stops the station effect.
-                    Check(!StationFx.GrindingAt(miller), "работа: «служба» прервана — жёрнов остановлен");
+                    Check(!StationFx.GrindingAt(mill), "работа: «служба» прервана — жёрнов остановлен");
 
                     // Часть Б — дело прервано у открытого сундука: крышка должна закрыться.
                     ClearInventory(outMillInv);
@@ -173,15 +173,14 @@ namespace PelsaBex
                     DropWork(miller1);
                     ClearInventory(inMillInv); ClearInventory(outMillInv); ClearInventory(Work.StationInv(miller1));
                     var qi = Work.StationInv(miller1);     // входной слот жёрнова
-                    var qb = ba.GetBlockEntity(miller) as BlockEntityQuern;
+                    var qb = ba.GetBlockEntity(mill) as BlockEntityQuern;
 
                     // вход занят другим зерном — своё остаётся в руках
                     if (qi != null && qb != null)
                     {
-                        // The quern input is taken by the stack named spelt. LoadStation must then
-                        // keep the carried grain stack of 5 in hand rather than mix or misplace
-                        // it.
-                        qb.InputSlot.Itemstack = new ItemStack(spelt, 2);
+                        // The quern input is taken by the rye stack. LoadStation must then keep
+                        // the carried grain stack of 5 in hand rather than mix or misplace it.
+                        qb.InputSlot.Itemstack = new ItemStack(rye, 2);
                         qb.InputSlot.MarkDirty();
                         Work.Carry(miller1).Itemstack = new ItemStack(grain, 5);
                         Work.LoadStation(miller1);
@@ -223,18 +222,18 @@ namespace PelsaBex
                     Work.LoadStation(miller1);
                     Work.Process(miller1);
                     Work.Process(miller1);
-                    ba.BreakBlock(miller, null);
-                    int qLost = bench.Drop(miller.ToVec3d(), grain, true);
+                    ba.BreakBlock(mill, null);
+                    int qLost = bench.Drop(mill.ToVec3d(), grain, true);
                     // The quern position is set to air and the dropped quern is gathered so later
                     // ground counts are not confused; the quern is placed again after the checks.
-                    ba.SetBlock(0, miller);
-                    bench.Drop(miller.ToVec3d(), quern, true);
+                    ba.SetBlock(0, mill);
+                    bench.Drop(mill.ToVec3d(), quern, true);
                     var step = Work.Next(miller1);
                     string delivered = Work.Deliver(miller1);
                     Check(qLost == 3 && step == Work.Step.Deliver && delivered == null && CountIn(outMillInv, flour.Collectible) == 2 * perGrain,
                           $"жёрнов сломали: зерно выпало ({qLost} из 3), смолотое ({CountIn(outMillInv, flour.Collectible)}) отнесено");
                     Check(Work.CanWork(miller1) == "st-nostation", $"жёрнов сломали — «нет станка» ({Work.CanWork(miller1)})");
-                    ba.SetBlock(quern.Id, miller);
+                    ba.SetBlock(quern.Id, mill);
 
                     // сундук сырья сломали — зерно выпало; сундук готового сломали — мука при нём.
                     ClearInventory(outMillInv);
@@ -268,7 +267,7 @@ namespace PelsaBex
                     ClearInventory(outMillInv); DropWork(miller1); ClearInventory(inMillInv); ClearInventory(Work.StationInv(miller1));
                     // Catch-up input is 4 grains in hand and 2 in the quern's input slot.
                     Work.Carry(miller1).Itemstack = new ItemStack(grain, 4);
-                    qb = ba.GetBlockEntity(miller) as BlockEntityQuern;
+                    qb = ba.GetBlockEntity(mill) as BlockEntityQuern;
                     qb.InputSlot.Itemstack = new ItemStack(grain, 2); qb.InputSlot.MarkDirty();
                     var cal = w.Calendar;
                     // Converts 10 real seconds into game hours with SpeedOfTime and
@@ -288,8 +287,7 @@ namespace PelsaBex
                     PutInSlot(inMillInv, 0, new ItemStack(grain, 5));
                     miller1.SetPos("in", farInv);
                     var cal2 = w.Calendar;
-                    double h0 = cal2.TotalHours - 10 * cal2.SpeedOfTime * cal2.CalendarSpeedMul / 3600.0;
-                    miller1.LastWorkHours = h0;
+                    miller1.LastWorkHours = cal2.TotalHours - 10 * cal2.SpeedOfTime * cal2.CalendarSpeedMul / 3600.0;
                     // With the input chest in unloaded land, CatchUp returns -1 and changes
                     // nothing, so the 5 grains are still there for the next call.
                     Check(Work.CatchUp(miller1) == -1, "досчёт: сундук в незагруженной земле — отложен (−1)");
@@ -316,13 +314,13 @@ namespace PelsaBex
                     var cal3 = w.Calendar;
                     // Eight real seconds in game hours, using the same conversion as above; with
                     // one-second cycles about 8 portions are expected.
-                    float day = (float)(8.0 * cal3.SpeedOfTime * cal3.CalendarSpeedMul / 3600.0);
+                    float gap = (float)(8.0 * cal3.SpeedOfTime * cal3.CalendarSpeedMul / 3600.0);
                     // OnStateChanged receives the state the entity is leaving, so each call passes
                     // the opposite of the state just set. The calendar is moved forward while the
                     // worker is inactive.
                     miller1.State = EnumEntityState.Inactive;
                     m1duty.OnStateChanged(EnumEntityState.Active);
-                    cal3.Add(day);
+                    cal3.Add(gap);
                     miller1.State = EnumEntityState.Active;
                     m1duty.OnStateChanged(EnumEntityState.Inactive);
                     bool timed = RunDuty(miller1, m1duty, 60, ms.CaughtUp);
@@ -409,27 +407,27 @@ namespace PelsaBex
 
                 // --- ткач: один цикл берёт нити из двух кучек
                 var loomIn  = b0.AddCopy(2, 0, 0);
-                var loomOut = b0.AddCopy(6, 0, 0);
-                var twOut2  = b0.AddCopy(10, 0, 0);
+                var loomAt  = b0.AddCopy(6, 0, 0);
+                var loomOut = b0.AddCopy(10, 0, 0);
                 ba.SetBlock(chest.Id, loomIn);
-                ba.SetBlock(loom.Id, loomOut);
-                ba.SetBlock(chest.Id, twOut2);
-                var ln2 = bench.HireAt(b0.AddCopy(13, 0, 12), "weaver");
-                var twIn2  = Work.InvAt(w, loomIn);
-                var twOut3 = Work.InvAt(w, twOut2);
-                if (ln2 != null && twIn2 != null && twOut3 != null)
+                ba.SetBlock(loom.Id, loomAt);
+                ba.SetBlock(chest.Id, loomOut);
+                var weaver = bench.HireAt(b0.AddCopy(13, 0, 12), "weaver");
+                var loomInInv  = Work.InvAt(w, loomIn);
+                var loomOutInv = Work.InvAt(w, loomOut);
+                if (weaver != null && loomInInv != null && loomOutInv != null)
                 {
-                    ln2.SetPos("station", loomOut);
-                    ln2.SetPos("in", loomIn);
-                    ln2.SetPos("out", twOut2);
+                    weaver.SetPos("station", loomAt);
+                    weaver.SetPos("in", loomIn);
+                    weaver.SetPos("out", loomOut);
                     // Twine is split into two stacks of 3, so one cycle has to draw TwinePerLinen
                     // across both slots. The output must then hold one linen and the input 6 −
                     // TwinePerLinen twine.
-                    PutInSlot(twIn2, 0, new ItemStack(twine, 3));
-                    PutInSlot(twIn2, 1, new ItemStack(twine, 3));
-                    Check(Work.Cycle(ln2) == null && CountIn(twOut3, w.GetBlock(new AssetLocation("game:linen-normal-down"))) == 1 && CountIn(twIn2, twine) == 6 - SubjectsConfig.Current.TwinePerLinen,
-                          $"досчёт ткача: нити из двух кучек (3+3) — лён соткан, нитей осталось {CountIn(twIn2, twine)}");
-                    ln2.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Internal, Type = EnumDamageType.BluntAttack });
+                    PutInSlot(loomInInv, 0, new ItemStack(twine, 3));
+                    PutInSlot(loomInInv, 1, new ItemStack(twine, 3));
+                    Check(Work.Cycle(weaver) == null && CountIn(loomOutInv, w.GetBlock(new AssetLocation("game:linen-normal-down"))) == 1 && CountIn(loomInInv, twine) == 6 - SubjectsConfig.Current.TwinePerLinen,
+                          $"досчёт ткача: нити из двух кучек (3+3) — лён соткан, нитей осталось {CountIn(loomInInv, twine)}");
+                    weaver.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Internal, Type = EnumDamageType.BluntAttack });
                 }
                 else Check(false, "работа: ткач не нанят на стенде");
 
