@@ -114,12 +114,11 @@ namespace PelsaBex
             // Every scenario runs on one bench, which adds each hire to hired in order and gives
             // the next bed its own spot.
             var hired = new List<EntitySubject>();
-            int bedN = 0;
 
             string Only = Environment.GetEnvironmentVariable("LH_SUBJECTS_ARENA");
             var bench = new ArenaBench
             {
-                at = at, ba = ba, stone = stone, w = w, bedN = bedN, arrow = arrow, hired = hired,
+                at = at, ba = ba, stone = stone, w = w, bedN = 0, arrow = arrow, hired = hired,
                 partTick = partTick, partSys = partSys, Only = Only, sword = sword, spear = spear,
                 bow = bow, wolfT = wolfT, drifterT = drifterT, bearT = bearT
             };
